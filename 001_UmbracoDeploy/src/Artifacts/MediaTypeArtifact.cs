@@ -1,0 +1,14 @@
+using Umbraco.Core;
+
+namespace Umbraco.Deploy.Artifacts
+{
+    /// <summary>
+    /// Adds nothing to the base; it only fixes the artifact type.
+    /// </summary>
+    public class MediaTypeArtifact : ContentTypeArtifactBase
+    {
+        public MediaTypeArtifact(GuidUdi udi)
+            : base(udi)
+        { }
+    }
+}

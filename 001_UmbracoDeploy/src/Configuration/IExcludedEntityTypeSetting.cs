@@ -1,0 +1,10 @@
+namespace Umbraco.Deploy.Configuration
+{
+    /// <summary>
+    /// Names an entity type that deployment leaves out.
+    /// </summary>
+    public interface IExcludedEntityTypeSetting
+    {
+        string Type { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Umbraco.Deploy
+{
+    internal interface ILicensing
+    {
+        bool IsValid();
+        string Status { get; }
+    }
+}

@@ -1,0 +1,22 @@
+using System.Net.Http.Formatting;
+using Umbraco.Core.Serialization;
+
+namespace Umbraco.Deploy.Serialization
+{
+    internal static class HttpClientFormatter
+    {
+        /// <summary>
+        /// HTTP formatter with the artifact converters and resolver; it has no
+        /// ExceptionJsonConverter, so exceptions use the default serialization.
+        /// </summary>
+        public static MediaTypeFormatter GetMediaTypeFormatter()
+        {
+            var jsonSerializerSettings = new JsonMediaTypeFormatter();
+            jsonSerializerSettings.SerializerSettings.Converters.Add(new ArtifactJsonConverter()); // ArtifactJsonConverter requires IContractResolver = DeployContractResolver
+            jsonSerializerSettings.SerializerSettings.Converters.Add(new UdiJsonConverter());
+            jsonSerializerSettings.SerializerSettings.Converters.Add(new SemVersionJsonConverter());
+            jsonSerializerSettings.SerializerSettings.ContractResolver = new DeployContractResolver();
+            return jsonSerializerSettings;
+        }
+    }
+}
