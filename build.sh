@@ -9,6 +9,9 @@ case "${1:-test}" in
         dotnet build Umbraco.Deploy.sln -c Release
         dotnet test tests/Umbraco.Deploy.Tests/Umbraco.Deploy.Tests.csproj -c Release --no-build
         ;;
+    start)
+        exec site/start.sh "${2:-8080}"
+        ;;
     *)
         echo "usage: $0 test | start [port]" >&2
         exit 2

@@ -102,7 +102,7 @@ namespace Umbraco.Deploy
         internal static void ValidateVersions(SemVersion thisVersion, SemVersion minUmbracoVersion)
         {
             var umbracoVersion = UmbracoVersion.SemanticVersion;
-            var umbracoMinVersion = new SemVersion(0, 0, 0, "", "");
+            var umbracoMinVersion = new SemVersion(0, 0, 0);
 
             // ignore build metadata, ignore casing
             thisVersion = thisVersion.ToLower();
@@ -119,7 +119,7 @@ namespace Umbraco.Deploy
                 throw new InvalidOperationException($"Deploy {thisVersion} cannot run on Umbraco (version?), because Deploy requires ≥ {minUmbracoVersion}.");
 
             // if that version is below our min version, fail
-            if (umbracoVersion < minUmbracoVersion)
+            if (umbracoVersion.ComparePrecedenceTo(minUmbracoVersion) < 0)
                 throw new InvalidOperationException($"Deploy {thisVersion} cannot run on Umbraco {umbracoVersion}, because Deploy requires ≥ {minUmbracoVersion}.");
 
             // if that min version is nil, that would mean that Umbraco does not support Deploy
@@ -127,7 +127,7 @@ namespace Umbraco.Deploy
                 throw new InvalidOperationException($"Deploy {thisVersion} cannot run on Umbraco {umbracoVersion}, becase Umbraco does not support Deploy.");
 
             // if our version is below that min version, fail
-            if (thisVersion < umbracoMinVersion)
+            if (thisVersion.ComparePrecedenceTo(umbracoMinVersion) < 0)
                 throw new InvalidOperationException($"Deploy {thisVersion} cannot run on Umbraco {umbracoVersion}, because Umbraco requires ≥ {umbracoMinVersion}.");
 
             // otherwise, we're ok to run

@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json;
+using Umbraco.Deploy.Environments;
 using Umbraco.Deploy.Exceptions;
 using Umbraco.Deploy.Mvc;
 

@@ -12,10 +12,8 @@ using Umbraco.Core;
 using Umbraco.Core.Configuration;
 using Umbraco.Core.Composing;
 using Umbraco.Core.Deploy;
-using Umbraco.Core.Media;
 using Umbraco.Core.Models;
 using Umbraco.Core.Persistence;
-using Umbraco.Core.Persistence.Mappers;
 using Umbraco.Core.PropertyEditors;
 using Umbraco.Core.Serialization;
 using Umbraco.Deploy.Artifacts.ContentType;
@@ -74,7 +72,7 @@ namespace Umbraco.Deploy
 
         // cannot be blindly used - see notes below
         // but fine if the check is done
-        public static bool RelationObjectTypesCanBeNull => Version >= VERSION_8_6_0;
+        public static bool RelationObjectTypesCanBeNull => Version.ComparePrecedenceTo(VERSION_8_6_0) >= 0;
 
         /// <summary>
         /// Patches artifacts in place before they are compared; only content type artifacts are
@@ -188,7 +186,7 @@ namespace Umbraco.Deploy
                 if (groupArtifact.Alias == null)
                 {
                     // It's not clear/standard when this changed but this is the version that was used to test this 
-                    if (Version >= VERSION_8_17_0)
+                    if (Version.ComparePrecedenceTo(VERSION_8_17_0) >= 0)
                     {
                         // The from / to name may have been localized but we cannot access that information,
                         // therefore just make the safe alias a localized version of the name, else a technical name

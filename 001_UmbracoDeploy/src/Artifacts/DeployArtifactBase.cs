@@ -7,7 +7,7 @@ namespace Umbraco.Deploy.Artifacts
 {
     [System.Diagnostics.DebuggerDisplay("{DebuggerDisplay,nq}")]
     public abstract class DeployArtifactBase<T> : ArtifactBase<T>
-        where T : Core.Udi
+        where T : Umbraco.Core.Udi
     {
         private string _checksumJson;
 

@@ -18,6 +18,13 @@ namespace Umbraco.Deploy.Configuration
         }
 
         /// <summary>
+        /// Registers the factory of the deploy settings alone; registering it again replaces the
+        /// same factory.
+        /// </summary>
+        public static void AddDeploySettings(this Configs configs)
+            => configs.Add<IDeploySettings>(() => DeployConfiguration.DeploySettings.Get());
+
+        /// <summary>
         /// Returns the IDeployConfig registered by AddDeployConfigs, so that method must run first.
         /// </summary>
         public static IDeployConfig DeployEnvironments(this Configs configs) => configs.GetConfig<IDeployConfig>();

@@ -32,5 +32,10 @@ namespace Umbraco.Deploy.Configuration
         /// Domain operations on all properties.
         /// </summary>
         All = Culture | AbsolutePath | Hostname,
+
+        /// <summary>
+        /// Domains are not deployed: local domains are neither added, updated nor deleted.
+        /// </summary>
+        DoNothing = 8 /* 1 << 3 */,
     }
 }

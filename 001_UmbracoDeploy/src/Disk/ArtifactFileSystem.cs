@@ -39,11 +39,11 @@ namespace Umbraco.Deploy.Disk
 
         public virtual string GetArtifactVirtualFilePath(IArtifact artifact)
         {
-            var path = GetArtifactFilePath(artifact);
+            var path = GetArtifactFilePath(artifact).Replace("\\", "/");
             // The last "\data\" is used, so C:\site\data\revision\x.uda becomes
             // ~/data/revision/x.uda.
-            var i = path.LastIndexOf("\\data\\", StringComparison.InvariantCultureIgnoreCase);
-            return "~" + path.Substring(i, path.Length - i).Replace("\\", "/");
+            var i = path.LastIndexOf("/data/", StringComparison.InvariantCultureIgnoreCase);
+            return "~" + path.Substring(i, path.Length - i);
         }
 
         private static string GetArtifactDirectory()

@@ -14,6 +14,7 @@ using Umbraco.Deploy.Connectors.ServiceConnectors;
 using Umbraco.Deploy.Core;
 using Umbraco.Deploy.Exceptions;
 using Umbraco.Deploy.Extensions;
+using Umbraco.Deploy.Files;
 using Umbraco.Deploy.Mvc;
 using Umbraco.Deploy.Persistence;
 using Umbraco.Deploy.Transfer;

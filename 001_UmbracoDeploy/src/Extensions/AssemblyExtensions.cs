@@ -21,7 +21,7 @@ namespace Umbraco.Deploy.Extensions
                 return null;
 
             // Parsed in non-strict mode; an unparsable value gives null rather than an exception.
-            if (!SemVersion.TryParse(attribute.InformationalVersion, out SemVersion result, false))
+            if (!SemVersion.TryParse(attribute.InformationalVersion, SemVersionStyles.Any, out SemVersion result))
                 return null;
 
             return result;

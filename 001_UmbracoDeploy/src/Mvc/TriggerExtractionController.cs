@@ -35,7 +35,7 @@ namespace Umbraco.Deploy.Mvc
             var artifactPath = DiskService.GetArtifactDirectory();
             // Failures in the background task cannot reach the HTTP response, so logging them here
             // is the only record of them.
-            var exceptionHandler = new System.Action<BackgroundTaskRunner<IBackgroundTask>, TaskEventArgs<IBackgroundTask>>((sender, args) => Logger.Error<TriggerExtractionController>("An error happened while running the disk extraction in background thread", args.Exception));
+            var exceptionHandler = new System.Action<BackgroundTaskRunner<IBackgroundTask>, TaskEventArgs<IBackgroundTask>>((sender, args) => Logger.Error<TriggerExtractionController>(args.Exception, "An error happened while running the disk extraction in background thread"));
             // The runner is disposed when the using block ends, right after StartUp.
             using (var runner = new BackgroundTaskRunner<IBackgroundTask>(new BackgroundTaskRunnerOptions(), Logger))
             {
@@ -70,7 +70,7 @@ namespace Umbraco.Deploy.Mvc
 
             public void Run()
             {
-                _diskService.ProcessDiskRead(_statePath, _artifactPath, _eventTrigger);
+                _diskService.ProcessDiskReadAsync(Guid.NewGuid(), _statePath, _artifactPath, _eventTrigger).GetAwaiter().GetResult();
             }
 
             public async System.Threading.Tasks.Task RunAsync(System.Threading.CancellationToken token)

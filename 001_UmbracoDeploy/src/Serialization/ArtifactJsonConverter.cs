@@ -15,7 +15,7 @@ namespace Umbraco.Deploy.Serialization
     {
         public override bool CanConvert(Type objectType)
         {
-            return objectType == typeof(Core.Deploy.IArtifact);
+            return objectType == typeof(Umbraco.Core.Deploy.IArtifact);
         }
 
         public override bool CanWrite => false;
@@ -45,7 +45,7 @@ namespace Umbraco.Deploy.Serialization
             {
                 v = new SemVersion(0,0,0);
             }
-            if (SemVersionExtensions.ToLower(v) < DeployConstants.MinDeserializeVersion)
+            if (SemVersionExtensions.ToLower(v).ComparePrecedenceTo(DeployConstants.MinDeserializeVersion) < 0)
                 throw new InvalidOperationException($"Deploy {DeployConstants.Version} cannot deserialize artifacts serialized by {v}.");
 
             var t = jo["__type"].Value<string>();
@@ -68,7 +68,7 @@ namespace Umbraco.Deploy.Serialization
                 throw new InvalidOperationException("Invalid __type value.");
 
             // Only concrete IArtifact types are created, so __type cannot name an arbitrary class.
-            if (typeof(Core.Deploy.IArtifact).IsAssignableFrom(type) == false || type.IsAbstract)
+            if (typeof(Umbraco.Core.Deploy.IArtifact).IsAssignableFrom(type) == false || type.IsAbstract)
                 throw new InvalidOperationException("Invalid __type value.");
 
             // ToObject reuses the serializer, so nested values still go through the same

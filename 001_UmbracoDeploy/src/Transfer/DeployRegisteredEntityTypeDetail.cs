@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Umbraco.Deploy.Environments;
+using Umbraco.Deploy.Mvc;
 
 namespace Umbraco.Deploy.Transfer
 {

@@ -50,6 +50,7 @@ namespace Umbraco.Deploy.Work
             switch (Status)
             {
                 case WorkStatus.Success:
+                case WorkStatus.Completed:
                 case WorkStatus.Mismatch:
                 case WorkStatus.Failed:
                 case WorkStatus.Cancelled:

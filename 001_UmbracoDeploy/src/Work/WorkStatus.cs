@@ -23,6 +23,14 @@ namespace Umbraco.Deploy.Work
         /// Work stopped because of schema mismatches, which IWorkProgressReport.MismatchList
         /// describes.
         /// </summary>
-        Mismatch = 7
+        Mismatch = 7,
+        /// <summary>
+        /// No outcome was recorded; a work item that ends with it is treated as failed.
+        /// </summary>
+        None = 8,
+        /// <summary>
+        /// The work ended successfully (Completed is the status that work items set).
+        /// </summary>
+        Success = 9
     }
 }

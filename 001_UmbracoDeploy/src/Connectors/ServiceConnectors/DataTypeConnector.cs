@@ -18,7 +18,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
     /// Implements a service connector for data types.
     /// </summary>
     [UdiDefinition(Constants.UdiEntityType.DataType, UdiType.GuidUdi)]
-    public class DataTypeConnector : ServiceConnectorBase<DataTypeArtifact, GuidUdi, ArtifactDeployState<DataTypeArtifact, IDataType>>, IUniqueIdentifyingServiceConnector
+    public class DataTypeConnector : ServiceConnectorBase2<DataTypeArtifact, GuidUdi, ArtifactDeployState<DataTypeArtifact, IDataType>>, IUniqueIdentifyingServiceConnector
     {
         private readonly IDataTypeService _dataTypeService;
         private readonly IContainerConnectorHelper _containerHelper;

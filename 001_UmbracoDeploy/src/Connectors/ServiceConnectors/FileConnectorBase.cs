@@ -8,6 +8,7 @@ using Umbraco.Deploy.Artifacts;
 using Umbraco.Deploy.Checksums;
 using Umbraco.Deploy.Core;
 using Umbraco.Deploy.Environments;
+using Umbraco.Deploy.Files;
 
 namespace Umbraco.Deploy.Connectors.ServiceConnectors
 {

@@ -40,7 +40,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
         {
             if (!(o is ITemplate template))
                 throw new InvalidEntityTypeException("Unexpected entity type \"" + o.GetType().FullName + "\".");
-            return GetArtifact(o.GetUdi(), template);
+            return GetArtifact(template.GetUdi(), template);
         }
 
         /// <inheritdoc/>

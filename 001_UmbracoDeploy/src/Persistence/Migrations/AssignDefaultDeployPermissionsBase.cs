@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Umbraco.Core.Logging;
 using Umbraco.Core.Migrations;
 using Umbraco.Core.Services;
 
@@ -36,7 +37,7 @@ namespace Umbraco.Deploy.Persistence.Migrations
             assignedToAll.ForEach(p => UpdatePermissions(p));
         }
 
-        private void UpdatePermissions(Core.Models.Membership.IUserGroup userGroup)
+        private void UpdatePermissions(Umbraco.Core.Models.Membership.IUserGroup userGroup)
         {
             var permissionsList = userGroup.Permissions.ToList();
 

@@ -29,7 +29,7 @@ namespace Umbraco.Deploy.Persistence.Migrations
         internal static bool TryAssignPermissions(string userGroupAlias, List<string> currentPermissions, SemVersion umbracoVersion, ILogger logger)
         {
             // SemVersion(8, 18) means 8.18.0, so any 8.17.x or earlier takes this branch.
-            if (umbracoVersion < new SemVersion(8, 18))
+            if (umbracoVersion.ComparePrecedenceTo(new SemVersion(8, 18)) < 0)
             {
                 // We're not on Umbraco 8.18 (at the time of this migration) so we must be running on a version before that
                 // So replacing the legacy permission is the right thing to do here

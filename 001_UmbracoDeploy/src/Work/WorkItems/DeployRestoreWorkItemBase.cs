@@ -11,7 +11,6 @@ using Umbraco.Deploy.Core;
 using Umbraco.Deploy.Environments;
 using Umbraco.Deploy.Exceptions;
 using Umbraco.Deploy.Extensions;
-using Umbraco.Deploy.Logging;
 using Umbraco.Deploy.Work.Mismatch;
 using MismatchDetails = Umbraco.Deploy.Exceptions.SchemaMismatchException.MismatchDetails;
 

@@ -5,9 +5,6 @@ using System.Threading.Tasks;
 using Umbraco.Core;
 using Umbraco.Core.Deploy;
 using Umbraco.Core.Logging;
-using Umbraco.Deploy.Logging;
-using Umbraco.Deploy.Services;
-using Umbraco.Deploy.Services.Interfaces;
 
 namespace Umbraco.Deploy.Work.WorkItems
 {

@@ -7,6 +7,7 @@ using Umbraco.Core.Deploy;
 using Umbraco.Core.Logging;
 using Umbraco.Core.Services;
 using Umbraco.Deploy.Configuration;
+using Umbraco.Deploy.Connectors;
 using Umbraco.Deploy.Connectors.ServiceConnectors;
 using Umbraco.Deploy.Core;
 using Umbraco.Deploy.Disk;
@@ -188,7 +189,7 @@ namespace Umbraco.Deploy.Work.WorkItems
                 case DeployConstants.EntityTypes.Member:
                     // Members are paged only when some member deployment operation is allowed.
                     // With None, nothing is signed for them.
-                    if (_deploySettings.AllowMembersDeploymentOperations != AllowedDeploymentOperations.None)
+                    if (_deploySettings.AllowMembersDeploymentOperations != MembersDeploymentOperations.None)
                     {
                         SetPagedSignatures(GetPagedMembers, entityType, contextCache);
                     }

@@ -10,6 +10,7 @@ using Umbraco.Deploy.Connectors.ServiceConnectors.Wrappers;
 using Umbraco.Deploy.Connectors.ValueConnectors;
 using Umbraco.Deploy.Connectors.ValueConnectors.Services;
 using Umbraco.Deploy.Core;
+using Umbraco.Deploy.Exceptions;
 
 namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
 {
@@ -180,6 +181,38 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
         [Obsolete("Use the overload accepting IContextCache instead. This overload will be removed in a future version.")]
         protected void MapToArtifact(TArtifact art, TContent content, ICollection<ArtifactDependency> dependencies)
             => MapToArtifact(art, content, dependencies, PassThroughCache.Instance);
+
+        /// <summary>
+        /// Maps the fields common to documents, media and members, and adds the dependencies on the
+        /// parent, the content types and the languages of the item.
+        /// </summary>
+        protected void MapToArtifact(TArtifact art, TContent content, ICollection<ArtifactDependency> dependencies, IContextCache contextCache)
+        {
+            art.Name = content.Name;
+            art.SortOrder = content.SortOrder;
+            art.CreateDate = content.CreateDate;
+            art.Trashed = content.Trashed;
+            // A creator who cannot be found leaves Creator null instead of throwing.
+            art.Creator = contextCache.GetUserById(UserService, content.CreatorId)?.Username;
+
+            if (content.ParentId > 0) // not for root items
+            {
+                var parent = GetContent(content.ParentId);
+                if (parent == null)
+                    throw new EnvironmentException("Could not find parent with id " + content.ParentId + ".");
+                art.Parent = (GuidUdi) parent.GetUdi();
+                // The parent has to exist and match on the target before this item can be placed under it,
+                // and the parent's content type with it.
+                dependencies.Add(new ArtifactDependency(art.Parent, true, ArtifactDependencyMode.Match));
+                dependencies.Add(new ArtifactDependency(GetContentType(parent).GetUdi(), true, ArtifactDependencyMode.Exist));
+            }
+
+            // Every item, root level included, depends on its own content type.
+            art.ContentType = GetContentType(content).GetUdi();
+            dependencies.Add(new ArtifactDependency(art.ContentType, true, ArtifactDependencyMode.Exist));
+
+            AddLanguageDependencies(content, dependencies, contextCache);
+        }
 
         /// <summary>
         /// Each culture the item has becomes a dependency on the language with that ISO code, in

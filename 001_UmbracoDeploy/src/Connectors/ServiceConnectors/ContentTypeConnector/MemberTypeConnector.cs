@@ -11,7 +11,6 @@ using Umbraco.Deploy.Core;
 using Umbraco.Deploy.Environments;
 using Umbraco.Deploy.Exceptions;
 using Umbraco.Deploy.Connectors.ServiceConnectors.Services;
-using Umbraco.Deploy.Services;
 
 namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentTypeConnector
 {

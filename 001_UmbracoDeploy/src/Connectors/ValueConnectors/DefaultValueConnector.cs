@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using Umbraco.Core.Deploy;
+using Umbraco.Core.Models;
+using Umbraco.Deploy.Core;
+
+namespace Umbraco.Deploy.Connectors.ValueConnectors
+{
+    /// <summary>
+    /// Converts property values that hold no references to other items: the value travels as its
+    /// invariant text, and comes back as that text, with no dependency.
+    /// </summary>
+    public class DefaultValueConnector
+    {
+        /// <summary>
+        /// Gets the artifact value of a property value.
+        /// </summary>
+        /// <returns>The value as invariant text, or null for a null value.</returns>
+        public string ToArtifact(object value, PropertyType propertyType, ICollection<ArtifactDependency> dependencies, IContextCache contextCache)
+        {
+            switch (value)
+            {
+                case null:
+                    return null;
+                case string s:
+                    return s;
+                case DateTime dateTime:
+                    return dateTime.ToString("o", CultureInfo.InvariantCulture);
+                case IFormattable formattable:
+                    return formattable.ToString(null, CultureInfo.InvariantCulture);
+                default:
+                    return value.ToString();
+            }
+        }
+
+        /// <summary>
+        /// Gets the property value of an artifact value; the current value is replaced.
+        /// </summary>
+        public object FromArtifact(string value, PropertyType propertyType, object currentValue, IContextCache contextCache)
+        {
+            return value;
+        }
+    }
+}

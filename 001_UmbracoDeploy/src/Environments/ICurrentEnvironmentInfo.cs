@@ -1,0 +1,9 @@
+namespace Umbraco.Deploy.Environments
+{
+    /// <summary>
+    /// Describes the environment that this site runs as.
+    /// </summary>
+    public interface ICurrentEnvironmentInfo : IEnvironmentInfo
+    {
+    }
+}

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Umbraco.Web.UmbracoApplication" Language="C#" %>

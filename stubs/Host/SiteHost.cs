@@ -1,0 +1,81 @@
+// Stand-in host launcher: the object that lives in the site's ASP.NET domain and runs its requests.
+using System;
+using System.IO;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+
+namespace Umbraco.Host
+{
+    [Serializable]
+    public class RequestData
+    {
+        public string Method;
+        public string RawUrl;
+        public string Protocol;
+        public string[] HeaderNames;
+        public string[] HeaderValues;
+        public byte[] Body;
+        public string RemoteAddress;
+        public int RemotePort;
+        public string LocalAddress;
+        public int LocalPort;
+    }
+
+    [Serializable]
+    public class ResponseData
+    {
+        public int Status;
+        public string StatusDescription;
+        public string[] HeaderNames;
+        public string[] HeaderValues;
+        public byte[] Body;
+    }
+
+    /// <summary>
+    /// Runs requests in the site's domain through <see cref="HttpRuntime.ProcessRequest"/>.
+    /// </summary>
+    public class SiteHost : MarshalByRefObject
+    {
+        public override object InitializeLifetimeService() => null;
+
+        /// <summary>
+        /// Sends the site's first request and does not wait for it: on this Mono the first request given to the
+        /// runtime of a new domain never ends, and the requests after it are served.
+        /// </summary>
+        public void Prime()
+        {
+            HttpRuntime.ProcessRequest(new WorkerRequest(new RequestData
+            {
+                Method = "HEAD",
+                RawUrl = "/",
+                Protocol = "HTTP/1.1",
+                HeaderNames = new string[0],
+                HeaderValues = new string[0],
+                Body = new byte[0],
+                RemoteAddress = "127.0.0.1",
+                LocalAddress = "127.0.0.1"
+            }));
+        }
+
+        public ResponseData ProcessRequest(RequestData request)
+        {
+            var workerRequest = new WorkerRequest(request);
+            HttpRuntime.ProcessRequest(workerRequest);
+            return workerRequest.WaitForResponse();
+        }
+
+        /// <summary>
+        /// Ends the site: its application end runs, then the domain unloads.
+        /// </summary>
+        public void Stop()
+        {
+            HttpRuntime.UnloadAppDomain();
+        }
+
+        /// <summary>
+        /// Answers while the site's domain is loaded.
+        /// </summary>
+        public bool IsAlive() => true;
+    }
+}

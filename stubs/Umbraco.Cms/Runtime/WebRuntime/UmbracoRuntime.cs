@@ -1,0 +1,238 @@
+// Stand-in for the host CMS: the start of the site (composers, container, components, middleware, routes) and its
+// end.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Web.Hosting;
+using System.Web.Http;
+using System.Web.Http.Dispatcher;
+using Microsoft.Owin;
+using Microsoft.Owin.Builder;
+using Umbraco.Core;
+using Umbraco.Core.Cache;
+using Umbraco.Core.Composing;
+using Umbraco.Core.Configuration;
+using Umbraco.Core.Dashboards;
+using Umbraco.Core.IO;
+using Umbraco.Core.Logging;
+using Umbraco.Core.Mapping;
+using Umbraco.Core.Migrations;
+using Umbraco.Core.Models;
+using Umbraco.Core.Persistence;
+using Umbraco.Core.PropertyEditors;
+using Umbraco.Core.PublishedCache;
+using Umbraco.Core.Scoping;
+using Umbraco.Core.Services;
+using Umbraco.Core.Services.Implement;
+using Umbraco.Core.Strings;
+using Umbraco.Web.Actions;
+using Umbraco.Web.Cache;
+using Umbraco.Web.Scheduling;
+using Umbraco.Web.Sections;
+
+namespace Umbraco.Web.Runtime
+{
+    /// <summary>
+    /// Boots the site at runtime level Run: finds the composers of the add-on assemblies in bin (and of the host
+    /// itself), composes them in order, builds the container, initializes the components, lets them add middleware,
+    /// and maps the API controllers.
+    /// </summary>
+    public class UmbracoRuntime
+    {
+        /// <summary>
+        /// The names of the add-on assemblies that the runtime loads from bin.
+        /// </summary>
+        public const string AddOnAssemblyPattern = "Umbraco.Deploy*.dll";
+
+        private ComponentCollection _components;
+        private MainDom _mainDom;
+
+        public UmbracoRuntime(RuntimeLevel level = RuntimeLevel.Run)
+        {
+            State = new RuntimeState(level);
+        }
+
+        public RuntimeState State { get; }
+
+        public IFactory Factory { get; private set; }
+
+        public TypeLoader TypeLoader { get; private set; }
+
+        /// <summary>
+        /// The OWIN pipeline that the host runs on every request; the last step hands the request on.
+        /// </summary>
+        public Func<IOwinContext, System.Threading.Tasks.Task> Pipeline { get; private set; }
+
+        public HttpConfiguration HttpConfiguration { get; private set; }
+
+        /// <summary>
+        /// Boots the runtime for the site whose bin folder is <paramref name="binPath"/>.
+        /// </summary>
+        public void Boot(string binPath, Func<IOwinContext, System.Threading.Tasks.Task> lastStep)
+        {
+            var assemblies = new List<Assembly> { typeof(UmbracoRuntime).Assembly };
+            assemblies.AddRange(Directory.GetFiles(binPath, AddOnAssemblyPattern)
+                .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
+                .Select(x => Assembly.Load(AssemblyName.GetAssemblyName(x))));
+            TypeLoader = new TypeLoader(assemblies);
+
+            var configs = new Configs();
+            configs.AddCoreConfigs();
+            Current.Configs = configs;
+
+            var logger = new HostLogger();
+            logger.Info<UmbracoRuntime>("Booting with the add-on assemblies {Assemblies}.", string.Join(", ", assemblies.Skip(1).Select(x => x.GetName().Name)));
+
+            // the install step: the CMS tables and the administrator
+            var databaseFactory = new UmbracoDatabaseFactory();
+            var scopeProvider = new ScopeProvider(databaseFactory);
+            var userService = new UserService(scopeProvider);
+            new SiteInstaller(scopeProvider, userService, logger).Install();
+
+            var composition = new Composition(TypeLoader, logger, State, configs);
+            RegisterHostServices(composition, logger, configs, databaseFactory, scopeProvider, userService);
+
+            // controllers are created by the container; composers may register them otherwise
+            var controllerTypes = TypeLoader.GetTypes<System.Web.Http.Controllers.IHttpController>()
+                .Where(UmbracoApiRoutes.IsRoutedController)
+                .ToArray();
+            foreach (var controllerType in controllerTypes)
+                composition.Register(controllerType, Lifetime.Request);
+
+            foreach (var composerType in ComposerSorter.Sort(TypeLoader.GetTypes<IComposer>(), State.Level))
+            {
+                logger.Debug<UmbracoRuntime>("Composing {ComposerType}.", composerType.FullName);
+                var composer = (IComposer) Activator.CreateInstance(composerType, true);
+                composer.Compose(composition);
+            }
+
+            // every configuration, the add-on's included
+            configs.RegisterWith(composition);
+
+            var container = new LightInjectContainer();
+            Factory = composition.CreateFactory(container);
+            Current.Factory = Factory;
+
+            _components = Factory.GetInstance<ComponentCollection>();
+            _components.Initialize();
+
+            var appBuilder = new AppBuilder();
+            UmbracoDefaultOwinStartup.OnMiddlewareConfigured(new OwinMiddlewareConfiguredEventArgs(appBuilder));
+            Pipeline = appBuilder.Build(lastStep);
+
+            HttpConfiguration = new HttpConfiguration();
+            UmbracoApiRoutes.MapRoutes(HttpConfiguration, controllerTypes);
+            HttpConfiguration.Services.Replace(typeof(IHttpControllerSelector), new UmbracoControllerSelector(HttpConfiguration));
+            HttpConfiguration.Services.Replace(typeof(System.Web.Http.Dispatcher.IHttpControllerActivator), new FactoryControllerActivator(Factory));
+            HttpConfiguration.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.LocalOnly;
+            HttpConfiguration.EnsureInitialized();
+
+            logger.Info<UmbracoRuntime>("Booted at level {Level} with {ControllerCount} API controllers.", State.Level, controllerTypes.Length);
+        }
+
+        /// <summary>
+        /// Terminates the components, in reverse order, and disposes of the container.
+        /// </summary>
+        public void Terminate()
+        {
+            _mainDom?.Release();
+            _mainDom = null;
+            _components?.Terminate();
+            _components = null;
+            HttpConfiguration?.Dispose();
+            (Factory as IDisposable)?.Dispose();
+        }
+
+        private void RegisterHostServices(Composition composition, ILogger logger, Configs configs,
+            IUmbracoDatabaseFactory databaseFactory, ScopeProvider scopeProvider, UserService userService)
+        {
+            composition.RegisterInstance(typeof(ILogger), logger);
+            composition.RegisterUnique<IProfilingLogger>(f => new ProfilingLogger(logger));
+            composition.RegisterInstance(typeof(Configs), configs);
+            composition.RegisterInstance(typeof(IRuntimeState), State);
+            composition.RegisterInstance(typeof(TypeLoader), TypeLoader);
+            composition.RegisterUnique<IUmbracoContextAccessor, HybridUmbracoContextAccessor>();
+            composition.RegisterUnique<IHttpContextAccessor, AspNetHttpContextAccessor>();
+            composition.RegisterUnique<IUmbracoContextFactory, UmbracoContextFactory>();
+            composition.Components();
+
+            _mainDom = new MainDom(logger);
+            composition.RegisterInstance(typeof(IMainDom), _mainDom);
+            composition.RegisterUnique(f => new AppCaches());
+
+            // the database, its scopes and migrations
+            composition.RegisterInstance(typeof(IUmbracoDatabaseFactory), databaseFactory);
+            composition.RegisterInstance(typeof(ISqlContext), databaseFactory.SqlContext);
+            composition.RegisterInstance(typeof(IScopeProvider), scopeProvider);
+            composition.RegisterInstance(typeof(IScopeAccessor), scopeProvider);
+            composition.RegisterUnique<IMigrationBuilder, MigrationBuilder>();
+
+            // the services
+            composition.RegisterInstance(typeof(IUserService), userService);
+            composition.RegisterUnique<IKeyValueService, KeyValueService>();
+            composition.RegisterUnique<IContentService, ContentService>();
+            composition.RegisterUnique<IMediaService, MediaService>();
+            composition.RegisterUnique<IMemberService, MemberService>();
+            composition.RegisterUnique<IEntityService, EntityService>();
+            composition.RegisterUnique<IRelationService, RelationService>();
+            composition.RegisterUnique<IDomainService, DomainService>();
+            composition.RegisterUnique<IPublicAccessService, PublicAccessService>();
+            composition.RegisterUnique<IRedirectUrlService, RedirectUrlService>();
+            composition.RegisterUnique<IMemberGroupService, MemberGroupService>();
+            composition.RegisterUnique<IContentTypeService, ContentTypeService>();
+            composition.RegisterUnique<IMediaTypeService, MediaTypeService>();
+            composition.RegisterUnique<IMemberTypeService, MemberTypeService>();
+            composition.RegisterUnique<IDataTypeService, DataTypeService>();
+            composition.RegisterUnique<IFileService, FileService>();
+            composition.RegisterUnique<ILocalizationService, LocalizationService>();
+            composition.RegisterUnique<IMacroService, MacroService>();
+            composition.RegisterUnique<ILocalizedTextService, LocalizedTextService>();
+            composition.RegisterUnique(f => new ServiceContext(
+                f.TryGetInstance<IContentService>(),
+                f.TryGetInstance<IMediaService>(),
+                f.TryGetInstance<IMemberService>(),
+                f.TryGetInstance<IContentTypeService>(),
+                f.TryGetInstance<IMediaTypeService>(),
+                f.TryGetInstance<IMemberTypeService>(),
+                f.TryGetInstance<IDataTypeService>(),
+                f.TryGetInstance<IFileService>(),
+                f.TryGetInstance<IEntityService>(),
+                f.TryGetInstance<ILocalizationService>(),
+                f.TryGetInstance<IMacroService>(),
+                f.TryGetInstance<IRelationService>(),
+                f.TryGetInstance<IMemberGroupService>(),
+                f.TryGetInstance<IDomainService>(),
+                f.TryGetInstance<IPublicAccessService>(),
+                f.GetInstance<IUserService>(),
+                f.GetInstance<IKeyValueService>(),
+                f.TryGetInstance<IRedirectUrlService>()));
+
+            // the published content, read from the content service
+            composition.RegisterUnique<IPublishedContentCache>(f => new PublishedContentCache(
+                id => f.GetInstance<IContentService>().GetById(id),
+                key => f.GetInstance<IContentService>().GetById(key),
+                id => id == -1
+                    ? f.GetInstance<IContentService>().GetRootContent()
+                    : f.GetInstance<IContentService>().GetPagedChildren(id, 0, int.MaxValue, out _)));
+
+            // mapping, files, editors
+            composition.WithCollectionBuilder<MapDefinitionCollectionBuilder>();
+            composition.RegisterUnique<UmbracoMapper>();
+            composition.RegisterUnique<IFileSystems, FileSystems>();
+            composition.RegisterUnique<IMediaFileSystem, MediaFileSystem>();
+            composition.RegisterUnique(f => new UrlSegmentProviderCollection(Enumerable.Empty<IUrlSegmentProvider>()));
+            composition.RegisterUnique(f => new PropertyEditorCollection(PropertyEditorCollection.CreateCoreEditors()));
+            composition.RegisterUnique<IDistributedCacheBinder, DistributedCacheBinder>();
+
+            // the back office: actions, sections, dashboards (the host's and those found in the add-ons)
+            var actionTypes = TypeLoader.GetTypes<IAction>().ToArray();
+            foreach (var actionType in actionTypes)
+                composition.Register(actionType, Lifetime.Singleton);
+            composition.RegisterUnique(f => new ActionCollection(actionTypes.Select(x => (IAction) f.GetInstance(x)).ToList()));
+            composition.WithCollectionBuilder<SectionCollectionBuilder>();
+            composition.Dashboards().Add(TypeLoader.GetTypes<IDashboard>());
+        }
+    }
+}

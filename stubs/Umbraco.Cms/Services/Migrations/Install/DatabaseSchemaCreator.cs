@@ -1,0 +1,124 @@
+// Stand-in for the host CMS: creates the CMS tables (the install step that the runtime runs at boot).
+using System;
+using System.Linq;
+using Umbraco.Core.Logging;
+using Umbraco.Core.Models;
+using Umbraco.Core.Persistence;
+using Umbraco.Core.Persistence.Dtos;
+
+namespace Umbraco.Core.Migrations.Install
+{
+    /// <summary>
+    /// Creates the tables of the CMS that do not exist yet, with their base rows.
+    /// </summary>
+    public class DatabaseSchemaCreator
+    {
+        /// <summary>
+        /// The DTOs of the CMS tables, in creation order.
+        /// </summary>
+        internal static readonly Type[] OrderedTables =
+        {
+            typeof(NodeDto),
+            typeof(DataTypeDto),
+            typeof(RelationTypeDto),
+            typeof(RelationDto),
+            typeof(DictionaryDto),
+            typeof(LanguageTextDto),
+            typeof(LanguageDto),
+            typeof(NodeDataDto),
+            typeof(PropertyTypeGroupDto),
+            typeof(PropertyTypeDto),
+            typeof(MacroDto),
+            typeof(MacroPropertyDto),
+            typeof(KeyValueDto),
+            typeof(LockDto),
+            typeof(UserDto),
+            typeof(UserGroupDto),
+            typeof(UserGroup2AppDto),
+            typeof(User2UserGroupDto),
+            typeof(UserStartNodeDto)
+        };
+
+        private readonly IUmbracoDatabase _database;
+        private readonly ILogger _logger;
+
+        public DatabaseSchemaCreator(IUmbracoDatabase database, ILogger logger)
+        {
+            _database = database;
+            _logger = logger;
+        }
+
+        /// <summary>
+        /// Creates the missing tables; a table that is created gets its base rows.
+        /// </summary>
+        public void InitializeDatabaseSchema()
+        {
+            var syntax = _database.SqlContext.SqlSyntax;
+            var existing = syntax.GetTablesInSchema(_database).ToList();
+            foreach (var dtoType in OrderedTables)
+            {
+                var tableName = NPocoSqlExtensions.TableName(dtoType);
+                if (existing.Any(x => string.Equals(x, tableName, StringComparison.OrdinalIgnoreCase)))
+                    continue;
+                _logger.Info<DatabaseSchemaCreator>("Creating table {TableName}.", tableName);
+                _database.Execute(syntax.FormatCreateTable(dtoType));
+                InsertBaseRows(dtoType);
+            }
+        }
+
+        private void InsertBaseRows(Type dtoType)
+        {
+            if (dtoType == typeof(NodeDto))
+            {
+                // the root of every tree, and the recycle bins of content and media
+                InsertNode(-1, "-1", 0, "SYSTEM DATA: umbraco master root", null);
+                InsertNode(-20, "-1,-20", 0, "Recycle Bin", ObjectTypes.GetGuid(UmbracoObjectTypes.RecycleBin));
+                InsertNode(-21, "-1,-21", 0, "Recycle Bin", ObjectTypes.GetGuid(UmbracoObjectTypes.RecycleBin));
+            }
+            else if (dtoType == typeof(LanguageDto))
+            {
+                // the language that the CMS installs as the default one
+                _database.Insert(new LanguageDto { IsoCode = "en-US", CultureName = "English (United States)", IsDefault = true });
+            }
+            else if (dtoType == typeof(UserGroupDto))
+            {
+                foreach (var alias in new[] { "admin", "writer", "editor", "translator", "sensitiveData" })
+                {
+                    _database.Insert(new UserGroupDto
+                    {
+                        Alias = alias,
+                        Name = alias,
+                        DefaultPermissions = string.Empty,
+                        CreateDate = DateTime.Now,
+                        UpdateDate = DateTime.Now,
+                        StartContentId = -1,
+                        StartMediaId = -1
+                    });
+                }
+            }
+            else if (dtoType == typeof(UserGroup2AppDto))
+            {
+                // the administrators may use every section
+                InsertSections("admin", Constants.Applications.Content, "media", Constants.Applications.Settings, "packages", "users", "member", "forms", "translation");
+                InsertSections("editor", Constants.Applications.Content, "media");
+                InsertSections("writer", Constants.Applications.Content);
+                InsertSections("translator", "translation");
+            }
+        }
+
+        private void InsertSections(string groupAlias, params string[] sections)
+        {
+            var groupId = _database.Fetch<int>("SELECT id FROM umbracoUserGroup WHERE userGroupAlias = @0", groupAlias).FirstOrDefault();
+            if (groupId == 0)
+                return;
+            foreach (var section in sections)
+                _database.Insert(new UserGroup2AppDto { UserGroupId = groupId, AppAlias = section });
+        }
+
+        private void InsertNode(int id, string path, int level, string text, Guid? objectType)
+        {
+            _database.Execute("INSERT INTO umbracoNode (id, uniqueId, parentId, level, path, sortOrder, trashed, nodeUser, text, nodeObjectType, createDate) VALUES (@0, @1, @2, @3, @4, @5, @6, @7, @8, @9, @10)",
+                id, Guid.NewGuid(), -1, level, path, 0, false, -1, text, objectType, DateTime.Now);
+        }
+    }
+}

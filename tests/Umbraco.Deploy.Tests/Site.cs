@@ -1,0 +1,158 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using Mono.Data.Sqlite;
+
+namespace Umbraco.Deploy.Tests
+{
+    /// <summary>
+    /// A copy of the assembled site, started by the stand-in host's launcher on a free port of 127.0.0.1.
+    /// </summary>
+    public sealed class Site : IDisposable
+    {
+        public const string UserName = "admin@example.org";
+        public const string Password = "test-password-1";
+
+        private readonly Process _process;
+        private readonly StringBuilder _output = new StringBuilder();
+
+        public Site()
+        {
+            var built = typeof(Site).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == "SiteFolder").Value;
+            Folder = Path.Combine(Path.GetTempPath(), "deploy-test-" + Guid.NewGuid().ToString("N"));
+            Copy(built, Folder);
+            SetAppSettings(Path.Combine(Folder, "web.config"));
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(Folder, "bin", "Host.exe")}\" --site \"{Folder}\" --port {Port}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+
+            Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/"), Timeout = TimeSpan.FromSeconds(60) };
+            var until = DateTime.UtcNow.AddMinutes(3);
+            while (true)
+            {
+                if (_process.HasExited)
+                    throw new InvalidOperationException("The site stopped: " + Output);
+                try
+                {
+                    using (var client = new TcpClient("127.0.0.1", Port))
+                        break;
+                }
+                catch (SocketException) when (DateTime.UtcNow < until)
+                {
+                    Thread.Sleep(250);
+                }
+            }
+        }
+
+        public string Folder { get; }
+
+        public int Port { get; }
+
+        public HttpClient Client { get; }
+
+        public string Output
+        {
+            get { lock (_output) return _output.ToString(); }
+        }
+
+        public string DatabasePath => Path.Combine(Folder, "App_Data", "Umbraco.sqlite.db");
+
+        /// <summary>
+        /// A request signed in as the site's back-office user.
+        /// </summary>
+        public HttpRequestMessage SignedIn(HttpMethod method, string path)
+        {
+            var request = new HttpRequestMessage(method, path);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(UserName + ":" + Password)));
+            return request;
+        }
+
+        public object Scalar(string sql)
+        {
+            using (var connection = new SqliteConnection($"Data Source={DatabasePath};Version=3;BinaryGUID=False"))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = sql;
+                    return command.ExecuteScalar();
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Client.Dispose();
+            try
+            {
+                if (!_process.HasExited)
+                {
+                    _process.Kill();
+                    _process.WaitForExit(10000);
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                // it has exited
+            }
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+                // left for the system to clean
+            }
+        }
+
+        private static void SetAppSettings(string webConfig)
+        {
+            var doc = XDocument.Load(webConfig);
+            var settings = doc.Root.Element("appSettings");
+            void Set(string key, string value)
+            {
+                var add = settings.Elements("add").FirstOrDefault(x => (string) x.Attribute("key") == key);
+                if (add == null)
+                    settings.Add(add = new XElement("add", new XAttribute("key", key)));
+                add.SetAttributeValue("value", value);
+            }
+            Set("umbracoInstallUserName", UserName);
+            Set("umbracoInstallUserEmail", UserName);
+            Set("umbracoInstallUserPassword", Password);
+            doc.Save(webConfig);
+        }
+
+        private static void Copy(string from, string to)
+        {
+            foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+                Directory.CreateDirectory(dir.Replace(from, to));
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+                File.Copy(file, file.Replace(from, to), true);
+        }
+    }
+}
