@@ -62,6 +62,8 @@ namespace Umbraco.Host
                 }
                 catch (Exception)
                 {
+                    // the domain has unloaded
+                    Console.WriteLine("Stopped.");
                     break;
                 }
             }

@@ -9,7 +9,9 @@ namespace Umbraco.Deploy.Security
     {
         Undefined,
         Developer,
-        Editor
+        Editor,
+        Success,
+        Information
     }
 
     /// <summary>

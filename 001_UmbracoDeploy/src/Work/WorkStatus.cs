@@ -31,6 +31,10 @@ namespace Umbraco.Deploy.Work
         /// <summary>
         /// The work ended successfully (Completed is the status that work items set).
         /// </summary>
-        Success = 9
+        Success = 9,
+        /// <summary>
+        /// The work ended with an error that was reported elsewhere.
+        /// </summary>
+        Errored = 10
     }
 }

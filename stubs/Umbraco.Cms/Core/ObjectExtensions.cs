@@ -1,7 +1,9 @@
 // Stand-in for the host CMS: conversion of values between types.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
+using System.Linq;
 
 namespace Umbraco.Core
 {
@@ -53,6 +55,25 @@ namespace Umbraco.Core
             }
 
             return Attempt<T>.Fail();
+        }
+
+        /// <summary>
+        /// Gets the public readable properties of an object as a dictionary of name and value, leaving out the
+        /// named properties.
+        /// </summary>
+        public static IDictionary<string, object> ToDictionary(this object o, params string[] ignoreProperties)
+        {
+            var dictionary = new Dictionary<string, object>();
+            if (o == null)
+                return dictionary;
+            foreach (PropertyDescriptor property in TypeDescriptor.GetProperties(o))
+            {
+                if (ignoreProperties != null && ignoreProperties.Contains(property.Name))
+                    continue;
+                dictionary[property.Name] = property.GetValue(o);
+            }
+
+            return dictionary;
         }
     }
 }

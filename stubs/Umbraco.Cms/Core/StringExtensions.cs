@@ -116,5 +116,17 @@ namespace Umbraco.Core
                 value = value.Substring(forRemoving.Length);
             return value;
         }
+
+        /// <summary>
+        /// Removes the trailing occurrences of a string.
+        /// </summary>
+        public static string TrimEnd(this string value, string forRemoving)
+        {
+            if (string.IsNullOrEmpty(value) || string.IsNullOrEmpty(forRemoving))
+                return value;
+            while (value.EndsWith(forRemoving, StringComparison.Ordinal))
+                value = value.Substring(0, value.Length - forRemoving.Length);
+            return value;
+        }
     }
 }

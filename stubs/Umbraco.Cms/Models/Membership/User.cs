@@ -88,6 +88,11 @@ namespace Umbraco.Core.Models.Membership
         /// </summary>
         bool IsLockedOut { get; set; }
 
+        /// <summary>
+        /// Gets or sets when the user last signed in (default when never).
+        /// </summary>
+        DateTime LastLoginDate { get; set; }
+
         IEnumerable<IUserGroup> Groups { get; }
 
         /// <summary>
@@ -123,6 +128,8 @@ namespace Umbraco.Core.Models.Membership
         public bool IsApproved { get; set; } = true;
 
         public bool IsLockedOut { get; set; }
+
+        public DateTime LastLoginDate { get; set; }
 
         public IEnumerable<IUserGroup> Groups => _groups.AsReadOnly();
 

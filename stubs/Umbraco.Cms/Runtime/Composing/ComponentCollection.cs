@@ -30,6 +30,7 @@ namespace Umbraco.Core.Composing
             {
                 try
                 {
+                    _logger.Debug<ComponentCollection>("Terminating {ComponentType}.", component.GetType().FullName);
                     component.Terminate();
                 }
                 catch (System.Exception e)

@@ -12,6 +12,8 @@ namespace Umbraco.Core.Composing
     /// </summary>
     public class LightInjectContainer : IRegister, IFactory, IDisposable
     {
+        private bool _disposed;
+
         public LightInjectContainer()
         {
             Container = new ServiceContainer(new ContainerOptions { EnablePropertyInjection = false, EnableVariance = false });
@@ -55,7 +57,14 @@ namespace Umbraco.Core.Composing
 
         public IDisposable BeginScope() => Container.BeginScope();
 
-        public void Dispose() => Container.Dispose();
+        public void Dispose()
+        {
+            // the container disposes of its registered instances, this one (registered as IFactory) included
+            if (_disposed)
+                return;
+            _disposed = true;
+            Container.Dispose();
+        }
 
         private static ILifetime GetLifetime(Lifetime lifetime)
         {

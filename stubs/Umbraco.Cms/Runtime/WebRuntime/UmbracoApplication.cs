@@ -22,6 +22,7 @@ namespace Umbraco.Web
         private static readonly object Locker = new object();
         private static UmbracoRuntime _runtime;
         private static ApiDispatcher _dispatcher;
+        private static Exception _bootFailure;
 
         /// <summary>
         /// The booted runtime of the site.
@@ -34,8 +35,19 @@ namespace Umbraco.Web
             {
                 if (_runtime != null)
                     return;
+                if (_bootFailure != null)
+                    return;
                 var runtime = new UmbracoRuntime();
-                runtime.Boot(HttpRuntime.BinDirectory, PipelineEnd);
+                try
+                {
+                    runtime.Boot(HttpRuntime.BinDirectory, PipelineEnd);
+                }
+                catch (Exception exception)
+                {
+                    // the runtime has logged it; every request answers with it
+                    _bootFailure = exception;
+                    return;
+                }
                 _dispatcher = new ApiDispatcher(runtime.HttpConfiguration, runtime.Factory);
                 _runtime = runtime;
             }
@@ -69,6 +81,14 @@ namespace Umbraco.Web
 
         private void OnBeginRequest(object sender, EventArgs e)
         {
+            if (_bootFailure != null)
+            {
+                Context.Response.StatusCode = 500;
+                Context.Response.ContentType = "text/plain";
+                Context.Response.Write("The site failed to boot:\n" + _bootFailure);
+                CompleteRequest();
+                return;
+            }
             if (_runtime == null)
                 return;
             if (_runtime.State.ApplicationUrl == null)

@@ -72,6 +72,20 @@ namespace Umbraco.Web.Runtime
         /// </summary>
         public void Boot(string binPath, Func<IOwinContext, System.Threading.Tasks.Task> lastStep)
         {
+            var logger = new HostLogger();
+            try
+            {
+                Boot(binPath, lastStep, logger);
+            }
+            catch (Exception exception)
+            {
+                logger.Error<UmbracoRuntime>(exception, "The boot failed.");
+                throw;
+            }
+        }
+
+        private void Boot(string binPath, Func<IOwinContext, System.Threading.Tasks.Task> lastStep, ILogger logger)
+        {
             var assemblies = new List<Assembly> { typeof(UmbracoRuntime).Assembly };
             assemblies.AddRange(Directory.GetFiles(binPath, AddOnAssemblyPattern)
                 .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
@@ -82,7 +96,6 @@ namespace Umbraco.Web.Runtime
             configs.AddCoreConfigs();
             Current.Configs = configs;
 
-            var logger = new HostLogger();
             logger.Info<UmbracoRuntime>("Booting with the add-on assemblies {Assemblies}.", string.Join(", ", assemblies.Skip(1).Select(x => x.GetName().Name)));
 
             // the install step: the CMS tables and the administrator
@@ -137,12 +150,23 @@ namespace Umbraco.Web.Runtime
         /// </summary>
         public void Terminate()
         {
+            var logger = Factory?.TryGetInstance<ILogger>();
             _mainDom?.Release();
             _mainDom = null;
             _components?.Terminate();
             _components = null;
+            logger?.Debug<UmbracoRuntime>("Disposing of the API configuration.");
             HttpConfiguration?.Dispose();
-            (Factory as IDisposable)?.Dispose();
+            try
+            {
+                logger?.Debug<UmbracoRuntime>("Disposing of the container.");
+                (Factory as IDisposable)?.Dispose();
+            }
+            catch (Exception exception)
+            {
+                logger?.Error<UmbracoRuntime>(exception, "Disposing of the container failed.");
+            }
+            logger?.Info<UmbracoRuntime>("Terminated.");
         }
 
         private void RegisterHostServices(Composition composition, ILogger logger, Configs configs,
@@ -207,7 +231,8 @@ namespace Umbraco.Web.Runtime
                 f.TryGetInstance<IPublicAccessService>(),
                 f.GetInstance<IUserService>(),
                 f.GetInstance<IKeyValueService>(),
-                f.TryGetInstance<IRedirectUrlService>()));
+                f.TryGetInstance<IRedirectUrlService>(),
+                f.TryGetInstance<ILocalizedTextService>()));
 
             // the published content, read from the content service
             composition.RegisterUnique<IPublishedContentCache>(f => new PublishedContentCache(
@@ -220,11 +245,13 @@ namespace Umbraco.Web.Runtime
             // mapping, files, editors
             composition.WithCollectionBuilder<MapDefinitionCollectionBuilder>();
             composition.RegisterUnique<UmbracoMapper>();
-            composition.RegisterUnique<IFileSystems, FileSystems>();
+            composition.RegisterUnique<FileSystems>();
+            composition.RegisterUnique<IFileSystems>(f => f.GetInstance<FileSystems>());
             composition.RegisterUnique<IMediaFileSystem, MediaFileSystem>();
             composition.RegisterUnique(f => new UrlSegmentProviderCollection(Enumerable.Empty<IUrlSegmentProvider>()));
             composition.RegisterUnique(f => new PropertyEditorCollection(PropertyEditorCollection.CreateCoreEditors()));
             composition.RegisterUnique<IDistributedCacheBinder, DistributedCacheBinder>();
+            composition.RegisterUnique<Umbraco.Examine.IndexRebuilder>();
 
             // the back office: actions, sections, dashboards (the host's and those found in the add-ons)
             var actionTypes = TypeLoader.GetTypes<IAction>().ToArray();

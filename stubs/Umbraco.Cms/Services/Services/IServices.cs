@@ -258,6 +258,7 @@ namespace Umbraco.Core.Services
     public interface IUserService
     {
         IUser GetByUsername(string username);
+        IUser GetByEmail(string email);
         IUser GetUserById(int id);
         IEnumerable<IUserGroup> GetAllUserGroups(params int[] ids);
         IUserGroup GetUserGroupByAlias(string alias);

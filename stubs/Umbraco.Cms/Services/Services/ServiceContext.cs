@@ -24,7 +24,8 @@ namespace Umbraco.Core.Services
             IPublicAccessService publicAccessService = null,
             IUserService userService = null,
             IKeyValueService keyValueService = null,
-            IRedirectUrlService redirectUrlService = null)
+            IRedirectUrlService redirectUrlService = null,
+            ILocalizedTextService textService = null)
         {
             ContentService = contentService;
             MediaService = mediaService;
@@ -44,6 +45,7 @@ namespace Umbraco.Core.Services
             UserService = userService;
             KeyValueService = keyValueService;
             RedirectUrlService = redirectUrlService;
+            TextService = textService;
         }
 
         public IContentService ContentService { get; }
@@ -64,5 +66,6 @@ namespace Umbraco.Core.Services
         public IUserService UserService { get; }
         public IKeyValueService KeyValueService { get; }
         public IRedirectUrlService RedirectUrlService { get; }
+        public ILocalizedTextService TextService { get; }
     }
 }

@@ -110,12 +110,8 @@ namespace Umbraco.Web.Security
         /// </summary>
         internal static IPrincipal CreatePrincipal(IUser user)
         {
-            var identity = new ClaimsIdentity(new[]
-            {
-                new Claim(ClaimTypes.NameIdentifier, user.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)),
-                new Claim(ClaimTypes.Name, user.Username)
-            }, BackOfficeAuthenticationType);
-            return new ClaimsPrincipal(identity);
+            // the host's back-office identity, which the back-office hubs require
+            return new ClaimsPrincipal(new Umbraco.Core.Security.UmbracoBackOfficeIdentity(user.Id, user.Username));
         }
 
         private IUser ResolveCurrentUser()

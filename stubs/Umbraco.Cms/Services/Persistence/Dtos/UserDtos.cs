@@ -55,6 +55,10 @@ namespace Umbraco.Core.Persistence.Dtos
 
         [Column("updateDate")]
         public DateTime UpdateDate { get; set; }
+
+        [Column("lastLoginDate")]
+        [NullSetting(NullSetting = NullSettings.Null)]
+        public DateTime? LastLoginDate { get; set; }
     }
 
     /// <summary>

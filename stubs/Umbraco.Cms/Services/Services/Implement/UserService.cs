@@ -31,6 +31,9 @@ namespace Umbraco.Core.Services.Implement
         public IUser GetByUsername(string username)
             => Read(db => db.Fetch<UserDto>("SELECT * FROM umbracoUser WHERE userLogin = @0", username).Select(x => ToUser(db, x)).FirstOrDefault());
 
+        public IUser GetByEmail(string email)
+            => Read(db => db.Fetch<UserDto>("SELECT * FROM umbracoUser WHERE userEmail = @0", email).Select(x => ToUser(db, x)).FirstOrDefault());
+
         public IUser GetUserById(int id)
             => Read(db => db.Fetch<UserDto>("SELECT * FROM umbracoUser WHERE id = @0", id).Select(x => ToUser(db, x)).FirstOrDefault());
 
@@ -212,7 +215,8 @@ namespace Umbraco.Core.Services.Implement
                 CreateDate = dto.CreateDate,
                 UpdateDate = dto.UpdateDate,
                 IsApproved = dto.Disabled == false,
-                IsLockedOut = dto.NoConsole
+                IsLockedOut = dto.NoConsole,
+                LastLoginDate = dto.LastLoginDate ?? default(DateTime)
             };
             var groups = db.Fetch<UserGroupDto>("SELECT g.* FROM umbracoUserGroup g INNER JOIN umbracoUser2UserGroup u ON u.userGroupId = g.id WHERE u.userId = @0", dto.Id);
             foreach (var group in groups)
