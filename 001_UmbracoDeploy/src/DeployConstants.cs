@@ -140,7 +140,7 @@ namespace Umbraco.Deploy
         /// Gets the schema and file entity types that a restore does not deploy, but only expects to exist
         /// locally: those that are not in <see cref="RestoreDeployEntityTypes"/>.
         /// </summary>
-        public static IEnumerable<string> RestoreIgnoreEntityTypes
+        public static IList<string> RestoreIgnoreEntityTypes
             => CoreDiskEntityTypes.Concat(FileConnectorTypes)
                 .Except(RestoreDeployEntityTypes, StringComparer.OrdinalIgnoreCase)
                 .ToList();

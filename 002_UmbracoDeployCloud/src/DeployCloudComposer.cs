@@ -14,6 +14,10 @@ namespace Umbraco.Deploy.Cloud
     using Umbraco.Deploy.Cloud.CloudPortal.Communication;
     using Umbraco.Deploy.Cloud.Configuration;
     using Umbraco.Deploy.Cloud.Messaging;
+    using Umbraco.Deploy.Cloud.Messaging.Msmq;
+    using Umbraco.Deploy.Cloud.Configuration.UI;
+    using LightInject;
+    using Rebus.Bus;
     using Umbraco.Deploy.Configuration;
     using Umbraco.Deploy.Configuration.UI;
     using Umbraco.Deploy.Disk;
@@ -70,7 +74,13 @@ namespace Umbraco.Deploy.Cloud
                 }
                 else
                 {
-                    composition.Register<IMessagingService>(factory => new SignalRMessagingService(), Lifetime.Singleton);
+                    // the platform's messaging service: the requests of CmsArtifactsMessagingService over the MSMQ bus
+                    composition.Register<IMessagingService>(factory =>
+                    {
+                        var busContainer = new ServiceContainer();
+                        busContainer.RegisterRebusWithMsmq(factory.GetInstance<ICurrentEnvironmentInfo>());
+                        return new CmsArtifactsMessagingService(factory.GetInstance<ILogger>(), busContainer.GetInstance<IBus>());
+                    }, Lifetime.Singleton);
                 }
             }
 

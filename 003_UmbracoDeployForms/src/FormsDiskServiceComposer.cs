@@ -16,7 +16,7 @@ namespace Umbraco.Deploy.Forms
 
             // Form definitions live either in the database or on disk, so exactly one of the two
             // components is appended, never both.
-            if (Configuration.StoreUmbracoFormsInDb)
+            if (Umbraco.Forms.Core.Configuration.StoreUmbracoFormsInDb)
                 composition.Components().Append<FormsDiskServiceDbComponent>();
             else
                 composition.Components().Append<FormsDiskServiceComponent>();

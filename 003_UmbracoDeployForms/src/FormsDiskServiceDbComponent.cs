@@ -9,6 +9,7 @@ namespace Umbraco.Deploy.Forms
     using Umbraco.Core.Deploy;
     using Umbraco.Deploy.Connectors;
     using Umbraco.Deploy.Connectors.ServiceConnectors;
+    using Umbraco.Deploy.Configuration;
     using Umbraco.Deploy.Core;
     using Umbraco.Deploy.Disk;
     using Umbraco.Deploy.Extensions;

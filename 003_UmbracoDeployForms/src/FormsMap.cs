@@ -163,7 +163,7 @@ namespace Umbraco.Deploy.Forms
             // Enum maps return the source value unchanged, with no lookup table. They rely on the
             // artifact enum and the model enum being interchangeable as written, so adding a
             // member on one side only would break the round trip.
-            mapper.Define<FormFieldIndication, FormArtifact.FormFieldIndication>((source, context) => source);
+            mapper.Define<FormFieldIndication, FormArtifact.FormFieldIndication>((source, context) => (FormArtifact.FormFieldIndication)source);
 
             mapper.Define<Models.FieldCondition, FormArtifact.FieldCondition>(
                 (source, context) => new FormArtifact.FieldCondition(),
@@ -180,9 +180,9 @@ namespace Umbraco.Deploy.Forms
                         }
                     });
 
-            mapper.Define<FieldConditionActionType, FormArtifact.FieldConditionActionType>((source, context) => source);
+            mapper.Define<FieldConditionActionType, FormArtifact.FieldConditionActionType>((source, context) => (FormArtifact.FieldConditionActionType)source);
 
-            mapper.Define<FieldConditionLogicType, FormArtifact.FieldConditionLogicType>((source, context) => source);
+            mapper.Define<FieldConditionLogicType, FormArtifact.FieldConditionLogicType>((source, context) => (FormArtifact.FieldConditionLogicType)source);
 
             mapper.Define<Models.FieldConditionRule, FormArtifact.FieldConditionRule>(
                 (source, context) => new FormArtifact.FieldConditionRule(),
@@ -194,7 +194,7 @@ namespace Umbraco.Deploy.Forms
                         target.Value = source.Value;
                     });
 
-            mapper.Define<FieldConditionRuleOperator, FormArtifact.FieldConditionRuleOperator>((source, context) => source);
+            mapper.Define<FieldConditionRuleOperator, FormArtifact.FieldConditionRuleOperator>((source, context) => (FormArtifact.FieldConditionRuleOperator)source);
 
             // The data source definition holds the form's link to a data source together with its
             // field mappings. The definition is only mapped when the form has one.
@@ -224,7 +224,7 @@ namespace Umbraco.Deploy.Forms
                         target.PrevalueValueField = source.PrevalueValueField;
                     });
 
-            mapper.Define<FieldDataType, FormArtifact.FieldDataType>((source, context) => source);
+            mapper.Define<FieldDataType, FormArtifact.FieldDataType>((source, context) => (FormArtifact.FieldDataType)source);
 
             // Both IWorkflow and Workflow sources map to the same artifact, so a workflow can be
             // exported whichever of the two types the caller holds.
@@ -250,7 +250,7 @@ namespace Umbraco.Deploy.Forms
 						}
 					});
 
-            mapper.Define<FormState, FormArtifact.FormState>((source, context) => source);
+            mapper.Define<FormState, FormArtifact.FormState>((source, context) => (FormArtifact.FormState)source);
 
             mapper.Define<object, FolderArtifact>(
                 (source, context) => new FolderArtifact(new GuidUdi("forms-folder", source.GetFolderId()), null),
@@ -381,7 +381,7 @@ namespace Umbraco.Deploy.Forms
                         target.ToolTip = source.ToolTip;
                     });
 
-            mapper.Define<FormArtifact.FormFieldIndication, FormFieldIndication>((source, context) => source);
+            mapper.Define<FormArtifact.FormFieldIndication, FormFieldIndication>((source, context) => (FormFieldIndication)source);
 
             mapper.Define<FormArtifact.FieldCondition, Models.FieldCondition>(
                 (source, context) => new Models.FieldCondition(),
@@ -397,9 +397,9 @@ namespace Umbraco.Deploy.Forms
                         }
                     });
 
-            mapper.Define<FormArtifact.FieldConditionActionType, FieldConditionActionType>((source, context) => source);
+            mapper.Define<FormArtifact.FieldConditionActionType, FieldConditionActionType>((source, context) => (FieldConditionActionType)source);
 
-            mapper.Define<FormArtifact.FieldConditionLogicType, FieldConditionLogicType>((source, context) => source);
+            mapper.Define<FormArtifact.FieldConditionLogicType, FieldConditionLogicType>((source, context) => (FieldConditionLogicType)source);
 
             mapper.Define<FormArtifact.FieldConditionRule, Models.FieldConditionRule>(
                 (source, context) => new Models.FieldConditionRule(),
@@ -411,7 +411,7 @@ namespace Umbraco.Deploy.Forms
                         target.Value = source.Value;
                     });
 
-            mapper.Define<FormArtifact.FieldConditionRuleOperator, FieldConditionRuleOperator>((source, context) => source);
+            mapper.Define<FormArtifact.FieldConditionRuleOperator, FieldConditionRuleOperator>((source, context) => (FieldConditionRuleOperator)source);
 
             mapper.Define<FormArtifact.FormDataSourceDefinition, FormDataSourceDefinition>(
                 (source, context) => new FormDataSourceDefinition(),
@@ -437,7 +437,7 @@ namespace Umbraco.Deploy.Forms
                         target.PrevalueValueField = source.PrevalueValueField;
                     });
 
-            mapper.Define<FormArtifact.FieldDataType, FieldDataType>((source, context) => source);
+            mapper.Define<FormArtifact.FieldDataType, FieldDataType>((source, context) => (FieldDataType)source);
 
             // The target is declared as IWorkflow but the instance built is always a concrete
             // Workflow. Callers asking for either type get the same result.
@@ -467,7 +467,7 @@ namespace Umbraco.Deploy.Forms
                         }
                     });
 
-            mapper.Define<FormArtifact.FormState, FormState>((source, context) => source);
+            mapper.Define<FormArtifact.FormState, FormState>((source, context) => (FormState)source);
 
             // Pre-value sources can be exported through either the interface or the concrete type.
             // The artifact's identity comes from GetUdi.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Umbraco.Core;
 using Umbraco.Core.Composing;
+using Umbraco.Deploy.Configuration;
 using Umbraco.Deploy.Extensions;
 using Umbraco.Deploy.Forms.Tree;
 using Umbraco.Deploy.Transfer;
@@ -62,12 +63,12 @@ namespace Umbraco.Deploy.Forms
         {
             // Partial restore from the root and the remote trees are only offered when Forms data
             // is stored in the database.
-            var storeInDb = Forms.Core.Configuration.StoreUmbracoFormsInDb;
+            var storeInDb = Umbraco.Forms.Core.Configuration.StoreUmbracoFormsInDb;
 
             // Forms and form folders share the "form" tree; the route and node-id filters split
             // them, so a "folder-" node is never treated as a form and "-1" (the root) counts as a
             // form node.
-            _transferEntityService.RegisterTransferEntityType<Forms.Core.Models.Form>("forms-form", "Forms",
+            _transferEntityService.RegisterTransferEntityType<Umbraco.Forms.Core.Models.Form>("forms-form", "Forms",
                 new DeployRegisteredEntityTypeDetailOptions { SupportsQueueForTransfer = true, SupportsRestore = true, PermittedToRestore = true, SupportsPartialRestore = true, SupportsPartialRestoreFromRoot = storeInDb, ExcludedPartialNodeIds = new List<string> { "_entries" } }, true, "form",
                 routePath => !(routePath.Contains("edit/folder-")),
                 nodeId => nodeId == "-1" || !nodeId.StartsWith("folder-"),
@@ -77,7 +78,7 @@ namespace Umbraco.Deploy.Forms
 
             // Folders are only registered when Forms data is stored in the database; otherwise no
             // "forms-folder" type exists to queue or restore.
-            if (Forms.Core.Configuration.StoreUmbracoFormsInDb)
+            if (Umbraco.Forms.Core.Configuration.StoreUmbracoFormsInDb)
             {
                 // Folder node ids carry a "folder-" prefix before a Guid; the prefix is stripped
                 // and the rest parsed, and a node id that is not a valid Guid after the prefix

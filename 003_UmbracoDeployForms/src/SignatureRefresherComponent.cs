@@ -27,7 +27,7 @@ namespace Umbraco.Deploy.Forms
             
             // Exactly one refresher is appended; the storage mode chooses between the database
             // variant and this one.
-            if (Forms.Core.Configuration.StoreUmbracoFormsInDb)
+            if (Umbraco.Forms.Core.Configuration.StoreUmbracoFormsInDb)
                 composition.Components().Append<SignatureRefresherDbComponent>();
             else
                 composition.Components().Append<SignatureRefresherComponent>();
@@ -139,7 +139,7 @@ namespace Umbraco.Deploy.Forms
         /// Each call uses a fresh DictionaryCache, so nothing cached while building one artifact is
         /// reused for the next.
         /// </summary>
-        private IArtifact GetArtifact(Forms.Core.Models.Form entity)
+        private IArtifact GetArtifact(Umbraco.Forms.Core.Models.Form entity)
         {
             var working = new DictionaryCache();
             var udi = entity.GetUdi();
@@ -150,7 +150,7 @@ namespace Umbraco.Deploy.Forms
         /// The artifact built is the parent form's, looked up by its id under the "forms-form"
         /// entity type, not the workflow itself.
         /// </summary>
-        private IArtifact GetArtifact(Forms.Core.Interfaces.IWorkflow entity)
+        private IArtifact GetArtifact(Umbraco.Forms.Core.Interfaces.IWorkflow entity)
         {
             var working = new DictionaryCache();
             var udi = new GuidUdi("forms-form", entity.Form);

@@ -81,17 +81,17 @@ namespace Umbraco.Deploy.Forms
         private static Type GetFolderType()
             => Type.GetType("Umbraco.Forms.Core.Models.Folder, Umbraco.Forms.Core");        
 
-        internal static Guid GetFolderId(object folder) => (Guid)folder.GetPropertyValue("Id");
-        internal static string GetFolderName(object folder) => (string)folder.GetPropertyValue("Name");
-        internal static DateTime GetFolderCreated(object folder) => (DateTime)folder.GetPropertyValue("Created");
-        internal static Guid? GetFolderParentId(object folder) => (Guid?)folder.GetPropertyValue("ParentId");
+        internal static Guid GetFolderId(this object folder) => (Guid)folder.GetPropertyValue("Id");
+        internal static string GetFolderName(this object folder) => (string)folder.GetPropertyValue("Name");
+        internal static DateTime GetFolderCreated(this object folder) => (DateTime)folder.GetPropertyValue("Created");
+        internal static Guid? GetFolderParentId(this object folder) => (Guid?)folder.GetPropertyValue("ParentId");
 
         internal static object CreateNewFolder() => Activator.CreateInstance(GetFolderType());
 
-        internal static void SetFolderId(FolderArtifact source, object target) => target.SetPropertyValue("Id", source.Id);
-        internal static void SetFolderName(FolderArtifact source, object target) => target.SetPropertyValue("Name", source.Name);
-        internal static void SetFolderCreated(FolderArtifact source, object target) => target.SetPropertyValue("Created", source.Created);
-        internal static void SetFolderParentId(FolderArtifact source, object target) => target.SetPropertyValue("ParentId", source.ParentId);
+        internal static void SetFolderId(this FolderArtifact source, object target) => target.SetPropertyValue("Id", source.Id);
+        internal static void SetFolderName(this FolderArtifact source, object target) => target.SetPropertyValue("Name", source.Name);
+        internal static void SetFolderCreated(this FolderArtifact source, object target) => target.SetPropertyValue("Created", source.Created);
+        internal static void SetFolderParentId(this FolderArtifact source, object target) => target.SetPropertyValue("ParentId", source.ParentId);
         #endregion
 
         #region Workflow

@@ -56,7 +56,7 @@ namespace Umbraco.Deploy.UI
                     case WorkStatus.Completed:
                     case WorkStatus.Failed:
                     case WorkStatus.Cancelled:
-                    case WorkStatus.Processing:
+                    case WorkStatus.Executing:
                         log = value.Log;
                         break;
                 }

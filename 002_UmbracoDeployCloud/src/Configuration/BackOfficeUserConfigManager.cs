@@ -63,8 +63,8 @@ namespace Umbraco.Deploy.Cloud.Configuration
                         // Missing match or matchEmail attributes become empty strings, and an
                         // empty matchEmail is never used for email matching.
                         var config = new BackOfficeUserConfigElement(
-                            match: groupNode.Attributes?["match"] != null ? groupNode.Attributes["match"].Value : string.Empty,
-                            matchEmail: groupNode.Attributes?["matchEmail"] != null ? groupNode.Attributes["matchEmail"].Value : string.Empty,
+                            cloudUserType: groupNode.Attributes?["match"] != null ? groupNode.Attributes["match"].Value : string.Empty,
+                            emailMatch: groupNode.Attributes?["matchEmail"] != null ? groupNode.Attributes["matchEmail"].Value : string.Empty,
 
                             userGroup: GetNodeValue("UserGroup", groupNode, "admin", node =>
                             {
@@ -86,7 +86,7 @@ namespace Umbraco.Deploy.Cloud.Configuration
 
 
                             language: GetNodeValue<string>("Language", groupNode, "en"),
-                            disableUmbracoAccess: GetNodeValue<bool>("DisableUmbracoAccess", groupNode, false),
+                            disableBackOfficeAccess: GetNodeValue<bool>("DisableUmbracoAccess", groupNode, false),
                             startNodeContent: GetNodeValue<Guid>("StartNodeContent", groupNode, Guid.Empty),
                             startNodeMedia: GetNodeValue<Guid>("StartNodeMedia", groupNode, Guid.Empty)
                         );

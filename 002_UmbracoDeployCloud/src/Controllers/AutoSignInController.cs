@@ -132,7 +132,7 @@ namespace Umbraco.Deploy.Cloud.Controllers
         /// </summary>
         private async Task<Attempt<SignInModel>> TryReadCloudConfigFile()
         {
-            if (!File.Exists(ConfigPath))
+            if (!System.IO.File.Exists(ConfigPath))
             {
                 _logger.Warn<AutoSignInController>("Config file {configPath} doesn't exist", ConfigPath);
                 return Attempt<SignInModel>.Fail();
@@ -140,7 +140,7 @@ namespace Umbraco.Deploy.Cloud.Controllers
 
             try
             {
-                using (var reader = new StreamReader(File.OpenRead(ConfigPath)))
+                using (var reader = new StreamReader(System.IO.File.OpenRead(ConfigPath)))
                 {
                     var loginModel = new SignInModel();
 
@@ -178,7 +178,7 @@ namespace Umbraco.Deploy.Cloud.Controllers
         /// </summary>
         private void TryInvalidateLoginConfigFile()
         {
-            if (File.Exists(ConfigPath))
+            if (System.IO.File.Exists(ConfigPath))
             {
                 try
                 {
@@ -193,11 +193,11 @@ namespace Umbraco.Deploy.Cloud.Controllers
                 }
             }
 
-            if (File.Exists(ConfigPath))
+            if (System.IO.File.Exists(ConfigPath))
             {
                 try
                 {
-                    File.Delete(ConfigPath);
+                    System.IO.File.Delete(ConfigPath);
                 }
                 catch (Exception ex)
                 {

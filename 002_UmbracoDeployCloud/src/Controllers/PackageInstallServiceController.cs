@@ -11,7 +11,6 @@ using Umbraco.Web;
 using Umbraco.Web.Install;
 using Umbraco.Web.Install.Models;
 using Umbraco.Web.Models;
-using Umbraco.Web.Logging;
 using Umbraco.Web.WebApi;
 using Umbraco.Deploy.Cloud.CloudPortal;
 using Umbraco.Deploy.Cloud.Installations;

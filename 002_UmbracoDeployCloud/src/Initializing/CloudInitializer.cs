@@ -8,6 +8,8 @@ using Umbraco.Core.Composing;
 using Umbraco.Core.Logging;
 using Umbraco.Core.Persistence;
 
+[assembly: System.Web.PreApplicationStartMethod(typeof(Umbraco.Deploy.Cloud.Initializing.CloudInitializer), nameof(Umbraco.Deploy.Cloud.Initializing.CloudInitializer.Initialize))]
+
 namespace Umbraco.Deploy.Cloud.Initializing
 {
     /// <summary>

@@ -64,7 +64,8 @@ namespace Umbraco.Deploy.Cloud.Initializing
         {
             // Configuration elements are read-only once loaded; clearing this private field by
             // reflection depends on the .NET Framework field name and throws if it is absent.
-            var bReadOnly = typeof(ConfigurationElement).GetField("_bReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+            var bReadOnly = typeof(ConfigurationElement).GetField("_bReadOnly", BindingFlags.Instance | BindingFlags.NonPublic)
+                ?? typeof(ConfigurationElement).GetField("readOnly", BindingFlags.Instance | BindingFlags.NonPublic); // Mono's name
             if (bReadOnly == null) throw new NullReferenceException("Could not get reflected field ConfigurationElement._bReadOnly.");
             bReadOnly.SetValue(settings, false);
 
@@ -74,7 +75,8 @@ namespace Umbraco.Deploy.Cloud.Initializing
         {
             // The collection's private flag is named differently from the element's, so it needs
             // its own lookup.
-            var bReadOnly = typeof(ConfigurationElementCollection).GetField("bReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+            var bReadOnly = typeof(ConfigurationElementCollection).GetField("bReadOnly", BindingFlags.Instance | BindingFlags.NonPublic)
+                ?? typeof(ConfigurationElement).GetField("readOnly", BindingFlags.Instance | BindingFlags.NonPublic); // Mono's name
             if (bReadOnly == null) throw new NullReferenceException("Could not get reflected field ConfigurationElementCollection.bReadOnly.");
 
             bReadOnly.SetValue(collection, false);

@@ -191,7 +191,7 @@ namespace Umbraco.Deploy.Cloud.LiveEditing
             {
                 // The UmbracoHelper is resolved for each event, because it depends on the current
                 // request context.
-                helper = Core.Composing.Current.Factory.GetInstance<UmbracoHelper>();
+                helper = Umbraco.Core.Composing.Current.Factory.GetInstance<UmbracoHelper>();
             }
             catch (NullReferenceException)
             {
@@ -228,7 +228,7 @@ namespace Umbraco.Deploy.Cloud.LiveEditing
 
             // The URL is taken from the published content cache. If the item cannot be found
             // there, or has no URL yet, no notice is sent.
-            var url = helper.Content(content.Id)?.Url;
+            var url = helper.Content(content.Id)?.Url();
             if (string.IsNullOrWhiteSpace(url)) return;
 
             // The dynamic client method names must match the browser script handlers exactly,

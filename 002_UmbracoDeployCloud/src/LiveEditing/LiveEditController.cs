@@ -151,7 +151,7 @@ namespace Umbraco.Deploy.Cloud.LiveEditing
                 root += System.IO.Path.DirectorySeparatorChar;
             }
 
-            var filePath = System.IO.Path.GetFullPath(Core.IO.IOHelper.MapPath(path));
+            var filePath = System.IO.Path.GetFullPath(Umbraco.Core.IO.IOHelper.MapPath(path));
             // GetFullPath has already collapsed ".." segments, so "/../web.config" resolves above
             // the root and is rejected. The comparison ignores case, as Windows paths do.
             if (filePath.StartsWith(root, StringComparison.OrdinalIgnoreCase) == false)

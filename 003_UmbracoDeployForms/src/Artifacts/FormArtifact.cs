@@ -111,7 +111,7 @@ namespace Umbraco.Deploy.Forms.Artifacts
                     {
                         foreach (FieldsetContainer container in fieldset.Containers)
                         {
-                            foreach (Field field in container.Fields)
+                            foreach (Field @field in container.Fields)
                             {
                                 c++;
                             }

@@ -26,6 +26,8 @@ using Task = System.Threading.Tasks.Task;
 
 namespace Umbraco.Deploy.Forms.ServiceConnectors
 {
+    using Configuration = Umbraco.Forms.Core.Configuration;
+
     /// <summary>
     /// This connector handles "forms-form" udis, which are Guid based.
     /// </summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Umbraco.Core;
 using Umbraco.Core.Deploy;
-using Umbraco.Core.Exceptions;
 using Umbraco.Core.Logging;
 using Umbraco.Core.Mapping;
 using Umbraco.Core.Models;
@@ -14,7 +13,6 @@ using Umbraco.Deploy.Core;
 using Umbraco.Deploy.Exceptions;
 using Umbraco.Deploy.Forms.Artifacts;
 using Umbraco.Forms.Core;
-using Umbraco.Forms.Core.Configuration;
 using Umbraco.Forms.Core.Data;
 using Umbraco.Forms.Core.Interfaces;
 using Umbraco.Forms.Core.Providers;
@@ -23,6 +21,8 @@ using Umbraco.Forms.Data.Storage;
 
 namespace Umbraco.Deploy.Forms.ServiceConnectors
 {
+    using Configuration = Umbraco.Forms.Core.Configuration;
+
     [UdiDefinition("forms-prevalue", UdiType.GuidUdi)]
     public class PreValueSourceConnector : Umbraco.Deploy.Connectors.ServiceConnectors.ServiceConnectorBase2<PreValueSourceArtifact, GuidUdi, Umbraco.Core.Deploy.ArtifactDeployState<PreValueSourceArtifact, FieldPreValueSource>>
     {

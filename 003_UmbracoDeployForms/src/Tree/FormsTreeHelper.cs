@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Umbraco.Core;
 using Umbraco.Deploy.Environments;
+using Umbraco.Deploy.Mvc;
 using Umbraco.Forms.Core.Services;
 using Umbraco.Forms.Core;
 using Umbraco.Core.Composing;

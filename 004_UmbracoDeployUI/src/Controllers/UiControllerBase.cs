@@ -175,7 +175,7 @@ namespace Umbraco.Deploy.UI.Controllers
             // request.
             stask.TerminatedAwaitable.ContinueWith(t =>
             {
-                if (work.Status == WorkStatus.Succeeded)
+                if (work.Status == WorkStatus.Completed)
                 {
                     _transferQueue.Clear(currentUserId);
                 }
@@ -650,8 +650,8 @@ namespace Umbraco.Deploy.UI.Controllers
             // converter list grows with each request.
             jsonFormatter.SerializerSettings.Converters.Add(new StringEnumConverter());
             // None doubles as "not cached", so a cached None is resolved again on every call.
-            var feedbackLevel = AppCaches.RuntimeCache.GetCacheItem(cacheKey, () => FeedbackMessageLevel.None);
-            if (feedbackLevel != FeedbackMessageLevel.None)
+            var feedbackLevel = AppCaches.RuntimeCache.GetCacheItem(cacheKey, () => FeedbackMessageLevel.Undefined);
+            if (feedbackLevel != FeedbackMessageLevel.Undefined)
             {
                 return Request.CreateResponse(HttpStatusCode.OK, new { level = feedbackLevel }, jsonFormatter);
             }
@@ -663,7 +663,7 @@ namespace Umbraco.Deploy.UI.Controllers
 
         private async Task<FeedbackMessageLevel> ResolveAndCacheFeedbackLevel(string username, string cacheKey)
         {
-            var feedbackLevel = FeedbackMessageLevel.None;
+            var feedbackLevel = FeedbackMessageLevel.Undefined;
             var hostName = Request.RequestUri.Host;
             // An unknown user or an empty host is never looked up and is cached as None.
             if (username != "unknown" && hostName != string.Empty)

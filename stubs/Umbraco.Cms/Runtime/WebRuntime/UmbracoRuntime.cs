@@ -10,6 +10,7 @@ using System.Web.Http;
 using System.Web.Http.Dispatcher;
 using Microsoft.Owin;
 using Microsoft.Owin.Builder;
+using Owin;
 using Umbraco.Core;
 using Umbraco.Core.Cache;
 using Umbraco.Core.Composing;
@@ -42,9 +43,9 @@ namespace Umbraco.Web.Runtime
     public class UmbracoRuntime
     {
         /// <summary>
-        /// The names of the add-on assemblies that the runtime loads from bin.
+        /// The names of the add-on assemblies that the runtime loads from bin (the deploy add-on and the forms add-on).
         /// </summary>
-        public const string AddOnAssemblyPattern = "Umbraco.Deploy*.dll";
+        public static readonly string[] AddOnAssemblyPatterns = { "Umbraco.Deploy*.dll", "Umbraco.Forms*.dll" };
 
         private ComponentCollection _components;
         private MainDom _mainDom;
@@ -87,7 +88,7 @@ namespace Umbraco.Web.Runtime
         private void Boot(string binPath, Func<IOwinContext, System.Threading.Tasks.Task> lastStep, ILogger logger)
         {
             var assemblies = new List<Assembly> { typeof(UmbracoRuntime).Assembly };
-            assemblies.AddRange(Directory.GetFiles(binPath, AddOnAssemblyPattern)
+            assemblies.AddRange(AddOnAssemblyPatterns.SelectMany(x => Directory.GetFiles(binPath, x))
                 .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
                 .Select(x => Assembly.Load(AssemblyName.GetAssemblyName(x))));
             TypeLoader = new TypeLoader(assemblies);
@@ -127,12 +128,22 @@ namespace Umbraco.Web.Runtime
             var container = new LightInjectContainer();
             Factory = composition.CreateFactory(container);
             Current.Factory = Factory;
+            System.Web.Mvc.DependencyResolver.SetResolver(t => Factory.TryGetInstance(t), t => Factory.GetAllInstances(t));
 
             _components = Factory.GetInstance<ComponentCollection>();
             _components.Initialize();
 
             var appBuilder = new AppBuilder();
+            // the back-office sign-in, then what the add-ons add, then the back-office hubs
+            appBuilder.Use(new Func<IOwinContext, Func<System.Threading.Tasks.Task>, System.Threading.Tasks.Task>((context, next) =>
+            {
+                var security = new Umbraco.Web.Security.WebSecurity(new System.Web.HttpContextWrapper(System.Web.HttpContext.Current), Factory.GetInstance<Umbraco.Core.Services.IUserService>());
+                if (security.CurrentUser != null)
+                    context.Request.User = Umbraco.Web.Security.WebSecurity.CreatePrincipal(security.CurrentUser);
+                return next();
+            }));
             UmbracoDefaultOwinStartup.OnMiddlewareConfigured(new OwinMiddlewareConfiguredEventArgs(appBuilder));
+            appBuilder.Map("/umbraco/BackOffice/signalr", map => map.RunSignalR(new Microsoft.AspNet.SignalR.HubConfiguration()));
             Pipeline = appBuilder.Build(lastStep);
 
             HttpConfiguration = new HttpConfiguration();

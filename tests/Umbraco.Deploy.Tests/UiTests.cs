@@ -1,0 +1,37 @@
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Umbraco.Deploy.Tests
+{
+    public class UiTests
+    {
+        private const string Ui = "umbraco/backoffice/Deploy/Ui/";
+
+        [Fact]
+        public async Task Transfer_queue_keeps_what_the_user_queued_until_cleared()
+        {
+            using (var site = new Site())
+            {
+                var anonymous = await site.Client.GetAsync(Ui + "GetQueue");
+                Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+
+                var add = site.SignedIn(HttpMethod.Post, Ui + "AddToQueue");
+                add.Content = new StringContent("{\"entityType\":\"document\",\"id\":\"-1\",\"includeDescendants\":true}", Encoding.UTF8, "application/json");
+                var added = await site.Client.SendAsync(add);
+                Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync() + site.Output);
+
+                var queue = await (await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, Ui + "GetQueue"))).Content.ReadAsStringAsync();
+                Assert.Contains("umb://document", queue);
+                Assert.Contains("true", queue);
+
+                var cleared = await site.Client.SendAsync(site.SignedIn(HttpMethod.Post, Ui + "ClearQueue"));
+                Assert.True(cleared.IsSuccessStatusCode);
+                queue = await (await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, Ui + "GetQueue"))).Content.ReadAsStringAsync();
+                Assert.Equal("[]", queue);
+            }
+        }
+    }
+}
