@@ -25,9 +25,10 @@ namespace Umbraco.Deploy.Tests
         private readonly Process _process;
         private readonly StringBuilder _output = new StringBuilder();
 
-        public Site()
+        /// <param name="cloud">The cloud site (all four parts), else the on-premises site.</param>
+        public Site(bool cloud = false)
         {
-            var built = typeof(Site).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == "SiteFolder").Value;
+            var built = typeof(Site).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == (cloud ? "CloudSiteFolder" : "SiteFolder")).Value;
             Folder = Path.Combine(Path.GetTempPath(), "deploy-test-" + Guid.NewGuid().ToString("N"));
             Copy(built, Folder);
             SetAppSettings(Path.Combine(Folder, "web.config"));
@@ -36,6 +37,14 @@ namespace Umbraco.Deploy.Tests
             listener.Start();
             Port = ((IPEndPoint) listener.LocalEndpoint).Port;
             listener.Stop();
+
+            if (cloud)
+            {
+                // as site/start.sh does: the environment's url, and the project's git repository
+                var environments = Path.Combine(Folder, "config", "UmbracoDeploy.config");
+                File.WriteAllText(environments, File.ReadAllText(environments).Replace("CLOUD_PORT", Port.ToString()));
+                Process.Start(new ProcessStartInfo("git", $"init -q \"{Folder}\"") { UseShellExecute = false }).WaitForExit();
+            }
 
             var start = new ProcessStartInfo("mono", $"\"{Path.Combine(Folder, "bin", "Host.exe")}\" --site \"{Folder}\" --port {Port}")
             {

@@ -36,7 +36,8 @@ using Umbraco.Web.Sections;
 namespace Umbraco.Web.Runtime
 {
     /// <summary>
-    /// Boots the site at runtime level Run: finds the composers of the add-on assemblies in bin (and of the host
+    /// Boots the site at its runtime level (<see cref="RuntimeState.DetermineLevel"/>): runs the start hooks of
+    /// <see cref="RuntimeOptions"/>, finds the composers of the add-on assemblies in bin (and of the host
     /// itself), composes them in order, builds the container, initializes the components, lets them add middleware,
     /// and maps the API controllers.
     /// </summary>
@@ -50,7 +51,11 @@ namespace Umbraco.Web.Runtime
         private ComponentCollection _components;
         private MainDom _mainDom;
 
-        public UmbracoRuntime(RuntimeLevel level = RuntimeLevel.Run)
+        public UmbracoRuntime()
+            : this(RuntimeState.DetermineLevel())
+        { }
+
+        public UmbracoRuntime(RuntimeLevel level)
         {
             State = new RuntimeState(level);
         }
@@ -87,6 +92,10 @@ namespace Umbraco.Web.Runtime
 
         private void Boot(string binPath, Func<IOwinContext, System.Threading.Tasks.Task> lastStep, ILogger logger)
         {
+            // the start hooks that code run before the boot (a pre-application-start method) added
+            var profilingLogger = new ProfilingLogger(logger);
+            RuntimeOptions.DoRuntimeBoot(profilingLogger);
+
             var assemblies = new List<Assembly> { typeof(UmbracoRuntime).Assembly };
             assemblies.AddRange(AddOnAssemblyPatterns.SelectMany(x => Directory.GetFiles(binPath, x))
                 .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
@@ -97,16 +106,21 @@ namespace Umbraco.Web.Runtime
             configs.AddCoreConfigs();
             Current.Configs = configs;
 
-            logger.Info<UmbracoRuntime>("Booting with the add-on assemblies {Assemblies}.", string.Join(", ", assemblies.Skip(1).Select(x => x.GetName().Name)));
+            logger.Info<UmbracoRuntime>("Booting at level {Level} with the add-on assemblies {Assemblies}.", State.Level, string.Join(", ", assemblies.Skip(1).Select(x => x.GetName().Name)));
 
-            // the install step: the CMS tables and the administrator
-            var databaseFactory = new UmbracoDatabaseFactory();
+            var appCaches = new AppCaches();
+            var sqlCeConnectionString = SqlCeFileConnectionString();
+            var databaseFactory = sqlCeConnectionString == null ? new UmbracoDatabaseFactory() : new UmbracoDatabaseFactory(sqlCeConnectionString);
             var scopeProvider = new ScopeProvider(databaseFactory);
             var userService = new UserService(scopeProvider);
+            var composition = new Composition(TypeLoader, logger, State, configs);
+
+            // the essentials exist: the start hooks that need them, then the install step (the CMS tables and the
+            // administrator)
+            RuntimeOptions.DoRuntimeEssentials(composition, appCaches, TypeLoader, databaseFactory);
             new SiteInstaller(scopeProvider, userService, logger).Install();
 
-            var composition = new Composition(TypeLoader, logger, State, configs);
-            RegisterHostServices(composition, logger, configs, databaseFactory, scopeProvider, userService);
+            RegisterHostServices(composition, logger, profilingLogger, appCaches, configs, databaseFactory, scopeProvider, userService);
 
             // controllers are created by the container; composers may register them otherwise
             var controllerTypes = TypeLoader.GetTypes<System.Web.Http.Controllers.IHttpController>()
@@ -180,11 +194,31 @@ namespace Umbraco.Web.Runtime
             logger?.Info<UmbracoRuntime>("Terminated.");
         }
 
-        private void RegisterHostServices(Composition composition, ILogger logger, Configs configs,
+        /// <summary>
+        /// The stand-in opens every database with SQLite: when the site's connection string is a SQL CE file (a
+        /// local site's database), the connection string that opens that file with SQLite; else null.
+        /// </summary>
+        private static string SqlCeFileConnectionString()
+        {
+            var settings = System.Configuration.ConfigurationManager.ConnectionStrings[UmbracoDatabaseFactory.ConnectionStringName];
+            if (settings == null || settings.ProviderName != Constants.DatabaseProviders.SqlCe)
+                return null;
+            var builder = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = settings.ConnectionString };
+            if (!builder.TryGetValue("Data Source", out var dataSource) || string.IsNullOrWhiteSpace(dataSource as string))
+                return null;
+            var dataDirectory = HostingEnvironment.IsHosted
+                ? HostingEnvironment.MapPath("~/App_Data")
+                : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data");
+            var path = ((string) dataSource).Replace("|DataDirectory|", dataDirectory.TrimEnd('/') + "/").Replace('\\', '/').Replace("//", "/");
+            // the journal mode that the database factory sets (else every connection that opens sets it back)
+            return $"Data Source={path};Version=3;BinaryGUID=False;Journal Mode=WAL";
+        }
+
+        private void RegisterHostServices(Composition composition, ILogger logger, IProfilingLogger profilingLogger, AppCaches appCaches, Configs configs,
             IUmbracoDatabaseFactory databaseFactory, ScopeProvider scopeProvider, UserService userService)
         {
             composition.RegisterInstance(typeof(ILogger), logger);
-            composition.RegisterUnique<IProfilingLogger>(f => new ProfilingLogger(logger));
+            composition.RegisterInstance(typeof(IProfilingLogger), profilingLogger);
             composition.RegisterInstance(typeof(Configs), configs);
             composition.RegisterInstance(typeof(IRuntimeState), State);
             composition.RegisterInstance(typeof(TypeLoader), TypeLoader);
@@ -195,7 +229,7 @@ namespace Umbraco.Web.Runtime
 
             _mainDom = new MainDom(logger);
             composition.RegisterInstance(typeof(IMainDom), _mainDom);
-            composition.RegisterUnique(f => new AppCaches());
+            composition.RegisterInstance(typeof(AppCaches), appCaches);
 
             // the database, its scopes and migrations
             composition.RegisterInstance(typeof(IUmbracoDatabaseFactory), databaseFactory);
