@@ -11,6 +11,19 @@ namespace Umbraco.Deploy.Tests
         private const string Ui = "umbraco/backoffice/Deploy/Ui/";
 
         [Fact]
+        public async Task Server_variables_carry_the_deploy_configuration_and_urls()
+        {
+            using (var site = new Site())
+            {
+                var answer = await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, "umbraco/backoffice/api/BackOfficeServerVariables/GetServerVariables"));
+                var body = await answer.Content.ReadAsStringAsync();
+                Assert.True(answer.IsSuccessStatusCode, body + site.Output);
+                Assert.Contains("\"deployUiBaseUrl\":\"/umbraco/backoffice/Deploy/Ui/\"", body);
+                Assert.Contains("\"deploy\":{", body);
+            }
+        }
+
+        [Fact]
         public async Task Transfer_queue_keeps_what_the_user_queued_until_cleared()
         {
             using (var site = new Site())
