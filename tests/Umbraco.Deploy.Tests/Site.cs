@@ -26,7 +26,8 @@ namespace Umbraco.Deploy.Tests
         private readonly StringBuilder _output = new StringBuilder();
 
         /// <param name="cloud">The cloud site (all four parts), else the on-premises site.</param>
-        public Site(bool cloud = false)
+        /// <param name="liveUrl">When given, the on-premises site is the local environment of two, the other being live at that url.</param>
+        public Site(bool cloud = false, string liveUrl = null)
         {
             var built = typeof(Site).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == (cloud ? "CloudSiteFolder" : "SiteFolder")).Value;
             Folder = Path.Combine(Path.GetTempPath(), "deploy-test-" + Guid.NewGuid().ToString("N"));
@@ -37,6 +38,15 @@ namespace Umbraco.Deploy.Tests
             listener.Start();
             Port = ((IPEndPoint) listener.LocalEndpoint).Port;
             listener.Stop();
+
+            if (liveUrl != null)
+            {
+                File.WriteAllText(Path.Combine(Folder, "config", "UmbracoDeploy.config"),
+                    "<environments xmlns=\"urn:umbracodeploy-environments\">" +
+                    $"<environment id=\"{Guid.NewGuid()}\" name=\"Local\" type=\"local\">http://127.0.0.1:{Port}</environment>" +
+                    $"<environment id=\"{Guid.NewGuid()}\" name=\"Live\" type=\"live\">{liveUrl}</environment></environments>");
+                SetAppSetting(Path.Combine(Folder, "web.config"), "Umbraco.Deploy.EnvironmentName", "Local");
+            }
 
             if (cloud)
             {
@@ -140,18 +150,19 @@ namespace Umbraco.Deploy.Tests
 
         private static void SetAppSettings(string webConfig)
         {
+            SetAppSetting(webConfig, "umbracoInstallUserName", UserName);
+            SetAppSetting(webConfig, "umbracoInstallUserEmail", UserName);
+            SetAppSetting(webConfig, "umbracoInstallUserPassword", Password);
+        }
+
+        private static void SetAppSetting(string webConfig, string key, string value)
+        {
             var doc = XDocument.Load(webConfig);
             var settings = doc.Root.Element("appSettings");
-            void Set(string key, string value)
-            {
-                var add = settings.Elements("add").FirstOrDefault(x => (string) x.Attribute("key") == key);
-                if (add == null)
-                    settings.Add(add = new XElement("add", new XAttribute("key", key)));
-                add.SetAttributeValue("value", value);
-            }
-            Set("umbracoInstallUserName", UserName);
-            Set("umbracoInstallUserEmail", UserName);
-            Set("umbracoInstallUserPassword", Password);
+            var add = settings.Elements("add").FirstOrDefault(x => (string) x.Attribute("key") == key);
+            if (add == null)
+                settings.Add(add = new XElement("add", new XAttribute("key", key)));
+            add.SetAttributeValue("value", value);
             doc.Save(webConfig);
         }
 

@@ -24,6 +24,19 @@ namespace Umbraco.Deploy.Tests
         }
 
         [Fact]
+        public async Task Content_tree_menu_offers_transfer_and_restore_toward_the_other_environment()
+        {
+            using (var site = new Site(liveUrl: "http://127.0.0.1:1"))
+            {
+                var answer = await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, "umbraco/backoffice/UmbracoTrees/ContentTree/GetMenu?id=-1"));
+                var body = await answer.Content.ReadAsStringAsync();
+                Assert.True(answer.IsSuccessStatusCode, body + site.Output);
+                foreach (var alias in new[] { "deployQueueForTransfer", "deployRestore", "deployTreeRestore", "deployPartialRestore" })
+                    Assert.Contains("\"alias\":\"" + alias + "\"", body);
+            }
+        }
+
+        [Fact]
         public async Task Transfer_queue_keeps_what_the_user_queued_until_cleared()
         {
             using (var site = new Site())
