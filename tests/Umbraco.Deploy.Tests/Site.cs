@@ -25,9 +25,13 @@ namespace Umbraco.Deploy.Tests
         private readonly Process _process;
         private readonly StringBuilder _output = new StringBuilder();
 
+        public Site()
+            : this(false)
+        { }
+
         /// <param name="cloud">The cloud site (all four parts), else the on-premises site.</param>
         /// <param name="liveUrl">When given, the on-premises site is the local environment of two, the other being live at that url.</param>
-        public Site(bool cloud = false, string liveUrl = null)
+        internal Site(bool cloud, string liveUrl = null)
         {
             var built = typeof(Site).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == (cloud ? "CloudSiteFolder" : "SiteFolder")).Value;
             Folder = Path.Combine(Path.GetTempPath(), "deploy-test-" + Guid.NewGuid().ToString("N"));
@@ -85,6 +89,8 @@ namespace Umbraco.Deploy.Tests
                     Thread.Sleep(250);
                 }
             }
+            // the first request answers once the site has booted
+            Client.GetAsync("").Wait();
         }
 
         public string Folder { get; }

@@ -26,7 +26,7 @@ namespace Umbraco.Deploy.Tests
         [Fact]
         public async Task Content_tree_menu_offers_transfer_and_restore_toward_the_other_environment()
         {
-            using (var site = new Site(liveUrl: "http://127.0.0.1:1"))
+            using (var site = new Site(false, liveUrl: "http://127.0.0.1:1"))
             {
                 var answer = await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, "umbraco/backoffice/UmbracoTrees/ContentTree/GetMenu?id=-1"));
                 var body = await answer.Content.ReadAsStringAsync();

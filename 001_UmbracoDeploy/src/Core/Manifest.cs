@@ -189,10 +189,11 @@ namespace Umbraco.Deploy.Core
         }
 
         /// <summary>
-        /// Appends a text description of the manifest to a string builder.
+        /// Appends a text description of the manifest to a string builder (a null one, as the log of a work item that does not log, gets nothing).
         /// </summary>
         public void ToText(StringBuilder text)
         {
+            if (text == null) return;
             text.AppendLine($"Manifest: {Count} entr{(Count == 1 ? "y" : "ies")}, {Relations.Count} relation{(Relations.Count == 1 ? "" : "s")}, {(Ready ? "ready" : "not ready")}.");
             foreach (var entry in _entries)
                 text.AppendLine("  " + entry);

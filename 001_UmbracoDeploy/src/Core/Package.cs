@@ -50,10 +50,11 @@ namespace Umbraco.Deploy.Core
         public Uri FileSourceInfos { get; set; }
 
         /// <summary>
-        /// Appends a text description of the package to a string builder.
+        /// Appends a text description of the package to a string builder (a null one, as the log of a work item that does not log, gets nothing).
         /// </summary>
         public void ToText(StringBuilder text)
         {
+            if (text == null) return;
             var artifactCount = ArtifactsWithOptions?.Count() ?? 0;
             var relations = (Relations ?? Enumerable.Empty<Relation>()).ToList();
             text.AppendLine($"Package: {artifactCount} artifact{(artifactCount == 1 ? "" : "s")}, {relations.Count} relation{(relations.Count == 1 ? "" : "s")}.");

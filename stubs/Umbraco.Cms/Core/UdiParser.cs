@@ -24,11 +24,6 @@ namespace Umbraco.Core
         }
 
         /// <summary>
-        /// Registers the kind of udi of an entity type.
-        /// </summary>
-        public static void RegisterUdiType(string entityType, UdiType udiType) => UdiTypes[entityType] = udiType;
-
-        /// <summary>
         /// Gets the kind of udi of an entity type, or Unknown.
         /// </summary>
         public static UdiType GetUdiType(string entityType)

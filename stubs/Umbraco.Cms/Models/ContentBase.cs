@@ -58,8 +58,6 @@ namespace Umbraco.Core.Models
 
         public IEnumerable<string> AvailableCultures => CultureInfos.Keys;
 
-        public bool IsCultureAvailable(string culture) => CultureInfos.ContainsKey(culture);
-
         public string GetCultureName(string culture)
         {
             if (string.IsNullOrEmpty(culture)) return Name;
@@ -94,17 +92,6 @@ namespace Umbraco.Core.Models
             if (!Properties.TryGetValue(propertyTypeAlias, out var property))
                 throw new InvalidOperationException($"No property type exists with alias \"{propertyTypeAlias}\".");
             property.SetValue(value, culture, segment);
-        }
-
-        /// <summary>
-        /// Replaces the content type, keeping the values of the properties whose alias remains.
-        /// </summary>
-        protected void ChangeContentType(IContentTypeComposition contentType)
-        {
-            ContentTypeBase = contentType ?? throw new ArgumentNullException(nameof(contentType));
-            var keep = _properties.Where(x => contentType.CompositionPropertyTypes.Any(y => string.Equals(y.Alias, x.Alias, StringComparison.OrdinalIgnoreCase))).ToList();
-            _properties.Clear();
-            foreach (var property in keep) _properties.Add(property);
         }
     }
 }

@@ -84,11 +84,5 @@ namespace Umbraco.Core.Models
                                         && (action == null || x.Action == action.Value))
                 .OrderBy(x => x.Date).ToList();
         }
-
-        /// <summary>
-        /// Gets the entries of an action whose date has come.
-        /// </summary>
-        public IEnumerable<ContentSchedule> GetPending(ContentScheduleAction action, DateTime now)
-            => _schedule.Where(x => x.Action == action && x.Date <= now).OrderBy(x => x.Date).ToList();
     }
 }

@@ -136,8 +136,6 @@ namespace Umbraco.Core.Models
 
         public void RemoveRule(PublicAccessRule rule) => _rules.Remove(rule);
 
-        public void ClearRules() => _rules.Clear();
-
         private void AddRule(PublicAccessRule rule)
         {
             if (rule.Key == Guid.Empty) rule.Key = Guid.NewGuid();

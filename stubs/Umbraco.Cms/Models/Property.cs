@@ -23,8 +23,6 @@ namespace Umbraco.Core.Models
 
         public string Alias => PropertyType.Alias;
 
-        public int PropertyTypeId => PropertyType.Id;
-
         /// <summary>
         /// Gets the values held, one per culture and segment.
         /// </summary>

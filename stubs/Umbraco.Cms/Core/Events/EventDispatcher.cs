@@ -74,27 +74,6 @@ namespace Umbraco.Core.Events
     }
 
     /// <summary>
-    /// Raises every event at once.
-    /// </summary>
-    public class PassThroughEventDispatcher : IEventDispatcher
-    {
-        public bool DispatchCancelable<TSender, TArgs>(TypedEventHandler<TSender, TArgs> eventHandler, TSender sender, TArgs args, string eventName)
-            where TArgs : CancellableEventArgs
-        {
-            eventHandler?.Invoke(sender, args);
-            return args.Cancel;
-        }
-
-        public void Dispatch<TSender, TArgs>(TypedEventHandler<TSender, TArgs> eventHandler, TSender sender, TArgs args, string eventName)
-            => eventHandler?.Invoke(sender, args);
-
-        public IEnumerable<IEventDefinition> GetEvents() => Enumerable.Empty<IEventDefinition>();
-
-        public void ScopeExit(bool completed)
-        { }
-    }
-
-    /// <summary>
     /// Raises cancelable events at once, and queues the others until the scope exits: when it completes, the
     /// queued events are given to <see cref="ScopeExitCompleted"/>; when it does not, they are dropped.
     /// </summary>

@@ -22,15 +22,6 @@ namespace Umbraco.Core.Models.Entities
         public DateTime UpdateDate { get; set; }
 
         public virtual bool HasIdentity => Id != 0;
-
-        /// <summary>
-        /// Clears the id, so that the entity is stored as a new one.
-        /// </summary>
-        public virtual void ResetIdentity()
-        {
-            Id = 0;
-            Key = Guid.Empty;
-        }
     }
 
     /// <summary>

@@ -40,6 +40,5 @@ namespace Umbraco.Core.Models.Entities
     /// </summary>
     public class MediaEntitySlim : ContentEntitySlim
     {
-        public string MediaPath { get; set; }
     }
 }

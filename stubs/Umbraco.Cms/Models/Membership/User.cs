@@ -20,8 +20,6 @@ namespace Umbraco.Core.Models.Membership
         IEnumerable<string> AllowedSections { get; }
 
         void AddAllowedSection(string sectionAlias);
-
-        void RemoveAllowedSection(string sectionAlias);
     }
 
     public class UserGroup : EntityBase, IUserGroup
@@ -55,8 +53,6 @@ namespace Umbraco.Core.Models.Membership
         {
             if (!_sections.Contains(sectionAlias)) _sections.Add(sectionAlias);
         }
-
-        public void RemoveAllowedSection(string sectionAlias) => _sections.Remove(sectionAlias);
 
         /// <summary>
         /// Two stored groups are equal when they have the same id (as the host's entities are).
@@ -101,8 +97,6 @@ namespace Umbraco.Core.Models.Membership
         IEnumerable<string> AllowedSections { get; }
 
         void AddGroup(IUserGroup group);
-
-        void RemoveGroup(string groupAlias);
     }
 
     public class User : EntityBase, IUser
@@ -140,8 +134,5 @@ namespace Umbraco.Core.Models.Membership
             if (group != null && _groups.All(x => !string.Equals(x.Alias, group.Alias, StringComparison.OrdinalIgnoreCase)))
                 _groups.Add(group);
         }
-
-        public void RemoveGroup(string groupAlias)
-            => _groups.RemoveAll(x => string.Equals(x.Alias, groupAlias, StringComparison.OrdinalIgnoreCase));
     }
 }

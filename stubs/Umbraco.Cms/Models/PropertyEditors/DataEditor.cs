@@ -129,12 +129,6 @@ namespace Umbraco.Core.PropertyEditors
         /// </summary>
         public IDataEditor this[string alias] => _editors.FirstOrDefault(x => x.Alias == alias);
 
-        public bool TryGet(string alias, out IDataEditor editor)
-        {
-            editor = this[alias];
-            return editor != null;
-        }
-
         public IEnumerator<IDataEditor> GetEnumerator() => _editors.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -71,7 +71,7 @@ namespace Umbraco.Core.Migrations.Install
             if (dtoType == typeof(NodeDto))
             {
                 // the root of every tree, and the recycle bins of content and media
-                InsertNode(-1, "-1", 0, "SYSTEM DATA: umbraco master root", null);
+                InsertNode(-1, "-1", 0, "SYSTEM DATA: master root", null);
                 InsertNode(-20, "-1,-20", 0, "Recycle Bin", ObjectTypes.GetGuid(UmbracoObjectTypes.RecycleBin));
                 InsertNode(-21, "-1,-21", 0, "Recycle Bin", ObjectTypes.GetGuid(UmbracoObjectTypes.RecycleBin));
             }
