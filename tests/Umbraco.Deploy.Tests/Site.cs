@@ -11,6 +11,10 @@ using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using Mono.Data.Sqlite;
+using Xunit;
+
+// every test class starts sites of its own: one at a time keeps the machine's load and the timings plain
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Umbraco.Deploy.Tests
 {
@@ -99,9 +103,17 @@ namespace Umbraco.Deploy.Tests
 
         public HttpClient Client { get; }
 
+        /// <summary>
+        /// What the launcher printed, and the host's log.
+        /// </summary>
         public string Output
         {
-            get { lock (_output) return _output.ToString(); }
+            get
+            {
+                var log = Path.Combine(Folder, "App_Data", "Logs", "host.txt");
+                lock (_output)
+                    return _output + (File.Exists(log) ? File.ReadAllText(log) : "");
+            }
         }
 
         public string DatabasePath => Path.Combine(Folder, "App_Data", "Umbraco.sqlite.db");

@@ -134,29 +134,17 @@ namespace Umbraco.Core.PropertyEditors
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         /// <summary>
-        /// Creates the editors that come with the CMS.
+        /// Creates the editors that come with the CMS (those that the add-on names).
         /// </summary>
         public static IEnumerable<IDataEditor> CreateCoreEditors()
         {
             return new IDataEditor[]
             {
-                new DataEditor("Umbraco.Label", "Label"),
-                new DataEditor("Umbraco.TextBox", "Textbox"),
-                new DataEditor("Umbraco.TextArea", "Textarea"),
-                new DataEditor("Umbraco.Integer", "Numeric"),
-                new DataEditor("Umbraco.TrueFalse", "Checkbox"),
-                new DataEditor("Umbraco.DateTime", "Date/Time"),
                 new DataEditor("Umbraco.Tags", "Tags"),
-                new DataEditor("Umbraco.UploadField", "File upload"),
-                new DataEditor("Umbraco.ImageCropper", "Image Cropper"),
                 new DataEditor("Umbraco.MediaPicker", "Media Picker"),
                 new DataEditor("Umbraco.MediaPicker3", "Media Picker"),
-                new DataEditor("Umbraco.MemberPicker", "Member Picker"),
                 new DataEditor("Umbraco.MemberGroupPicker", "Member Group Picker"),
                 new DataEditor("Umbraco.MultiNodeTreePicker", "Multinode Treepicker"),
-                new DataEditor("Umbraco.MultiUrlPicker", "Multi Url Picker"),
-                new DataEditor("Umbraco.NestedContent", "Nested Content"),
-                new DataEditor("Umbraco.BlockList", "Block List"),
                 new DataEditor<ContentPickerConfiguration>("Umbraco.ContentPicker", "Content Picker"),
                 new DataEditor<RichTextConfiguration>("Umbraco.TinyMCE", "Rich Text Editor"),
                 new DataEditor<GridConfiguration>("Umbraco.Grid", "Grid layout"),

@@ -35,6 +35,16 @@ namespace Umbraco.Core.Persistence
         }
 
         public ISqlContext SqlContext { get; }
+
+        /// <summary>
+        /// Disposes of the database and of the connection that it was created on.
+        /// </summary>
+        public new void Dispose()
+        {
+            var connection = Connection;
+            base.Dispose();
+            connection?.Dispose();
+        }
     }
 
     /// <summary>
