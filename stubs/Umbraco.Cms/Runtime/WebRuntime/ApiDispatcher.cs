@@ -77,6 +77,8 @@ namespace Umbraco.Web.Runtime
                 Configuration = _configuration,
                 Principal = httpContext.User,
                 IsLocal = source.IsLocal,
+                IncludeErrorDetail = _configuration.IncludeErrorDetailPolicy == IncludeErrorDetailPolicy.Always
+                    || (_configuration.IncludeErrorDetailPolicy != IncludeErrorDetailPolicy.Never && source.IsLocal),
                 VirtualPathRoot = source.ApplicationPath,
                 Url = new UrlHelper(request)
             });

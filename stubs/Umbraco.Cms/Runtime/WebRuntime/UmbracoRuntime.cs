@@ -164,6 +164,7 @@ namespace Umbraco.Web.Runtime
             UmbracoApiRoutes.MapRoutes(HttpConfiguration, controllerTypes);
             HttpConfiguration.Services.Replace(typeof(IHttpControllerSelector), new UmbracoControllerSelector(HttpConfiguration));
             HttpConfiguration.Services.Replace(typeof(System.Web.Http.Dispatcher.IHttpControllerActivator), new FactoryControllerActivator(Factory));
+            HttpConfiguration.Services.Add(typeof(System.Web.Http.ExceptionHandling.IExceptionLogger), new HostExceptionLogger(logger));
             HttpConfiguration.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.LocalOnly;
             HttpConfiguration.EnsureInitialized();
 
