@@ -44,7 +44,7 @@ namespace Umbraco.Host
             {
                 listener.Start();
                 Console.WriteLine($"Serving {site} on http://127.0.0.1:{port}/");
-                host.Prime();
+                host.Prime(port);
                 StartSite(port);
                 // runs until SIGINT or SIGTERM
                 UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });

@@ -43,7 +43,7 @@ namespace Umbraco.Host
         /// Sends the site's first request and does not wait for it: on this Mono the first request given to the
         /// runtime of a new domain never ends, and the requests after it are served.
         /// </summary>
-        public void Prime()
+        public void Prime(int port)
         {
             HttpRuntime.ProcessRequest(new WorkerRequest(new RequestData
             {
@@ -54,7 +54,8 @@ namespace Umbraco.Host
                 HeaderValues = new string[0],
                 Body = new byte[0],
                 RemoteAddress = "127.0.0.1",
-                LocalAddress = "127.0.0.1"
+                LocalAddress = "127.0.0.1",
+                LocalPort = port
             }));
         }
 

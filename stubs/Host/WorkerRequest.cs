@@ -71,7 +71,15 @@ namespace Umbraco.Host
 
         public override string GetServerName() => _request.LocalAddress;
 
-        public override string GetKnownRequestHeader(int index) => GetHeader(GetKnownRequestHeaderName(index));
+        public override string GetKnownRequestHeader(int index)
+        {
+            // the listener has read the whole body (a chunked one decoded): the runtime reads as many bytes as its length
+            if (index == HeaderContentLength && _request.Body.Length > 0)
+                return _request.Body.Length.ToString();
+            if (index == HeaderTransferEncoding)
+                return null;
+            return GetHeader(GetKnownRequestHeaderName(index));
+        }
 
         public override string GetUnknownRequestHeader(string name) => GetHeader(name);
 

@@ -24,7 +24,7 @@ namespace Umbraco.Deploy.Tests
         {
             var exported = Path.Combine(_site.Folder, "data", "revision", "language__en-US.uda");
 
-            await Trigger("deploy-export");
+            await _site.RunOperation("deploy-export");
 
             Assert.Contains("\"IsoCode\": \"en-US\"", File.ReadAllText(exported));
             var dashboard = await (await _site.Client.SendAsync(_site.SignedIn(HttpMethod.Get, Dashboard + "GetDashboard"))).Content.ReadAsStringAsync();
@@ -40,7 +40,7 @@ namespace Umbraco.Deploy.Tests
   ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.LanguageArtifact"", ""__version"": ""4.8.0""
 }");
 
-            await Trigger("deploy");
+            await _site.RunOperation("deploy");
 
             Assert.Equal("Danish", _site.Scalar("SELECT languageCultureName FROM umbracoLanguage WHERE languageISOCode = 'da-DK'"));
         }
@@ -48,34 +48,9 @@ namespace Umbraco.Deploy.Tests
         [Fact]
         public async Task Dashboard_refuses_to_write_other_markers()
         {
-            var answer = await _site.Client.SendAsync(Command("deploy-complete"));
+            var answer = await _site.Client.SendAsync(_site.Operation("deploy-complete"));
             Assert.Equal(HttpStatusCode.BadRequest, answer.StatusCode);
             Assert.Contains("Operation not recognized.", await answer.Content.ReadAsStringAsync());
-        }
-
-        // writes the operation's marker through the management dashboard and waits until the disk service has run it
-        private async Task Trigger(string operation)
-        {
-            var complete = Path.Combine(_site.Folder, "data", "deploy-complete");
-            File.Delete(complete);
-            var answer = await _site.Client.SendAsync(Command(operation));
-            Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync() + _site.Output);
-
-            var until = DateTime.UtcNow.AddSeconds(60);
-            while (!File.Exists(complete))
-            {
-                var failed = Path.Combine(_site.Folder, "data", "deploy-failed");
-                Assert.False(File.Exists(failed), File.Exists(failed) ? File.ReadAllText(failed) : null);
-                Assert.True(DateTime.UtcNow < until, "The operation " + operation + " did not complete.");
-                Thread.Sleep(250);
-            }
-        }
-
-        private HttpRequestMessage Command(string operation)
-        {
-            var request = _site.SignedIn(HttpMethod.Post, Dashboard + "TriggerOperation");
-            request.Content = new StringContent("{\"operation\":\"" + operation + "\"}", Encoding.UTF8, "application/json");
-            return request;
         }
     }
 }

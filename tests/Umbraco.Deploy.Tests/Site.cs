@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Mono.Data.Sqlite;
 using Xunit;
@@ -34,8 +35,9 @@ namespace Umbraco.Deploy.Tests
         { }
 
         /// <param name="cloud">The cloud site (all four parts), else the on-premises site.</param>
-        /// <param name="liveUrl">When given, the on-premises site is the local environment of two, the other being live at that url.</param>
-        internal Site(bool cloud, string liveUrl = null)
+        /// <param name="settings">Elements added to the add-on's settings.</param>
+        /// <param name="liveUrl">When given, the url of the live environment: the on-premises site is then the local environment of two.</param>
+        internal Site(bool cloud, string liveUrl = null, string settings = null)
         {
             var built = typeof(Site).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == (cloud ? "CloudSiteFolder" : "SiteFolder")).Value;
             Folder = Path.Combine(Path.GetTempPath(), "deploy-test-" + Guid.NewGuid().ToString("N"));
@@ -47,7 +49,13 @@ namespace Umbraco.Deploy.Tests
             Port = ((IPEndPoint) listener.LocalEndpoint).Port;
             listener.Stop();
 
-            if (liveUrl != null)
+            if (settings != null)
+            {
+                var settingsFile = Path.Combine(Folder, "config", "UmbracoDeploy.Settings.config");
+                File.WriteAllText(settingsFile, File.ReadAllText(settingsFile).Replace("<deploy />", "<deploy />" + settings));
+            }
+
+            if (liveUrl != null && cloud == false)
             {
                 File.WriteAllText(Path.Combine(Folder, "config", "UmbracoDeploy.config"),
                     "<environments xmlns=\"urn:umbracodeploy-environments\">" +
@@ -58,9 +66,9 @@ namespace Umbraco.Deploy.Tests
 
             if (cloud)
             {
-                // as site/start.sh does: the environment's url, and the project's git repository
+                // as site/start.sh does: the environment's url, and the project's git repository; the live environment's url
                 var environments = Path.Combine(Folder, "config", "UmbracoDeploy.config");
-                File.WriteAllText(environments, File.ReadAllText(environments).Replace("CLOUD_PORT", Port.ToString()));
+                File.WriteAllText(environments, File.ReadAllText(environments).Replace("CLOUD_PORT", Port.ToString()).Replace("http://127.0.0.1:8080", liveUrl ?? "http://127.0.0.1:8080"));
                 Process.Start(new ProcessStartInfo("git", $"init -q \"{Folder}\"") { UseShellExecute = false }).WaitForExit();
             }
 
@@ -125,6 +133,36 @@ namespace Umbraco.Deploy.Tests
         {
             var request = new HttpRequestMessage(method, path);
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(UserName + ":" + Password)));
+            return request;
+        }
+
+        /// <summary>
+        /// Writes the operation's marker through the management dashboard and waits until the disk service has run it.
+        /// </summary>
+        public async Task RunOperation(string operation)
+        {
+            var complete = Path.Combine(Folder, "data", "deploy-complete");
+            File.Delete(complete);
+            var answer = await Client.SendAsync(Operation(operation));
+            Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync() + Output);
+
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (!File.Exists(complete))
+            {
+                var failed = Path.Combine(Folder, "data", "deploy-failed");
+                Assert.False(File.Exists(failed), File.Exists(failed) ? File.ReadAllText(failed) : null);
+                Assert.True(DateTime.UtcNow < until, "The operation " + operation + " did not complete." + Output);
+                Thread.Sleep(250);
+            }
+        }
+
+        /// <summary>
+        /// The management dashboard's request to run an operation.
+        /// </summary>
+        public HttpRequestMessage Operation(string operation)
+        {
+            var request = SignedIn(HttpMethod.Post, "umbraco/backoffice/api/DeployManagementDashboard/TriggerOperation");
+            request.Content = new StringContent("{\"operation\":\"" + operation + "\"}", Encoding.UTF8, "application/json");
             return request;
         }
 

@@ -54,6 +54,8 @@ namespace Umbraco.Deploy.Disk
 
         private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(5);
         private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(10);
+        // lets whoever writes a marker finish (the dashboard creates it twice) before it is read
+        private static readonly TimeSpan SettleDelay = TimeSpan.FromMilliseconds(250);
 
         private readonly CurrentEnvironment _environment;
         private readonly IDiskWorkItemFactory _diskWorkItemFactory;
@@ -439,6 +441,7 @@ namespace Umbraco.Deploy.Disk
             while (true)
             {
                 await _signal.WaitAsync().ConfigureAwait(false);
+                await Task.Delay(SettleDelay).ConfigureAwait(false);
                 if (_disposed)
                     return;
                 if (DateTime.UtcNow < _retryAfter)
@@ -473,7 +476,9 @@ namespace Umbraco.Deploy.Disk
                 string content;
                 try
                 {
-                    content = File.ReadAllText(path, Encoding.UTF8);
+                    // read without keeping a writer of the marker out
+                    using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), Encoding.UTF8))
+                        content = reader.ReadToEnd();
                     File.Delete(path);
                 }
                 catch (IOException)

@@ -132,7 +132,7 @@ namespace Umbraco.Deploy.UI.Controllers
 
             // we might be on the "wrong" url entirely e.g. using port 80 while umbraco runs on 8080
             // so use the known url to fix the umbraco location
-            var idx = _runtimeState.ApplicationUrl.AbsoluteUri.IndexOf(_runtimeState.ApplicationUrl.AbsolutePath, StringComparison.Ordinal);
+            var idx = _runtimeState.ApplicationUrl.AbsoluteUri.LastIndexOf(_runtimeState.ApplicationUrl.AbsolutePath, StringComparison.Ordinal);
             var sourceUri = new Uri(_runtimeState.ApplicationUrl.AbsoluteUri.Substring(0, idx) + serviceUrl);
 
             var targetUri = _environmentInfoExtractor.ResolveEnvironmentInfo(model.TargetUrl);
@@ -201,9 +201,8 @@ namespace Umbraco.Deploy.UI.Controllers
             var itemsToDeploy = GetItemsToDeploy(model.Items, _serviceConnectorFactory);
 
             var serviceUrl = Url.GetUmbracoApiServiceBaseUrl<EnvironmentController>(controller => controller.BeginSession(null));
-            // Unlike Deploy, this joins the whole application URL with the service path and does
-            // not rebuild the host from AbsolutePath.
-            var sourceUri = new Uri(_runtimeState.ApplicationUrl + serviceUrl, UriKind.Absolute);
+            // The service path is resolved against the application URL.
+            var sourceUri = new Uri(_runtimeState.ApplicationUrl, serviceUrl);
             var targetUri = _environmentInfoExtractor.ResolveEnvironmentInfo(model.TargetUrl);
             var ignoreEntityTypes = DeploySettings.ExcludedEntityTypes;
 
