@@ -40,11 +40,12 @@ namespace Umbraco.Host
             }
 
             var host = (SiteHost) ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
+            // the site's first request is the primer, before the listener takes any
+            host.Prime(port);
             using (var listener = new Listener(host, port))
             {
                 listener.Start();
                 Console.WriteLine($"Serving {site} on http://127.0.0.1:{port}/");
-                host.Prime(port);
                 StartSite(port);
                 // runs until SIGINT or SIGTERM
                 UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });

@@ -70,10 +70,10 @@ namespace Umbraco.Core.Services.Implement
         private TService Sender => this as TService;
 
         public TItem Get(int id)
-            => Read(db => Build(db, SchemaNodes.Get(db, id, ObjectType), new Dictionary<int, TItem>()));
+            => Read(db => Build(db, NodeStore.Get(db, id, ObjectType), new Dictionary<int, TItem>()));
 
         public TItem Get(Guid key)
-            => Read(db => Build(db, SchemaNodes.Get(db, key, ObjectType), new Dictionary<int, TItem>()));
+            => Read(db => Build(db, NodeStore.Get(db, key, ObjectType), new Dictionary<int, TItem>()));
 
         public TItem Get(string alias)
             => GetAll().FirstOrDefault(x => string.Equals(x.Alias, alias, StringComparison.OrdinalIgnoreCase));
@@ -85,7 +85,7 @@ namespace Umbraco.Core.Services.Implement
             => Read(db =>
             {
                 var cache = new Dictionary<int, TItem>();
-                return SchemaNodes.GetAll(db, ObjectType)
+                return NodeStore.GetAll(db, ObjectType)
                     .Where(x => ids == null || ids.Length == 0 || ids.Contains(x.NodeId))
                     .Select(x => Build(db, x, cache))
                     .ToList();
@@ -98,7 +98,7 @@ namespace Umbraco.Core.Services.Implement
             => Read(db =>
             {
                 var cache = new Dictionary<int, TItem>();
-                return SchemaNodes.GetChildren(db, id, ObjectType).Select(x => Build(db, x, cache)).ToList();
+                return NodeStore.GetChildren(db, id, ObjectType).Select(x => Build(db, x, cache)).ToList();
             });
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace Umbraco.Core.Services.Implement
             using (var scope = _scopeProvider.CreateScope())
             {
                 var db = scope.Database;
-                var all = SchemaNodes.GetAll(db, ObjectType)
+                var all = NodeStore.GetAll(db, ObjectType)
                     .Select(x => (Node: x, Data: SchemaNodes.GetData<ContentTypeData>(db, x.NodeId) ?? new ContentTypeData()))
                     .ToList();
                 if (all.Any(x => x.Node.NodeId != item.Id && string.Equals(x.Data.Alias, item.Alias, StringComparison.OrdinalIgnoreCase)))
@@ -145,8 +145,8 @@ namespace Umbraco.Core.Services.Implement
                         changeType == ContentTypeChangeTypes.RefreshMain ? ContentTypeChangeTypes.RefreshMain : ContentTypeChangeTypes.RefreshOther));
                 }
 
-                SchemaNodes.Raise(scope, Changed, Sender, new ContentTypeChange<TItem>.EventArgs(changes), nameof(Changed));
-                SchemaNodes.Raise(scope, Saved, Sender, new SaveEventArgs<TItem>(item, false), nameof(Saved));
+                NodeStore.Raise(scope, Changed, Sender, new ContentTypeChange<TItem>.EventArgs(changes), nameof(Changed));
+                NodeStore.Raise(scope, Saved, Sender, new SaveEventArgs<TItem>(item, false), nameof(Saved));
                 scope.Complete();
             }
         }
@@ -159,7 +159,7 @@ namespace Umbraco.Core.Services.Implement
             using (var scope = _scopeProvider.CreateScope())
             {
                 var db = scope.Database;
-                var node = moving.HasIdentity ? SchemaNodes.Get(db, moving.Id, ObjectType) : null;
+                var node = moving.HasIdentity ? NodeStore.Get(db, moving.Id, ObjectType) : null;
                 if (node == null || (containerId > 0 && SchemaNodes.GetContainer(db, containerId, ObjectType) == null))
                 {
                     scope.Complete();
@@ -169,7 +169,7 @@ namespace Umbraco.Core.Services.Implement
                 var originalPath = node.Path;
                 moving.ParentId = containerId > 0 ? containerId : Constants.System.Root;
                 SchemaNodes.Save(db, moving, ObjectType, node.UserId ?? -1);
-                SchemaNodes.Raise(scope, Moved, Sender, new MoveEventArgs<TItem>(false, new MoveEventInfo<TItem>(moving, originalPath, moving.ParentId)), nameof(Moved));
+                NodeStore.Raise(scope, Moved, Sender, new MoveEventArgs<TItem>(false, new MoveEventInfo<TItem>(moving, originalPath, moving.ParentId)), nameof(Moved));
                 scope.Complete();
                 return OperationResult.Attempt(OperationResultType.Success);
             }
@@ -196,7 +196,7 @@ namespace Umbraco.Core.Services.Implement
             {
                 var result = SchemaNodes.SaveContainer(scope.Database, container, ObjectType, userId);
                 if (result == OperationResultType.Success)
-                    SchemaNodes.Raise(scope, SavedContainer, Sender, new SaveEventArgs<EntityContainer>(container, false), nameof(SavedContainer));
+                    NodeStore.Raise(scope, SavedContainer, Sender, new SaveEventArgs<EntityContainer>(container, false), nameof(SavedContainer));
                 scope.Complete();
                 return OperationResult.Attempt(result);
             }
@@ -247,8 +247,8 @@ namespace Umbraco.Core.Services.Implement
             {
                 if (propertyType.Key == Guid.Empty) propertyType.Key = Guid.NewGuid();
                 var dataTypeNode = propertyType.DataTypeId != 0
-                    ? SchemaNodes.Get(db, propertyType.DataTypeId, DataTypeService.NodeObjectType)
-                    : propertyType.DataTypeKey != Guid.Empty ? SchemaNodes.Get(db, propertyType.DataTypeKey, DataTypeService.NodeObjectType) : null;
+                    ? NodeStore.Get(db, propertyType.DataTypeId, DataTypeService.NodeObjectType)
+                    : propertyType.DataTypeKey != Guid.Empty ? NodeStore.Get(db, propertyType.DataTypeKey, DataTypeService.NodeObjectType) : null;
                 if (dataTypeNode == null)
                     throw new InvalidOperationException($"The data type of property type \"{propertyType.Alias}\" of \"{item.Alias}\" is not saved.");
                 propertyType.DataTypeId = dataTypeNode.NodeId;
@@ -363,12 +363,12 @@ namespace Umbraco.Core.Services.Implement
             }));
             item.NoGroupPropertyTypes = data.NoGroupPropertyTypes.Select(x => ToPropertyType(db, x)).ToList();
             item.AllowedContentTypes = data.AllowedContentTypes
-                .Select(x => (Allowed: x, Data: SchemaNodes.Get(db, x.Id, ObjectType) == null ? null : SchemaNodes.GetData<ContentTypeData>(db, x.Id)))
+                .Select(x => (Allowed: x, Data: NodeStore.Get(db, x.Id, ObjectType) == null ? null : SchemaNodes.GetData<ContentTypeData>(db, x.Id)))
                 .Where(x => x.Data != null)
                 .Select(x => new ContentTypeSort(new Lazy<int>(() => x.Allowed.Id), x.Allowed.SortOrder, x.Data.Alias))
                 .ToList();
             item.ContentTypeComposition = data.Compositions
-                .Select(x => Build(db, SchemaNodes.Get(db, x, ObjectType), cache))
+                .Select(x => Build(db, NodeStore.Get(db, x, ObjectType), cache))
                 .Where(x => x != null)
                 .Cast<IContentTypeComposition>()
                 .ToList();
@@ -383,7 +383,7 @@ namespace Umbraco.Core.Services.Implement
         private static PropertyType ToPropertyType(IUmbracoDatabase db, ContentTypeData.Property x)
         {
             var dataType = db.SingleOrDefault<DataTypeDto>("SELECT * FROM cmsDataType WHERE nodeId = @0", x.DataTypeId);
-            var dataTypeNode = SchemaNodes.Get(db, x.DataTypeId, DataTypeService.NodeObjectType);
+            var dataTypeNode = NodeStore.Get(db, x.DataTypeId, DataTypeService.NodeObjectType);
             var propertyType = new PropertyType(dataType?.EditorAlias, DataTypeService.ToStorageType(dataType?.DbType), x.Alias)
             {
                 Id = x.Id,

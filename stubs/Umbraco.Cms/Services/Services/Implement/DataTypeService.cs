@@ -39,10 +39,10 @@ namespace Umbraco.Core.Services.Implement
         public static event TypedEventHandler<IDataTypeService, DeleteEventArgs<EntityContainer>> DeletedContainer;
 
         public IDataType GetDataType(int id)
-            => Read(db => Build(db, SchemaNodes.Get(db, id, NodeObjectType)));
+            => Read(db => Build(db, NodeStore.Get(db, id, NodeObjectType)));
 
         public IDataType GetDataType(Guid id)
-            => Read(db => Build(db, SchemaNodes.Get(db, id, NodeObjectType)));
+            => Read(db => Build(db, NodeStore.Get(db, id, NodeObjectType)));
 
         /// <summary>
         /// Gets the data type of a name, or null.
@@ -54,7 +54,7 @@ namespace Umbraco.Core.Services.Implement
         /// Gets the data types of the given ids, or every data type when none is given.
         /// </summary>
         public IEnumerable<IDataType> GetAll(params int[] ids)
-            => Read(db => SchemaNodes.GetAll(db, NodeObjectType)
+            => Read(db => NodeStore.GetAll(db, NodeObjectType)
                 .Where(x => ids == null || ids.Length == 0 || ids.Contains(x.NodeId))
                 .Select(x => Build(db, x))
                 .ToList());
@@ -83,7 +83,7 @@ namespace Umbraco.Core.Services.Implement
                 };
                 if (db.Execute("UPDATE cmsDataType SET propertyEditorAlias = @0, dbType = @1, config = @2 WHERE nodeId = @3", dto.EditorAlias, dto.DbType, dto.Configuration, dto.NodeId) == 0)
                     db.Insert(dto);
-                SchemaNodes.Raise(scope, Saved, this, new SaveEventArgs<IDataType>(dataType, false), nameof(Saved));
+                NodeStore.Raise(scope, Saved, this, new SaveEventArgs<IDataType>(dataType, false), nameof(Saved));
                 scope.Complete();
             }
         }
@@ -109,7 +109,7 @@ namespace Umbraco.Core.Services.Implement
             {
                 var result = SchemaNodes.SaveContainer(scope.Database, container, NodeObjectType, userId);
                 if (result == OperationResultType.Success)
-                    SchemaNodes.Raise(scope, SavedContainer, this, new SaveEventArgs<EntityContainer>(container, false), nameof(SavedContainer));
+                    NodeStore.Raise(scope, SavedContainer, this, new SaveEventArgs<EntityContainer>(container, false), nameof(SavedContainer));
                 scope.Complete();
                 return OperationResult.Attempt(result);
             }

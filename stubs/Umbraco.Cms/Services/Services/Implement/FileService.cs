@@ -53,10 +53,10 @@ namespace Umbraco.Core.Services.Implement
         #region Templates
 
         public ITemplate GetTemplate(int id)
-            => Read(db => Build(db, SchemaNodes.Get(db, id, TemplateType)));
+            => Read(db => Build(db, NodeStore.Get(db, id, TemplateType)));
 
         public ITemplate GetTemplate(Guid id)
-            => Read(db => Build(db, SchemaNodes.Get(db, id, TemplateType)));
+            => Read(db => Build(db, NodeStore.Get(db, id, TemplateType)));
 
         public ITemplate GetTemplate(string alias)
             => Read(db => Build(db, GetNodes(db).FirstOrDefault(x => string.Equals(x.Alias, alias, StringComparison.OrdinalIgnoreCase)).Node));
@@ -71,10 +71,10 @@ namespace Umbraco.Core.Services.Implement
                 .ToList());
 
         public IEnumerable<ITemplate> GetTemplateChildren(int masterTemplateId)
-            => Read(db => SchemaNodes.GetChildren(db, masterTemplateId, TemplateType).Select(x => Build(db, x)).ToList());
+            => Read(db => NodeStore.GetChildren(db, masterTemplateId, TemplateType).Select(x => Build(db, x)).ToList());
 
         public IEnumerable<ITemplate> GetTemplateDescendants(int masterTemplateId)
-            => Read(db => SchemaNodes.GetDescendants(db, masterTemplateId, TemplateType).Select(x => Build(db, x)).ToList());
+            => Read(db => NodeStore.GetDescendants(db, masterTemplateId, TemplateType).Select(x => Build(db, x)).ToList());
 
         /// <summary>
         /// Saves a template: its node, its alias, and its view file (the content when it has one; a new view
@@ -94,7 +94,7 @@ namespace Umbraco.Core.Services.Implement
 
                 var masterId = template.MasterTemplateId?.Value ?? Constants.System.Root;
                 if (masterId <= 0) masterId = Constants.System.Root;
-                var master = masterId == Constants.System.Root ? null : SchemaNodes.Get(db, masterId, TemplateType)
+                var master = masterId == Constants.System.Root ? null : NodeStore.Get(db, masterId, TemplateType)
                     ?? throw new InvalidOperationException($"No master template with id {masterId}.");
 
                 var node = new TemplateNode
@@ -119,7 +119,7 @@ namespace Umbraco.Core.Services.Implement
                     WriteFile(fileSystem, path, template.Content);
                 (template as FileEntity)?.ResetOriginalPath();
 
-                SchemaNodes.Raise(scope, SavedTemplate, this, new SaveEventArgs<ITemplate>(template, false), nameof(SavedTemplate));
+                NodeStore.Raise(scope, SavedTemplate, this, new SaveEventArgs<ITemplate>(template, false), nameof(SavedTemplate));
                 scope.Complete();
             }
         }
@@ -194,7 +194,7 @@ namespace Umbraco.Core.Services.Implement
         }
 
         private static List<(NodeDto Node, string Alias)> GetNodes(IUmbracoDatabase db)
-            => SchemaNodes.GetAll(db, TemplateType).Select(x => (x, SchemaNodes.GetData<TemplateData>(db, x.NodeId)?.Alias)).ToList();
+            => NodeStore.GetAll(db, TemplateType).Select(x => (x, SchemaNodes.GetData<TemplateData>(db, x.NodeId)?.Alias)).ToList();
 
         /// <summary>
         /// Builds a template from its node, its alias, its master's node and its view file.
@@ -209,13 +209,13 @@ namespace Umbraco.Core.Services.Implement
                 CreateDate = node.CreateDate,
                 UpdateDate = node.CreateDate
             };
-            var master = node.ParentId > 0 ? SchemaNodes.Get(db, node.ParentId, TemplateType) : null;
+            var master = node.ParentId > 0 ? NodeStore.Get(db, node.ParentId, TemplateType) : null;
             template.SetMasterTemplate(master == null ? null : new Template(master.Text, SchemaNodes.GetData<TemplateData>(db, master.NodeId)?.Alias ?? master.Text)
             {
                 Id = master.NodeId,
                 Key = master.UniqueId
             });
-            template.IsMasterTemplate = SchemaNodes.GetChildren(db, node.NodeId, TemplateType).Count > 0;
+            template.IsMasterTemplate = NodeStore.GetChildren(db, node.NodeId, TemplateType).Count > 0;
             Load(_fileSystems.MvcViewsFileSystem, template);
             template.ResetOriginalPath();
             return template;

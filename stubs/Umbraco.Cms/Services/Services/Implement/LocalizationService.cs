@@ -128,7 +128,7 @@ namespace Umbraco.Core.Services.Implement
                     translation.Key = dictionaryItem.Key;
                 }
 
-                SchemaNodes.Raise(scope, SavedDictionaryItem, this, new SaveEventArgs<IDictionaryItem>(dictionaryItem, false), nameof(SavedDictionaryItem));
+                NodeStore.Raise(scope, SavedDictionaryItem, this, new SaveEventArgs<IDictionaryItem>(dictionaryItem, false), nameof(SavedDictionaryItem));
                 scope.Complete();
             }
         }
@@ -188,7 +188,7 @@ namespace Umbraco.Core.Services.Implement
                 if (dto.IsDefault)
                     db.Execute("UPDATE umbracoLanguage SET isDefaultVariantLang = 0 WHERE id <> @0", dto.Id);
 
-                SchemaNodes.Raise(scope, SavedLanguage, this, new SaveEventArgs<ILanguage>(language, false), nameof(SavedLanguage));
+                NodeStore.Raise(scope, SavedLanguage, this, new SaveEventArgs<ILanguage>(language, false), nameof(SavedLanguage));
                 scope.Complete();
             }
         }

@@ -98,7 +98,7 @@ namespace Umbraco.Core.Services.Implement
                 foreach (var row in rows.Where(x => !kept.Contains(x.Id)))
                     db.Delete(row);
 
-                SchemaNodes.Raise(scope, Saved, this, new SaveEventArgs<IMacro>(macro, false), nameof(Saved));
+                NodeStore.Raise(scope, Saved, this, new SaveEventArgs<IMacro>(macro, false), nameof(Saved));
                 scope.Complete();
             }
         }

@@ -1,6 +1,5 @@
-// Stand-in for the host CMS: the umbracoNode rows of the content entities and their data, shared by the
-// services, and the raising of the services' events.
-// (Rebuilt by services-schema from its callers after an accidental overwrite: services-content, check it.)
+// Stand-in for the host CMS: the umbracoNode rows of the entities and their data, shared by the services, and the
+// raising of the services' events.
 using System;
 using System.Collections.Generic;
 using System.Linq;

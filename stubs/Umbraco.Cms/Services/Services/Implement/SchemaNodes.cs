@@ -1,5 +1,5 @@
-// Stand-in for the host CMS: the umbracoNode rows of the schema entities (types, data types, templates,
-// containers), shared by their services, and the raising of the services' events.
+// Stand-in for the host CMS: saving the umbracoNode rows of the schema entities (types, data types, templates,
+// containers) and their json data; the reads are NodeStore's.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,26 +14,10 @@ using Umbraco.Core.Scoping;
 namespace Umbraco.Core.Services.Implement
 {
     /// <summary>
-    /// Reads and writes the umbracoNode rows (and the stand-in's json data rows) of the schema entities.
+    /// Writes the umbracoNode rows (and the stand-in's json data rows) of the schema entities.
     /// </summary>
-    /// <remarks>Kept apart from <see cref="NodeStore"/> (the content entities' helper) on purpose.</remarks>
     internal static class SchemaNodes
     {
-        public static NodeDto Get(IUmbracoDatabase db, int id, Guid objectType)
-            => db.SingleOrDefault<NodeDto>("SELECT * FROM umbracoNode WHERE id = @0 AND nodeObjectType = @1", id, objectType);
-
-        public static NodeDto Get(IUmbracoDatabase db, Guid key, Guid objectType)
-            => db.SingleOrDefault<NodeDto>("SELECT * FROM umbracoNode WHERE uniqueId = @0 AND nodeObjectType = @1", key, objectType);
-
-        public static List<NodeDto> GetAll(IUmbracoDatabase db, Guid objectType)
-            => db.Fetch<NodeDto>("SELECT * FROM umbracoNode WHERE nodeObjectType = @0 ORDER BY level, sortOrder, id", objectType);
-
-        public static List<NodeDto> GetChildren(IUmbracoDatabase db, int parentId, Guid objectType)
-            => db.Fetch<NodeDto>("SELECT * FROM umbracoNode WHERE parentId = @0 AND nodeObjectType = @1 ORDER BY sortOrder, id", parentId, objectType);
-
-        public static List<NodeDto> GetDescendants(IUmbracoDatabase db, int id, Guid objectType)
-            => db.Fetch<NodeDto>("SELECT * FROM umbracoNode WHERE path LIKE @0 AND nodeObjectType = @1 ORDER BY level, sortOrder, id", "%," + id + ",%", objectType);
-
         /// <summary>
         /// Inserts or updates the node of an entity, from its key, name and parent; gives the entity its id,
         /// key, path, level and sort order. A changed parent moves the node's descendants with it.
@@ -45,10 +29,10 @@ namespace Umbraco.Core.Services.Implement
             var parent = db.SingleOrDefault<NodeDto>("SELECT * FROM umbracoNode WHERE id = @0", parentId)
                 ?? throw new InvalidOperationException($"No parent node with id {parentId}.");
 
-            var dto = entity.HasIdentity ? Get(db, entity.Id, objectType) : null;
+            var dto = entity.HasIdentity ? NodeStore.Get(db, entity.Id, objectType) : null;
             if (dto == null)
             {
-                if (Get(db, entity.Key, objectType) != null)
+                if (NodeStore.Get(db, entity.Key, objectType) != null)
                     throw new InvalidOperationException($"A node with key {entity.Key} already exists.");
                 dto = new NodeDto
                 {
@@ -121,15 +105,13 @@ namespace Umbraco.Core.Services.Implement
         /// </summary>
         public static T GetData<T>(IUmbracoDatabase db, int nodeId)
         {
-            var data = db.SingleOrDefault<NodeDataDto>("SELECT * FROM standInNodeData WHERE nodeId = @0", nodeId)?.Data;
+            var data = NodeStore.GetData(db, nodeId);
             return data == null ? default : JsonConvert.DeserializeObject<T>(data);
         }
 
         public static void SaveData(IUmbracoDatabase db, int nodeId, object data)
         {
-            var json = JsonConvert.SerializeObject(data, Formatting.None);
-            if (db.Execute("UPDATE standInNodeData SET data = @0 WHERE nodeId = @1", json, nodeId) == 0)
-                db.Insert(new NodeDataDto { NodeId = nodeId, Data = json });
+            NodeStore.SetData(db, nodeId, JsonConvert.SerializeObject(data, Formatting.None));
         }
 
         #region Containers
@@ -142,14 +124,14 @@ namespace Umbraco.Core.Services.Implement
         }
 
         public static EntityContainer GetContainer(IUmbracoDatabase db, int id, Guid containedObjectType)
-            => ToContainer(Get(db, id, EntityContainer.GetContainerObjectType(containedObjectType)));
+            => ToContainer(NodeStore.Get(db, id, EntityContainer.GetContainerObjectType(containedObjectType)));
 
         public static EntityContainer GetContainer(IUmbracoDatabase db, Guid key, Guid containedObjectType)
-            => ToContainer(Get(db, key, EntityContainer.GetContainerObjectType(containedObjectType)));
+            => ToContainer(NodeStore.Get(db, key, EntityContainer.GetContainerObjectType(containedObjectType)));
 
         public static IEnumerable<EntityContainer> GetContainers(IUmbracoDatabase db, int[] ids, Guid containedObjectType)
         {
-            var all = GetAll(db, EntityContainer.GetContainerObjectType(containedObjectType)).Select(ToContainer);
+            var all = NodeStore.GetAll(db, EntityContainer.GetContainerObjectType(containedObjectType)).Select(ToContainer);
             return ids == null || ids.Length == 0 ? all.ToList() : all.Where(x => ids.Contains(x.Id)).ToList();
         }
 
@@ -165,9 +147,9 @@ namespace Umbraco.Core.Services.Implement
                 return OperationResultType.FailedCannot;
             var containerObjectType = EntityContainer.GetContainerObjectType(containedObjectType);
             var parentId = container.ParentId == 0 ? -1 : container.ParentId;
-            if (parentId != -1 && Get(db, parentId, containerObjectType) == null)
+            if (parentId != -1 && NodeStore.Get(db, parentId, containerObjectType) == null)
                 return OperationResultType.FailedCannot;
-            if (GetChildren(db, parentId, containerObjectType).Any(x => x.NodeId != container.Id && string.Equals(x.Text, container.Name, StringComparison.OrdinalIgnoreCase)))
+            if (NodeStore.GetChildren(db, parentId, containerObjectType).Any(x => x.NodeId != container.Id && string.Equals(x.Text, container.Name, StringComparison.OrdinalIgnoreCase)))
                 return OperationResultType.FailedDuplicateKey;
             Save(db, container, containerObjectType, userId);
             return OperationResultType.Success;
@@ -189,17 +171,5 @@ namespace Umbraco.Core.Services.Implement
         }
 
         #endregion
-
-        /// <summary>
-        /// Raises an event through the dispatcher of the scope when it has one (which may hold it until the
-        /// scope completes), else at once.
-        /// </summary>
-        public static void Raise<TSender, TArgs>(IScope scope, TypedEventHandler<TSender, TArgs> handler, TSender sender, TArgs args, string eventName)
-        {
-            if (scope.Events != null)
-                scope.Events.Dispatch(handler, sender, args, eventName);
-            else
-                handler?.Invoke(sender, args);
-        }
     }
 }
