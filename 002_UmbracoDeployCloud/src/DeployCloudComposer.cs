@@ -22,6 +22,7 @@ namespace Umbraco.Deploy.Cloud
     using Umbraco.Deploy.Configuration.UI;
     using Umbraco.Deploy.Disk;
     using Umbraco.Deploy.Environments;
+    using Umbraco.Deploy.Security;
     using Umbraco.Web;
 
     /// <summary>
@@ -85,6 +86,7 @@ namespace Umbraco.Deploy.Cloud
             }
 
             composition.RegisterUnique<ICloudPortalService, CloudPortalService>();
+            composition.RegisterUnique<IRetrieveUserPermissions, CloudPortalUserPermissionService>();
             composition.RegisterUnique<IWorkspaces, UmbracoCloudWorkspaces>();
 
             composition.RegisterUnique<IClientConfigurationInfoFactory, UmbracoCloudClientConfigurationInfoFactory>();

@@ -21,16 +21,17 @@ namespace Umbraco.Deploy.Cloud
             base.Compose(composition);
 
             composition.RegisterUnique<ICloudPortalService, CloudPortalService>();
-            composition.RegisterUnique<IResolvePortalUrl, StaticFlagPortalUrlResolver>();
             composition.RegisterUnique<ICloudPortalHttpClientFactory, CloudPortalHttpClientFactory>();
             composition.Register<IUmbracoContextFacade, UmbracoContextFacade>(Lifetime.Request);
 
             if (DeployCloudComposer.IsDebug)
             {
+                composition.RegisterUnique<IResolvePortalUrl, DebugPortalUrlResolver>();
                 composition.RegisterUnique<ICurrentEnvironmentInfo, DebugCurrentEnvironmentInfo>();
             }
             else
             {
+                composition.RegisterUnique<IResolvePortalUrl, StaticFlagPortalUrlResolver>();
                 composition.RegisterUnique<ICurrentEnvironmentInfo, UmbracoCloudCurrentEnvironmentInfo>();
             }
         }

@@ -9,14 +9,23 @@ namespace Umbraco.Host
 {
     internal sealed class Listener : IDisposable
     {
-        private readonly SiteHost _host;
+        private readonly Func<SiteHost> _startSite;
+        private readonly object _restartLock = new object();
         private readonly HttpListener _listener = new HttpListener();
 
-        public Listener(SiteHost host, int port)
+        /// <param name="startSite">Creates the site's domain and primes it: at the start, and again when the domain
+        /// has unloaded (the runtime unloads it when the site's web.config or bin changes).</param>
+        public Listener(Func<SiteHost> startSite, int port)
         {
-            _host = host;
+            _startSite = startSite;
+            Host = startSite();
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
+
+        /// <summary>
+        /// The site's current domain.
+        /// </summary>
+        public SiteHost Host { get; private set; }
 
         public void Start()
         {
@@ -74,7 +83,17 @@ namespace Umbraco.Host
                     LocalPort = request.LocalEndPoint?.Port ?? 0
                 };
 
-                var result = _host.ProcessRequest(data);
+                var host = Host;
+                ResponseData result;
+                try
+                {
+                    // null: the domain is ending, and the request is for the next one
+                    result = host.ProcessRequest(data) ?? Restart(host).ProcessRequest(data);
+                }
+                catch (AppDomainUnloadedException) when (request.HttpMethod == "GET" || request.HttpMethod == "HEAD")
+                {
+                    result = Restart(host).ProcessRequest(data);
+                }
 
                 var response = context.Response;
                 response.StatusCode = result.Status;
@@ -107,6 +126,37 @@ namespace Umbraco.Host
                 {
                     // the connection is gone
                 }
+            }
+        }
+
+        /// <summary>
+        /// Once the old domain has unloaded, starts the site again in a new one, once for all the requests that found
+        /// the old one ending.
+        /// </summary>
+        private SiteHost Restart(SiteHost ending)
+        {
+            lock (_restartLock)
+            {
+                if (Host == ending)
+                {
+                    for (var i = 0; i < 600 && IsAlive(ending); i++)
+                        Thread.Sleep(100);
+                    Console.WriteLine("The site's domain has unloaded: starting the site again.");
+                    Host = _startSite();
+                }
+                return Host;
+            }
+        }
+
+        private static bool IsAlive(SiteHost host)
+        {
+            try
+            {
+                return host.IsAlive();
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
     }

@@ -39,10 +39,16 @@ namespace Umbraco.Host
                 return 2;
             }
 
-            var host = (SiteHost) ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
             // the site's first request is the primer, before the listener takes any
-            host.Prime(port);
-            using (var listener = new Listener(host, port))
+            SiteHost StartDomain()
+            {
+                var created = (SiteHost) ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
+                created.Prime(port);
+                return created;
+            }
+
+            SiteHost host;
+            using (var listener = new Listener(StartDomain, port))
             {
                 listener.Start();
                 Console.WriteLine($"Serving {site} on http://127.0.0.1:{port}/");
@@ -50,6 +56,7 @@ namespace Umbraco.Host
                 // runs until SIGINT or SIGTERM
                 UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
                 Console.WriteLine("Stopping.");
+                host = listener.Host;
             }
 
             host.Stop();

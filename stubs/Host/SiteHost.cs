@@ -1,6 +1,7 @@
 // Stand-in host launcher: the object that lives in the site's ASP.NET domain and runs its requests.
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -33,10 +34,27 @@ namespace Umbraco.Host
     }
 
     /// <summary>
-    /// Runs requests in the site's domain through <see cref="HttpRuntime.ProcessRequest"/>.
+    /// Runs requests in the site's domain through <see cref="HttpRuntime.ProcessRequest"/>. When the runtime ends
+    /// the domain (the site's web.config or bin changed), the requests in progress finish first, and later ones are
+    /// turned back to the launcher, which starts the site again for them.
     /// </summary>
     public class SiteHost : MarshalByRefObject
     {
+        // Mono's runtime tells by this internal property that it has begun to end the domain
+        private static readonly PropertyInfo DomainUnloading = typeof(HttpRuntime).GetProperty("DomainUnloading", BindingFlags.NonPublic | BindingFlags.Static);
+        private int _inProgress;
+        private volatile bool _unloading;
+
+        public SiteHost()
+        {
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+            {
+                _unloading = true;
+                for (var i = 0; i < 600 && Volatile.Read(ref _inProgress) > 0; i++)
+                    Thread.Sleep(100);
+            };
+        }
+
         public override object InitializeLifetimeService() => null;
 
         /// <summary>
@@ -59,11 +77,24 @@ namespace Umbraco.Host
             }));
         }
 
+        /// <summary>
+        /// Runs the request; null when the domain is ending.
+        /// </summary>
         public ResponseData ProcessRequest(RequestData request)
         {
-            var workerRequest = new WorkerRequest(request);
-            HttpRuntime.ProcessRequest(workerRequest);
-            return workerRequest.WaitForResponse();
+            Interlocked.Increment(ref _inProgress);
+            try
+            {
+                if (_unloading || (bool) DomainUnloading.GetValue(null))
+                    return null;
+                var workerRequest = new WorkerRequest(request);
+                HttpRuntime.ProcessRequest(workerRequest);
+                return workerRequest.WaitForResponse();
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _inProgress);
+            }
         }
 
         /// <summary>

@@ -37,17 +37,17 @@ namespace Umbraco.Deploy.Tests
         /// <param name="cloud">The cloud site (all four parts), else the on-premises site.</param>
         /// <param name="settings">Elements added to the add-on's settings.</param>
         /// <param name="liveUrl">When given, the url of the live environment: the on-premises site is then the local environment of two.</param>
-        internal Site(bool cloud, string liveUrl = null, string settings = null)
+        /// <param name="appSettings">Pairs of keys and values set in web.config's appSettings.</param>
+        internal Site(bool cloud, string liveUrl = null, string settings = null, params string[] appSettings)
         {
-            var built = typeof(Site).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == (cloud ? "CloudSiteFolder" : "SiteFolder")).Value;
+            var built = Built(cloud ? "CloudSiteFolder" : "SiteFolder");
             Folder = Path.Combine(Path.GetTempPath(), "deploy-test-" + Guid.NewGuid().ToString("N"));
             Copy(built, Folder);
             SetAppSettings(Path.Combine(Folder, "web.config"));
+            for (var i = 0; i + 1 < appSettings.Length; i += 2)
+                SetAppSetting(Path.Combine(Folder, "web.config"), appSettings[i], appSettings[i + 1]);
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
 
             if (settings != null)
             {
@@ -86,21 +86,7 @@ namespace Umbraco.Deploy.Tests
             _process.BeginErrorReadLine();
 
             Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/"), Timeout = TimeSpan.FromSeconds(60) };
-            var until = DateTime.UtcNow.AddMinutes(3);
-            while (true)
-            {
-                if (_process.HasExited)
-                    throw new InvalidOperationException("The site stopped: " + Output);
-                try
-                {
-                    using (var client = new TcpClient("127.0.0.1", Port))
-                        break;
-                }
-                catch (SocketException) when (DateTime.UtcNow < until)
-                {
-                    Thread.Sleep(250);
-                }
-            }
+            WaitForListener(_process, Port, () => Output);
             // the first request answers once the site has booted
             Client.GetAsync("").Wait();
         }
@@ -201,6 +187,42 @@ namespace Umbraco.Deploy.Tests
             catch (IOException)
             {
                 // left for the system to clean
+            }
+        }
+
+        /// <summary>
+        /// The folder (or file) that the test project's build names under this key.
+        /// </summary>
+        internal static string Built(string key) => typeof(Site).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == key).Value;
+
+        internal static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Waits until the started process listens on the port.
+        /// </summary>
+        internal static void WaitForListener(Process process, int port, Func<string> output)
+        {
+            var until = DateTime.UtcNow.AddMinutes(3);
+            while (true)
+            {
+                if (process.HasExited)
+                    throw new InvalidOperationException("The process stopped: " + output());
+                try
+                {
+                    using (var client = new TcpClient("127.0.0.1", port))
+                        return;
+                }
+                catch (SocketException) when (DateTime.UtcNow < until)
+                {
+                    Thread.Sleep(250);
+                }
             }
         }
 

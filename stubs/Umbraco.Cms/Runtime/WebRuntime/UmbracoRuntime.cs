@@ -30,6 +30,9 @@ using Umbraco.Core.Services.Implement;
 using Umbraco.Core.Strings;
 using Umbraco.Web.Actions;
 using Umbraco.Web.Cache;
+using Umbraco.Web.Install;
+using Umbraco.Web.Install.InstallSteps;
+using Umbraco.Web.Install.Models;
 using Umbraco.Web.Scheduling;
 using Umbraco.Web.Sections;
 
@@ -298,6 +301,15 @@ namespace Umbraco.Web.Runtime
             composition.RegisterUnique(f => new PropertyEditorCollection(PropertyEditorCollection.CreateCoreEditors()));
             composition.RegisterUnique<IDistributedCacheBinder, DistributedCacheBinder>();
             composition.RegisterUnique<Umbraco.Examine.IndexRebuilder>();
+
+            // the installer: its database builder and steps
+            composition.RegisterUnique<DatabaseBuilder>();
+            composition.RegisterUnique(f => new InstallStepCollection(new InstallSetupStep[]
+            {
+                new DatabaseInstallStep(f.GetInstance<IScopeProvider>(), logger),
+                new SetUmbracoVersionStep(logger),
+                new StarterKitDownloadStep()
+            }));
 
             // the back office: actions, sections, dashboards (the host's and those found in the add-ons)
             var actionTypes = TypeLoader.GetTypes<IAction>().ToArray();
