@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -37,8 +38,9 @@ namespace Umbraco.Deploy.Tests
         /// <param name="cloud">The cloud site (all four parts), else the on-premises site.</param>
         /// <param name="settings">Elements added to the add-on's settings.</param>
         /// <param name="liveUrl">When given, the url of the live environment: the on-premises site is then the local environment of two.</param>
+        /// <param name="environment">Environment variables of the site's process.</param>
         /// <param name="appSettings">Pairs of keys and values set in web.config's appSettings.</param>
-        internal Site(bool cloud, string liveUrl = null, string settings = null, params string[] appSettings)
+        internal Site(bool cloud, string liveUrl = null, string settings = null, IDictionary<string, string> environment = null, params string[] appSettings)
         {
             var built = Built(cloud ? "CloudSiteFolder" : "SiteFolder");
             Folder = Path.Combine(Path.GetTempPath(), "deploy-test-" + Guid.NewGuid().ToString("N"));
@@ -79,6 +81,8 @@ namespace Umbraco.Deploy.Tests
                 RedirectStandardError = true
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            foreach (var variable in environment ?? new Dictionary<string, string>())
+                start.EnvironmentVariables[variable.Key] = variable.Value;
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
