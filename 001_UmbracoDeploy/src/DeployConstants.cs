@@ -86,12 +86,12 @@ namespace Umbraco.Deploy
         /// <summary>
         /// Gets the entity types that can be selected for a restore.
         /// </summary>
-        public static List<string> RestoreSelectEntityTypes { get; } = new List<string>();
+        public static List<string> RestoreSelectEntityTypes { get; } = new List<string> { EntityTypes.Document, EntityTypes.Media };
 
         /// <summary>
         /// Gets the entity types that a restore deploys.
         /// </summary>
-        public static List<string> RestoreDeployEntityTypes { get; } = new List<string>();
+        public static List<string> RestoreDeployEntityTypes { get; } = new List<string> { EntityTypes.Document, EntityTypes.Media, EntityTypes.MediaFile };
 
         /// <summary>
         /// Gets the entity types of the CMS's own schema, which the disk service writes as artifact files.

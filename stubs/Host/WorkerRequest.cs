@@ -71,6 +71,12 @@ namespace Umbraco.Host
 
         public override string GetServerName() => _request.LocalAddress;
 
+        /// <summary>
+        /// The server listens on plain HTTP behind the platform's front end, which ends TLS: a request that the front
+        /// end took over HTTPS (it says so in <c>X-Forwarded-Proto</c>) is a secure one.
+        /// </summary>
+        public override bool IsSecure() => string.Equals(GetHeader("X-Forwarded-Proto"), "https", StringComparison.OrdinalIgnoreCase);
+
         public override string GetKnownRequestHeader(int index)
         {
             // the listener has read the whole body (a chunked one decoded): the runtime reads as many bytes as its length

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -28,6 +29,65 @@ namespace Umbraco.Deploy.Tests
                 var queue = await (await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, Ui + "GetQueue"))).Content.ReadAsStringAsync();
                 Assert.Contains("umb://forms-form", queue);
             }
+        }
+
+        [Fact]
+        public async Task Form_imported_from_disk_is_stored_as_a_file_written_back_to_disk_and_signed()
+        {
+            using (var site = new Site(false, settings: "<forms transferFormsAsContent=\"false\" />"))
+            {
+                var uda = WriteArtifact(site, "forms-form__6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d", @"{""Name"":""Newsletter"",""Id"":""6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d"",""Pages"":[],""WorkflowIds"":[],""Workflows"":[],
+  ""Udi"":""umb://forms-form/6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FormArtifact"",""__version"":""4.8.0""}");
+
+                await site.RunOperation("deploy");
+
+                // the form connector saved the form in the forms add-on's file storage
+                Assert.Contains("\"Newsletter\"", File.ReadAllText(Path.Combine(site.Folder, "App_Data", "UmbracoForms", "Data", "forms", "6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d.json")));
+                // on its save FormsDiskServiceComponent wrote the form's artifact over the one read, and SignatureRefresherComponent its signature
+                Assert.Contains("\"Name\": \"Newsletter\"", File.ReadAllText(uda));
+                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi = 'umb://forms-form/6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d'"));
+            }
+        }
+
+        [Fact]
+        public async Task Form_folder_and_prevalue_source_imported_from_disk_are_stored_in_the_database_written_back_to_disk_and_signed()
+        {
+            using (var site = new Site(false, settings: "<forms transferFormsAsContent=\"false\" />", appSettings: new[] { "Umbraco.Forms.StoreUmbracoFormsInDb", "true" }))
+            {
+                var folderUda = WriteArtifact(site, "forms-folder__1b2c3d4e5f60718293a4b5c6d7e8f901", @"{""Name"":""Campaigns"",""Id"":""1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901"",""ParentId"":null,
+  ""Udi"":""umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FolderArtifact"",""__version"":""4.8.0""}");
+                var sourceUda = WriteArtifact(site, "forms-prevalue__3b2c3d4e5f60718293a4b5c6d7e8f903", @"{""Name"":""Colours"",""Id"":""3b2c3d4e-5f60-7182-93a4-b5c6d7e8f903"",
+  ""FieldPreValueSourceTypeId"":""5f2d7a4c-8b61-4e0f-a3c9-1d6e8b2f7c40"",""Settings"":{""TextFile"":""~/App_Data/colours.txt""},""Values"":[""red"",""blue|Blue""],
+  ""Udi"":""umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.PreValueSourceArtifact"",""__version"":""4.8.0""}");
+                var formUda = WriteArtifact(site, "forms-form__4b2c3d4e5f60718293a4b5c6d7e8f904", @"{""Name"":""Signup"",""Id"":""4b2c3d4e-5f60-7182-93a4-b5c6d7e8f904"",""Pages"":[],""WorkflowIds"":[],""Workflows"":[],
+  ""FolderId"":""1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901"",""Udi"":""umb://forms-form/4b2c3d4e5f60718293a4b5c6d7e8f904"",
+  ""Dependencies"":[{""Udi"":""umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901"",""Ordering"":false,""Mode"":""Exist""}],
+  ""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FormArtifact"",""__version"":""4.8.0""}");
+
+                await site.RunOperation("deploy");
+
+                // the connectors saved the folder, and the form in it, through the forms add-on's database services
+                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'folder' AND id = '1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901'"));
+                Assert.Contains("\"FolderId\":\"1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901\"", (string) site.Scalar("SELECT definition FROM UFDefinitions WHERE kind = 'form' AND id = '4b2c3d4e-5f60-7182-93a4-b5c6d7e8f904'"));
+                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'prevaluesource' AND id = '3b2c3d4e-5f60-7182-93a4-b5c6d7e8f903'"));
+                Assert.Equal(new[] { "red", "blue|Blue" }, File.ReadAllLines(Path.Combine(site.Folder, "App_Data", "colours.txt")));
+                // on their saves FormsDiskServiceDbComponent wrote their artifacts over the ones read, and SignatureRefresherDbComponent their signatures
+                Assert.Contains("\"Name\": \"Campaigns\"", File.ReadAllText(folderUda));
+                Assert.Contains("\"Name\": \"Signup\"", File.ReadAllText(formUda));
+                Assert.Contains("\"Name\": \"Colours\"", File.ReadAllText(sourceUda));
+                Assert.Equal(3L, site.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi IN ('umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901', " +
+                    "'umb://forms-form/4b2c3d4e5f60718293a4b5c6d7e8f904', 'umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903')"));
+            }
+        }
+
+        /// <summary>
+        /// Writes an artifact file, compact: the add-on writes its artifacts indented.
+        /// </summary>
+        private static string WriteArtifact(Site site, string name, string json)
+        {
+            var path = Path.Combine(site.Folder, "data", "revision", name + ".uda");
+            File.WriteAllText(path, json.Replace("\r", "").Replace("\n  ", ""));
+            return path;
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Umbraco.Deploy.Authentication;
 using Xunit;
 
@@ -48,6 +49,46 @@ namespace Umbraco.Deploy.Tests
             var body = await answer.Content.ReadAsStringAsync();
             Assert.False(answer.IsSuccessStatusCode, body);
             Assert.Contains("license check failed with status: NoLicense", body);
+        }
+
+        [Fact]
+        public async Task Status_report_tells_the_work_s_progress_where_the_licence_is_valid()
+        {
+            const string current = "/umbraco/UmbracoDeploy/StatusReport/GetCurrent";
+            var refused = await _site.Client.SendAsync(Get(current));
+            Assert.Contains("license check failed with status: NoLicense", await refused.Content.ReadAsStringAsync());
+
+            using (var cloud = new Site(true))
+            {
+                Assert.Equal(HttpStatusCode.Unauthorized, (await cloud.Client.GetAsync(current.TrimStart('/'))).StatusCode);
+
+                await cloud.RunOperation("deploy-clearsignatures");
+                // the report of the last work: the operation's, once any work that the start queued has run
+                JObject report;
+                var until = DateTime.UtcNow.AddSeconds(60);
+                do
+                {
+                    var answer = await cloud.Client.SendAsync(Get(current));
+                    var body = await answer.Content.ReadAsStringAsync();
+                    Assert.True(answer.IsSuccessStatusCode && DateTime.UtcNow < until, body + cloud.Output);
+                    report = JObject.Parse(body);
+                } while (((string) report["Type"])?.Contains("ClearSignaturesWorkItem") != true);
+                Assert.Equal("Completed", (string) report["Status"]);
+
+                var byId = JObject.Parse(await (await cloud.Client.SendAsync(Get("/umbraco/UmbracoDeploy/StatusReport/Get?id=" + report["Id"]))).Content.ReadAsStringAsync());
+                Assert.Equal((string) report["Id"], (string) byId["Id"]);
+                Assert.Equal("Completed", (string) byId["Status"]);
+
+                var unknown = JObject.Parse(await (await cloud.Client.SendAsync(Get("/umbraco/UmbracoDeploy/StatusReport/Get?id=" + Guid.NewGuid()))).Content.ReadAsStringAsync());
+                Assert.Equal("No work item found with the specified Id", (string) unknown["Comment"]);
+            }
+        }
+
+        private static HttpRequestMessage Get(string pathAndQuery)
+        {
+            var request = Signed(pathAndQuery, ApiKey);
+            request.Method = HttpMethod.Get;
+            return request;
         }
 
         // a bearer token as another environment signs it, with the first commit's HMAC scheme

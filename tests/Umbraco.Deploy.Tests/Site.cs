@@ -9,6 +9,7 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -114,7 +115,13 @@ namespace Umbraco.Deploy.Tests
             }
         }
 
-        public string DatabasePath => Path.Combine(Folder, "App_Data", "Umbraco.sqlite.db");
+        /// <summary>
+        /// The site's database: the cloud site's is the SQL CE file that its connection string names, which the
+        /// stand-in host opens with SQLite.
+        /// </summary>
+        public string DatabasePath => File.Exists(Path.Combine(Folder, "App_Data", "Umbraco.sdf"))
+            ? Path.Combine(Folder, "App_Data", "Umbraco.sdf")
+            : Path.Combine(Folder, "App_Data", "Umbraco.sqlite.db");
 
         /// <summary>
         /// A request signed in as the site's back-office user.
@@ -144,6 +151,27 @@ namespace Umbraco.Deploy.Tests
                 Assert.True(DateTime.UtcNow < until, "The operation " + operation + " did not complete." + Output);
                 Thread.Sleep(250);
             }
+        }
+
+        /// <summary>
+        /// Puts artifacts into the site's revision folder, named by their udis.
+        /// </summary>
+        public void Write(params string[] artifacts)
+        {
+            foreach (var artifact in artifacts)
+            {
+                var udi = Regex.Match(artifact, "\"Udi\": \"umb://([^/]+)/([^\"]+)\"").Groups;
+                File.WriteAllText(Path.Combine(Folder, "data", "revision", udi[1].Value + "__" + udi[2].Value + ".uda"), artifact);
+            }
+        }
+
+        /// <summary>
+        /// Puts artifacts into the site's revision folder and imports them.
+        /// </summary>
+        public async Task Import(params string[] artifacts)
+        {
+            Write(artifacts);
+            await RunOperation("deploy");
         }
 
         /// <summary>

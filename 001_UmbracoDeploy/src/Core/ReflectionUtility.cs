@@ -25,7 +25,8 @@ namespace Umbraco.Deploy.Core
         {
             return obj =>
             {
-                if (obj == null) throw new ArgumentNullException(nameof(obj));
+                // as reading the property of a null reference does (callers take it for "not found")
+                if (obj == null) throw new NullReferenceException();
                 var property = FindProperty(obj.GetType(), propertyName, typeof(TValue), InstanceFlags)
                     ?? FindProperty(typeof(T), propertyName, typeof(TValue), InstanceFlags);
                 if (property == null || property.CanRead == false)

@@ -84,7 +84,7 @@ namespace Umbraco.Deploy.Files
 
         public async Task GetFilesAsync(System.Collections.Generic.IEnumerable<StringUdi> udis, IFileTypeCollection fileTypes, CancellationToken token)
         {
-            await _remoteEnv.GetFileStreamsAsync(_sessionId, udis, fileTypes, token);
+            await _remoteEnv.GetFileStreamsAsync(_sessionId, udis, fileTypes, token).ConfigureAwait(false);
         }
     }
 }

@@ -366,9 +366,7 @@ namespace Umbraco.Deploy.UI.Controllers
                         var attempt = _entityService.GetKey(nodeId, umbracoObjectType);
                         if (!attempt.Success)
                             throw new InvalidOperationException($"Could not get key for node: {nodeId}.");
-                        // The UDI is always built with the Document entity type, whatever object
-                        // type was matched.
-                        node.Udi = Udi.Create(Constants.UdiEntityType.Document, attempt.Result).ToString();
+                        node.Udi = Udi.Create(Constants.UdiEntityType.FromUmbracoObjectType(umbracoObjectType), attempt.Result).ToString();
                     }
                     else if (TryParseRegisteredEntity(node, out var entityType, out var entityId))
                     {

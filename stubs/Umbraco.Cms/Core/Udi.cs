@@ -1,5 +1,6 @@
 // Stand-in for the host CMS: the unique identifier of an entity, of the form umb://entity-type/id.
 using System;
+using System.ComponentModel;
 
 namespace Umbraco.Core
 {
@@ -7,6 +8,7 @@ namespace Umbraco.Core
     /// Identifies an entity by its entity type and an id (a guid or a string). A udi whose id is empty is
     /// the root of its entity type (an "open" udi).
     /// </summary>
+    [TypeConverter(typeof(UdiTypeConverter))]
     public abstract class Udi : IComparable<Udi>
     {
         public const string Scheme = "umb";

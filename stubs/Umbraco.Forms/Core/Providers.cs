@@ -28,6 +28,14 @@ namespace Umbraco.Forms.Core
 
     public abstract class FieldPreValueSourceType : ProviderBase
     { }
+
+    /// <summary>
+    /// The add-on's own prevalue source type: the values of a text file of the site (setting "TextFile"), one a line.
+    /// </summary>
+    public class TextFilePreValueSourceType : FieldPreValueSourceType
+    {
+        public override Guid Id { get; } = new Guid("5f2d7a4c-8b61-4e0f-a3c9-1d6e8b2f7c40");
+    }
 }
 
 namespace Umbraco.Forms.Core.Providers

@@ -84,9 +84,10 @@ namespace Umbraco.Forms.Core.Services
                 var id = _getId(item);
                 var count = scope.Database.Execute("UPDATE UFDefinitions SET definition = @2 WHERE kind = @0 AND id = @1",
                     _kind, id.ToString("D"), JsonConvert.SerializeObject(item));
+                // nothing is written when there is none: the caller's transaction stays whole
+                scope.Complete();
                 if (count == 0)
                     throw new EntityNotFoundException(id, $"There is no {_kind} with id {id}.");
-                scope.Complete();
             }
         }
 

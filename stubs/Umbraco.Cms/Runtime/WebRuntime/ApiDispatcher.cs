@@ -100,8 +100,9 @@ namespace Umbraco.Web.Runtime
 
             foreach (var header in response.Content.Headers)
             {
+                // as the web host appends each value: the last content type set wins
                 if (header.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
-                    target.ContentType = string.Join(", ", header.Value);
+                    target.ContentType = header.Value.Last();
                 else if (!header.Key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
                     target.AddHeader(header.Key, string.Join(", ", header.Value));
             }
@@ -113,7 +114,7 @@ namespace Umbraco.Web.Runtime
         /// <summary>
         /// Runs an async operation to its end, running its continuations on this thread.
         /// </summary>
-        private static T RunOnThisThread<T>(Func<Task<T>> operation)
+        internal static T RunOnThisThread<T>(Func<Task<T>> operation)
         {
             var previous = SynchronizationContext.Current;
             var context = new SingleThreadSynchronizationContext();

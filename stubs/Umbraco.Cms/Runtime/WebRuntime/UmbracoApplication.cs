@@ -12,7 +12,7 @@ namespace Umbraco.Web
     /// <summary>
     /// Boots the runtime when the site starts and terminates it when the site ends; on every request it opens a
     /// CMS context, runs the OWIN pipeline (which authenticates the request), and hands the requests of the API
-    /// routes to their controllers.
+    /// routes and of the surface controllers' routes to their controllers.
     /// </summary>
     public class UmbracoApplication : HttpApplication
     {
@@ -22,6 +22,7 @@ namespace Umbraco.Web
         private static readonly object Locker = new object();
         private static UmbracoRuntime _runtime;
         private static ApiDispatcher _dispatcher;
+        private static SurfaceDispatcher _surfaceDispatcher;
         private static Exception _bootFailure;
 
         /// <summary>
@@ -49,6 +50,7 @@ namespace Umbraco.Web
                     return;
                 }
                 _dispatcher = new ApiDispatcher(runtime.HttpConfiguration, runtime.Factory);
+                _surfaceDispatcher = new SurfaceDispatcher(runtime.Factory, runtime.SurfaceControllerTypes);
                 _runtime = runtime;
             }
         }
@@ -59,6 +61,7 @@ namespace Umbraco.Web
             {
                 _dispatcher?.Dispose();
                 _dispatcher = null;
+                _surfaceDispatcher = null;
                 _runtime?.Terminate();
                 _runtime = null;
             }
@@ -110,6 +113,8 @@ namespace Umbraco.Web
         private void OnPostAuthenticateRequest(object sender, EventArgs e)
         {
             if (_dispatcher != null && _dispatcher.TryDispatch(Context))
+                CompleteRequest();
+            else if (_surfaceDispatcher != null && _surfaceDispatcher.TryDispatch(Context))
                 CompleteRequest();
         }
 

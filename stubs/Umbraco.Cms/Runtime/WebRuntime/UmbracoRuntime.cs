@@ -77,6 +77,11 @@ namespace Umbraco.Web.Runtime
         public HttpConfiguration HttpConfiguration { get; private set; }
 
         /// <summary>
+        /// The surface controllers (MVC) of the site, which <see cref="SurfaceDispatcher"/> routes.
+        /// </summary>
+        public Type[] SurfaceControllerTypes { get; private set; } = new Type[0];
+
+        /// <summary>
         /// Boots the runtime for the site whose bin folder is <paramref name="binPath"/>.
         /// </summary>
         public void Boot(string binPath, Func<IOwinContext, System.Threading.Tasks.Task> lastStep)
@@ -95,6 +100,9 @@ namespace Umbraco.Web.Runtime
 
         private void Boot(string binPath, Func<IOwinContext, System.Threading.Tasks.Task> lastStep, ILogger logger)
         {
+            // the CMS's web assembly: this assembly holds its namespaces, so a type named in it is found here
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) => new AssemblyName(e.Name).Name == "Umbraco.Web" ? typeof(UmbracoRuntime).Assembly : null;
+
             // the start hooks that code run before the boot (a pre-application-start method) added
             var profilingLogger = new ProfilingLogger(logger);
             RuntimeOptions.DoRuntimeBoot(profilingLogger);
@@ -130,6 +138,9 @@ namespace Umbraco.Web.Runtime
                 .Where(UmbracoApiRoutes.IsRoutedController)
                 .ToArray();
             foreach (var controllerType in controllerTypes)
+                composition.Register(controllerType, Lifetime.Request);
+            SurfaceControllerTypes = TypeLoader.GetTypes<Umbraco.Web.Mvc.SurfaceController>().Where(SurfaceDispatcher.IsSurfaceController).ToArray();
+            foreach (var controllerType in SurfaceControllerTypes)
                 composition.Register(controllerType, Lifetime.Request);
 
             foreach (var composerType in ComposerSorter.Sort(TypeLoader.GetTypes<IComposer>(), State.Level))

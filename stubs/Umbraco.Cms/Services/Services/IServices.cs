@@ -265,6 +265,11 @@ namespace Umbraco.Core.Services
         void Save(IUserGroup userGroup, int[] userIds = null, bool raiseEvents = true);
 
         /// <summary>
+        /// Saves a user's name, login, e-mail, state and last sign-in.
+        /// </summary>
+        void Save(IUser user);
+
+        /// <summary>
         /// Gets whether the password is that of the user with the given user name.
         /// </summary>
         bool ValidateCredentials(string username, string password);

@@ -1,5 +1,6 @@
 // Stand-in for the host CMS: who the back-office user of the current request is.
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Claims;
@@ -17,8 +18,9 @@ namespace Umbraco.Web.Security
     /// <summary>
     /// The back-office security of a request. A request is signed in as a back-office user when it
     /// carries that user's credentials (HTTP Basic: user name and password of a user held by the
-    /// user service, approved and not locked out), or when it arrives with an authenticated
-    /// back-office principal; nothing else signs a request in.
+    /// user service, approved and not locked out), the cookie of a back-office session that a sign-in
+    /// opened (<see cref="BackOfficeSessions"/>), or when it arrives with an authenticated back-office
+    /// principal; nothing else signs a request in.
     /// </summary>
     public class WebSecurity
     {
@@ -30,6 +32,7 @@ namespace Umbraco.Web.Security
         private readonly IUserService _userService;
         private readonly Func<string> _authorization;
         private readonly Func<IPrincipal> _principal;
+        private readonly Func<string> _session;
         private readonly object _locker = new object();
         private bool _resolved;
         private IUser _currentUser;
@@ -43,6 +46,7 @@ namespace Umbraco.Web.Security
             _userService = userService ?? throw new ArgumentNullException(nameof(userService));
             _authorization = () => httpContext?.Request?.Headers?["Authorization"];
             _principal = () => httpContext?.User;
+            _session = () => httpContext?.Request?.Cookies[BackOfficeSessions.CookieName]?.Value;
         }
 
         /// <summary>
@@ -54,6 +58,7 @@ namespace Umbraco.Web.Security
             _userService = userService ?? throw new ArgumentNullException(nameof(userService));
             _authorization = () => request.Headers.Authorization?.ToString();
             _principal = () => request.GetRequestContext()?.Principal;
+            _session = () => request.Headers.GetCookies(BackOfficeSessions.CookieName).FirstOrDefault()?[BackOfficeSessions.CookieName]?.Value;
         }
 
         /// <summary>
@@ -129,6 +134,11 @@ namespace Umbraco.Web.Security
                     && int.TryParse(claimsIdentity.FindFirst(ClaimTypes.NameIdentifier)?.Value, out var id))
                     return GetValidUser(_userService.GetUserById(id));
             }
+
+            // the session that a sign-in opened
+            var sessionUserId = BackOfficeSessions.GetUserId(_session());
+            if (sessionUserId.HasValue)
+                return GetValidUser(_userService.GetUserById(sessionUserId.Value));
 
             // the credentials the request carries
             if (TryGetBasicCredentials(_authorization(), out var username, out var password)

@@ -44,10 +44,11 @@ namespace Umbraco.Core.Services.Implement
             => db.Fetch<NodeDto>("SELECT * FROM umbracoNode WHERE parentId = @0 AND id <> @0 AND nodeObjectType = @1 ORDER BY sortOrder, id", parentId, objectType);
 
         /// <summary>
-        /// Gets the descendants of a node, level by level.
+        /// Gets the descendants of a node, level by level (the path of a descendant holds the node's id, which
+        /// begins it for the root).
         /// </summary>
         public static List<NodeDto> GetDescendants(IUmbracoDatabase db, int id, Guid objectType)
-            => db.Fetch<NodeDto>("SELECT * FROM umbracoNode WHERE path LIKE @0 AND nodeObjectType = @1 ORDER BY level, sortOrder, id", "%," + id + ",%", objectType);
+            => db.Fetch<NodeDto>("SELECT * FROM umbracoNode WHERE (path LIKE @0 OR path LIKE @2) AND nodeObjectType = @1 ORDER BY level, sortOrder, id", "%," + id + ",%", objectType, id + ",%");
 
         /// <summary>
         /// Gets a page of items, and the count of all the items.

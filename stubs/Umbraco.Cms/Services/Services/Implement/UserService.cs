@@ -89,6 +89,26 @@ namespace Umbraco.Core.Services.Implement
             }
         }
 
+        public void Save(IUser user)
+        {
+            using (var scope = _scopeProvider.CreateScope())
+            {
+                var db = scope.Database;
+                var dto = db.SingleOrDefault<UserDto>("SELECT * FROM umbracoUser WHERE id = @0", user.Id)
+                    ?? throw new InvalidOperationException($"There is no user with id {user.Id}.");
+                user.UpdateDate = DateTime.Now;
+                dto.UserName = user.Name;
+                dto.Login = user.Username;
+                dto.Email = user.Email;
+                dto.Disabled = user.IsApproved == false;
+                dto.NoConsole = user.IsLockedOut;
+                dto.LastLoginDate = user.LastLoginDate == default(DateTime) ? (DateTime?) null : user.LastLoginDate;
+                dto.UpdateDate = user.UpdateDate;
+                db.Update(dto);
+                scope.Complete();
+            }
+        }
+
         public bool ValidateCredentials(string username, string password)
         {
             if (string.IsNullOrEmpty(username) || password == null)

@@ -1,0 +1,54 @@
+namespace Umbraco.Deploy.Tests
+{
+    /// <summary>
+    /// Artifacts of the add-on's own format, as another environment writes them to disk: a dictionary item, a document
+    /// type and a document of it, a media type and a media folder of it.
+    /// </summary>
+    internal static class Artifacts
+    {
+        public const string Greeting = @"{
+  ""ItemKey"": ""Greeting"", ""ParentId"": null,
+  ""Translations"": [ { ""Key"": ""7d1e2f3a-4b5c-4d6e-8f70-81a2b3c4d5e6"", ""Value"": ""Hello"", ""LanguageIsoCode"": ""en-US"" } ],
+  ""Udi"": ""umb://dictionary-item/4c6f7a2e1b3d4e5f8a9b0c1d2e3f4a5b"",
+  ""Dependencies"": [ { ""Udi"": ""umb://language/en-US"", ""Ordering"": true } ],
+  ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.DictionaryItemArtifact"", ""__version"": ""4.8.0""
+}";
+
+        public const string PageType = @"{
+  ""Name"": ""Page"", ""Alias"": ""page"", ""Icon"": ""icon-document"", ""Thumbnail"": ""folder.png"", ""Description"": null, ""IsContainer"": false,
+  ""Permissions"": { ""AllowVaryingByCulture"": false, ""AllowVaryingBySegment"": false, ""AllowedAtRoot"": true, ""IsElementType"": false, ""AllowedChildContentTypes"": [] },
+  ""Parent"": null, ""CompositionContentTypes"": [], ""PropertyGroups"": [], ""PropertyTypes"": [], ""DefaultTemplate"": null, ""AllowedTemplates"": [],
+  ""Udi"": ""umb://document-type/1a2b3c4d5e6f47a8b9c0d1e2f3a4b5c6"", ""Dependencies"": [],
+  ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.ContentType.DocumentTypeArtifact"", ""__version"": ""4.8.0""
+}";
+
+        public static string Home(string name) => @"{
+  ""Name"": """ + name + @""", ""Parent"": null, ""SortOrder"": 0, ""ContentType"": ""umb://document-type/1a2b3c4d5e6f47a8b9c0d1e2f3a4b5c6"",
+  ""CreateDate"": ""2024-01-01T00:00:00"", ""Creator"": null, ""Trashed"": false,
+  ""PublishedVersion"": { ""Template"": null, ""Properties"": {}, ""UpdateDate"": ""2024-01-01T00:00:00"" },
+  ""DraftVersion"": { ""Template"": null, ""Properties"": {}, ""UpdateDate"": ""2024-01-01T00:00:00"" },
+  ""CultureInfos"": [], ""PublishedCultures"": [], ""Writer"": null, ""PublicAccessRules"": [], ""Schedule"": [], ""Domains"": [],
+  ""Udi"": ""umb://document/6e5d4c3b2a1948f7a6b5c4d3e2f1a0b9"",
+  ""Dependencies"": [ { ""Udi"": ""umb://document-type/1a2b3c4d5e6f47a8b9c0d1e2f3a4b5c6"", ""Ordering"": true } ],
+  ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.Content.DocumentArtifact"", ""__version"": ""4.8.0""
+}";
+
+        public const string FolderType = @"{
+  ""Name"": ""Folder"", ""Alias"": ""Folder"", ""Icon"": ""icon-folder"", ""Thumbnail"": ""folder.png"", ""Description"": null, ""IsContainer"": false,
+  ""Permissions"": { ""AllowVaryingByCulture"": false, ""AllowVaryingBySegment"": false, ""AllowedAtRoot"": true, ""IsElementType"": false, ""AllowedChildContentTypes"": [] },
+  ""Parent"": null, ""CompositionContentTypes"": [], ""PropertyGroups"": [], ""PropertyTypes"": [],
+  ""Udi"": ""umb://media-type/2b3c4d5e6f7a48b9c0d1e2f3a4b5c6d7"", ""Dependencies"": [],
+  ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.ContentType.MediaTypeArtifact"", ""__version"": ""4.8.0""
+}";
+
+        public const string FolderId = "7f6e5d4c-3b2a-49f8-a7b6-c5d4e3f2a1b0";
+
+        public static string Folder(string name) => @"{
+  ""Name"": """ + name + @""", ""Parent"": null, ""SortOrder"": 0, ""ContentType"": ""umb://media-type/2b3c4d5e6f7a48b9c0d1e2f3a4b5c6d7"",
+  ""CreateDate"": ""2024-01-01T00:00:00"", ""Creator"": null, ""Trashed"": false, ""Properties"": {},
+  ""Udi"": ""umb://media/7f6e5d4c3b2a49f8a7b6c5d4e3f2a1b0"",
+  ""Dependencies"": [ { ""Udi"": ""umb://media-type/2b3c4d5e6f7a48b9c0d1e2f3a4b5c6d7"", ""Ordering"": true } ],
+  ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.Content.MediaArtifact"", ""__version"": ""4.8.0""
+}";
+    }
+}
