@@ -10,6 +10,15 @@ namespace Umbraco.Deploy.Tests
     {
         private const string Ui = "umbraco/backoffice/Deploy/Ui/";
 
+        // a forms folder, and a form in it
+        private const string Campaigns = @"{""Name"":""Campaigns"",""Id"":""1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901"",""ParentId"":null,
+  ""Udi"":""umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FolderArtifact"",""__version"":""4.8.0""}";
+
+        private const string Signup = @"{""Name"":""Signup"",""Id"":""4b2c3d4e-5f60-7182-93a4-b5c6d7e8f904"",""Pages"":[],""WorkflowIds"":[],""Workflows"":[],
+  ""FolderId"":""1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901"",""Udi"":""umb://forms-form/4b2c3d4e5f60718293a4b5c6d7e8f904"",
+  ""Dependencies"":[{""Udi"":""umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901"",""Ordering"":false,""Mode"":""Exist""}],
+  ""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FormArtifact"",""__version"":""4.8.0""}";
+
         [Fact]
         public async Task Forms_are_registered_for_transfer_and_queued_through_their_connector()
         {
@@ -54,15 +63,11 @@ namespace Umbraco.Deploy.Tests
         {
             using (var site = new Site(false, settings: "<forms transferFormsAsContent=\"false\" />", appSettings: new[] { "Umbraco.Forms.StoreUmbracoFormsInDb", "true" }))
             {
-                var folderUda = WriteArtifact(site, "forms-folder__1b2c3d4e5f60718293a4b5c6d7e8f901", @"{""Name"":""Campaigns"",""Id"":""1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901"",""ParentId"":null,
-  ""Udi"":""umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FolderArtifact"",""__version"":""4.8.0""}");
+                var folderUda = WriteArtifact(site, "forms-folder__1b2c3d4e5f60718293a4b5c6d7e8f901", Campaigns);
                 var sourceUda = WriteArtifact(site, "forms-prevalue__3b2c3d4e5f60718293a4b5c6d7e8f903", @"{""Name"":""Colours"",""Id"":""3b2c3d4e-5f60-7182-93a4-b5c6d7e8f903"",
   ""FieldPreValueSourceTypeId"":""5f2d7a4c-8b61-4e0f-a3c9-1d6e8b2f7c40"",""Settings"":{""TextFile"":""~/App_Data/colours.txt""},""Values"":[""red"",""blue|Blue""],
   ""Udi"":""umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.PreValueSourceArtifact"",""__version"":""4.8.0""}");
-                var formUda = WriteArtifact(site, "forms-form__4b2c3d4e5f60718293a4b5c6d7e8f904", @"{""Name"":""Signup"",""Id"":""4b2c3d4e-5f60-7182-93a4-b5c6d7e8f904"",""Pages"":[],""WorkflowIds"":[],""Workflows"":[],
-  ""FolderId"":""1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901"",""Udi"":""umb://forms-form/4b2c3d4e5f60718293a4b5c6d7e8f904"",
-  ""Dependencies"":[{""Udi"":""umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901"",""Ordering"":false,""Mode"":""Exist""}],
-  ""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FormArtifact"",""__version"":""4.8.0""}");
+                var formUda = WriteArtifact(site, "forms-form__4b2c3d4e5f60718293a4b5c6d7e8f904", Signup);
 
                 await site.RunOperation("deploy");
 
@@ -78,6 +83,33 @@ namespace Umbraco.Deploy.Tests
                 Assert.Equal(3L, site.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi IN ('umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901', " +
                     "'umb://forms-form/4b2c3d4e5f60718293a4b5c6d7e8f904', 'umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903')"));
             }
+        }
+
+        [Fact]
+        public async Task Restore_dialog_browses_the_folders_and_forms_of_the_live_environment()
+        {
+            // the forms add-on keeps its forms in the database there: the forms types have remote trees
+            using (var live = new Site(false, appSettings: new[] { "Umbraco.Forms.StoreUmbracoFormsInDb", "true" }))
+            using (var local = new Site(false, liveUrl: $"http://127.0.0.1:{live.Port}"))
+            {
+                await live.Import(Campaigns, Signup);
+
+                var root = await Nodes(local, "-1", live);
+                Assert.Contains("\"name\":\"Campaigns\"", root);
+                Assert.DoesNotContain("\"name\":\"Signup\"", root);
+                Assert.Contains("\"name\":\"Signup\"", await Nodes(local, "folder-1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901", live));
+            }
+        }
+
+        /// <summary>
+        /// The nodes of the restore dialog's tree of the other environment's forms.
+        /// </summary>
+        private static async Task<string> Nodes(Site site, string id, Site workspace)
+        {
+            var answer = await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, $"umbraco/backoffice/api/ExternalFormsTree/GetNodes?id={id}&workspace=http://127.0.0.1:{workspace.Port}"));
+            var body = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.IsSuccessStatusCode, body + site.Output + workspace.Output);
+            return body;
         }
 
         /// <summary>

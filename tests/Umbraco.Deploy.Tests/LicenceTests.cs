@@ -52,36 +52,39 @@ namespace Umbraco.Deploy.Tests
         }
 
         [Fact]
-        public async Task Status_report_tells_the_work_s_progress_where_the_licence_is_valid()
+        public async Task Extraction_runs_where_the_licence_is_valid_and_its_status_report_follows_it()
         {
-            const string current = "/umbraco/UmbracoDeploy/StatusReport/GetCurrent";
-            var refused = await _site.Client.SendAsync(Get(current));
+            const string report = "/umbraco/UmbracoDeploy/StatusReport/";
+            var refused = await _site.Client.SendAsync(Get(report + "GetCurrent"));
             Assert.Contains("license check failed with status: NoLicense", await refused.Content.ReadAsStringAsync());
 
             using (var cloud = new Site(true))
             {
-                Assert.Equal(HttpStatusCode.Unauthorized, (await cloud.Client.GetAsync(current.TrimStart('/'))).StatusCode);
+                Assert.Equal(HttpStatusCode.Unauthorized, (await cloud.Client.GetAsync((report + "GetCurrent").TrimStart('/'))).StatusCode);
 
-                await cloud.RunOperation("deploy-clearsignatures");
-                // the report of the last work: the operation's, once any work that the start queued has run
-                JObject report;
+                // the extraction reads the artifacts on disk; its report is found by the task's id
+                cloud.Write(Artifacts.Greeting);
+                var started = await Json(cloud, Signed(Extract, ApiKey));
+                Assert.True((bool) started["TaskStarted"], started.ToString());
+                JObject work;
                 var until = DateTime.UtcNow.AddSeconds(60);
-                do
-                {
-                    var answer = await cloud.Client.SendAsync(Get(current));
-                    var body = await answer.Content.ReadAsStringAsync();
-                    Assert.True(answer.IsSuccessStatusCode && DateTime.UtcNow < until, body + cloud.Output);
-                    report = JObject.Parse(body);
-                } while (((string) report["Type"])?.Contains("ClearSignaturesWorkItem") != true);
-                Assert.Equal("Completed", (string) report["Status"]);
+                while ((string) (work = await Json(cloud, Get(report + "Get?id=" + started["TaskId"])))["Status"] != "Completed")
+                    Assert.True(DateTime.UtcNow < until && (string) work["Status"] != "Failed", work + cloud.Output);
+                Assert.Contains("DiskReadWorkItem", (string) work["Type"]);
+                Assert.Equal(1L, cloud.Scalar("SELECT COUNT(*) FROM cmsDictionary WHERE key = 'Greeting'"));
+                Assert.Equal((string) work["Id"], (string) (await Json(cloud, Get(report + "GetCurrent")))["Id"]);
 
-                var byId = JObject.Parse(await (await cloud.Client.SendAsync(Get("/umbraco/UmbracoDeploy/StatusReport/Get?id=" + report["Id"]))).Content.ReadAsStringAsync());
-                Assert.Equal((string) report["Id"], (string) byId["Id"]);
-                Assert.Equal("Completed", (string) byId["Status"]);
-
-                var unknown = JObject.Parse(await (await cloud.Client.SendAsync(Get("/umbraco/UmbracoDeploy/StatusReport/Get?id=" + Guid.NewGuid()))).Content.ReadAsStringAsync());
+                var unknown = await Json(cloud, Get(report + "Get?id=" + Guid.NewGuid()));
                 Assert.Equal("No work item found with the specified Id", (string) unknown["Comment"]);
             }
+        }
+
+        private static async Task<JObject> Json(Site site, HttpRequestMessage request)
+        {
+            var answer = await site.Client.SendAsync(request);
+            var body = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.IsSuccessStatusCode, body + site.Output);
+            return JObject.Parse(body);
         }
 
         private static HttpRequestMessage Get(string pathAndQuery)

@@ -160,7 +160,7 @@ namespace Umbraco.Deploy.Tests
         {
             foreach (var artifact in artifacts)
             {
-                var udi = Regex.Match(artifact, "\"Udi\": \"umb://([^/]+)/([^\"]+)\"").Groups;
+                var udi = Regex.Match(artifact, "\"Udi\":\\s*\"umb://([^/]+)/([^\"]+)\"").Groups;
                 File.WriteAllText(Path.Combine(Folder, "data", "revision", udi[1].Value + "__" + udi[2].Value + ".uda"), artifact);
             }
         }
