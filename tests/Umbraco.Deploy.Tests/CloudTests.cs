@@ -31,6 +31,15 @@ namespace Umbraco.Deploy.Tests
                 Assert.True(file.IsSuccessStatusCode, await file.Content.ReadAsStringAsync() + site.Output);
                 Assert.Equal(File.ReadAllText(Path.Combine(site.Folder, "config", "cloudUsers.config")), await file.Content.ReadAsStringAsync());
 
+                // an editor's file replaces the site's, and is deleted; no path leaves the site
+                var update = site.SignedIn(HttpMethod.Post, "umbraco/api/LiveEdit/UpdateFile?path=/css/live.css");
+                update.Content = new MultipartFormDataContent { { new StringContent("h1 { color: red; }"), "file", "live.css" } };
+                Assert.Equal(HttpStatusCode.OK, (await site.Client.SendAsync(update)).StatusCode);
+                Assert.Equal("h1 { color: red; }", File.ReadAllText(Path.Combine(site.Folder, "css", "live.css")));
+                Assert.Equal(HttpStatusCode.OK, (await site.Client.SendAsync(site.SignedIn(HttpMethod.Post, "umbraco/api/LiveEdit/DeleteFile?path=/css/live.css"))).StatusCode);
+                Assert.False(File.Exists(Path.Combine(site.Folder, "css", "live.css")));
+                Assert.Equal(HttpStatusCode.BadRequest, (await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, "umbraco/api/LiveEdit/GetFile?path=../outside.txt"))).StatusCode);
+
                 // CloudInitializer ran before the boot, DeployCloudComponent set up the local git hooks
                 Assert.True(Directory.Exists(Path.Combine(site.Folder, "App_Code")));
                 Assert.True(File.Exists(Path.Combine(site.Folder, ".git", "hooks", "post-merge")));
