@@ -147,11 +147,11 @@ namespace Umbraco.Deploy.Tests
                 Assert.False(again.Headers.Contains("Set-Cookie"));
 
                 // the cloud dashboard in the content section
-                var dashboards = await Json(site, "umbraco/backoffice/UmbracoApi/Dashboard/GetDashboard?section=content");
+                var dashboards = await site.Json(site.SignedIn(HttpMethod.Get, "umbraco/backoffice/UmbracoApi/Dashboard/GetDashboard?section=content"));
                 Assert.Contains(dashboards, x => (string) x["alias"] == "deploy" && (string) x["view"] == "/App_Plugins/Deploy/views/dashboards/cloud-dashboard.html");
 
                 // this is the development environment: it deploys to live, and restores from it
-                var deploy = (await Json(site, "umbraco/backoffice/api/BackOfficeServerVariables/GetServerVariables"))["deploy"];
+                var deploy = (await site.Json(site.SignedIn(HttpMethod.Get, "umbraco/backoffice/api/BackOfficeServerVariables/GetServerVariables")))["deploy"];
                 Assert.Equal("Development", (string) deploy["CurrentWorkspace"]);
                 Assert.Equal(new[] { "Local", "Development", "Live" }, deploy["Workspaces"].Select(x => (string) x["Name"]));
                 Assert.Equal("http://127.0.0.1:8080/umbraco/backoffice/Deploy/Environment/", (string) deploy["Target"]["DeployUrl"]);
@@ -167,14 +167,6 @@ namespace Umbraco.Deploy.Tests
             var request = new HttpRequestMessage(method, path);
             request.Headers.Add("X-Forwarded-Proto", "https");
             return request;
-        }
-
-        private static async Task<JToken> Json(Site site, string path)
-        {
-            var answer = await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, path));
-            var body = await answer.Content.ReadAsStringAsync();
-            Assert.True(answer.IsSuccessStatusCode, body + site.Output);
-            return JToken.Parse(body);
         }
 
 

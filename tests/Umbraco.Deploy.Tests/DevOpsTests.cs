@@ -33,13 +33,13 @@ namespace Umbraco.Deploy.Tests
                 var refused = await site.Client.SendAsync(Service(HttpMethod.Get, upgrades + "GetUpgradeSteps", "wrong-password"));
                 Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
 
-                var steps = await Json(site, Service(HttpMethod.Get, upgrades + "GetUpgradeSteps", Site.Password));
+                var steps = await site.Json(Service(HttpMethod.Get, upgrades + "GetUpgradeSteps", Site.Password));
                 Assert.Equal(new[] { "DatabaseInstall", "SetUmbracoVersion" }, steps["steps"].Select(x => (string) x["name"]));
 
                 // one step a call, until the upgrade is complete; the last step restarts the site
-                JObject progress = null;
+                JToken progress = null;
                 for (var i = 0; i < 3 && progress?["complete"]?.Value<bool>() != true; i++)
-                    progress = await Json(site, Perform(upgrades + "PostPerformUpgrade", steps["installId"]));
+                    progress = await site.Json(Perform(upgrades + "PostPerformUpgrade", steps["installId"]));
                 Assert.True(progress["complete"].Value<bool>(), progress + site.Output);
                 Assert.Contains("<add key=\"umbracoConfigurationStatus\" value=\"8.18.0\" />", File.ReadAllText(Path.Combine(site.Folder, "web.config")));
                 Assert.Contains("Booted at level Run", site.Output);
@@ -60,12 +60,12 @@ namespace Umbraco.Deploy.Tests
             {
                 // the portal refuses, the site's own user is taken; the starter kit download always runs
                 const string packages = "umbraco/PackageInstalls/PackageInstallService/";
-                var steps = await Json(site, Service(HttpMethod.Get, packages + "GetPackageInstallSteps", Site.Password));
-                var progress = await Json(site, Perform(packages + "PostPerformPackageInstall", steps["installId"]));
+                var steps = await site.Json(Service(HttpMethod.Get, packages + "GetPackageInstallSteps", Site.Password));
+                var progress = await site.Json(Perform(packages + "PostPerformPackageInstall", steps["installId"]));
                 Assert.Equal("StarterKitDownload", (string) progress["stepCompleted"]);
 
                 // a level without "write": information only
-                var level = await Json(site, site.SignedIn(HttpMethod.Get, "umbraco/backoffice/Deploy/Ui/GetCurrentUserFeedbackLevel"));
+                var level = await site.Json(site.SignedIn(HttpMethod.Get, "umbraco/backoffice/Deploy/Ui/GetCurrentUserFeedbackLevel"));
                 Assert.Equal("Information", (string) level["level"]);
             }
         }
@@ -84,14 +84,6 @@ namespace Umbraco.Deploy.Tests
             var request = Service(HttpMethod.Post, path, Site.Password);
             request.Content = new StringContent(new JObject { ["installId"] = installId, ["instructions"] = new JObject() }.ToString(), Encoding.UTF8, "application/json");
             return request;
-        }
-
-        private static async Task<JObject> Json(Site site, HttpRequestMessage request)
-        {
-            var response = await site.Client.SendAsync(request);
-            var body = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, body + site.Output);
-            return JObject.Parse(body);
         }
     }
 }

@@ -64,13 +64,13 @@ namespace Umbraco.Deploy.Tests
             var french = Path.Combine(revision, "language__fr-FR.uda");
             File.WriteAllText(french, File.ReadAllText(Path.Combine(revision, "language__en-US.uda")).Replace("en-US", "fr-FR"));
 
-            var languages = (await Json("GetSchemaComparison"))["schemaComparison"]["Languages"];
+            var languages = (await _site.Json(_site.SignedIn(HttpMethod.Get, Dashboard + "GetSchemaComparison")))["schemaComparison"]["Languages"];
             var english = languages.Single(x => (string) x["udi"] == "umb://language/en-US");
             Assert.True((bool) english["umbracoExists"] && (bool) english["fileExists"] && (bool) english["isUpToDate"], languages.ToString());
             var onDiskOnly = languages.Single(x => (string) x["udi"] == "umb://language/fr-FR");
             Assert.False((bool) onDiskOnly["umbracoExists"] || (bool) onDiskOnly["isUpToDate"], languages.ToString());
 
-            var entity = await Json("GetSchemaComparisonForEntity?udi=umb://language/en-US");
+            var entity = await _site.Json(_site.SignedIn(HttpMethod.Get, Dashboard + "GetSchemaComparisonForEntity?udi=umb://language/en-US"));
             Assert.Equal("en-US", (string) entity["artifactFromUmbraco"]["IsoCode"]);
             Assert.Equal("en-US", (string) entity["artifactFromFile"]["IsoCode"]);
 
@@ -109,17 +109,9 @@ namespace Umbraco.Deploy.Tests
             // the other tests' operations start without it
             File.Delete(failed);
 
-            var settings = await Json("GetConfigurationDetails");
+            var settings = await _site.Json(_site.SignedIn(HttpMethod.Get, Dashboard + "GetConfigurationDetails"));
             Assert.Equal(300, (double) settings["diskOperationsTimeout"]);
             Assert.Equal("None", (string) settings["allowMembersDeploymentOperations"]);
-        }
-
-        private async Task<JObject> Json(string action)
-        {
-            var answer = await _site.Client.SendAsync(_site.SignedIn(HttpMethod.Get, Dashboard + action));
-            var body = await answer.Content.ReadAsStringAsync();
-            Assert.True(answer.IsSuccessStatusCode, body + _site.Output);
-            return JObject.Parse(body);
         }
     }
 }

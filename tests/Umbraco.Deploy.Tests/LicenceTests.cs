@@ -64,27 +64,19 @@ namespace Umbraco.Deploy.Tests
 
                 // the extraction reads the artifacts on disk; its report is found by the task's id
                 cloud.Write(Artifacts.Greeting);
-                var started = await Json(cloud, Signed(Extract, ApiKey));
+                var started = await cloud.Json(Signed(Extract, ApiKey));
                 Assert.True((bool) started["TaskStarted"], started.ToString());
-                JObject work;
+                JToken work;
                 var until = DateTime.UtcNow.AddSeconds(60);
-                while ((string) (work = await Json(cloud, Get(report + "Get?id=" + started["TaskId"])))["Status"] != "Completed")
+                while ((string) (work = await cloud.Json(Get(report + "Get?id=" + started["TaskId"])))["Status"] != "Completed")
                     Assert.True(DateTime.UtcNow < until && (string) work["Status"] != "Failed", work + cloud.Output);
                 Assert.Contains("DiskReadWorkItem", (string) work["Type"]);
                 Assert.Equal(1L, cloud.Scalar("SELECT COUNT(*) FROM cmsDictionary WHERE key = 'Greeting'"));
-                Assert.Equal((string) work["Id"], (string) (await Json(cloud, Get(report + "GetCurrent")))["Id"]);
+                Assert.Equal((string) work["Id"], (string) (await cloud.Json(Get(report + "GetCurrent")))["Id"]);
 
-                var unknown = await Json(cloud, Get(report + "Get?id=" + Guid.NewGuid()));
+                var unknown = await cloud.Json(Get(report + "Get?id=" + Guid.NewGuid()));
                 Assert.Equal("No work item found with the specified Id", (string) unknown["Comment"]);
             }
-        }
-
-        private static async Task<JObject> Json(Site site, HttpRequestMessage request)
-        {
-            var answer = await site.Client.SendAsync(request);
-            var body = await answer.Content.ReadAsStringAsync();
-            Assert.True(answer.IsSuccessStatusCode, body + site.Output);
-            return JObject.Parse(body);
         }
 
         private static HttpRequestMessage Get(string pathAndQuery)

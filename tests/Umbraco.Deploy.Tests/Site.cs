@@ -14,6 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Mono.Data.Sqlite;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 // every test class starts sites of its own: one at a time keeps the machine's load and the timings plain
@@ -151,6 +152,17 @@ namespace Umbraco.Deploy.Tests
                 Assert.True(DateTime.UtcNow < until, "The operation " + operation + " did not complete." + Output);
                 Thread.Sleep(250);
             }
+        }
+
+        /// <summary>
+        /// Sends the request, and gives the JSON of its answer, which must be a success.
+        /// </summary>
+        public async Task<JToken> Json(HttpRequestMessage request)
+        {
+            var answer = await Client.SendAsync(request);
+            var body = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.IsSuccessStatusCode, body + Output);
+            return JToken.Parse(body);
         }
 
         /// <summary>
