@@ -1,8 +1,8 @@
 namespace Umbraco.Deploy.Tests
 {
     /// <summary>
-    /// Artifacts of the add-on's own format, as another environment writes them to disk: a dictionary item, a document
-    /// type and a document of it, a media type and a media folder of it.
+    /// Artifacts of the add-on's own format, as another environment writes them to disk: a dictionary item, a data type,
+    /// a document type with a property of it and a document of that type, a media type and a media folder of it.
     /// </summary>
     internal static class Artifacts
     {
@@ -14,19 +14,28 @@ namespace Umbraco.Deploy.Tests
   ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.DictionaryItemArtifact"", ""__version"": ""4.8.0""
 }";
 
+        // an editor without a connector of its own: its values go through the default connector
+        public const string TagsType = @"{
+  ""Name"": ""Keywords"", ""Alias"": null, ""EditorAlias"": ""Umbraco.Tags"", ""DatabaseType"": 1, ""Configuration"": {}, ""Parent"": null,
+  ""Udi"": ""umb://data-type/0a1b2c3d4e5f46a7b8c9d0e1f2a3b4c5"", ""Dependencies"": [],
+  ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.DataTypeArtifact"", ""__version"": ""4.8.0""
+}";
+
         public const string PageType = @"{
   ""Name"": ""Page"", ""Alias"": ""page"", ""Icon"": ""icon-document"", ""Thumbnail"": ""folder.png"", ""Description"": null, ""IsContainer"": false,
   ""Permissions"": { ""AllowVaryingByCulture"": false, ""AllowVaryingBySegment"": false, ""AllowedAtRoot"": true, ""IsElementType"": false, ""AllowedChildContentTypes"": [] },
-  ""Parent"": null, ""CompositionContentTypes"": [], ""PropertyGroups"": [], ""PropertyTypes"": [], ""DefaultTemplate"": null, ""AllowedTemplates"": [],
-  ""Udi"": ""umb://document-type/1a2b3c4d5e6f47a8b9c0d1e2f3a4b5c6"", ""Dependencies"": [],
+  ""Parent"": null, ""CompositionContentTypes"": [], ""PropertyTypes"": [], ""DefaultTemplate"": null, ""AllowedTemplates"": [],
+  ""PropertyGroups"": [ { ""Key"": ""3c4d5e6f-7a8b-49c0-a1b2-c3d4e5f6a7b8"", ""Name"": ""Content"", ""SortOrder"": 0, ""Type"": 0, ""Alias"": ""content"",
+    ""PropertyTypes"": [ { ""Key"": ""4d5e6f7a-8b9c-4ad1-b2c3-d4e5f6a7b8c9"", ""Alias"": ""keywords"", ""DataType"": ""umb://data-type/0a1b2c3d4e5f46a7b8c9d0e1f2a3b4c5"", ""Name"": ""Keywords"", ""SortOrder"": 0 } ] } ],
+  ""Udi"": ""umb://document-type/1a2b3c4d5e6f47a8b9c0d1e2f3a4b5c6"", ""Dependencies"": [ { ""Udi"": ""umb://data-type/0a1b2c3d4e5f46a7b8c9d0e1f2a3b4c5"", ""Ordering"": true } ],
   ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.ContentType.DocumentTypeArtifact"", ""__version"": ""4.8.0""
 }";
 
         public static string Home(string name) => @"{
   ""Name"": """ + name + @""", ""Parent"": null, ""SortOrder"": 0, ""ContentType"": ""umb://document-type/1a2b3c4d5e6f47a8b9c0d1e2f3a4b5c6"",
   ""CreateDate"": ""2024-01-01T00:00:00"", ""Creator"": null, ""Trashed"": false,
-  ""PublishedVersion"": { ""Template"": null, ""Properties"": {}, ""UpdateDate"": ""2024-01-01T00:00:00"" },
-  ""DraftVersion"": { ""Template"": null, ""Properties"": {}, ""UpdateDate"": ""2024-01-01T00:00:00"" },
+  ""PublishedVersion"": { ""Template"": null, ""Properties"": { ""keywords"": { """": { ""Value"": ""news,cms"", ""Segments"": [] } } }, ""UpdateDate"": ""2024-01-01T00:00:00"" },
+  ""DraftVersion"": { ""Template"": null, ""Properties"": { ""keywords"": { """": { ""Value"": ""news,cms"", ""Segments"": [] } } }, ""UpdateDate"": ""2024-01-01T00:00:00"" },
   ""CultureInfos"": [], ""PublishedCultures"": [], ""Writer"": null, ""PublicAccessRules"": [], ""Schedule"": [], ""Domains"": [],
   ""Udi"": ""umb://document/6e5d4c3b2a1948f7a6b5c4d3e2f1a0b9"",
   ""Dependencies"": [ { ""Udi"": ""umb://document-type/1a2b3c4d5e6f47a8b9c0d1e2f3a4b5c6"", ""Ordering"": true } ],

@@ -28,14 +28,16 @@ namespace Umbraco.Deploy.Tests
             using (var live = new Site(false, settings: Settings))
             using (var local = new Site(true, liveUrl: Url(live), settings: Settings))
             {
-                await local.Import(Artifacts.PageType);
-                await live.Import(Artifacts.PageType, Artifacts.Home("Home"), Artifacts.Greeting);
+                await local.Import(Artifacts.TagsType, Artifacts.PageType);
+                await live.Import(Artifacts.TagsType, Artifacts.PageType, Artifacts.Home("Home"), Artifacts.Greeting);
 
                 var session = await Post(local, Ui + "Restore", $"{{\"sourceUrl\":\"{Url(live)}\",\"enableLogging\":true}}");
                 await Completed(local, session);
 
                 Assert.Equal("Home", local.Scalar($"SELECT text FROM umbracoNode WHERE uniqueId = '{HomeId}'"));
                 Assert.Equal("Hello", local.Scalar("SELECT value FROM cmsLanguageText t JOIN cmsDictionary d ON d.id = t.UniqueId WHERE d.key = 'Greeting'"));
+                // with its property value, of an editor that has no connector of its own
+                Assert.Contains("news,cms", (string) local.Scalar($"SELECT data FROM standInNodeData d JOIN umbracoNode n ON n.id = d.nodeId WHERE n.uniqueId = '{HomeId}'"));
             }
         }
 
@@ -45,8 +47,8 @@ namespace Umbraco.Deploy.Tests
             using (var live = new Site(false, settings: Settings))
             using (var local = new Site(true, liveUrl: Url(live), settings: Settings))
             {
-                await local.Import(Artifacts.PageType);
-                await live.Import(Artifacts.PageType, Artifacts.Home("Home"), Artifacts.Greeting);
+                await local.Import(Artifacts.TagsType, Artifacts.PageType);
+                await live.Import(Artifacts.TagsType, Artifacts.PageType, Artifacts.Home("Home"), Artifacts.Greeting);
 
                 var session = await Post(local, Ui + "TreeRestore", $"{{\"treeAlias\":\"content\",\"sourceUrl\":\"{Url(live)}\",\"enableLogging\":true}}");
                 await Completed(local, session);
@@ -62,8 +64,8 @@ namespace Umbraco.Deploy.Tests
             using (var live = new Site(false))
             using (var local = new Site(true, liveUrl: Url(live)))
             {
-                await local.Import(Artifacts.PageType);
-                await live.Import(Artifacts.PageType, Artifacts.Home("Home"));
+                await local.Import(Artifacts.TagsType, Artifacts.PageType);
+                await live.Import(Artifacts.TagsType, Artifacts.PageType, Artifacts.Home("Home"));
 
                 // the restore dialog's tree of the live environment's content
                 var tree = await local.Client.SendAsync(local.SignedIn(HttpMethod.Get, $"umbraco/backoffice/api/ExternalContentTree/GetNodes?id=-1&workspace={Url(live)}"));
@@ -120,12 +122,12 @@ namespace Umbraco.Deploy.Tests
                 File.Delete(Path.Combine(local.Folder, "data", "deploy-failed"));
 
                 // the disk read trigger imports the artifacts on disk
-                local.Write(Artifacts.PageType);
+                local.Write(Artifacts.TagsType, Artifacts.PageType);
                 await Post(local, noNodes + "CreateDiskReadTrigger", "{}", signedIn: false);
                 Until(local, "SELECT COUNT(*) FROM umbracoNode WHERE uniqueId = '1a2b3c4d-5e6f-47a8-b9c0-d1e2f3a4b5c6'");
 
                 // the restore takes the live environment's content
-                await live.Import(Artifacts.PageType, Artifacts.Home("Home"));
+                await live.Import(Artifacts.TagsType, Artifacts.PageType, Artifacts.Home("Home"));
                 await Post(local, noNodes + "NoNodesRestore", $"{{\"sourceUrl\":\"{Url(live)}\",\"enableLogging\":true}}", signedIn: false);
                 Until(local, $"SELECT COUNT(*) FROM umbracoNode WHERE uniqueId = '{HomeId}'");
 

@@ -66,8 +66,8 @@ namespace Umbraco.Deploy.Tests
             using (var development = new Site(true, liveUrl: $"http://127.0.0.1:{live.Port}"))
             {
                 // the same document on both environments, named otherwise on each
-                await development.Import(Artifacts.PageType, Artifacts.Home("Home"));
-                await live.Import(Artifacts.PageType, Artifacts.Home("Start"));
+                await development.Import(Artifacts.TagsType, Artifacts.PageType, Artifacts.Home("Home"));
+                await live.Import(Artifacts.TagsType, Artifacts.PageType, Artifacts.Home("Start"));
 
                 var comparison = await Post(development, "GetContentComparison",
                     $"{{\"udi\":\"umb://document/6e5d4c3b2a1948f7a6b5c4d3e2f1a0b9\",\"culture\":\"\",\"workspaceUrl\":\"http://127.0.0.1:{live.Port}\"}}");

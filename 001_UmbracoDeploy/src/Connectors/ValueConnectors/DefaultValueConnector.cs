@@ -9,15 +9,19 @@ namespace Umbraco.Deploy.Connectors.ValueConnectors
 {
     /// <summary>
     /// Converts property values that hold no references to other items: the value travels as its
-    /// invariant text, and comes back as that text, with no dependency.
+    /// invariant text, and comes back as that text, with no dependency. Registered under "*", it
+    /// serves every editor alias that has no connector of its own.
     /// </summary>
-    public class DefaultValueConnector
+    public class DefaultValueConnector : ValueConnectorBase
     {
+        /// <inheritdoc />
+        public override IEnumerable<string> PropertyEditorAliases { get; } = new[] { "*" };
+
         /// <summary>
         /// Gets the artifact value of a property value.
         /// </summary>
         /// <returns>The value as invariant text, or null for a null value.</returns>
-        public string ToArtifact(object value, PropertyType propertyType, ICollection<ArtifactDependency> dependencies, IContextCache contextCache)
+        public override string ToArtifact(object value, PropertyType propertyType, ICollection<ArtifactDependency> dependencies, IContextCache contextCache)
         {
             switch (value)
             {
@@ -37,7 +41,7 @@ namespace Umbraco.Deploy.Connectors.ValueConnectors
         /// <summary>
         /// Gets the property value of an artifact value; the current value is replaced.
         /// </summary>
-        public object FromArtifact(string value, PropertyType propertyType, object currentValue, IContextCache contextCache)
+        public override object FromArtifact(string value, PropertyType propertyType, object currentValue, IContextCache contextCache)
         {
             return value;
         }
