@@ -9,16 +9,17 @@ namespace Umbraco.Host
 {
     internal sealed class Listener : IDisposable
     {
-        private readonly Func<SiteHost> _startSite;
+        private readonly Func<string, SiteHost> _startSite;
         private readonly object _restartLock = new object();
         private readonly HttpListener _listener = new HttpListener();
 
-        /// <param name="startSite">Creates the site's domain and primes it: at the start, and again when the domain
-        /// has unloaded (the runtime unloads it when the site's web.config or bin changes).</param>
-        public Listener(Func<SiteHost> startSite, int port)
+        /// <param name="startSite">Creates the site's domain and primes it, with the name of the event that tells of
+        /// the domain's end: at the start, and again when the domain has unloaded (the runtime unloads it when the
+        /// site's web.config or bin changes).</param>
+        public Listener(Func<string, SiteHost> startSite, int port)
         {
             _startSite = startSite;
-            Host = startSite();
+            Host = StartSite();
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
 
@@ -26,6 +27,11 @@ namespace Umbraco.Host
         /// The site's current domain.
         /// </summary>
         public SiteHost Host { get; private set; }
+
+        /// <summary>
+        /// Told when the current domain unloads.
+        /// </summary>
+        public EventWaitHandle End { get; private set; }
 
         public void Start()
         {
@@ -88,11 +94,11 @@ namespace Umbraco.Host
                 try
                 {
                     // null: the domain is ending, and the request is for the next one
-                    result = host.ProcessRequest(data) ?? Restart(host).ProcessRequest(data);
+                    result = Process(host, data) ?? Process(Restart(host), data);
                 }
                 catch (AppDomainUnloadedException) when (request.HttpMethod == "GET" || request.HttpMethod == "HEAD")
                 {
-                    result = Restart(host).ProcessRequest(data);
+                    result = Process(Restart(host), data);
                 }
 
                 var response = context.Response;
@@ -129,9 +135,29 @@ namespace Umbraco.Host
             }
         }
 
+        private static ResponseData Process(SiteHost host, RequestData data)
+        {
+            try
+            {
+                return host.ProcessRequest(data);
+            }
+            finally
+            {
+                try
+                {
+                    host.Release();
+                }
+                catch (AppDomainUnloadedException)
+                {
+                    // the domain is gone, and the request with it
+                }
+            }
+        }
+
         /// <summary>
-        /// Once the old domain has unloaded, starts the site again in a new one, once for all the requests that found
-        /// the old one ending.
+        /// Once the old domain unloads, starts the site again in a new one, once for all the requests that found the
+        /// old one ending. Nothing calls into the old domain meanwhile: Mono's runtime crashed when a call reached a
+        /// domain that it was freeing.
         /// </summary>
         private SiteHost Restart(SiteHost ending)
         {
@@ -139,25 +165,21 @@ namespace Umbraco.Host
             {
                 if (Host == ending)
                 {
-                    for (var i = 0; i < 600 && IsAlive(ending); i++)
-                        Thread.Sleep(100);
+                    End.WaitOne(TimeSpan.FromMinutes(1));
+                    // the runtime frees the domain after it has told of its end
+                    Thread.Sleep(1000);
                     Console.WriteLine("The site's domain has unloaded: starting the site again.");
-                    Host = _startSite();
+                    Host = StartSite();
                 }
                 return Host;
             }
         }
 
-        private static bool IsAlive(SiteHost host)
+        private SiteHost StartSite()
         {
-            try
-            {
-                return host.IsAlive();
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            var name = "site-end-" + Guid.NewGuid().ToString("N");
+            End = new EventWaitHandle(false, EventResetMode.ManualReset, name);
+            return _startSite(name);
         }
     }
 }

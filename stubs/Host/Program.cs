@@ -40,14 +40,15 @@ namespace Umbraco.Host
             }
 
             // the site's first request is the primer, before the listener takes any
-            SiteHost StartDomain()
+            SiteHost StartDomain(string end)
             {
                 var created = (SiteHost) ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
-                created.Prime(port);
+                created.Prime(port, end);
                 return created;
             }
 
             SiteHost host;
+            EventWaitHandle end;
             using (var listener = new Listener(StartDomain, port))
             {
                 listener.Start();
@@ -57,23 +58,15 @@ namespace Umbraco.Host
                 UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
                 Console.WriteLine("Stopping.");
                 host = listener.Host;
+                end = listener.End;
             }
 
             host.Stop();
             // wait for the application end of the site, and the unloading of its domain
-            for (var i = 0; i < 300; i++)
+            if (end.WaitOne(TimeSpan.FromSeconds(30)))
             {
-                try
-                {
-                    host.IsAlive();
-                    Thread.Sleep(100);
-                }
-                catch (Exception)
-                {
-                    // the domain has unloaded
-                    Console.WriteLine("Stopped.");
-                    break;
-                }
+                Thread.Sleep(1000);
+                Console.WriteLine("Stopped.");
             }
 
             return 0;
