@@ -159,7 +159,17 @@ namespace Umbraco.Deploy.Tests
         /// </summary>
         public async Task<JToken> Json(HttpRequestMessage request)
         {
-            var answer = await Client.SendAsync(request);
+            HttpResponseMessage answer;
+            try
+            {
+                answer = await Client.SendAsync(request);
+            }
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
+            {
+                // no answer: what the site printed tells why
+                throw new HttpRequestException(e.Message + Output, e);
+            }
+
             var body = await answer.Content.ReadAsStringAsync();
             Assert.True(answer.IsSuccessStatusCode, body + Output);
             return JToken.Parse(body);
