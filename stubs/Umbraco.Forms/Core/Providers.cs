@@ -1,5 +1,6 @@
 // Stand-in for the host's forms add-on: the provider types (field types, workflow types, data source types, prevalue
-// source types) and their collections, filled by a scan of the site's add-on assemblies.
+// source types) and their collections, filled by a scan of the site's add-on assemblies; and the form picker that it gives
+// the CMS as a property editor.
 using System;
 using System.Collections.Generic;
 using Umbraco.Core.Composing;
@@ -29,12 +30,52 @@ namespace Umbraco.Forms.Core
     public abstract class FieldPreValueSourceType : ProviderBase
     { }
 
+    // The add-on's own types of each kind, known here by their ids alone: nothing submits a form on this host.
+
+    /// <summary>
+    /// The add-on's own field type: a line of text.
+    /// </summary>
+    public class TextFieldType : FieldType
+    {
+        public override Guid Id { get; } = new Guid("03ce12c9-f6f4-479e-9d33-ca9d9194319c");
+    }
+
+    /// <summary>
+    /// The add-on's own workflow type that saves a submitted form as a document below a root node (setting "RootNode",
+    /// a document id), whose id the deploy add-on knows.
+    /// </summary>
+    public class SaveAsDocumentWorkflowType : WorkflowType
+    {
+        public override Guid Id { get; } = new Guid("89fb1e31-9f36-4e08-9d1b-af1180d340db");
+    }
+
+    /// <summary>
+    /// The add-on's own data source type: a table of the site's database, whose columns a form's fields map.
+    /// </summary>
+    public class DatabaseTableDataSourceType : FormDataSourceType
+    {
+        public override Guid Id { get; } = new Guid("6451e982-3b3b-4c72-9b56-e5e1a56789d7");
+    }
+
     /// <summary>
     /// The add-on's own prevalue source type: the values of a text file of the site (setting "TextFile"), one a line.
     /// </summary>
     public class TextFilePreValueSourceType : FieldPreValueSourceType
     {
         public override Guid Id { get; } = new Guid("5f2d7a4c-8b61-4e0f-a3c9-1d6e8b2f7c40");
+    }
+}
+
+namespace Umbraco.Forms.Core.PropertyEditors
+{
+    /// <summary>
+    /// The property editor that the add-on gives the CMS: a picker of a form, whose value is the form's id.
+    /// </summary>
+    public class FormPickerPropertyEditor : Umbraco.Core.PropertyEditors.DataEditor
+    {
+        public FormPickerPropertyEditor()
+            : base("UmbracoForms.FormPicker", "Form Picker")
+        { }
     }
 }
 

@@ -302,14 +302,16 @@ namespace Umbraco.Web.Runtime
                     ? f.GetInstance<IContentService>().GetRootContent()
                     : f.GetInstance<IContentService>().GetPagedChildren(id, 0, int.MaxValue, out _)));
 
-            // mapping, files, editors
+            // mapping, files, editors (the CMS's own, and those that the add-ons bring)
             composition.WithCollectionBuilder<MapDefinitionCollectionBuilder>();
             composition.RegisterUnique<UmbracoMapper>();
             composition.RegisterUnique<FileSystems>();
             composition.RegisterUnique<IFileSystems>(f => f.GetInstance<FileSystems>());
             composition.RegisterUnique<IMediaFileSystem, MediaFileSystem>();
             composition.RegisterUnique(f => new UrlSegmentProviderCollection(Enumerable.Empty<IUrlSegmentProvider>()));
-            composition.RegisterUnique(f => new PropertyEditorCollection(PropertyEditorCollection.CreateCoreEditors()));
+            composition.RegisterUnique(f => new PropertyEditorCollection(PropertyEditorCollection.CreateCoreEditors()
+                .Concat(TypeLoader.GetTypes<DataEditor>().Where(x => x.GetConstructor(Type.EmptyTypes) != null)
+                    .Select(x => (IDataEditor) Activator.CreateInstance(x)))));
             composition.RegisterUnique<IDistributedCacheBinder, DistributedCacheBinder>();
             composition.RegisterUnique<Umbraco.Examine.IndexRebuilder>();
 
