@@ -128,11 +128,13 @@ namespace Umbraco.Deploy.Forms
         }
 
         /// <summary>
-        /// Signature updates from the local handlers always go through the signature service.
+        /// Signature updates from the local handlers always go through the signature service. A workflow saved
+        /// before its form has no form artifact yet: the form's own save sets the signature.
         /// </summary>
         private void SetSignature(IArtifact artifact)
         {
-            _signatureService.SetSignature(artifact);
+            if (artifact != null)
+                _signatureService.SetSignature(artifact);
         }
 
         /// <summary>

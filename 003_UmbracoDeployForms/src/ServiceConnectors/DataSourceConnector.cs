@@ -273,7 +273,9 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
                 return new NamedUdiRange(udi, OpenUdiName, selector);
             }
 
-            var dataSource = _dataSourceStorage.GetDataSource(udi.Guid);
+            var dataSource = Umbraco.Forms.Core.Configuration.StoreUmbracoFormsInDb ?
+                UmbracoFormsCompatibility.GetViaVersionCompatiblity(_dataSourceService, udi.Guid) :
+                _dataSourceStorage.GetDataSource(udi.Guid);
 
             if (dataSource == null)
             {

@@ -276,8 +276,9 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
                 throw new ArgumentException("Invalid identifier.", "sid");
             }
 
-            // Reads from file storage whatever the database setting is.
-            var preValue = _prevalueSourceStorage.GetPrevalueSource(artifactGuid);
+            var preValue = Configuration.StoreUmbracoFormsInDb
+                ? UmbracoFormsCompatibility.GetViaVersionCompatiblity(_prevalueSourceService, artifactGuid)
+                : _prevalueSourceStorage.GetPrevalueSource(artifactGuid);
             if (preValue == null)
             {
                 _logger.Debug<PreValueSourceConnector>("Could not find an Umbraco Forms PreValue Source with the specified identifier {identifier}", "sid");
@@ -296,8 +297,9 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
                 return new NamedUdiRange(udi, OpenUdiName, selector);
             }
 
-            // Reads from file storage whatever the database setting is.
-            var preValue = _prevalueSourceStorage.GetPrevalueSource(udi.Guid);
+            var preValue = Configuration.StoreUmbracoFormsInDb
+                ? UmbracoFormsCompatibility.GetViaVersionCompatiblity(_prevalueSourceService, udi.Guid)
+                : _prevalueSourceStorage.GetPrevalueSource(udi.Guid);
 
             if (preValue == null)
             {
