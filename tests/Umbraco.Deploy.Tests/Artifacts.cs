@@ -2,7 +2,8 @@ namespace Umbraco.Deploy.Tests
 {
     /// <summary>
     /// Artifacts of the add-on's own format, as another environment writes them to disk: a dictionary item, a data type,
-    /// a document type with a property of it and a document of that type, a media type and a media folder of it.
+    /// a document type with a property of it and a document of that type, a media type and a media folder of it; a data type
+    /// of the forms add-on's form picker, the document type with a property of it instead, and a document that picks a form.
     /// </summary>
     internal static class Artifacts
     {
@@ -59,5 +60,16 @@ namespace Umbraco.Deploy.Tests
   ""Dependencies"": [ { ""Udi"": ""umb://media-type/2b3c4d5e6f7a48b9c0d1e2f3a4b5c6d7"", ""Ordering"": true } ],
   ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.Content.MediaArtifact"", ""__version"": ""4.8.0""
 }";
+
+        public const string FormPickerType = @"{
+  ""Name"": ""Form picker"", ""Alias"": null, ""EditorAlias"": ""UmbracoForms.FormPicker"", ""DatabaseType"": 1, ""Configuration"": {}, ""Parent"": null,
+  ""Udi"": ""umb://data-type/ab1c2d3e4f5a46b7c8d9e0f1a2b3c4d5"", ""Dependencies"": [],
+  ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.DataTypeArtifact"", ""__version"": ""4.8.0""
+}";
+
+        // the page type with a form picker in place of the keywords, and a page that picks the form
+        public static readonly string FormPageType = PageType.Replace("0a1b2c3d4e5f46a7b8c9d0e1f2a3b4c5", "ab1c2d3e4f5a46b7c8d9e0f1a2b3c4d5");
+
+        public static string FormPage(string formId) => Home("Contact").Replace("news,cms", formId);
     }
 }

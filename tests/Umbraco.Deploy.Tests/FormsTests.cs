@@ -10,19 +10,36 @@ namespace Umbraco.Deploy.Tests
     {
         private const string Ui = "umbraco/backoffice/Deploy/Ui/";
 
-        // a forms folder, and a form in it
-        private const string Campaigns = @"{""Name"":""Campaigns"",""Id"":""1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901"",""ParentId"":null,
+        // a forms folder; a prevalue source (of the text-file type) and a data source; a form in the folder with a field of
+        // the prevalue source and a workflow, and one with a field, a workflow and the data source
+        internal const string Campaigns = @"{""Name"":""Campaigns"",""Id"":""1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901"",""ParentId"":null,
   ""Udi"":""umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FolderArtifact"",""__version"":""4.8.0""}";
 
-        private const string Signup = @"{""Name"":""Signup"",""Id"":""4b2c3d4e-5f60-7182-93a4-b5c6d7e8f904"",""Pages"":[],""WorkflowIds"":[],""Workflows"":[],
+        internal const string Colours = @"{""Name"":""Colours"",""Id"":""3b2c3d4e-5f60-7182-93a4-b5c6d7e8f903"",
+  ""FieldPreValueSourceTypeId"":""5f2d7a4c-8b61-4e0f-a3c9-1d6e8b2f7c40"",""Settings"":{""TextFile"":""~/App_Data/colours.txt""},""Values"":[""red"",""blue|Blue""],
+  ""Udi"":""umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.PreValueSourceArtifact"",""__version"":""4.8.0""}";
+
+        internal const string Leads = @"{""Name"":""Leads"",""Id"":""2b2c3d4e-5f60-7182-93a4-b5c6d7e8f902"",""FormDataSourceTypeId"":""6451e982-3b3b-4c72-9b56-e5e1a56789d7"",""Settings"":{""Table"":""leads""},
+  ""Udi"":""umb://forms-datasource/2b2c3d4e5f60718293a4b5c6d7e8f902"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.DataSourceArtifact"",""__version"":""4.8.0""}";
+
+        internal const string Signup = @"{""Name"":""Signup"",""Id"":""4b2c3d4e-5f60-7182-93a4-b5c6d7e8f904"",""Pages"":[{""FieldSets"":[{""Containers"":[{""Fields"":[
+    {""Alias"":""colour"",""FieldTypeId"":""03ce12c9-f6f4-479e-9d33-ca9d9194319c"",""PreValueSourceId"":""3b2c3d4e-5f60-7182-93a4-b5c6d7e8f903""}]}]}]}],
+  ""WorkflowIds"":[],""Workflows"":[{""Id"":""5b2c3d4e-5f60-7182-93a4-b5c6d7e8f905"",""Name"":""Save"",""Form"":""4b2c3d4e-5f60-7182-93a4-b5c6d7e8f904"",""WorkflowTypeId"":""89fb1e31-9f36-4e08-9d1b-af1180d340db""}],
   ""FolderId"":""1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901"",""Udi"":""umb://forms-form/4b2c3d4e5f60718293a4b5c6d7e8f904"",
-  ""Dependencies"":[{""Udi"":""umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901"",""Ordering"":false,""Mode"":""Exist""}],
+  ""Dependencies"":[{""Udi"":""umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901"",""Ordering"":false,""Mode"":""Exist""},{""Udi"":""umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903"",""Ordering"":false,""Mode"":""Exist""}],
+  ""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FormArtifact"",""__version"":""4.8.0""}";
+
+        internal const string Newsletter = @"{""Name"":""Newsletter"",""Id"":""6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d"",""Pages"":[{""FieldSets"":[{""Containers"":[{""Fields"":[
+    {""Alias"":""email"",""FieldTypeId"":""03ce12c9-f6f4-479e-9d33-ca9d9194319c""}]}]}]}],
+  ""WorkflowIds"":[""7a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d""],""Workflows"":[{""Id"":""7a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d"",""Name"":""Save"",""Form"":""6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d"",
+  ""WorkflowTypeId"":""89fb1e31-9f36-4e08-9d1b-af1180d340db""}],""DataSource"":{""Id"":""2b2c3d4e-5f60-7182-93a4-b5c6d7e8f902"",""Mappings"":[]},
+  ""Udi"":""umb://forms-form/6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d"",""Dependencies"":[{""Udi"":""umb://forms-datasource/2b2c3d4e5f60718293a4b5c6d7e8f902"",""Ordering"":false,""Mode"":""Exist""}],
   ""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FormArtifact"",""__version"":""4.8.0""}";
 
         [Fact]
         public async Task Forms_are_registered_for_transfer_and_queued_through_their_connector()
         {
-            using (var site = new Site())
+            using (var site = new Site(false, appSettings: new[] { "Umbraco.Forms.StoreUmbracoFormsInDb", "true" }))
             {
                 // FormsTransferServiceComponent registered the forms entity types with the transfer service
                 var map = await site.Client.SendAsync(site.SignedIn(HttpMethod.Post, Ui + "GetEntityTypeToNameMap"));
@@ -35,8 +52,15 @@ namespace Umbraco.Deploy.Tests
                 add.Content = new StringContent("{\"entityType\":\"forms-form\",\"id\":\"-1\",\"includeDescendants\":true}", Encoding.UTF8, "application/json");
                 var added = await site.Client.SendAsync(add);
                 Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync() + site.Output);
+                // and a prevalue source, kept in the database, queued by its id
+                await site.Import(Colours);
+                add = site.SignedIn(HttpMethod.Post, Ui + "AddToQueue");
+                add.Content = new StringContent("{\"entityType\":\"forms-prevalue\",\"id\":\"3b2c3d4e-5f60-7182-93a4-b5c6d7e8f903\"}", Encoding.UTF8, "application/json");
+                added = await site.Client.SendAsync(add);
+                Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync() + site.Output);
                 var queue = await (await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, Ui + "GetQueue"))).Content.ReadAsStringAsync();
                 Assert.Contains("umb://forms-form", queue);
+                Assert.Contains("umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903", queue);
             }
         }
 
@@ -45,16 +69,21 @@ namespace Umbraco.Deploy.Tests
         {
             using (var site = new Site(false, settings: "<forms transferFormsAsContent=\"false\" />"))
             {
-                var uda = WriteArtifact(site, "forms-form__6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d", @"{""Name"":""Newsletter"",""Id"":""6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d"",""Pages"":[],""WorkflowIds"":[],""Workflows"":[],
-  ""Udi"":""umb://forms-form/6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.FormArtifact"",""__version"":""4.8.0""}");
+                var sourceUda = WriteArtifact(site, "forms-datasource__2b2c3d4e5f60718293a4b5c6d7e8f902", Leads);
+                var uda = WriteArtifact(site, "forms-form__6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d", Newsletter);
 
                 await site.RunOperation("deploy");
 
-                // the form connector saved the form in the forms add-on's file storage
-                Assert.Contains("\"Newsletter\"", File.ReadAllText(Path.Combine(site.Folder, "App_Data", "UmbracoForms", "Data", "forms", "6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d.json")));
-                // on its save FormsDiskServiceComponent wrote the form's artifact over the one read, and SignatureRefresherComponent its signature
-                Assert.Contains("\"Name\": \"Newsletter\"", File.ReadAllText(uda));
-                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi = 'umb://forms-form/6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d'"));
+                // the connectors saved the data source, the form's workflow (before the form) and the form in the forms add-on's file storage
+                var data = Path.Combine(site.Folder, "App_Data", "UmbracoForms", "Data");
+                Assert.Contains("\"Leads\"", File.ReadAllText(Path.Combine(data, "datasources", "2b2c3d4e-5f60-7182-93a4-b5c6d7e8f902.json")));
+                Assert.Contains("\"Save\"", File.ReadAllText(Path.Combine(data, "workflows", "7a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d.json")));
+                Assert.Contains("\"email\"", File.ReadAllText(Path.Combine(data, "forms", "6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d.json")));
+                // on their saves FormsDiskServiceComponent wrote their artifacts over the ones read, the form's with its workflow,
+                // and SignatureRefresherComponent their signatures
+                Assert.Contains("\"Name\": \"Save\"", File.ReadAllText(uda));
+                Assert.Contains("\"Name\": \"Leads\"", File.ReadAllText(sourceUda));
+                Assert.Equal(2L, site.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi IN ('umb://forms-form/6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d', 'umb://forms-datasource/2b2c3d4e5f60718293a4b5c6d7e8f902')"));
             }
         }
 
@@ -64,16 +93,15 @@ namespace Umbraco.Deploy.Tests
             using (var site = new Site(false, settings: "<forms transferFormsAsContent=\"false\" />", appSettings: new[] { "Umbraco.Forms.StoreUmbracoFormsInDb", "true" }))
             {
                 var folderUda = WriteArtifact(site, "forms-folder__1b2c3d4e5f60718293a4b5c6d7e8f901", Campaigns);
-                var sourceUda = WriteArtifact(site, "forms-prevalue__3b2c3d4e5f60718293a4b5c6d7e8f903", @"{""Name"":""Colours"",""Id"":""3b2c3d4e-5f60-7182-93a4-b5c6d7e8f903"",
-  ""FieldPreValueSourceTypeId"":""5f2d7a4c-8b61-4e0f-a3c9-1d6e8b2f7c40"",""Settings"":{""TextFile"":""~/App_Data/colours.txt""},""Values"":[""red"",""blue|Blue""],
-  ""Udi"":""umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903"",""Dependencies"":[],""__type"":""Umbraco.Deploy.Forms,Umbraco.Deploy.Forms.Artifacts.PreValueSourceArtifact"",""__version"":""4.8.0""}");
+                var sourceUda = WriteArtifact(site, "forms-prevalue__3b2c3d4e5f60718293a4b5c6d7e8f903", Colours);
                 var formUda = WriteArtifact(site, "forms-form__4b2c3d4e5f60718293a4b5c6d7e8f904", Signup);
 
                 await site.RunOperation("deploy");
 
-                // the connectors saved the folder, and the form in it, through the forms add-on's database services
+                // the connectors saved the folder, and the form in it with its workflow, through the forms add-on's database services
                 Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'folder' AND id = '1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901'"));
                 Assert.Contains("\"FolderId\":\"1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901\"", (string) site.Scalar("SELECT definition FROM UFDefinitions WHERE kind = 'form' AND id = '4b2c3d4e-5f60-7182-93a4-b5c6d7e8f904'"));
+                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'workflow' AND id = '5b2c3d4e-5f60-7182-93a4-b5c6d7e8f905'"));
                 Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'prevaluesource' AND id = '3b2c3d4e-5f60-7182-93a4-b5c6d7e8f903'"));
                 Assert.Equal(new[] { "red", "blue|Blue" }, File.ReadAllLines(Path.Combine(site.Folder, "App_Data", "colours.txt")));
                 // on their saves FormsDiskServiceDbComponent wrote their artifacts over the ones read, and SignatureRefresherDbComponent their signatures
@@ -92,7 +120,7 @@ namespace Umbraco.Deploy.Tests
             using (var live = new Site(false, appSettings: new[] { "Umbraco.Forms.StoreUmbracoFormsInDb", "true" }))
             using (var local = new Site(false, liveUrl: $"http://127.0.0.1:{live.Port}"))
             {
-                await live.Import(Campaigns, Signup);
+                await live.Import(Campaigns, Colours, Signup);
 
                 var root = await Nodes(local, "-1", live);
                 Assert.Contains("\"name\":\"Campaigns\"", root);

@@ -20,7 +20,7 @@ namespace Umbraco.Deploy.Tests
         // dictionary items move as content
         private const string Settings = "<dictionary transferDictionaryAsContent=\"true\" />";
 
-        private const string HomeId = "6e5d4c3b-2a19-48f7-a6b5-c4d3e2f1a0b9";
+        internal const string HomeId = "6e5d4c3b-2a19-48f7-a6b5-c4d3e2f1a0b9";
 
         [Fact]
         public async Task Workspace_restore_brings_the_live_environment_s_content_and_dictionary_into_the_local_site()

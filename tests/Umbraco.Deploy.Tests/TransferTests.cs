@@ -30,17 +30,7 @@ namespace Umbraco.Deploy.Tests
 
                 await Post(development, "AddToQueue", "{\"id\":\"1\",\"entityType\":\"dictionary-item\"}");
                 await Post(development, "AddToQueue", "{\"id\":\"site.css\",\"entityType\":\"stylesheet\"}");
-                var sessionId = (string) (await Post(development, "Deploy", $"{{\"targetUrl\":\"http://127.0.0.1:{live.Port}/umbraco/backoffice/Deploy/Environment/\",\"enableLogging\":true}}"))["sessionId"];
-
-                // busy while the work runs; its status tells when it is done
-                var busy = await development.Client.SendAsync(development.SignedIn(HttpMethod.Get, Ui + "IsBusy"));
-                Assert.Equal(HttpStatusCode.ExpectationFailed, busy.StatusCode);
-                var until = DateTime.UtcNow.AddSeconds(90);
-                JObject status;
-                while ((int) (status = await Post(development, "GetStatus", $"{{\"sessionId\":\"{sessionId}\"}}"))["status"] < 3)
-                    Assert.True(DateTime.UtcNow < until, status + development.Output + live.Output);
-                Assert.True((int) status["status"] == 3, status + development.Output + live.Output);
-                Assert.Equal(100, (int) status["percent"]);
+                var status = await Deploy(development, live);
                 Assert.Contains("Package: 2 artifacts", (string) status["log"]);
 
                 // the items are on the live environment: the stylesheet pulled from development into its folder
@@ -48,7 +38,7 @@ namespace Umbraco.Deploy.Tests
                 Assert.Equal("body { color: teal; }", File.ReadAllText(Path.Combine(live.Folder, "css", "site.css")));
 
                 // the queue is cleared once the work has completed, and the environment is no longer busy
-                until = DateTime.UtcNow.AddSeconds(10);
+                var until = DateTime.UtcNow.AddSeconds(10);
                 while (await Queue(development) != "[]")
                 {
                     Assert.True(DateTime.UtcNow < until, await Queue(development));
@@ -56,6 +46,30 @@ namespace Umbraco.Deploy.Tests
                 }
                 var idle = await development.Client.SendAsync(development.SignedIn(HttpMethod.Get, Ui + "IsBusy"));
                 Assert.Equal(HttpStatusCode.OK, idle.StatusCode);
+            }
+        }
+
+        [Fact]
+        public async Task Queued_document_carries_the_form_that_its_form_picker_holds_to_the_live_environment()
+        {
+            using (var live = new Site())
+            using (var development = new Site(true, liveUrl: $"http://127.0.0.1:{live.Port}"))
+            {
+                // a page of development picks a form (with a field, a workflow and a data source); live has the schema alone
+                await development.Import(FormsTests.Leads, FormsTests.Newsletter, Artifacts.FormPickerType, Artifacts.FormPageType, Artifacts.FormPage("6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d"));
+                await live.Import(Artifacts.FormPickerType, Artifacts.FormPageType);
+
+                var id = development.Scalar($"SELECT id FROM umbracoNode WHERE uniqueId = '{RestoreTests.HomeId}'");
+                await Post(development, "AddToQueue", $"{{\"id\":\"{id}\",\"entityType\":\"document\"}}");
+                var status = await Deploy(development, live);
+                Assert.Contains("Package: 3 artifacts", (string) status["log"]);
+
+                // the form picker's value connector made the form a dependency of the page: the form came along, with its
+                // workflow and its data source
+                var data = Path.Combine(live.Folder, "App_Data", "UmbracoForms", "Data");
+                Assert.True(File.Exists(Path.Combine(data, "forms", "6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d.json")), live.Output);
+                Assert.True(File.Exists(Path.Combine(data, "workflows", "7a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d.json")));
+                Assert.True(File.Exists(Path.Combine(data, "datasources", "2b2c3d4e-5f60-7182-93a4-b5c6d7e8f902.json")));
             }
         }
 
@@ -89,6 +103,23 @@ namespace Umbraco.Deploy.Tests
             var text = await response.Content.ReadAsStringAsync();
             Assert.True(response.IsSuccessStatusCode, action + ": " + text + site.Output);
             return text.StartsWith("{") ? JObject.Parse(text) : null;
+        }
+
+        /// <summary>
+        /// Deploys the queue of development to live: busy while the work runs, its status tells when it is done.
+        /// </summary>
+        private static async Task<JObject> Deploy(Site development, Site live)
+        {
+            var sessionId = (string) (await Post(development, "Deploy", $"{{\"targetUrl\":\"http://127.0.0.1:{live.Port}/umbraco/backoffice/Deploy/Environment/\",\"enableLogging\":true}}"))["sessionId"];
+            var busy = await development.Client.SendAsync(development.SignedIn(HttpMethod.Get, Ui + "IsBusy"));
+            Assert.Equal(HttpStatusCode.ExpectationFailed, busy.StatusCode);
+            var until = DateTime.UtcNow.AddSeconds(90);
+            JObject status;
+            while ((int) (status = await Post(development, "GetStatus", $"{{\"sessionId\":\"{sessionId}\"}}"))["status"] < 3)
+                Assert.True(DateTime.UtcNow < until, status + development.Output + live.Output);
+            Assert.True((int) status["status"] == 3, status + development.Output + live.Output);
+            Assert.Equal(100, (int) status["percent"]);
+            return status;
         }
 
         private static async Task<string> Queue(Site site)
