@@ -54,28 +54,12 @@ namespace Umbraco.Forms.Data.Storage
             }
         }
 
-        public bool Exists(Guid id)
-        {
-            lock (Locker)
-                return File.Exists(GetPath(id));
-        }
-
         public void Save(T item)
         {
             lock (Locker)
             {
                 Directory.CreateDirectory(Folder);
                 File.WriteAllText(GetPath(_getId(item)), JsonConvert.SerializeObject(item, Formatting.Indented));
-            }
-        }
-
-        public void Delete(Guid id)
-        {
-            lock (Locker)
-            {
-                var path = GetPath(id);
-                if (File.Exists(path))
-                    File.Delete(path);
             }
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for the host's forms add-on: the file storages of forms, workflows, data sources and prevalue sources
-// (JSON files under App_Data/UmbracoForms/Data), which raise Created, Saved and Deleted.
+// (JSON files under App_Data/UmbracoForms/Data), which raise Created on a new form and Saved; the add-on also subscribes
+// to Deleted, which nothing that it calls raises.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,8 +28,6 @@ namespace Umbraco.Forms.Core.Data.Storage
         Form InsertForm(Form form);
 
         Form UpdateForm(Form form);
-
-        void DeleteForm(Form form);
     }
 
     public interface IWorkflowStorage
@@ -44,14 +43,10 @@ namespace Umbraco.Forms.Core.Data.Storage
 
         Workflow GetWorkflow(Guid id);
 
-        Workflow InsertWorkflow(Workflow workflow);
-
         /// <summary>
         /// Saves a workflow, that is kept already or not.
         /// </summary>
         Workflow UpdateWorkflow(Workflow workflow);
-
-        void DeleteWorkflow(Workflow workflow);
     }
 }
 
@@ -69,11 +64,7 @@ namespace Umbraco.Forms.Data.Storage
 
         FormDataSource GetDataSource(Guid id);
 
-        FormDataSource InsertDataSource(FormDataSource dataSource);
-
         FormDataSource UpdateDataSource(FormDataSource dataSource);
-
-        void DeleteDataSource(FormDataSource dataSource);
     }
 
     public interface IPrevalueSourceStorage
@@ -88,11 +79,7 @@ namespace Umbraco.Forms.Data.Storage
 
         FieldPreValueSource GetPrevalueSource(Guid id);
 
-        FieldPreValueSource InsertPreValueSource(FieldPreValueSource source);
-
         FieldPreValueSource UpdatePreValueSource(FieldPreValueSource source);
-
-        void DeletePreValueSource(FieldPreValueSource source);
     }
 
     public class FormStorage : IFormStorage
@@ -124,12 +111,6 @@ namespace Umbraco.Forms.Data.Storage
             Saved?.Invoke(this, new FormEventArgs(form));
             return form;
         }
-
-        public void DeleteForm(Form form)
-        {
-            _store.Delete(form.Id);
-            Deleted?.Invoke(this, new FormEventArgs(form));
-        }
     }
 
     public class WorkflowStorage : IWorkflowStorage
@@ -145,25 +126,11 @@ namespace Umbraco.Forms.Data.Storage
 
         public Workflow GetWorkflow(Guid id) => _store.Get(id);
 
-        public Workflow InsertWorkflow(Workflow workflow)
-        {
-            if (workflow.Id == Guid.Empty) workflow.Id = Guid.NewGuid();
-            _store.Save(workflow);
-            Created?.Invoke(this, new WorkflowEventArgs(workflow));
-            return workflow;
-        }
-
         public Workflow UpdateWorkflow(Workflow workflow)
         {
             _store.Save(workflow);
             Saved?.Invoke(this, new WorkflowEventArgs(workflow));
             return workflow;
-        }
-
-        public void DeleteWorkflow(Workflow workflow)
-        {
-            _store.Delete(workflow.Id);
-            Deleted?.Invoke(this, new WorkflowEventArgs(workflow));
         }
     }
 
@@ -181,25 +148,11 @@ namespace Umbraco.Forms.Data.Storage
 
         public FormDataSource GetDataSource(Guid id) => _store.Get(id);
 
-        public FormDataSource InsertDataSource(FormDataSource dataSource)
-        {
-            if (dataSource.Id == Guid.Empty) dataSource.Id = Guid.NewGuid();
-            _store.Save(dataSource);
-            Created?.Invoke(this, new FormDataSourceEventArgs(dataSource));
-            return dataSource;
-        }
-
         public FormDataSource UpdateDataSource(FormDataSource dataSource)
         {
             _store.Save(dataSource);
             Saved?.Invoke(this, new FormDataSourceEventArgs(dataSource));
             return dataSource;
-        }
-
-        public void DeleteDataSource(FormDataSource dataSource)
-        {
-            _store.Delete(dataSource.Id);
-            Deleted?.Invoke(this, new FormDataSourceEventArgs(dataSource));
         }
     }
 
@@ -217,25 +170,11 @@ namespace Umbraco.Forms.Data.Storage
 
         public FieldPreValueSource GetPrevalueSource(Guid id) => _store.Get(id);
 
-        public FieldPreValueSource InsertPreValueSource(FieldPreValueSource source)
-        {
-            if (source.Id == Guid.Empty) source.Id = Guid.NewGuid();
-            _store.Save(source);
-            Created?.Invoke(this, new FieldPreValueSourceEventArgs(source));
-            return source;
-        }
-
         public FieldPreValueSource UpdatePreValueSource(FieldPreValueSource source)
         {
             _store.Save(source);
             Saved?.Invoke(this, new FieldPreValueSourceEventArgs(source));
             return source;
-        }
-
-        public void DeletePreValueSource(FieldPreValueSource source)
-        {
-            _store.Delete(source.Id);
-            Deleted?.Invoke(this, new FieldPreValueSourceEventArgs(source));
         }
     }
 }
