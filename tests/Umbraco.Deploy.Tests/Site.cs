@@ -38,7 +38,7 @@ namespace Umbraco.Deploy.Tests
         { }
 
         /// <param name="cloud">The cloud site (all four parts), else the on-premises site.</param>
-        /// <param name="settings">Elements added to the add-on's settings.</param>
+        /// <param name="settings">Elements added to the add-on's settings; a deploy element among them stands in place of the empty one.</param>
         /// <param name="liveUrl">When given, the url of the live environment: the on-premises site is then the local environment of two.</param>
         /// <param name="environment">Environment variables of the site's process.</param>
         /// <param name="appSettings">Pairs of keys and values set in web.config's appSettings.</param>
@@ -56,7 +56,7 @@ namespace Umbraco.Deploy.Tests
             if (settings != null)
             {
                 var settingsFile = Path.Combine(Folder, "config", "UmbracoDeploy.Settings.config");
-                File.WriteAllText(settingsFile, File.ReadAllText(settingsFile).Replace("<deploy />", "<deploy />" + settings));
+                File.WriteAllText(settingsFile, File.ReadAllText(settingsFile).Replace("<deploy />", settings.StartsWith("<deploy ") ? settings : "<deploy />" + settings));
             }
 
             if (liveUrl != null && cloud == false)

@@ -36,10 +36,12 @@ namespace Umbraco.Deploy.Tests
             }
         }
 
-        [Fact]
-        public async Task Transfer_queue_keeps_what_the_user_queued_until_cleared()
+        [Theory]
+        [InlineData("true")]
+        [InlineData("false")]
+        public async Task Transfer_queue_keeps_what_the_user_queued_until_cleared(string useDatabaseTransferQueue)
         {
-            using (var site = new Site())
+            using (var site = new Site(false, settings: $"<deploy useDatabaseTransferQueue=\"{useDatabaseTransferQueue}\" />"))
             {
                 var anonymous = await site.Client.GetAsync(Ui + "GetQueue");
                 Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);

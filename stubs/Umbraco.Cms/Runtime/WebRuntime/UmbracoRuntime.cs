@@ -245,6 +245,7 @@ namespace Umbraco.Web.Runtime
             _mainDom = new MainDom(logger);
             composition.RegisterInstance(typeof(IMainDom), _mainDom);
             composition.RegisterInstance(typeof(AppCaches), appCaches);
+            composition.RegisterInstance(typeof(IAppPolicyCache), appCaches.RuntimeCache);
 
             // the database, its scopes and migrations
             composition.RegisterInstance(typeof(IUmbracoDatabaseFactory), databaseFactory);
