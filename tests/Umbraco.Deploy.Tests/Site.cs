@@ -39,7 +39,7 @@ namespace Umbraco.Deploy.Tests
 
         /// <param name="cloud">The cloud site (all four parts), else the on-premises site.</param>
         /// <param name="settings">Elements added to the add-on's settings; a deploy element among them stands in place of the empty one.</param>
-        /// <param name="liveUrl">When given, the url of the live environment: the on-premises site is then the local environment of two.</param>
+        /// <param name="liveUrl">When given, the url of the live environment: the on-premises site is then a local environment that lists only it.</param>
         /// <param name="environment">Environment variables of the site's process.</param>
         /// <param name="appSettings">Pairs of keys and values set in web.config's appSettings.</param>
         internal Site(bool cloud, string liveUrl = null, string settings = null, IDictionary<string, string> environment = null, params string[] appSettings)
@@ -63,9 +63,7 @@ namespace Umbraco.Deploy.Tests
             {
                 File.WriteAllText(Path.Combine(Folder, "config", "UmbracoDeploy.config"),
                     "<environments xmlns=\"urn:umbracodeploy-environments\">" +
-                    $"<environment id=\"{Guid.NewGuid()}\" name=\"Local\" type=\"local\">http://127.0.0.1:{Port}</environment>" +
                     $"<environment id=\"{Guid.NewGuid()}\" name=\"Live\" type=\"live\">{liveUrl}</environment></environments>");
-                SetAppSetting(Path.Combine(Folder, "web.config"), "Umbraco.Deploy.EnvironmentName", "Local");
             }
 
             if (cloud)

@@ -33,6 +33,10 @@ namespace Umbraco.Deploy.Tests
                 Assert.True(answer.IsSuccessStatusCode, body + site.Output);
                 foreach (var alias in new[] { "deployQueueForTransfer", "deployRestore", "deployTreeRestore", "deployPartialRestore" })
                     Assert.Contains("\"alias\":\"" + alias + "\"", body);
+
+                // the other environment is the live site, the target of a transfer
+                var variables = await site.Json(site.SignedIn(HttpMethod.Get, "umbraco/backoffice/api/BackOfficeServerVariables/GetServerVariables"));
+                Assert.Equal("http://127.0.0.1:1", (string) variables["deploy"]["Target"]["Url"]);
             }
         }
 
