@@ -28,7 +28,7 @@ namespace Umbraco.Deploy.Tests
 
                 // DeployComponent ran the add-on's migration plan to its last state
                 foreach (var table in new[] { "umbracoDeploySignature", "umbracoDeployDependency", "umbracoDeployTransferQueue" })
-                    Assert.Equal(1L, site.Scalar($"SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = '{table}'"));
+                    Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = @0", table));
                 Assert.Equal("{6d9b2927-4b44-4ac4-ace7-2b3de2aecb49}", site.Scalar("SELECT value FROM umbracoKeyValue WHERE key LIKE '%Deploy.Migration'"));
             }
         }

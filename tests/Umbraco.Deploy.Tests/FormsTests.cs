@@ -54,7 +54,7 @@ namespace Umbraco.Deploy.Tests
                 Assert.Contains("\"Newsletter\"", File.ReadAllText(Path.Combine(site.Folder, "App_Data", "UmbracoForms", "Data", "forms", "6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d.json")));
                 // on its save FormsDiskServiceComponent wrote the form's artifact over the one read, and SignatureRefresherComponent its signature
                 Assert.Contains("\"Name\": \"Newsletter\"", File.ReadAllText(uda));
-                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi = 'umb://forms-form/6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d'"));
+                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi = @0", "umb://forms-form/6a1e7c2d9b3f4e5a8c0d1e2f3a4b5c6d"));
             }
         }
 
@@ -72,16 +72,16 @@ namespace Umbraco.Deploy.Tests
                 await site.RunOperation("deploy");
 
                 // the connectors saved the folder, and the form in it, through the forms add-on's database services
-                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'folder' AND id = '1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901'"));
-                Assert.Contains("\"FolderId\":\"1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901\"", (string) site.Scalar("SELECT definition FROM UFDefinitions WHERE kind = 'form' AND id = '4b2c3d4e-5f60-7182-93a4-b5c6d7e8f904'"));
-                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'prevaluesource' AND id = '3b2c3d4e-5f60-7182-93a4-b5c6d7e8f903'"));
+                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'folder' AND id = @0", "1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901"));
+                Assert.Contains("\"FolderId\":\"1b2c3d4e-5f60-7182-93a4-b5c6d7e8f901\"", (string) site.Scalar("SELECT definition FROM UFDefinitions WHERE kind = 'form' AND id = @0", "4b2c3d4e-5f60-7182-93a4-b5c6d7e8f904"));
+                Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'prevaluesource' AND id = @0", "3b2c3d4e-5f60-7182-93a4-b5c6d7e8f903"));
                 Assert.Equal(new[] { "red", "blue|Blue" }, File.ReadAllLines(Path.Combine(site.Folder, "App_Data", "colours.txt")));
                 // on their saves FormsDiskServiceDbComponent wrote their artifacts over the ones read, and SignatureRefresherDbComponent their signatures
                 Assert.Contains("\"Name\": \"Campaigns\"", File.ReadAllText(folderUda));
                 Assert.Contains("\"Name\": \"Signup\"", File.ReadAllText(formUda));
                 Assert.Contains("\"Name\": \"Colours\"", File.ReadAllText(sourceUda));
-                Assert.Equal(3L, site.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi IN ('umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901', " +
-                    "'umb://forms-form/4b2c3d4e5f60718293a4b5c6d7e8f904', 'umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903')"));
+                Assert.Equal(3L, site.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi IN (@0, @1, @2)", "umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901",
+                    "umb://forms-form/4b2c3d4e5f60718293a4b5c6d7e8f904", "umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903"));
             }
         }
 

@@ -34,10 +34,10 @@ namespace Umbraco.Deploy.Tests
                 var session = await Post(local, Ui + "Restore", $"{{\"sourceUrl\":\"{Url(live)}\",\"enableLogging\":true}}");
                 await Completed(local, session);
 
-                Assert.Equal("Home", local.Scalar($"SELECT text FROM umbracoNode WHERE uniqueId = '{HomeId}'"));
+                Assert.Equal("Home", local.Scalar("SELECT text FROM umbracoNode WHERE uniqueId = @0", HomeId));
                 Assert.Equal("Hello", local.Scalar("SELECT value FROM cmsLanguageText t JOIN cmsDictionary d ON d.id = t.UniqueId WHERE d.key = 'Greeting'"));
                 // with its property value, of an editor that has no connector of its own
-                Assert.Contains("news,cms", (string) local.Scalar($"SELECT data FROM standInNodeData d JOIN umbracoNode n ON n.id = d.nodeId WHERE n.uniqueId = '{HomeId}'"));
+                Assert.Contains("news,cms", (string) local.Scalar("SELECT data FROM standInNodeData d JOIN umbracoNode n ON n.id = d.nodeId WHERE n.uniqueId = @0", HomeId));
             }
         }
 
@@ -53,7 +53,7 @@ namespace Umbraco.Deploy.Tests
                 var session = await Post(local, Ui + "TreeRestore", $"{{\"treeAlias\":\"content\",\"sourceUrl\":\"{Url(live)}\",\"enableLogging\":true}}");
                 await Completed(local, session);
 
-                Assert.Equal("Home", local.Scalar($"SELECT text FROM umbracoNode WHERE uniqueId = '{HomeId}'"));
+                Assert.Equal("Home", local.Scalar("SELECT text FROM umbracoNode WHERE uniqueId = @0", HomeId));
                 Assert.Equal(0L, local.Scalar("SELECT COUNT(*) FROM cmsDictionary"));
             }
         }
@@ -78,7 +78,7 @@ namespace Umbraco.Deploy.Tests
                     $"\"restoreNodes\":[{{\"udi\":\"umb://document/{key:N}\",\"treeAlias\":\"content\",\"includeDescendants\":true}}]}}");
                 await Completed(local, session);
 
-                Assert.Equal("Home", local.Scalar($"SELECT text FROM umbracoNode WHERE uniqueId = '{HomeId}'"));
+                Assert.Equal("Home", local.Scalar("SELECT text FROM umbracoNode WHERE uniqueId = @0", HomeId));
             }
         }
 
@@ -98,12 +98,12 @@ namespace Umbraco.Deploy.Tests
                 Assert.Contains("\"name\":\"Images\"", nodes);
 
                 // the node's id in the local media tree
-                var id = local.Scalar($"SELECT id FROM umbracoNode WHERE uniqueId = '{Artifacts.FolderId}'");
+                var id = local.Scalar("SELECT id FROM umbracoNode WHERE uniqueId = @0", Artifacts.FolderId);
                 var session = await Post(local, Ui + "PartialRestore", $"{{\"sourceUrl\":\"{Url(live)}\",\"enableLogging\":true," +
                     $"\"restoreNodes\":[{{\"id\":\"{id}\",\"treeAlias\":\"media\",\"includeDescendants\":false}}]}}");
                 await Completed(local, session);
 
-                Assert.Equal("Images", local.Scalar($"SELECT text FROM umbracoNode WHERE uniqueId = '{Artifacts.FolderId}'"));
+                Assert.Equal("Images", local.Scalar("SELECT text FROM umbracoNode WHERE uniqueId = @0", Artifacts.FolderId));
             }
         }
 
@@ -124,12 +124,12 @@ namespace Umbraco.Deploy.Tests
                 // the disk read trigger imports the artifacts on disk
                 local.Write(Artifacts.TagsType, Artifacts.PageType);
                 await Post(local, noNodes + "CreateDiskReadTrigger", "{}", signedIn: false);
-                Until(local, "SELECT COUNT(*) FROM umbracoNode WHERE uniqueId = '1a2b3c4d-5e6f-47a8-b9c0-d1e2f3a4b5c6'");
+                Until(local, "SELECT COUNT(*) FROM umbracoNode WHERE uniqueId = @0", "1a2b3c4d-5e6f-47a8-b9c0-d1e2f3a4b5c6");
 
                 // the restore takes the live environment's content
                 await live.Import(Artifacts.TagsType, Artifacts.PageType, Artifacts.Home("Home"));
                 await Post(local, noNodes + "NoNodesRestore", $"{{\"sourceUrl\":\"{Url(live)}\",\"enableLogging\":true}}", signedIn: false);
-                Until(local, $"SELECT COUNT(*) FROM umbracoNode WHERE uniqueId = '{HomeId}'");
+                Until(local, "SELECT COUNT(*) FROM umbracoNode WHERE uniqueId = @0", HomeId);
 
                 // a site with content no longer answers
                 Assert.Equal(HttpStatusCode.Unauthorized, (await local.Client.GetAsync(noNodes + "CheckMarkers")).StatusCode);
@@ -156,10 +156,10 @@ namespace Umbraco.Deploy.Tests
         /// <summary>
         /// Waits until the count that the query asks is no longer zero.
         /// </summary>
-        private static void Until(Site site, string count)
+        private static void Until(Site site, string count, params object[] args)
         {
             var until = DateTime.UtcNow.AddSeconds(60);
-            while (Convert.ToInt64(site.Scalar(count)) == 0)
+            while (Convert.ToInt64(site.Scalar(count, args)) == 0)
             {
                 Assert.True(DateTime.UtcNow < until, site.Output);
                 Thread.Sleep(250);

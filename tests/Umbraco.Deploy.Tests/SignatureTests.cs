@@ -23,13 +23,13 @@ namespace Umbraco.Deploy.Tests
         {
             await ImportPage("0cc0eba1996042c9bf9b60e150b429ae", "a2cb7800f97c48b5aa0b7b2a9c4cd8f2", "b3dc8911a08d49c6bb1c8c3bad5de903", "page");
 
-            Assert.Equal(1L, Count("umbracoDeploySignature WHERE udi = 'umb://data-type/0cc0eba1996042c9bf9b60e150b429ae'"));
-            Assert.Equal(1L, Count("umbracoDeploySignature WHERE udi = 'umb://document-type/a2cb7800f97c48b5aa0b7b2a9c4cd8f2'"));
-            Assert.Equal(1L, Count("umbracoDeploySignature WHERE udi = 'umb://document/b3dc8911a08d49c6bb1c8c3bad5de903'"));
-            Assert.Equal(1L, Count("umbracoDeployDependency WHERE sourceUdi = 'umb://document-type/a2cb7800f97c48b5aa0b7b2a9c4cd8f2'" +
-                " AND targetUdi = 'umb://data-type/0cc0eba1996042c9bf9b60e150b429ae'"));
-            Assert.Equal(1L, Count("umbracoDeployDependency WHERE sourceUdi = 'umb://document/b3dc8911a08d49c6bb1c8c3bad5de903'" +
-                " AND targetUdi = 'umb://document-type/a2cb7800f97c48b5aa0b7b2a9c4cd8f2'"));
+            Assert.Equal(1L, Count("umbracoDeploySignature WHERE udi = @0", "umb://data-type/0cc0eba1996042c9bf9b60e150b429ae"));
+            Assert.Equal(1L, Count("umbracoDeploySignature WHERE udi = @0", "umb://document-type/a2cb7800f97c48b5aa0b7b2a9c4cd8f2"));
+            Assert.Equal(1L, Count("umbracoDeploySignature WHERE udi = @0", "umb://document/b3dc8911a08d49c6bb1c8c3bad5de903"));
+            Assert.Equal(1L, Count("umbracoDeployDependency WHERE sourceUdi = @0 AND targetUdi = @1",
+                "umb://document-type/a2cb7800f97c48b5aa0b7b2a9c4cd8f2", "umb://data-type/0cc0eba1996042c9bf9b60e150b429ae"));
+            Assert.Equal(1L, Count("umbracoDeployDependency WHERE sourceUdi = @0 AND targetUdi = @1",
+                "umb://document/b3dc8911a08d49c6bb1c8c3bad5de903", "umb://document-type/a2cb7800f97c48b5aa0b7b2a9c4cd8f2"));
         }
 
         [Fact]
@@ -50,21 +50,21 @@ namespace Umbraco.Deploy.Tests
         {
             const string type = "umb://document-type/7f3c1a2d9e4b4a0cbd5e8f6a4b3c2d1e", document = "umb://document/d5fe0b33c2af4be8bd3e0e5dcf7f0125";
             await ImportPage("8a4d2b3e0f5c4b1dce6f9a7b5c4d3e2f", "7f3c1a2d9e4b4a0cbd5e8f6a4b3c2d1e", "d5fe0b33c2af4be8bd3e0e5dcf7f0125", "news");
-            var signed = _site.Scalar($"SELECT checksum FROM umbracoDeploySignature WHERE udi = '{type}'");
-            var signedDocument = _site.Scalar($"SELECT checksum FROM umbracoDeploySignature WHERE udi = '{document}'");
+            var signed = _site.Scalar("SELECT checksum FROM umbracoDeploySignature WHERE udi = @0", type);
+            var signedDocument = _site.Scalar("SELECT checksum FROM umbracoDeploySignature WHERE udi = @0", document);
             Assert.True(signed is string && signedDocument is string);
             await _site.RunOperation("deploy-clearsignatures");
 
             await _site.RunOperation("deploy-setsignatures");
 
             // the same signatures as the CMS's events gave, for the schema, the content and the installed language
-            Assert.Equal(signed, _site.Scalar($"SELECT checksum FROM umbracoDeploySignature WHERE udi = '{type}'"));
-            Assert.Equal(signedDocument, _site.Scalar($"SELECT checksum FROM umbracoDeploySignature WHERE udi = '{document}'"));
-            Assert.Equal(1L, Count($"umbracoDeployDependency WHERE sourceUdi = '{type}' AND targetUdi = 'umb://data-type/8a4d2b3e0f5c4b1dce6f9a7b5c4d3e2f'"));
-            Assert.Equal(1L, Count("umbracoDeploySignature WHERE udi = 'umb://language/en-US'"));
+            Assert.Equal(signed, _site.Scalar("SELECT checksum FROM umbracoDeploySignature WHERE udi = @0", type));
+            Assert.Equal(signedDocument, _site.Scalar("SELECT checksum FROM umbracoDeploySignature WHERE udi = @0", document));
+            Assert.Equal(1L, Count("umbracoDeployDependency WHERE sourceUdi = @0 AND targetUdi = @1", type, "umb://data-type/8a4d2b3e0f5c4b1dce6f9a7b5c4d3e2f"));
+            Assert.Equal(1L, Count("umbracoDeploySignature WHERE udi = @0", "umb://language/en-US"));
         }
 
-        private long Count(string from) => Convert.ToInt64(_site.Scalar("SELECT COUNT(*) FROM " + from));
+        private long Count(string from, params object[] args) => Convert.ToInt64(_site.Scalar("SELECT COUNT(*) FROM " + from, args));
 
         /// <summary>
         /// Imports from disk a data type, a document type that has a property of that data type, and a document of that

@@ -204,7 +204,10 @@ namespace Umbraco.Deploy.Tests
             return request;
         }
 
-        public object Scalar(string sql)
+        /// <summary>
+        /// The first value that the query gives; its values stand in it as parameters @0, @1, ...
+        /// </summary>
+        public object Scalar(string sql, params object[] args)
         {
             using (var connection = new SqliteConnection($"Data Source={DatabasePath};Version=3;BinaryGUID=False"))
             {
@@ -212,6 +215,8 @@ namespace Umbraco.Deploy.Tests
                 using (var command = connection.CreateCommand())
                 {
                     command.CommandText = sql;
+                    for (var i = 0; i < args.Length; i++)
+                        command.Parameters.AddWithValue("@" + i, args[i]);
                     return command.ExecuteScalar();
                 }
             }
