@@ -38,8 +38,8 @@ namespace Umbraco.Deploy.Tests
         { }
 
         /// <param name="cloud">The cloud site (all four parts), else the on-premises site.</param>
-        /// <param name="settings">Elements added to the add-on's settings.</param>
-        /// <param name="liveUrl">When given, the url of the live environment: the on-premises site is then the local environment of two.</param>
+        /// <param name="settings">Elements added to the add-on's settings; a deploy element among them stands in place of the empty one.</param>
+        /// <param name="liveUrl">When given, the url of the live environment: the on-premises site is then a local environment that lists only it.</param>
         /// <param name="environment">Environment variables of the site's process.</param>
         /// <param name="appSettings">Pairs of keys and values set in web.config's appSettings.</param>
         internal Site(bool cloud, string liveUrl = null, string settings = null, IDictionary<string, string> environment = null, params string[] appSettings)
@@ -56,16 +56,14 @@ namespace Umbraco.Deploy.Tests
             if (settings != null)
             {
                 var settingsFile = Path.Combine(Folder, "config", "UmbracoDeploy.Settings.config");
-                File.WriteAllText(settingsFile, File.ReadAllText(settingsFile).Replace("<deploy />", "<deploy />" + settings));
+                File.WriteAllText(settingsFile, File.ReadAllText(settingsFile).Replace("<deploy />", settings.StartsWith("<deploy ") ? settings : "<deploy />" + settings));
             }
 
             if (liveUrl != null && cloud == false)
             {
                 File.WriteAllText(Path.Combine(Folder, "config", "UmbracoDeploy.config"),
                     "<environments xmlns=\"urn:umbracodeploy-environments\">" +
-                    $"<environment id=\"{Guid.NewGuid()}\" name=\"Local\" type=\"local\">http://127.0.0.1:{Port}</environment>" +
                     $"<environment id=\"{Guid.NewGuid()}\" name=\"Live\" type=\"live\">{liveUrl}</environment></environments>");
-                SetAppSetting(Path.Combine(Folder, "web.config"), "Umbraco.Deploy.EnvironmentName", "Local");
             }
 
             if (cloud)
@@ -206,7 +204,10 @@ namespace Umbraco.Deploy.Tests
             return request;
         }
 
-        public object Scalar(string sql)
+        /// <summary>
+        /// The first value that the query gives; its values stand in it as parameters @0, @1, ...
+        /// </summary>
+        public object Scalar(string sql, params object[] args)
         {
             using (var connection = new SqliteConnection($"Data Source={DatabasePath};Version=3;BinaryGUID=False"))
             {
@@ -214,6 +215,8 @@ namespace Umbraco.Deploy.Tests
                 using (var command = connection.CreateCommand())
                 {
                     command.CommandText = sql;
+                    for (var i = 0; i < args.Length; i++)
+                        command.Parameters.AddWithValue("@" + i, args[i]);
                     return command.ExecuteScalar();
                 }
             }

@@ -59,7 +59,7 @@ namespace Umbraco.Deploy.Tests
                 await development.Import(FormsTests.Leads, FormsTests.Newsletter, Artifacts.FormPickerType, Artifacts.FormPageType, Artifacts.FormPage("6a1e7c2d-9b3f-4e5a-8c0d-1e2f3a4b5c6d"));
                 await live.Import(Artifacts.FormPickerType, Artifacts.FormPageType);
 
-                var id = development.Scalar($"SELECT id FROM umbracoNode WHERE uniqueId = '{RestoreTests.HomeId}'");
+                var id = development.Scalar("SELECT id FROM umbracoNode WHERE uniqueId = @0", RestoreTests.HomeId);
                 await Post(development, "AddToQueue", $"{{\"id\":\"{id}\",\"entityType\":\"document\"}}");
                 var status = await Deploy(development, live);
                 Assert.Contains("Package: 3 artifacts", (string) status["log"]);

@@ -33,13 +33,19 @@ namespace Umbraco.Deploy.Tests
                 Assert.True(answer.IsSuccessStatusCode, body + site.Output);
                 foreach (var alias in new[] { "deployQueueForTransfer", "deployRestore", "deployTreeRestore", "deployPartialRestore" })
                     Assert.Contains("\"alias\":\"" + alias + "\"", body);
+
+                // the other environment is the live site, the target of a transfer
+                var variables = await site.Json(site.SignedIn(HttpMethod.Get, "umbraco/backoffice/api/BackOfficeServerVariables/GetServerVariables"));
+                Assert.Equal("http://127.0.0.1:1", (string) variables["deploy"]["Target"]["Url"]);
             }
         }
 
-        [Fact]
-        public async Task Transfer_queue_keeps_what_the_user_queued_until_cleared()
+        [Theory]
+        [InlineData("true")]
+        [InlineData("false")]
+        public async Task Transfer_queue_keeps_what_the_user_queued_until_cleared(string useDatabaseTransferQueue)
         {
-            using (var site = new Site())
+            using (var site = new Site(false, settings: $"<deploy useDatabaseTransferQueue=\"{useDatabaseTransferQueue}\" />"))
             {
                 var anonymous = await site.Client.GetAsync(Ui + "GetQueue");
                 Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
