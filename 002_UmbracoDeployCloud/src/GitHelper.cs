@@ -1,6 +1,7 @@
 namespace Umbraco.Deploy.Cloud
 {
     using System;
+    using System.Diagnostics;
     using System.IO;
 
     internal class GitHelper
@@ -43,6 +44,7 @@ namespace Umbraco.Deploy.Cloud
                     "#!/bin/sh",
                     "echo > " + ShellQuote(deployFile)
                 });
+                SetRunBit(postMergeFile);
             }
 
             if (!File.Exists(postCheckoutFile))
@@ -61,7 +63,7 @@ namespace Umbraco.Deploy.Cloud
                     "if [ $checkoutType -eq 1 ]",
                     "then",
                     "\tBRANCH=$(git rev-parse --abbrev-ref HEAD)",
-                    "\tBRANCH=\"${BRANCH/\\//-}\"",
+                    "\tBRANCH=$(echo \"$BRANCH\" | sed 's#/#-#')",
                     "\tmkdir -p " + ShellQuote(coordinateWithLocalFilesystem),
                     "\trm -f " + ShellQuote(umbracoConfigFile),
                     "\trm -rf " + ShellQuote(coordinateWithLocalFilesystem) + "/*",
@@ -69,6 +71,7 @@ namespace Umbraco.Deploy.Cloud
                     "fi",
                     string.Empty,
                 });
+                SetRunBit(postCheckoutFile);
             }
         }
 
@@ -91,6 +94,15 @@ namespace Umbraco.Deploy.Cloud
             }
 
             return LocateGitDirectory(parent.Parent.FullName);
+        }
+
+        /// <summary>
+        /// Git runs a hook only when it has the run bit, where files have one (not on Windows).
+        /// </summary>
+        private static void SetRunBit(string file)
+        {
+            if (Path.DirectorySeparatorChar == '/')
+                Process.Start(new ProcessStartInfo("chmod", "+x " + ShellQuote(file)) { UseShellExecute = false }).WaitForExit();
         }
 
         /// <summary>

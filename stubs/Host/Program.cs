@@ -39,10 +39,12 @@ namespace Umbraco.Host
                 return 2;
             }
 
+            // the site's domain gets its folder with a trailing separator as its base directory, as ASP.NET gives it
+            var appBase = site.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // the site's first request is the primer, before the listener takes any
             SiteHost StartDomain(string end)
             {
-                var created = (SiteHost) ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
+                var created = (SiteHost) ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", appBase);
                 created.Prime(port, end);
                 return created;
             }
