@@ -147,9 +147,9 @@ namespace Umbraco.Deploy.Cloud.Initializing
 
         private string GetUsernameFromPath(string filePath)
         {
-               // Only backslash separators are recognised; with none, index is -1 and the whole
+               // Either separator ends the folder part; with none, index is -1 and the whole
                // path is kept.
-               var index = filePath.LastIndexOf(@"\", System.StringComparison.OrdinalIgnoreCase);
+               var index = filePath.LastIndexOfAny(new[] { '\\', '/' });
                 return filePath.Substring(index +1).Replace(".courier","");
         }
         private bool HandleUser(IUmbracoDatabase db, BackOfficeUser user, BackOfficeUserConfigManager userConfigMgr)
