@@ -43,9 +43,6 @@ namespace Umbraco.Core.Models
             set => _schedule = value ?? new ContentScheduleCollection();
         }
 
-        public bool IsCulturePublished(string culture)
-            => culture != null && _publishedCultures.ContainsKey(culture);
-
         public DateTime? GetPublishDate(string culture)
             => culture != null && _publishedCultures.TryGetValue(culture, out var date) ? date : (DateTime?) null;
 

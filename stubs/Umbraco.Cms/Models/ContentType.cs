@@ -43,9 +43,6 @@ namespace Umbraco.Core.Models
             if (template != null && _allowedTemplates.All(x => x.Id != template.Id))
                 _allowedTemplates.Add(template);
         }
-
-        public bool IsAllowedTemplate(string templateAlias)
-            => _allowedTemplates.Any(x => string.Equals(x.Alias, templateAlias, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>

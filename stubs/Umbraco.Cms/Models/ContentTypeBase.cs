@@ -66,31 +66,6 @@ namespace Umbraco.Core.Models
 
         public virtual bool PropertyTypeExists(string alias)
             => PropertyTypes.Any(x => string.Equals(x.Alias, alias, StringComparison.OrdinalIgnoreCase));
-
-        public bool AddPropertyGroup(string groupName)
-        {
-            if (_propertyGroups.Contains(groupName)) return false;
-            _propertyGroups.Add(new PropertyGroup(SupportsPublishing)
-            {
-                Name = groupName,
-                SortOrder = _propertyGroups.Count == 0 ? 0 : _propertyGroups.Max(x => x.SortOrder) + 1
-            });
-            return true;
-        }
-
-        public bool AddPropertyType(PropertyType propertyType, string propertyGroupName = null)
-        {
-            if (propertyType == null) throw new ArgumentNullException(nameof(propertyType));
-            if (PropertyTypeExists(propertyType.Alias)) return false;
-            if (string.IsNullOrWhiteSpace(propertyGroupName))
-            {
-                _noGroupPropertyTypes.Add(propertyType);
-                return true;
-            }
-            AddPropertyGroup(propertyGroupName);
-            _propertyGroups[propertyGroupName].PropertyTypes.Add(propertyType);
-            return true;
-        }
     }
 
     /// <summary>
@@ -122,23 +97,6 @@ namespace Umbraco.Core.Models
 
         public IEnumerable<int> CompositionIds()
             => _compositions.Select(x => x.Id).Concat(_compositions.SelectMany(x => x.CompositionIds())).Distinct();
-
-        public bool AddContentType(IContentTypeComposition contentType)
-        {
-            if (contentType == null || ContentTypeCompositionExists(contentType.Alias)) return false;
-            if (contentType.ContentTypeCompositionExists(Alias))
-                throw new InvalidOperationException($"Content type \"{contentType.Alias}\" is already composed of \"{Alias}\".");
-            _compositions.Add(contentType);
-            return true;
-        }
-
-        public bool RemoveContentType(string alias)
-        {
-            return _compositions.RemoveAll(x => string.Equals(x.Alias, alias, StringComparison.OrdinalIgnoreCase)) > 0;
-        }
-
-        public bool ContentTypeCompositionExists(string alias)
-            => _compositions.Any(x => string.Equals(x.Alias, alias, StringComparison.OrdinalIgnoreCase) || x.ContentTypeCompositionExists(alias));
 
         public override bool PropertyTypeExists(string alias)
             => CompositionPropertyTypes.Any(x => string.Equals(x.Alias, alias, StringComparison.OrdinalIgnoreCase));

@@ -60,8 +60,6 @@ namespace Umbraco.Core.Models
 
         ContentScheduleCollection ContentSchedule { get; set; }
 
-        bool IsCulturePublished(string culture);
-
         DateTime? GetPublishDate(string culture);
 
         /// <summary>

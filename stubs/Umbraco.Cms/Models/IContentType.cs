@@ -43,10 +43,6 @@ namespace Umbraco.Core.Models
         bool VariesBySegment();
 
         bool PropertyTypeExists(string alias);
-
-        bool AddPropertyType(PropertyType propertyType, string propertyGroupName = null);
-
-        bool AddPropertyGroup(string groupName);
     }
 
     /// <summary>
@@ -66,12 +62,6 @@ namespace Umbraco.Core.Models
         IEnumerable<string> CompositionAliases();
 
         IEnumerable<int> CompositionIds();
-
-        bool AddContentType(IContentTypeComposition contentType);
-
-        bool RemoveContentType(string alias);
-
-        bool ContentTypeCompositionExists(string alias);
     }
 
     /// <summary>
@@ -86,8 +76,6 @@ namespace Umbraco.Core.Models
         int DefaultTemplateId { get; }
 
         void SetDefaultTemplate(ITemplate template);
-
-        bool IsAllowedTemplate(string templateAlias);
     }
 
     /// <summary>

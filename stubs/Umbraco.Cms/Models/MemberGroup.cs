@@ -68,7 +68,6 @@ namespace Umbraco.Core.Models
         public EntityContainer(Guid containedObjectType)
         {
             ContainedObjectType = containedObjectType;
-            ContainerObjectType = GetContainerObjectType(containedObjectType);
             ParentId = -1;
             Level = 1;
         }
@@ -77,11 +76,6 @@ namespace Umbraco.Core.Models
         /// Gets the object type of the items held (document type, media type or data type).
         /// </summary>
         public Guid ContainedObjectType { get; }
-
-        /// <summary>
-        /// Gets the object type of the container itself.
-        /// </summary>
-        public Guid ContainerObjectType { get; }
 
         public static Guid GetContainerObjectType(Guid containedObjectType)
         {

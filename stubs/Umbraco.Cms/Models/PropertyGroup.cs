@@ -1,5 +1,4 @@
 // Stand-in for the host CMS: a group (tab) of property types, and its collection.
-using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -16,10 +15,6 @@ namespace Umbraco.Core.Models
 
         public PropertyGroup()
             : this(new PropertyTypeCollection(false))
-        { }
-
-        public PropertyGroup(bool supportsPublishing)
-            : this(new PropertyTypeCollection(supportsPublishing))
         { }
 
         public PropertyGroup(PropertyTypeCollection propertyTypeCollection)
@@ -46,7 +41,7 @@ namespace Umbraco.Core.Models
     }
 
     /// <summary>
-    /// An ordered collection of property groups, found by name.
+    /// An ordered collection of property groups.
     /// </summary>
     public class PropertyGroupCollection : Collection<PropertyGroup>
     {
@@ -58,9 +53,5 @@ namespace Umbraco.Core.Models
             foreach (var group in groups ?? Enumerable.Empty<PropertyGroup>())
                 Add(group);
         }
-
-        public PropertyGroup this[string name] => this.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
-
-        public bool Contains(string name) => this[name] != null;
     }
 }

@@ -90,22 +90,19 @@ namespace Umbraco.Core.Events
     }
 
     /// <summary>
-    /// The move of an entity: the entity, its path before the move, and its new parent.
+    /// The move of an entity: the entity, and its path before the move.
     /// </summary>
     public class MoveEventInfo<TEntity>
     {
-        public MoveEventInfo(TEntity entity, string originalPath, int newParentId)
+        public MoveEventInfo(TEntity entity, string originalPath)
         {
             Entity = entity;
             OriginalPath = originalPath;
-            NewParentId = newParentId;
         }
 
         public TEntity Entity { get; }
 
         public string OriginalPath { get; }
-
-        public int NewParentId { get; }
     }
 
     /// <summary>
@@ -131,15 +128,12 @@ namespace Umbraco.Core.Events
     /// </summary>
     public class CopyEventArgs<TEntity> : CancellableEventArgs
     {
-        public CopyEventArgs(TEntity original, TEntity copy, int parentId, bool canCancel = true)
+        public CopyEventArgs(TEntity copy, int parentId, bool canCancel = true)
             : base(canCancel)
         {
-            Original = original;
             Copy = copy;
             ParentId = parentId;
         }
-
-        public TEntity Original { get; }
 
         public TEntity Copy { get; }
 

@@ -21,8 +21,6 @@ namespace Umbraco.Core.Models.Entities
     public class ContentEntitySlim : EntitySlim
     {
         public string ContentTypeAlias { get; set; }
-
-        public string ContentTypeIcon { get; set; }
     }
 
     /// <summary>

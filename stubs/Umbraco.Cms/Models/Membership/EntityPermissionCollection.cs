@@ -10,16 +10,13 @@ namespace Umbraco.Core.Models.Membership
     /// </summary>
     public class EntityPermission
     {
-        public EntityPermission(int groupId, int entityId, string[] assignedPermissions)
+        public EntityPermission(int groupId, string[] assignedPermissions)
         {
             UserGroupId = groupId;
-            EntityId = entityId;
             AssignedPermissions = assignedPermissions;
         }
 
         public int UserGroupId { get; }
-
-        public int EntityId { get; }
 
         public string[] AssignedPermissions { get; }
     }
@@ -42,7 +39,7 @@ namespace Umbraco.Core.Models.Membership
             return new EntityPermissionCollection(
                 from nodeId in nodeIds
                 from userGroup in user.Groups
-                select new EntityPermission(userGroup.Id, nodeId, userGroup.Permissions.ToArray()));
+                select new EntityPermission(userGroup.Id, userGroup.Permissions.ToArray()));
         }
     }
 }

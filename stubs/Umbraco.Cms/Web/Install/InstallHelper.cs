@@ -13,13 +13,10 @@ namespace Umbraco.Web.Install
     {
         public InstallHelper(IUmbracoContextAccessor umbracoContextAccessor, DatabaseBuilder databaseBuilder, ILogger logger, IGlobalSettings globalSettings)
         {
-            UmbracoContextAccessor = umbracoContextAccessor ?? throw new ArgumentNullException(nameof(umbracoContextAccessor));
             DatabaseBuilder = databaseBuilder ?? throw new ArgumentNullException(nameof(databaseBuilder));
             Logger = logger ?? throw new ArgumentNullException(nameof(logger));
             GlobalSettings = globalSettings ?? throw new ArgumentNullException(nameof(globalSettings));
         }
-
-        internal IUmbracoContextAccessor UmbracoContextAccessor { get; }
 
         internal DatabaseBuilder DatabaseBuilder { get; }
 

@@ -2,41 +2,17 @@
 namespace Umbraco.Web.Suspendable
 {
     /// <summary>
-    /// Suspends and resumes the refreshing of the host's document (page) cache.
+    /// Suspends and resumes the refreshing of the host's document (page) cache. The stand-in host's cache reads the
+    /// documents from their store and is never refreshed, so there is nothing to suspend.
     /// </summary>
     public static class PageCacheRefresher
     {
-        private static readonly object Locker = new object();
-        private static bool _suspended;
-
-        /// <summary>
-        /// Gets whether the document cache may be refreshed (it is not suspended).
-        /// </summary>
-        internal static bool CanRefreshDocumentCache
-        {
-            get
-            {
-                lock (Locker)
-                {
-                    return _suspended == false;
-                }
-            }
-        }
-
         public static void SuspendDocumentCache()
         {
-            lock (Locker)
-            {
-                _suspended = true;
-            }
         }
 
         public static void ResumeDocumentCache()
         {
-            lock (Locker)
-            {
-                _suspended = false;
-            }
         }
     }
 }

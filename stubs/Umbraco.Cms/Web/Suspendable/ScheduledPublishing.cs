@@ -2,41 +2,17 @@
 namespace Umbraco.Web.Suspendable
 {
     /// <summary>
-    /// Suspends and resumes the host's scheduled publishing.
+    /// Suspends and resumes the host's scheduled publishing. The stand-in host keeps the schedules of documents but
+    /// runs no scheduled publishing, so there is nothing to suspend.
     /// </summary>
     public static class ScheduledPublishing
     {
-        private static readonly object Locker = new object();
-        private static bool _suspended;
-
-        /// <summary>
-        /// Gets whether scheduled publishing may run (it is not suspended).
-        /// </summary>
-        internal static bool CanRun
-        {
-            get
-            {
-                lock (Locker)
-                {
-                    return _suspended == false;
-                }
-            }
-        }
-
         public static void Suspend()
         {
-            lock (Locker)
-            {
-                _suspended = true;
-            }
         }
 
         public static void Resume()
         {
-            lock (Locker)
-            {
-                _suspended = false;
-            }
         }
     }
 }

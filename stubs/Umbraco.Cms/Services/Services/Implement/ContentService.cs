@@ -218,12 +218,12 @@ namespace Umbraco.Core.Services.Implement
                 content.ParentId = parentId;
                 Store(db, content, DocumentType, userId);
 
-                var moves = new List<MoveEventInfo<IContent>> { new MoveEventInfo<IContent>(content, originalPath, parentId) };
+                var moves = new List<MoveEventInfo<IContent>> { new MoveEventInfo<IContent>(content, originalPath) };
                 foreach (var node in NodeStore.GetDescendants(db, content.Id, DocumentType))
                 {
                     var descendant = Build(db, node);
                     if (descendant == null) continue;
-                    moves.Add(new MoveEventInfo<IContent>(descendant, originalPath + node.Path.Substring(content.Path.Length), descendant.ParentId));
+                    moves.Add(new MoveEventInfo<IContent>(descendant, originalPath + node.Path.Substring(content.Path.Length)));
                 }
 
                 var args = new MoveEventArgs<IContent>(false, moves.ToArray());

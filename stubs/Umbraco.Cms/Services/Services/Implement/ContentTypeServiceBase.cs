@@ -169,7 +169,7 @@ namespace Umbraco.Core.Services.Implement
                 var originalPath = node.Path;
                 moving.ParentId = containerId > 0 ? containerId : Constants.System.Root;
                 SchemaNodes.Save(db, moving, ObjectType, node.UserId ?? -1);
-                NodeStore.Raise(scope, Moved, Sender, new MoveEventArgs<TItem>(false, new MoveEventInfo<TItem>(moving, originalPath, moving.ParentId)), nameof(Moved));
+                NodeStore.Raise(scope, Moved, Sender, new MoveEventArgs<TItem>(false, new MoveEventInfo<TItem>(moving, originalPath)), nameof(Moved));
                 scope.Complete();
                 return OperationResult.Attempt(OperationResultType.Success);
             }

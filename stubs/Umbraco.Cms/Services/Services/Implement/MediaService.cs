@@ -118,12 +118,12 @@ namespace Umbraco.Core.Services.Implement
                 media.ParentId = parentId;
                 Store(db, media, userId);
 
-                var moves = new List<MoveEventInfo<IMedia>> { new MoveEventInfo<IMedia>(media, originalPath, parentId) };
+                var moves = new List<MoveEventInfo<IMedia>> { new MoveEventInfo<IMedia>(media, originalPath) };
                 foreach (var node in NodeStore.GetDescendants(db, media.Id, MediaType))
                 {
                     var descendant = Build(db, node);
                     if (descendant == null) continue;
-                    moves.Add(new MoveEventInfo<IMedia>(descendant, originalPath + node.Path.Substring(media.Path.Length), descendant.ParentId));
+                    moves.Add(new MoveEventInfo<IMedia>(descendant, originalPath + node.Path.Substring(media.Path.Length)));
                 }
 
                 var args = new MoveEventArgs<IMedia>(false, moves.ToArray());
