@@ -35,9 +35,16 @@ namespace Umbraco.Web.Runtime
             var configured = ConfigurationManager.AppSettings[ConfigurationStatusKey];
             if (string.IsNullOrWhiteSpace(configured))
                 return RuntimeLevel.Run;
-            return SemVersion.TryParse(configured.Trim(), SemVersionStyles.Any, out var version) && version == UmbracoVersion.SemanticVersion
-                ? RuntimeLevel.Run
-                : RuntimeLevel.Upgrade;
+            return IsConfiguredVersionCurrent() ? RuntimeLevel.Run : RuntimeLevel.Upgrade;
+        }
+
+        /// <summary>
+        /// Gets whether the site's configured version is the host's version.
+        /// </summary>
+        internal static bool IsConfiguredVersionCurrent()
+        {
+            var configured = ConfigurationManager.AppSettings[ConfigurationStatusKey];
+            return configured != null && SemVersion.TryParse(configured.Trim(), SemVersionStyles.Any, out var version) && version == UmbracoVersion.SemanticVersion;
         }
     }
 }

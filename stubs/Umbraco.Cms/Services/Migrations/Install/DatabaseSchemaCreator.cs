@@ -1,5 +1,6 @@
 // Stand-in for the host CMS: creates the CMS tables (the install step that the runtime runs at boot).
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Umbraco.Core.Logging;
 using Umbraco.Core.Models;
@@ -53,17 +54,21 @@ namespace Umbraco.Core.Migrations.Install
         /// </summary>
         public void InitializeDatabaseSchema()
         {
-            var syntax = _database.SqlContext.SqlSyntax;
-            var existing = syntax.GetTablesInSchema(_database).ToList();
-            foreach (var dtoType in OrderedTables)
+            foreach (var dtoType in GetMissingTables())
             {
-                var tableName = NPocoSqlExtensions.TableName(dtoType);
-                if (existing.Any(x => string.Equals(x, tableName, StringComparison.OrdinalIgnoreCase)))
-                    continue;
-                _logger.Info<DatabaseSchemaCreator>("Creating table {TableName}.", tableName);
-                _database.Execute(syntax.FormatCreateTable(dtoType));
+                _logger.Info<DatabaseSchemaCreator>("Creating table {TableName}.", NPocoSqlExtensions.TableName(dtoType));
+                _database.Execute(_database.SqlContext.SqlSyntax.FormatCreateTable(dtoType));
                 InsertBaseRows(dtoType);
             }
+        }
+
+        /// <summary>
+        /// Gets the DTOs of the CMS tables that the database does not hold yet, in creation order.
+        /// </summary>
+        internal IList<Type> GetMissingTables()
+        {
+            var existing = _database.SqlContext.SqlSyntax.GetTablesInSchema(_database).ToList();
+            return OrderedTables.Where(dtoType => !existing.Any(x => string.Equals(x, NPocoSqlExtensions.TableName(dtoType), StringComparison.OrdinalIgnoreCase))).ToList();
         }
 
         private void InsertBaseRows(Type dtoType)

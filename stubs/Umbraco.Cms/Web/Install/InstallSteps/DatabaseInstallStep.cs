@@ -1,16 +1,19 @@
 // Stand-in for the host CMS: the installer's database step.
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Umbraco.Core.Logging;
 using Umbraco.Core.Migrations.Install;
 using Umbraco.Core.Scoping;
 using Umbraco.Web.Install.Models;
+using Umbraco.Web.Runtime;
 
 namespace Umbraco.Web.Install.InstallSteps
 {
     /// <summary>
     /// Creates the host's tables that the database does not hold yet (a new install, or an upgrade to a host
-    /// version with more tables).
+    /// version with more tables). It is due when a table is missing, or when the site's configured version is not the
+    /// host's.
     /// </summary>
     public class DatabaseInstallStep : InstallSetupStep<object>
     {
@@ -35,6 +38,16 @@ namespace Umbraco.Web.Install.InstallSteps
             return Task.FromResult(new InstallSetupResult(new Dictionary<string, object>()));
         }
 
-        public override bool RequiresExecution(object model) => true;
+        public override bool RequiresExecution(object model)
+        {
+            if (!RuntimeState.IsConfiguredVersionCurrent())
+                return true;
+            using (var scope = _scopeProvider.CreateScope())
+            {
+                var missing = new DatabaseSchemaCreator(scope.Database, _logger).GetMissingTables().Any();
+                scope.Complete();
+                return missing;
+            }
+        }
     }
 }

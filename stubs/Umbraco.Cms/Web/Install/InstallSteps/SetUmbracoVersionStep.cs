@@ -12,7 +12,8 @@ namespace Umbraco.Web.Install.InstallSteps
 {
     /// <summary>
     /// Writes the host's version to the appSetting <see cref="RuntimeState.ConfigurationStatusKey"/> of the site's
-    /// web.config: the application restarts, and runs (no longer at level Upgrade).
+    /// web.config: the application restarts, and runs (no longer at level Upgrade). It is due when the configured
+    /// version is not the host's.
     /// </summary>
     public class SetUmbracoVersionStep : InstallSetupStep<object>
     {
@@ -41,6 +42,6 @@ namespace Umbraco.Web.Install.InstallSteps
             return Task.FromResult<InstallSetupResult>(null);
         }
 
-        public override bool RequiresExecution(object model) => true;
+        public override bool RequiresExecution(object model) => !RuntimeState.IsConfiguredVersionCurrent();
     }
 }
