@@ -646,7 +646,7 @@ namespace Umbraco.Deploy.UI.Controllers
             // This adds a converter to the shared formatter's settings on every call, so the
             // converter list grows with each request.
             jsonFormatter.SerializerSettings.Converters.Add(new StringEnumConverter());
-            // None doubles as "not cached", so a cached None is resolved again on every call.
+            // Undefined doubles as "not cached", so a cached Undefined is resolved again on every call.
             var feedbackLevel = AppCaches.RuntimeCache.GetCacheItem(cacheKey, () => FeedbackMessageLevel.Undefined);
             if (feedbackLevel != FeedbackMessageLevel.Undefined)
             {
@@ -662,7 +662,7 @@ namespace Umbraco.Deploy.UI.Controllers
         {
             var feedbackLevel = FeedbackMessageLevel.Undefined;
             var hostName = Request.RequestUri.Host;
-            // An unknown user or an empty host is never looked up and is cached as None.
+            // An unknown user or an empty host is never looked up and is cached as Undefined.
             if (username != "unknown" && hostName != string.Empty)
             {
                 feedbackLevel = await _userPermissionService.GetFeedbackMessageLevel(username, hostName);
