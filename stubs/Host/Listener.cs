@@ -93,8 +93,8 @@ namespace Umbraco.Host
                 ResponseData result;
                 try
                 {
-                    // null: the domain is ending, and the request is for the next one
-                    result = Process(host, data) ?? Process(Restart(host), data);
+                    // null: the domain is ending, and the request is for the next one; so is it when the domain has ended
+                    result = (End.WaitOne(0) ? null : Process(host, data)) ?? Process(Restart(host), data);
                 }
                 catch (AppDomainUnloadedException) when (request.HttpMethod == "GET" || request.HttpMethod == "HEAD")
                 {
