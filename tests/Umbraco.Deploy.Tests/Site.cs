@@ -93,6 +93,15 @@ namespace Umbraco.Deploy.Tests
             WaitForListener(_process, Port, () => Output);
             // the first request answers once the site has booted
             Client.GetAsync("").Wait();
+
+            // a new cloud site reads its artifact files once its disk service has started ("deploy-on-start" becomes a deploy
+            // marker, then the progress marker of the read): an operation of the test would overlap that read
+            var data = Path.Combine(Folder, "data");
+            for (int idle = 0, i = 0; idle < 3 && i < 600 && File.Exists(Path.Combine(data, "deploy-on-start")); i++)
+            {
+                idle = File.Exists(Path.Combine(data, "deploy")) || File.Exists(Path.Combine(data, "deploy-progress")) ? 0 : idle + 1;
+                Thread.Sleep(100);
+            }
         }
 
         public string Folder { get; }
