@@ -1,7 +1,9 @@
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Umbraco.Deploy.Tests
@@ -50,14 +52,25 @@ namespace Umbraco.Deploy.Tests
                 var anonymous = await site.Client.GetAsync(Ui + "GetQueue");
                 Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
 
-                var add = site.SignedIn(HttpMethod.Post, Ui + "AddToQueue");
-                add.Content = new StringContent("{\"entityType\":\"document\",\"id\":\"-1\",\"includeDescendants\":true}", Encoding.UTF8, "application/json");
-                var added = await site.Client.SendAsync(add);
-                Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync() + site.Output);
+                foreach (var entityType in new[] { "document", "media" })
+                {
+                    var add = site.SignedIn(HttpMethod.Post, Ui + "AddToQueue");
+                    add.Content = new StringContent("{\"entityType\":\"" + entityType + "\",\"id\":\"-1\",\"includeDescendants\":true}", Encoding.UTF8, "application/json");
+                    var added = await site.Client.SendAsync(add);
+                    Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync() + site.Output);
+                }
 
                 var queue = await (await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, Ui + "GetQueue"))).Content.ReadAsStringAsync();
                 Assert.Contains("umb://document", queue);
                 Assert.Contains("true", queue);
+
+                // an item queued without a culture is removed by its udi
+                var remove = site.SignedIn(HttpMethod.Post, Ui + "RemoveFromQueue");
+                remove.Content = new StringContent("{\"udi\":\"" + JArray.Parse(queue).Single(x => ((string) x["Udi"]).StartsWith("umb://document"))["Udi"] + "\"}", Encoding.UTF8, "application/json");
+                Assert.True((await site.Client.SendAsync(remove)).IsSuccessStatusCode);
+                queue = await (await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, Ui + "GetQueue"))).Content.ReadAsStringAsync();
+                Assert.DoesNotContain("umb://document", queue);
+                Assert.Contains("umb://media", queue);
 
                 var cleared = await site.Client.SendAsync(site.SignedIn(HttpMethod.Post, Ui + "ClearQueue"));
                 Assert.True(cleared.IsSuccessStatusCode);

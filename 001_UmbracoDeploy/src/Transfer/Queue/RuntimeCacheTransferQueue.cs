@@ -69,9 +69,8 @@ namespace Umbraco.Deploy.Transfer.Queue
         public void Remove(int userId, Udi udi, string culture)
         {
             var queue = GetQueueInternal(userId);
-            // A null culture is matched as the empty string, so an item stored with a null culture
-            // will not be found here.
-            var item = queue.FirstOrDefault(x => x.UdiRange.Udi == udi && x.Culture == (culture ?? string.Empty));
+            // A null culture is matched as the empty string, on both sides.
+            var item = queue.FirstOrDefault(x => x.UdiRange.Udi == udi && (x.Culture ?? string.Empty) == (culture ?? string.Empty));
             if (item != null) queue.Remove(item);
         }
 
