@@ -50,8 +50,8 @@ namespace Umbraco.Deploy.Cloud
             if (!File.Exists(postCheckoutFile))
             {
                 // These remove umbraco.config and reset the branch marker folder
-                var coordinateWithLocalFilesystem = webSiteCircumstentialName.Replace("\\", "/").ToLowerInvariant() + "app_data/courier/branch";
-                var umbracoConfigFile = webSiteCircumstentialName.Replace("\\", "/").ToLowerInvariant() + "app_data/umbraco.config";
+                var coordinateWithLocalFilesystem = webSiteCircumstentialName.Replace("\\", "/") + "App_Data/courier/branch";
+                var umbracoConfigFile = webSiteCircumstentialName.Replace("\\", "/") + "App_Data/umbraco.config";
 
                 File.WriteAllLines(postCheckoutFile, new[]
                 {

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Net;
 using System.Net.Http;
@@ -43,6 +45,15 @@ namespace Umbraco.Deploy.Tests
                 // CloudInitializer ran before the boot, DeployCloudComponent set up the local git hooks
                 Assert.True(Directory.Exists(Path.Combine(site.Folder, "App_Code")));
                 Assert.True(File.Exists(Path.Combine(site.Folder, ".git", "hooks", "post-merge")));
+
+                // a branch checkout leaves the branch marker where the site reads it
+                foreach (var command in new[] { "commit -q --allow-empty -m start", "checkout -q -b feature/x" })
+                {
+                    var git = Process.Start(new ProcessStartInfo("git", "-c user.name=test -c user.email=test@example.org " + command) { WorkingDirectory = site.Folder, UseShellExecute = false });
+                    git.WaitForExit();
+                    Assert.Equal(0, git.ExitCode);
+                }
+                Assert.True(File.Exists(Path.Combine(site.Folder, "App_Data", "courier", "branch", "feature-x")));
             }
         }
 
@@ -81,6 +92,7 @@ namespace Umbraco.Deploy.Tests
                 var users = Directory.CreateDirectory(Path.Combine(site.Folder, "data", "backoffice", "users")).FullName;
                 File.WriteAllText(Path.Combine(users, "editor.courier"),
                     "{\"Name\":\"Cloud Editor\",\"Email\":\"editor@example.org\",\"UserType\":\"admin\",\"HashedPasword\":\"legacy\",\"ModernHashedPasword\":\"modern\"}");
+                site.Write(Artifacts.Greeting, Artifacts.TagsType);
 
                 await site.RunOperation("deploy");
 
@@ -94,6 +106,8 @@ namespace Umbraco.Deploy.Tests
                 var requests = Messages(Path.Combine(site.Folder, "App_Data", "msmq", "concorde.mainservice.receiver"));
                 Assert.Contains(requests, x => x.Contains("CopyAndCommitFilesWithIdentifierRequest") && x.Contains("_editor.courier"));
                 Assert.Contains(requests, x => x.Contains("CopyAndCommitFilesWithIdentifierRequest") && x.Contains("language__en-US.uda"));
+                // the export's three files go in one request, which names the first and counts the other two
+                Assert.Contains(requests, x => Regex.IsMatch(x, "\"CommitMessage\":\"Adding [a-z-]+ '[^']+' along with 2 other items\""));
             }
         }
 

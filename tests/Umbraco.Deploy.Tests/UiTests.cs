@@ -60,6 +60,11 @@ namespace Umbraco.Deploy.Tests
                     Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync() + site.Output);
                 }
 
+                // an unchanged item queued again is answered as not added
+                var again = site.SignedIn(HttpMethod.Post, Ui + "AddToQueue");
+                again.Content = new StringContent("{\"entityType\":\"media\",\"id\":\"-1\",\"includeDescendants\":true}", Encoding.UTF8, "application/json");
+                Assert.Contains("umb://media", await (await site.Client.SendAsync(again)).Content.ReadAsStringAsync());
+
                 var queue = await (await site.Client.SendAsync(site.SignedIn(HttpMethod.Get, Ui + "GetQueue"))).Content.ReadAsStringAsync();
                 Assert.Contains("umb://document", queue);
                 Assert.Contains("true", queue);

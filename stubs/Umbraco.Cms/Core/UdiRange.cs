@@ -51,5 +51,14 @@ namespace Umbraco.Core
         public override bool Equals(object obj) => obj is UdiRange other && GetType() == other.GetType() && other.Udi == Udi && other.Selector == Selector;
 
         public override int GetHashCode() => Udi.GetHashCode() ^ Selector.GetHashCode();
+
+        public static bool operator ==(UdiRange range1, UdiRange range2)
+        {
+            if (ReferenceEquals(range1, range2)) return true;
+            if (range1 is null || range2 is null) return false;
+            return range1.Equals(range2);
+        }
+
+        public static bool operator !=(UdiRange range1, UdiRange range2) => !(range1 == range2);
     }
 }

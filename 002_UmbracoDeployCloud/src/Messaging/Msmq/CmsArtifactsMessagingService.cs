@@ -100,10 +100,9 @@ namespace Umbraco.Deploy.Cloud.Messaging.Msmq
             {
                 return;
             }
-            // Only the first reference is named. In the multi-item text, the number shown is the
-            // full Count, including that first reference.
+            // Only the first reference is named; the multi-item text counts the others.
             var message = filesToBeDeleted.Count > 1
-                ? string.Format("Removing {0} '{1}' along with {2} other items", filesToBeDeleted[0].Type, filesToBeDeleted[0].Name, filesToBeDeleted.Count)
+                ? string.Format("Removing {0} '{1}' along with {2} other items", filesToBeDeleted[0].Type, filesToBeDeleted[0].Name, filesToBeDeleted.Count - 1)
                 : "Removing " + filesToBeDeleted[0].Type + " '" + filesToBeDeleted[0].Name + "'";
             // One reference can carry several files, and all of them go into a single commit
             // request.
@@ -120,7 +119,7 @@ namespace Umbraco.Deploy.Cloud.Messaging.Msmq
                 return;
             }
             var message = filesToBeAdded.Count > 1
-                ? string.Format("Adding  {0} '{1}' along with {2} other items", filesToBeAdded[0].Type, filesToBeAdded[0].Name, filesToBeAdded.Count)
+                ? string.Format("Adding {0} '{1}' along with {2} other items", filesToBeAdded[0].Type, filesToBeAdded[0].Name, filesToBeAdded.Count - 1)
                 : "Adding " + filesToBeAdded[0].Type + " '" + filesToBeAdded[0].Name + "'";
             var filePaths = filesToBeAdded.SelectMany(x => x.Files).ToList();
 
