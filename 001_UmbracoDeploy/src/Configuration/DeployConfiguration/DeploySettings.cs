@@ -68,6 +68,7 @@ namespace Umbraco.Deploy.Configuration.DeployConfiguration
             ValueConnectors = (valueConnectorSettings ?? Enumerable.Empty<IValueConnectorSetting>()).ToList();
 
             TransferFormsAsContent = section.FormsSection.TransferFormsAsContent;
+            AllowFormsSelectForPartialRestore = section.FormsSection.AllowFormsSelectForPartialRestore;
             TransferDictionaryAsContent = section.DictionarySection.TransferDictionaryAsContent;
 
             AllowMembersDeploymentOperations = section.MembersSection.AllowMembersDeploymentOperations;

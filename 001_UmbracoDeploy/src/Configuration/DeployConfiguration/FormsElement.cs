@@ -9,5 +9,11 @@ namespace Umbraco.Deploy.Configuration.DeployConfiguration
         /// </summary>
         [ConfigurationProperty("transferFormsAsContent", DefaultValue = true)]
         public bool TransferFormsAsContent => (bool)this["transferFormsAsContent"];
+
+        /// <summary>
+        /// Forms can be selected for a partial restore unless this is set to false.
+        /// </summary>
+        [ConfigurationProperty("allowFormsSelectForPartialRestore", DefaultValue = true)]
+        public bool AllowFormsSelectForPartialRestore => (bool)this["allowFormsSelectForPartialRestore"];
     }
 }
