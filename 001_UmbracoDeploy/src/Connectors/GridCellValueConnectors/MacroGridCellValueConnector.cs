@@ -93,9 +93,9 @@ namespace Umbraco.Deploy.Connectors.GridCellValueConnectors
             if (string.IsNullOrWhiteSpace(valueString))
                 return null;
 
-            // A value naming an unknown macro makes ProcessValue return null, so that case is not
-            // handled by this call.
-            return ProcessValue(valueString, dependencies, Direction.ToArtifact, contextCache).ToString(Formatting.Indented);
+            // A value naming an unknown macro makes ProcessValue return null, and null is then
+            // returned here as well.
+            return ProcessValue(valueString, dependencies, Direction.ToArtifact, contextCache)?.ToString(Formatting.Indented);
         }
 
         /// <summary>
