@@ -172,6 +172,20 @@ namespace Umbraco.Deploy.Connectors.GridCellValueConnectors
                 }
 
 
+                // The Id is a Guid or an Udi.
+                GuidUdi guidUdi = null;
+                if (Guid.TryParse(mediaValue.Id.ToString(), out var mediaKey))
+                    guidUdi = new GuidUdi(Umbraco.Core.Constants.UdiEntityType.Media, mediaKey);
+                else
+                    GuidUdi.TryParse(mediaValue.Id.ToString(), out guidUdi);
+                if (guidUdi != null)
+                {
+                    mediaValue.Id = guidUdi.ToString();
+                    valueString = JToken.FromObject(mediaValue).ToString();
+                    dependencies.Add(new ArtifactDependency(guidUdi, false, ArtifactDependencyMode.Exist));
+                    return valueString;
+                }
+
                 // Sanity check
                 throw new InvalidOperationException($"Could not read media-id as integer. Value was: '{mediaValue.Id}'");
             }
