@@ -732,6 +732,11 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
                     entry = new PublicAccessEntry(state.Entity, inode, enode, Enumerable.Empty<PublicAccessRule>());
                     _paService.Save(entry);
                 }
+                else
+                {
+                    entry.LoginNodeId = inode.Id;
+                    entry.NoAccessNodeId = enode.Id;
+                }
 
                 // remove the role rules that are not desired anymore, then add the missing ones
 
