@@ -317,7 +317,7 @@ namespace Umbraco.Deploy.ServiceConnectors
 		// note: adding master tempplate would break since we'd add the 'system' master template as a dependency here!
 		private static NamedUdiRange GetRange(ITemplate template, string selector)
 		{
-			EnsureSelector(selector, "this");
+			EnsureSelector(selector, "this", "this-and-children", "this-and-descendants", "children", "descendants");
 			return new NamedUdiRange(template.GetUdi(), template.Name, selector);
 		}
 

@@ -238,9 +238,9 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
 
         private static NamedUdiRange GetRange(ITemplate e, string selector)
         {
-            // A range on one template only accepts "this", so GetRange never builds a range with
-            // children or descendants.
-            EnsureSelector(selector, "this");
+            // A range on one template accepts the selectors that Explode handles for a single
+            // template.
+            EnsureSelector(selector, "this", "this-and-children", "this-and-descendants", "children", "descendants");
             return new NamedUdiRange(e.GetUdi(), e.Name, selector);
         }
 
