@@ -54,8 +54,11 @@ namespace Umbraco.Deploy.Connectors.ValueConnectors.Services
         /// </summary>
         private void ClearIndex(IEnumerable<IContentTypeComposition> contentTypes)
         {
-            foreach (var propertyTypeKey in contentTypes.SelectMany(x => x.CompositionPropertyTypes.Select(y => y.Key)))
-                _index.Remove(propertyTypeKey);
+            lock (_index)
+            {
+                foreach (var propertyTypeKey in contentTypes.SelectMany(x => x.CompositionPropertyTypes.Select(y => y.Key)))
+                    _index.Remove(propertyTypeKey);
+            }
         }
 
         /// <summary>
@@ -67,8 +70,11 @@ namespace Umbraco.Deploy.Connectors.ValueConnectors.Services
         {
             // Cached entries are returned even if the editor alias has since changed, until
             // ClearIndex removes them.
-            if (_index.ContainsKey(propertyType.Key))
-                return _index[propertyType.Key];
+            lock (_index)
+            {
+                if (_index.ContainsKey(propertyType.Key))
+                    return _index[propertyType.Key];
+            }
 
             var editorAlias = propertyType.PropertyEditorAlias;
             IValueConnector connector;
@@ -78,7 +84,8 @@ namespace Umbraco.Deploy.Connectors.ValueConnectors.Services
                 throw new NotSupportedException($"No connector was found for editor alias \"{editorAlias}\" for property type alias \"{propertyType.Alias}\" and no default connector was found.");
 
             // Only successful lookups are cached, so a failing alias throws again on every call.
-            _index[propertyType.Key] = connector;
+            lock (_index)
+                _index[propertyType.Key] = connector;
             return connector;
         }
     }
