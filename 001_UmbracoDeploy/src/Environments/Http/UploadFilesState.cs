@@ -154,6 +154,8 @@ namespace Umbraco.Deploy.Environments.Http
                         endOfContent = false;
                         break;
                     }
+
+                    _availableLength = -1;
                 }
 
                 // if endOfContent - there is nothing left in the udiStream to read
@@ -294,6 +296,11 @@ namespace Umbraco.Deploy.Environments.Http
                 // negative count.
                 if (_availableLength < 0)
                     _availableLength = 0;
+                if (_availableLength == 0 && _udiStream != null)
+                {
+                    _udiStream.Dispose();
+                    _udiStream = null;
+                }
                 length -= copiedLength;
             }
         }
