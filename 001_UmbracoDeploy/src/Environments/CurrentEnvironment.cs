@@ -263,7 +263,7 @@ namespace Umbraco.Deploy.Environments
                 }
 
                 // and get the corresponding signatures, and loop
-                sigs = GetSignatures(deps, contextCache, token);
+                sigs = GetSignatures(deps.Where(x => !exclude.Contains(x.EntityType)), contextCache, token);
             }
 
             // This runs only when the loop ends normally. A cancelled run returns earlier without

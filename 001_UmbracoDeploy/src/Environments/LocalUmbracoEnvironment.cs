@@ -224,7 +224,7 @@ namespace Umbraco.Deploy.Environments
                 }
 
                 // next iteration will process dependencies
-                sigs = GetSignatures(deps, token);
+                sigs = GetSignatures(deps.Where(x => !exclude.Contains(x.EntityType)), token);
             }
         }
 
