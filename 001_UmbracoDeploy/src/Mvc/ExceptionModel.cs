@@ -78,12 +78,12 @@ namespace Umbraco.Deploy.Mvc
             {
                 var extra = new Dictionary<string, object>();
                 // The custom properties are first collected as objects, then turned into JTokens
-                // so they match the Extra type. A null value is passed to JToken.FromObject as is.
+                // so they match the Extra type. A null value becomes a JSON null token.
                 hasCustomProperties.AddCustomProperties(extra);
                 serializedExtra = new Dictionary<string, JToken>();
                 foreach (var kvp in extra)
                 {
-                    serializedExtra[kvp.Key] = JToken.FromObject(kvp.Value);
+                    serializedExtra[kvp.Key] = kvp.Value == null ? JValue.CreateNull() : JToken.FromObject(kvp.Value);
                 }
             }
 
