@@ -36,13 +36,11 @@ namespace Umbraco.Deploy.Mvc
             // Failures in the background task cannot reach the HTTP response, so logging them here
             // is the only record of them.
             var exceptionHandler = new System.Action<BackgroundTaskRunner<IBackgroundTask>, TaskEventArgs<IBackgroundTask>>((sender, args) => Logger.Error<TriggerExtractionController>(args.Exception, "An error happened while running the disk extraction in background thread"));
-            // The runner is disposed when the using block ends, right after StartUp.
-            using (var runner = new BackgroundTaskRunner<IBackgroundTask>(new BackgroundTaskRunnerOptions(), Logger))
-            {
-                runner.TaskError += (sender, args) => exceptionHandler(sender, args);
-                runner.Add(new DiskReadTask(_diskService, statePath, artifactPath, trigger));
-                runner.StartUp();
-            }
+            // The runner is not kept alive, so it stops on its own once the queued read has run.
+            var runner = new BackgroundTaskRunner<IBackgroundTask>(new BackgroundTaskRunnerOptions(), Logger);
+            runner.TaskError += (sender, args) => exceptionHandler(sender, args);
+            runner.Add(new DiskReadTask(_diskService, statePath, artifactPath, trigger));
+            runner.StartUp();
 
             // The extraction is only queued here, so 204 No Content is returned before the disk
             // read finishes and its success is never reported to the caller.
