@@ -570,7 +570,11 @@ namespace Umbraco.Deploy
         public void ResumeDatabase()
         {
             _logger.Info<SignatureRefresher>("Resume database.");
-            _repository.ResumeDatabase();
+            using (var scope = _scopeProvider.CreateScope())
+            {
+                _repository.ResumeDatabase();
+                scope.Complete();
+            }
         }
 
         /// <inheritdoc />

@@ -78,9 +78,10 @@ namespace Umbraco.Deploy.Persistence
             if (_signatures == null) throw new InvalidOperationException();
             // Resuming replaces the whole table with the in-memory set, so signatures removed
             // while suspended are also gone from the database.
-            DeleteSignatures();
-            SetSignatures(_signatures.Values);
+            var signatures = _signatures;
             _signatures = null;
+            DeleteSignatures();
+            SetSignatures(signatures.Values);
         }
 
         /// <summary>
