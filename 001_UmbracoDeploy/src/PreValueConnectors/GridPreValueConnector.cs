@@ -33,11 +33,11 @@ namespace Umbraco.Deploy.PreValueConnectors
 
             if (preValues.TryGetValue("rte", out var stylesheets))
             {
-                // The "rte" value is expected to be JSON for a TinyMceConfiguration, since the
-                // result is used without a null check.
+                // The "rte" value is expected to be JSON for a TinyMceConfiguration; an empty
+                // or null value yields no configuration and thus no dependencies.
                 var config = JsonConvert.DeserializeObject<TinyMceConfiguration>(stylesheets);
 
-                if (config.Stylesheets != null)
+                if (config?.Stylesheets != null)
                 {
                     foreach (var stylesheet in config.Stylesheets)
                     {
