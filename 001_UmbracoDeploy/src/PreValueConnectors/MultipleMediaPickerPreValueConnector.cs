@@ -38,6 +38,7 @@ namespace Umbraco.Deploy.PreValueConnectors
                 return preValues;
 
             var udi = new GuidUdi(Constants.UdiEntityType.Media, idAttempt.Result);
+            dependencies.Add(new ArtifactDependency(udi, false, ArtifactDependencyMode.Exist));
 
             // change the ID value
             preValues["startNodeId"] = udi.ToString();
