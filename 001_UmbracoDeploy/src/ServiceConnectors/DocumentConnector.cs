@@ -484,8 +484,8 @@ namespace Umbraco.Deploy.ServiceConnectors
             // beware! this is maintained at node level, not per document version
             var entry = _paService.GetAll().FirstOrDefault(x => x.ProtectedNodeId == state.Entity.Id);
 
-            // A null login id means the source node had no exported protection. Any existing entry
-            // here is left unchanged.
+            // A null login id means the source node had no exported protection. An existing entry
+            // here is deleted only when it holds nothing but member-role rules.
             if (art.PublicAccessLoginContentId == null)
             {
                 // PA is public
@@ -493,7 +493,8 @@ namespace Umbraco.Deploy.ServiceConnectors
                 if (entry == null) return;
 
                 // only keep rules that are MemberRole, with value not starting with the internal role prefix
-                entry.Rules.All(x => x.RuleType == "MemberRole" && x.RuleValue.StartsWith(Core.Constants.Conventions.Member.InternalRolePrefix) == false);
+                if (entry.Rules.All(x => x.RuleType == "MemberRole" && x.RuleValue.StartsWith(Core.Constants.Conventions.Member.InternalRolePrefix) == false))
+                    _paService.Delete(entry);
 
                 return;
             }
