@@ -181,7 +181,8 @@ namespace Umbraco.Deploy.ServiceConnectors
 
 			// restore alias and save - and ensure the file is perm
 			dart.Entity.Alias = dart.Artifact.Alias;
-			((TemplateOnDisk) dart.Entity).IsOnDisk = true;
+			var onDisk = dart.Entity as TemplateOnDisk;
+			if (onDisk != null) onDisk.IsOnDisk = true;
 			_fileService.SaveTemplate(dart.Entity);
 		}
 
