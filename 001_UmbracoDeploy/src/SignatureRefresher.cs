@@ -793,7 +793,7 @@ namespace Umbraco.Deploy
                 return key;
             }
 
-            var parent = _contentService.GetParent(parentId);
+            var parent = _contentService.GetById(parentId);
             return parent == null ? key : key + " (Parent: " + parent.Name + ")";
         }
 
