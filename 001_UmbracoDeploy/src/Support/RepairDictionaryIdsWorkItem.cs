@@ -113,7 +113,10 @@ namespace Umbraco.Deploy.Support
 
                     // Orphans are removed before the constraints are re-checked, because WITH
                     // CHECK validates existing rows and would fail on any dangling reference.
-                    db.Execute(@"DELETE FROM [cmsDictionary] WHERE [parent] NOT IN (SELECT [id] FROM [cmsDictionary])");
+                    // Repeated until nothing is deleted, so descendants of removed items go too.
+                    while (db.Execute(@"DELETE FROM [cmsDictionary] WHERE [parent] NOT IN (SELECT [id] FROM [cmsDictionary])") > 0)
+                    {
+                    }
                     db.Execute(@"DELETE FROM [cmsLanguageText] WHERE UniqueId NOT IN (SELECT [id] FROM [cmsDictionary])");
 
                     // re-enable referential integrity
