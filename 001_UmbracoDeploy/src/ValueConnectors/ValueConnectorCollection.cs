@@ -38,14 +38,17 @@ namespace Umbraco.Deploy.ValueConnectors
         private void ClearIndex(IEnumerable<IContentTypeComposition> contentTypes)
         {
             var keys = contentTypes.SelectMany(x => x.CompositionPropertyTypes.Select(y => y.Key));
-            foreach (var key in keys)
-                _index.Remove(key);
+            lock (_index)
+                foreach (var key in keys)
+                    _index.Remove(key);
         }
 
         public IValueConnector Get(PropertyType propertyType)
         {
-            if (_index.ContainsKey(propertyType.Key))
-                return _index[propertyType.Key];
+            IValueConnector cached;
+            lock (_index)
+                if (_index.TryGetValue(propertyType.Key, out cached))
+                    return cached;
 
             var alias = propertyType.PropertyEditorAlias;
             IValueConnector connector;
@@ -55,7 +58,8 @@ namespace Umbraco.Deploy.ValueConnectors
                     throw new NotSupportedException($"No connector was found for editor alias \"{alias}\" for "
                         + $"property type alias \"{propertyType.Alias}\" and no default connector was found.");
 
-            _index[propertyType.Key] = connector;
+            lock (_index)
+                _index[propertyType.Key] = connector;
             return connector;
         }
     }
