@@ -333,9 +333,9 @@ namespace Umbraco.Deploy.Work
             where TWorkItem : class, IWorkItem
         {
             var progress = GetProgress(workId);
-            // progress is null when there is no work and no id is given, so this dereference
-            // throws in that case.
-            if (typeof (TWorkItem).IsAssignableFrom(progress.Type) == false)
+            // progress is null when there is no work and no id is given, and is then returned
+            // as is.
+            if (progress != null && typeof (TWorkItem).IsAssignableFrom(progress.Type) == false)
                 throw new InvalidOperationException("Work is of another type.");
             return progress;
         }
