@@ -169,7 +169,7 @@ namespace Umbraco.Deploy.WorkItems
                 {
                     // Awaiting a cancelled source throws TaskCanceledException. That await sits
                     // outside the try, so ExecuteAsync ends with it.
-                    _actionSource.TrySetCanceled();
+                    _actionSource?.TrySetCanceled();
                 }
             });
 

@@ -158,7 +158,7 @@ namespace Umbraco.Deploy.Work.WorkItems
                 {
                     // TrySetCanceled, because the source may already be completed or replaced by
                     // then.
-                    _actionSource.TrySetCanceled();
+                    _actionSource?.TrySetCanceled();
                 }
             });
 
