@@ -183,7 +183,7 @@ namespace Umbraco.Deploy.Work.WorkItems
             try
             {
                 // finalize the current local session
-                if (!ReferenceEquals(package, Package.Empty))
+                if (package != null && !ReferenceEquals(package, Package.Empty))
                 {
                     await ProcessPackage(package, batchIndex, numberOfBatches).ConfigureAwait(false);
                 }
