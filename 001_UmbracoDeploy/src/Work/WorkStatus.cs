@@ -25,10 +25,6 @@ namespace Umbraco.Deploy.Work
         /// </summary>
         Mismatch = 7,
         /// <summary>
-        /// No outcome was recorded; a work item that ends with it is treated as failed.
-        /// </summary>
-        None = 8,
-        /// <summary>
         /// The work ended successfully (Completed is the status that work items set).
         /// </summary>
         Success = 9,

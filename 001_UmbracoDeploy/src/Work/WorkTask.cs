@@ -135,9 +135,9 @@ namespace Umbraco.Deploy.Work
 
                     _work.Duration = started.Elapsed.TotalSeconds;
                     
-                    // Status None counts as a failure, so an unrecognised outcome raises
+                    // Status Unknown counts as a failure, so an unrecognised outcome raises
                     // TaskFailed rather than TaskCompleted.
-                    if (_work.Status == WorkStatus.Failed || _work.Status == WorkStatus.TimedOut || _work.Status == WorkStatus.None)
+                    if (_work.Status == WorkStatus.Failed || _work.Status == WorkStatus.TimedOut || _work.Status == WorkStatus.Unknown)
                         TaskFailed?.Invoke(this, CreateTaskFailedEventArgs());
                     else if (_work.Status == WorkStatus.Cancelled || _work.Status == WorkStatus.Completed)
                         TaskCompleted?.Invoke(this, new TaskEventArgs(_work, ("OwnerEmail", OwnerEmail)));
@@ -208,7 +208,14 @@ namespace Umbraco.Deploy.Work
 
         private void TimerRelease()
         {
-            _timeout.Release();
+            try
+            {
+                _timeout.Release();
+            }
+            catch (SemaphoreFullException)
+            {
+                // already released once; the timeout has been signalled
+            }
         }
         #endregion
 
