@@ -71,7 +71,7 @@ namespace Umbraco.Deploy.WorkItems
                 // Package.Empty is compared by reference and means there is nothing to deploy.
                 // Processing is skipped, but the target session is still closed, as successful
                 // unless cancelled.
-                if (!ReferenceEquals(package, Umbraco.Deploy.Core.Package.Empty)) await ProcessPackage(package).ConfigureAwait(false);
+                if (package != null && !ReferenceEquals(package, Umbraco.Deploy.Core.Package.Empty)) await ProcessPackage(package).ConfigureAwait(false);
                 var success = !token.IsCancellationRequested;
                 await CloseSessionOn(Target, success, null).ConfigureAwait(false);
             }
