@@ -59,9 +59,10 @@ namespace Umbraco.Deploy.Cloud
             // returns true or throws, so the else branch is reached only on cancellation.
             using (var scope = diskReadWorkItem.DatabaseContext.CreateDeployScope(false))
             {
-                var userUpdateResult = InsertUsers(scope.Database);
+                var cancelled = false;
+                var userUpdateResult = InsertUsers(scope.Database, false, () => !(cancelled = token.IsCancellationRequested));
 
-                if (!token.IsCancellationRequested && userUpdateResult)
+                if (!cancelled && userUpdateResult)
                 {
                     scope.Complete();
 
@@ -78,6 +79,11 @@ namespace Umbraco.Deploy.Cloud
 
         public bool InsertUsers(UmbracoDatabase db, bool processAll = false)
         {
+            return InsertUsers(db, processAll, () => true);
+        }
+
+        private bool InsertUsers(UmbracoDatabase db, bool processAll, Func<bool> commit)
+        {
             var userConfigMgr = new BackOfficeUserConfigManager(_logger, _siteRoot);
             var dInfo = new DirectoryInfo(Path.Combine(_siteRoot, "data", "backoffice", "users"));
             // A missing directory, or no files to handle, counts as success.
@@ -92,6 +98,7 @@ namespace Umbraco.Deploy.Cloud
             if (usersFiles.Any() == false) return true;
 
             var handledFiles = new List<string>();
+            var filesToRename = new List<FileInfo>();
             foreach (var file in usersFiles)
             {
                 using (var file1 = file.OpenText())
@@ -104,8 +111,13 @@ namespace Umbraco.Deploy.Cloud
 
                 }
                 if (!file.Name.StartsWith("_"))
-                    handledFiles.Add(RenameFile(file.Name, "_" + file.Name, file.FullName));
+                    filesToRename.Add(file);
             }
+
+            // Files are renamed only once every user has been handled and the caller agrees.
+            if (!commit()) return false;
+            foreach (var file in filesToRename)
+                handledFiles.Add(RenameFile(file.Name, "_" + file.Name, file.FullName));
 
             //summary log message...
             var summary = String.Join(", ", usersFiles.Select(x => x.Name.Replace(".courier", "")));
