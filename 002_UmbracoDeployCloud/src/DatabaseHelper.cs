@@ -259,12 +259,16 @@ namespace Umbraco.Deploy.Cloud
         {
             var syntaxProvider = new SqlServerSyntaxProvider();
 
+            // The presence of the umbracoNode table decides whether this database counts as
+            // new. Data alignment and user insertion run only when the table is absent.
+            using (var existing = new UmbracoDatabase(connectionString, "System.Data.SqlClient", _logger))
+            {
+                var x = existing.ExecuteScalar<int>("SELECT COUNT(name) FROM SYS.TABLES WHERE name='umbracoNode'");
+                if (x > 0) return false;
+            }
+
             using (var db = CreateDatabase(syntaxProvider, connectionString, "System.Data.SqlClient", version))
             {
-                // The presence of the umbracoNode table decides whether this database counts as
-                // new. Data alignment and user insertion run only when the table is absent.
-                var x = db.ExecuteScalar<int>("SELECT COUNT(name) FROM SYS.TABLES WHERE name='umbracoNode'");
-                if (x > 0) return false;
 
                 CleanDefaultUmbracoData(db);
                 _cloudUserDatabaseHelper.InsertUsers(db, true);
