@@ -26,6 +26,8 @@ namespace Umbraco.Deploy.Cloud.Initializing
         private readonly ILogger _logger;
         private readonly string _siteRoot;
         public static EventHandler<DiskFilesEventArgs> UserUpdated;
+        private bool _deferFileHandling;
+        private Action _pendingFileHandling;
         private const string NodeIdFromGuidSql = @"SELECT id FROM umbracoNode WHERE uniqueID = @uniqueId";
         private const string UserGroupIdFromAlias = @"SELECT id FROM umbracoUserGroup WHERE userGroupAlias = @userGroupAlias";
         private const string UserIdSelectSql = @"SELECT id FROM umbracoUser WHERE userEmail = @0";
@@ -39,12 +41,24 @@ namespace Umbraco.Deploy.Cloud.Initializing
         {
             // Work runs in one scope; nothing is committed unless Complete is reached, so
             // cancellation rolls back every user inserted in this pass.
+            var committed = false;
+            _pendingFileHandling = null;
             using (var scope = diskReadWorkItem.ScopeProvider.CreateScope())
             {
-                var inserted = InsertUsers(scope.Database);
+                bool inserted;
+                _deferFileHandling = true;
+                try
+                {
+                    inserted = InsertUsers(scope.Database);
+                }
+                finally
+                {
+                    _deferFileHandling = false;
+                }
                 if (!token.IsCancellationRequested && inserted)
                 {
                     scope.Complete();
+                    committed = true;
                     diskReadWorkItem.AppendLogLine();
                     diskReadWorkItem.AppendLogLine("DONE INSERTING USERS.");
                     _logger.Info<CloudUsersInitializer>("Done inserting users");
@@ -57,6 +71,11 @@ namespace Umbraco.Deploy.Cloud.Initializing
                 }
             }
 
+            if (committed)
+            {
+                _pendingFileHandling?.Invoke();
+            }
+            _pendingFileHandling = null;
         }
         /// <summary>
         /// Always returns true as written, so the caller's failure branch only runs on
@@ -77,7 +96,7 @@ namespace Umbraco.Deploy.Cloud.Initializing
                 }
                 if (previousRunFiles.Any())
                 {
-                    var handledUsers = new List<string>();
+                    var handledFiles = new List<FileInfo>();
                     foreach (var previousRunFile in previousRunFiles)
                     {
                         using (var r = previousRunFile.OpenText())
@@ -96,9 +115,7 @@ namespace Umbraco.Deploy.Cloud.Initializing
                         // would block the move.
                         if (!previousRunFile.Name.StartsWith("_"))
                         {
-                            // The new path is recorded so the event can report the renamed file
-                            // rather than the original.
-                            handledUsers.Add(RenameFile(previousRunFile.Name, $"_{previousRunFile.Name}",previousRunFile.FullName));
+                            handledFiles.Add(previousRunFile);
                         }
                     }
 
@@ -106,22 +123,37 @@ namespace Umbraco.Deploy.Cloud.Initializing
                     var summary = string.Join(", ", previousRunFiles.Select(x => x.Name.Replace(".courier", "")));
                     _logger.Debug<CloudUsersInitializer>("Users updated: {summary}", summary);
 
-                    if (processAll)
+                    if (_deferFileHandling)
                     {
-                        return true;
+                        _pendingFileHandling = () => RenameHandledFiles(handledFiles, processAll);
                     }
-                    if (handledUsers.Any())
+                    else
                     {
-                        // The user name reported is the renamed file name, so it keeps the "_"
-                        // prefix, e.g. "_a.courier" gives "_a".
-                        var userFiles = handledUsers.Select(x => new DiskFileReference(GetUsernameFromPath(x), "Backoffice User", new[] {x}));
-                        UserUpdated?.Invoke(this, new DiskFilesEventArgs(userFiles, string.Empty, string.Empty));
+                        RenameHandledFiles(handledFiles, processAll);
                     }
 
                 }
             }
 
             return true;
+        }
+
+        private void RenameHandledFiles(List<FileInfo> handledFiles, bool processAll)
+        {
+            // The new path is recorded so the event can report the renamed file
+            // rather than the original.
+            var handledUsers = handledFiles.Select(x => RenameFile(x.Name, $"_{x.Name}", x.FullName)).ToList();
+            if (processAll)
+            {
+                return;
+            }
+            if (handledUsers.Any())
+            {
+                // The user name reported is the renamed file name, so it keeps the "_"
+                // prefix, e.g. "_a.courier" gives "_a".
+                var userFiles = handledUsers.Select(x => new DiskFileReference(GetUsernameFromPath(x), "Backoffice User", new[] {x}));
+                UserUpdated?.Invoke(this, new DiskFilesEventArgs(userFiles, string.Empty, string.Empty));
+            }
         }
 
         /// <summary>
