@@ -89,7 +89,7 @@ namespace Umbraco.Deploy.Cloud.LiveEditing
             if (System.IO.File.Exists(filePath))
             {
                 HttpResponseMessage result = Request.CreateResponse(HttpStatusCode.OK);
-                var stream = new System.IO.FileStream(filePath, System.IO.FileMode.Open) { Position = 0 };
+                var stream = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read) { Position = 0 };
                 // StreamContent disposes the file stream when the response is disposed.
                 result.Content = new StreamContent(stream);
                 result.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
