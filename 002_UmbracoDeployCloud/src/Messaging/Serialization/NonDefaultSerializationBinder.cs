@@ -32,11 +32,15 @@ namespace Umbraco.Deploy.Cloud.Messaging.Serialization
 
         public override Type BindToType(string assemblyName, string typeName)
         {
+            if (assemblyName == null)
+            {
+                return base.BindToType(assemblyName, typeName);
+            }
+
             foreach (var resolver in typeResolvers)
             {
-                // A TypeDescriptor is built only once a type resolver exists. If assemblyName is
-                // null at that point, its constructor throws ArgumentNullException before the
-                // default binder is reached.
+                // A TypeDescriptor is built only once a type resolver exists. A null assemblyName
+                // goes straight to the default binder above, since the constructor does not accept it.
                 var name = new TypeDescriptor(assemblyName, typeName);
                 var type = resolver(name);
                 if (type != null)
