@@ -129,14 +129,15 @@ namespace Umbraco.Deploy.Forms
         }
 
         /// <summary>
-        /// Deleting a workflow removes the whole file of its parent form, not a separate workflow
-        /// file. The null check used for saves is not done here, so a missing form reaches
-        /// DeleteArtifacts as a null entry.
+        /// Deleting a workflow rewrites the file of its parent form, not a separate workflow
+        /// file. As for saves, the event is ignored when the parent form cannot be found.
         /// </summary>
         private void WorkflowStorage_Deleted(object sender, WorkflowEventArgs e)
         {
             var artifact = GetFormArtifactFromWorkflowEvent(e);
-            DeployComponent.DiskEntityService.DeleteArtifacts(artifact);
+            if (artifact.Contains(null)) return;
+
+            DeployComponent.DiskEntityService.WriteArtifacts(artifact);
         }
 
         private void PrevalueSourceStorage_OnCreatedAndSaved(object sender, FieldPreValueSourceEventArgs e)
