@@ -160,8 +160,12 @@ namespace Umbraco.Deploy.Forms
         /// </summary>
         private void WorkflowStorage_Deleted(object sender, WorkflowEventArgs e)
         {
-            // This path has no null check, unlike the create and save handler.
+            // This path skips writing when the parent form cannot be resolved, like the create and save handler.
             var artifacts = GetFormArtifactFromWorkflowEvent(e);
+            if (artifacts.Contains(null))
+            {
+                return;
+            }
             // Workflows are stored on the form, so we need to save the form artifact
             _diskEntityService.WriteArtifacts(artifacts);
         }
