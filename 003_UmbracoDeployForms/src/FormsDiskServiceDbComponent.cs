@@ -244,6 +244,11 @@ namespace Umbraco.Deploy.Forms
         private void WorkflowService_OnDeleted(object sender, WorkflowEventArgs e)
         {
             var artifacts = this.GetFormArtifactFromWorkflowEvent(e);
+            if (artifacts.Contains(null))
+            {
+                return;
+            }
+
             // A deleted workflow is not a disk entity of its own. It belongs to a form, so the
             // owning form's file is written again rather than deleted, and the form survives the
             // workflow's removal.
