@@ -509,6 +509,11 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
                     }
                 }
             }
+            else if (state.Artifact.Workflows is not null && Configuration.StoreUmbracoFormsInDb)
+            {
+                // The source form has no workflows, so any the target still holds are removed.
+                _workflowServices.Delete(state.Entity);
+            }
 
             // GoToPageOnSubmit travels as a document Guid and is turned back into the local int
             // id. If the page cannot be found, the entity keeps whatever the mapper gave it.
