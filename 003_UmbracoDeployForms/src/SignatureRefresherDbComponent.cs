@@ -78,7 +78,7 @@ namespace Umbraco.Deploy.Forms
             _signatureService.RegisterHandler<IFormService, FormEventArgs>("Deleted", (refresher, args) => refresher.ClearSignature(args.Form.GetUdi()));
             _signatureService.RegisterHandler<IWorkflowServices, WorkflowEventArgs>("Created", (refresher, args) => refresher.SetSignature(GetArtifact(args.Workflow)));
             _signatureService.RegisterHandler<IWorkflowServices, WorkflowEventArgs>("Saved", (refresher, args) => refresher.SetSignature(GetArtifact(args.Workflow)));
-            _signatureService.RegisterHandler<IWorkflowServices, WorkflowEventArgs>("Deleted", (refresher, args) => refresher.ClearSignature(args.Workflow.GetUdi()));
+            _signatureService.RegisterHandler<IWorkflowServices, WorkflowEventArgs>("Deleted", (refresher, args) => refresher.SetSignature(GetArtifact(args.Workflow)));
 
             _signatureService.RegisterHandler<IPrevalueSourceService, FieldPreValueSourceEventArgs>("Created", (refresher, args) => refresher.SetSignature(GetArtifact(args.FieldPreValueSource)));
             _signatureService.RegisterHandler<IPrevalueSourceService, FieldPreValueSourceEventArgs>("Saved", (refresher, args) => refresher.SetSignature(GetArtifact(args.FieldPreValueSource)));
