@@ -21,7 +21,7 @@ namespace Umbraco.Deploy.Forms
         /// </summary>
         public static GuidUdi GetUdi(this IWorkflow entity)
         {
-            return new GuidUdi("forms-form", UmbracoFormsCompatibility.GetId(entity));
+            return new GuidUdi("forms-form", entity.Form);
         }
 
         public static GuidUdi GetUdi(this IFieldPreValueSource entity)
