@@ -102,8 +102,8 @@ namespace Umbraco.Deploy.UI
             var list = new List<DeployEnvironmentsConfiguration.WorkspaceElement>();
 
             // Takes the current workspace and everything after it, skipping the current one; if
-            // the type is not found, FindIndex gives -1 and the indexer throws.
-            for (int i = _workspaces.FindIndex(x => x.Type == _currentWorkspaceType); i < _workspaces.Count; i++)
+            // the type is not found, the whole list is taken.
+            for (int i = Math.Max(0, _workspaces.FindIndex(x => x.Type == _currentWorkspaceType)); i < _workspaces.Count; i++)
             {
                 if (_workspaces[i].Type != _currentWorkspaceType)
                 {

@@ -121,9 +121,8 @@ namespace Umbraco.Deploy.Cloud.Configuration
             // get all workspaces after current
             // for each workspace that is not current
             // add to list
-            var index = _workspaces.FindIndex(x => x.Type == _currentWorkspaceType);
-            // If the current type is not found, FindIndex gives -1 and this indexer throws, so the
-            // current stage must be in the list.
+            // If the current type is not found, the whole list is taken.
+            var index = Math.Max(0, _workspaces.FindIndex(x => x.Type == _currentWorkspaceType));
             for (; index < _workspaces.Count; index++)
             {
                 // Skips only entries of the current type, so everything after the current stage is
