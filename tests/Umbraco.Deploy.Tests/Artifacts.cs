@@ -3,7 +3,8 @@ namespace Umbraco.Deploy.Tests
     /// <summary>
     /// Artifacts of the add-on's own format, as another environment writes them to disk: a dictionary item, a data type,
     /// a document type with a property of it and a document of that type, a media type and a media folder of it; a data type
-    /// of the forms add-on's form picker, the document type with a property of it instead, and a document that picks a form.
+    /// of the forms add-on's form picker, the document type with a property of it instead, and a document that picks a form;
+    /// a master template and a template beneath it.
     /// </summary>
     internal static class Artifacts
     {
@@ -71,5 +72,18 @@ namespace Umbraco.Deploy.Tests
         public static readonly string FormPageType = PageType.Replace("0a1b2c3d4e5f46a7b8c9d0e1f2a3b4c5", "ab1c2d3e4f5a46b7c8d9e0f1a2b3c4d5");
 
         public static string FormPage(string formId) => Home("Contact").Replace("news,cms", formId);
+
+        // a master template and a template beneath it
+        public const string MasterTemplate = @"{
+  ""Name"": ""Master"", ""Alias"": ""master"", ""File"": null, ""Master"": null,
+  ""Udi"": ""umb://template/8a9b0c1d2e3f44a5b6c7d8e9f0a1b2c3"", ""Dependencies"": [],
+  ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.TemplateArtifact"", ""__version"": ""4.8.0""
+}";
+
+        public const string ArticleTemplate = @"{
+  ""Name"": ""Article"", ""Alias"": ""article"", ""File"": null, ""Master"": ""umb://template/8a9b0c1d2e3f44a5b6c7d8e9f0a1b2c3"",
+  ""Udi"": ""umb://template/9b0c1d2e3f4a45b6c7d8e9f0a1b2c3d4"", ""Dependencies"": [ { ""Udi"": ""umb://template/8a9b0c1d2e3f44a5b6c7d8e9f0a1b2c3"", ""Ordering"": true } ],
+  ""__type"": ""Umbraco.Deploy,Umbraco.Deploy.Artifacts.TemplateArtifact"", ""__version"": ""4.8.0""
+}";
     }
 }

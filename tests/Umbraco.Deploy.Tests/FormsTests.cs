@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -110,6 +111,10 @@ namespace Umbraco.Deploy.Tests
                 Assert.Contains("\"Name\": \"Colours\"", File.ReadAllText(sourceUda));
                 Assert.Equal(3L, site.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi IN (@0, @1, @2)", "umb://forms-folder/1b2c3d4e5f60718293a4b5c6d7e8f901",
                     "umb://forms-form/4b2c3d4e5f60718293a4b5c6d7e8f904", "umb://forms-prevalue/3b2c3d4e5f60718293a4b5c6d7e8f903"));
+
+                // the form imported again without its workflow loses it
+                await site.Import(Regex.Replace(Signup, "\"Workflows\":\\[.*?\\]", "\"Workflows\":[]"));
+                Assert.Equal(0L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'workflow' AND id = @0", "5b2c3d4e-5f60-7182-93a4-b5c6d7e8f905"));
             }
         }
 

@@ -38,6 +38,8 @@ namespace Umbraco.Deploy.Tests
                 Assert.Equal("Hello", local.Scalar("SELECT value FROM cmsLanguageText t JOIN cmsDictionary d ON d.id = t.UniqueId WHERE d.key = 'Greeting'"));
                 // with its property value, of an editor that has no connector of its own
                 Assert.Contains("news,cms", (string) local.Scalar("SELECT data FROM standInNodeData d JOIN umbracoNode n ON n.id = d.nodeId WHERE n.uniqueId = @0", HomeId));
+                // the signature that the restore held back while it ran is in the database once it has ended
+                Assert.Equal(1L, local.Scalar("SELECT COUNT(*) FROM umbracoDeploySignature WHERE udi = @0", "umb://document/6e5d4c3b2a1948f7a6b5c4d3e2f1a0b9"));
             }
         }
 

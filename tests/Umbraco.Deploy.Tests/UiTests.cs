@@ -60,6 +60,13 @@ namespace Umbraco.Deploy.Tests
                     Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync() + site.Output);
                 }
 
+                // a template is queued with the templates beneath it
+                await site.Import(Artifacts.MasterTemplate, Artifacts.ArticleTemplate);
+                var template = site.SignedIn(HttpMethod.Post, Ui + "AddToQueue");
+                template.Content = new StringContent("{\"entityType\":\"template\",\"id\":\"" + site.Scalar("SELECT id FROM umbracoNode WHERE text = 'Master'") + "\",\"includeDescendants\":true}", Encoding.UTF8, "application/json");
+                var templated = await site.Client.SendAsync(template);
+                Assert.True(templated.IsSuccessStatusCode, await templated.Content.ReadAsStringAsync() + site.Output);
+
                 // an unchanged item queued again is answered as not added
                 var again = site.SignedIn(HttpMethod.Post, Ui + "AddToQueue");
                 again.Content = new StringContent("{\"entityType\":\"media\",\"id\":\"-1\",\"includeDescendants\":true}", Encoding.UTF8, "application/json");
