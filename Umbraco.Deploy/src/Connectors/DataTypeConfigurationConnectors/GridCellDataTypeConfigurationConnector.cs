@@ -23,13 +23,13 @@ namespace Umbraco.Deploy.Connectors.DataTypeConfigurationConnectors
 
         public override string ToArtifact(IDataType dataType, ICollection<ArtifactDependency> dependencies, IContextCache contextCache)
         {
-            var gridCell = dataType.ConfigurationAs<GridConfiguration>();
+            var gridConfiguration = dataType.ConfigurationAs<GridConfiguration>();
             // Grid configuration without rich text settings adds no stylesheet dependencies.
-            var gridValue = gridCell.Rte?.ToObject<TinyMceConfiguration>();
+            var rteConfiguration = gridConfiguration.Rte?.ToObject<TinyMceConfiguration>();
 
-            if (gridValue?.Stylesheets != null)
+            if (rteConfiguration?.Stylesheets != null)
             {
-                foreach (var stylesheet in gridValue.Stylesheets)
+                foreach (var stylesheet in rteConfiguration.Stylesheets)
                 {
                     // add dependency for stylesheet
                     var stylesheetFile = _fileService.GetStylesheetByName(stylesheet);

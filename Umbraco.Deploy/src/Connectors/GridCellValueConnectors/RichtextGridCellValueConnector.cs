@@ -58,24 +58,24 @@ namespace Umbraco.Deploy.Connectors.GridCellValueConnectors
             var valueString = control.Value.ToString();
 
             // Collects every udi the three parsers find, whether link, media or macro.
-            var mediaUdis = new List<Udi>();
-            valueString = LocalLinkParser.ToArtifact(valueString, mediaUdis, contextCache);
-            valueString = _imageSourceParser.ToArtifact(valueString, mediaUdis, contextCache);
+            var udis = new List<Udi>();
+            valueString = LocalLinkParser.ToArtifact(valueString, udis, contextCache);
+            valueString = _imageSourceParser.ToArtifact(valueString, udis, contextCache);
             // The same order of parsers is used in SetValue, so each step sees text already
             // rewritten by the one before.
-            valueString = _macroParser.ToArtifact(valueString, mediaUdis, contextCache);
+            valueString = _macroParser.ToArtifact(valueString, udis, contextCache);
 
-            foreach (var mediaUdi in mediaUdis)
+            foreach (var udi in udis)
             {
                 // Macro dependency, using type Match
-                if (mediaUdi.EntityType == "macro")
+                if (udi.EntityType == "macro")
                 {
                     // Macros must match on the target; other references only need to exist.
-                    dependencies.Add(new ArtifactDependency(mediaUdi, false, ArtifactDependencyMode.Match));
+                    dependencies.Add(new ArtifactDependency(udi, false, ArtifactDependencyMode.Match));
                 }
                 else
                 {
-                    dependencies.Add(new ArtifactDependency(mediaUdi, false, ArtifactDependencyMode.Exist));
+                    dependencies.Add(new ArtifactDependency(udi, false, ArtifactDependencyMode.Exist));
                 }
             }
 

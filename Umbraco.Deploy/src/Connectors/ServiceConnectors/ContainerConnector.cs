@@ -99,33 +99,33 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             // There is only one pass (0), so the next pass is whatever GetNextPass returns after
             // the last entry of ProcessPasses.
             state.NextPass = GetNextPass(ProcessPasses, pass);
-            var a = state.Artifact;
+            var art = state.Artifact;
             var entity = state.Entity;
 
             if (entity == null)
             {
                 // create a new container
                 var parentId = -1;
-                if (a.Parent != null)
+                if (art.Parent != null)
                 {
                     // A container can only sit under a container of the same kind, so a data type
                     // folder under a document type folder is refused.
-                    if (a.Parent.EntityType != a.Udi.EntityType)
+                    if (art.Parent.EntityType != art.Udi.EntityType)
                         throw new InvalidEntityTypeException("Invalid container type.");
 
-                    var parent = _helper.GetContainer(a.Parent.EntityType, a.Parent.Guid);
+                    var parent = _helper.GetContainer(art.Parent.EntityType, art.Parent.Guid);
                     if (parent == null)
-                        throw new EnvironmentException("Could not find parent container with id " + a.Parent.Guid + ".");
+                        throw new EnvironmentException("Could not find parent container with id " + art.Parent.Guid + ".");
                     // The artifact names its parent by Guid, but the new entity needs the parent's
                     // integer id on the target. The parent must already exist there, which the
                     // Exist dependency is meant to ensure.
                     parentId = parent.Id;
                 }
 
-                entity = state.Entity = new EntityContainer(a.ContainedObjectType)
+                entity = state.Entity = new EntityContainer(art.ContainedObjectType)
                 {
-                    Name = a.Name,
-                    Key = a.Key,
+                    Name = art.Name,
+                    Key = art.Key,
                     ParentId = parentId
                 };
             }
@@ -133,28 +133,28 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             {
                 // The name is assigned before the checks below, but nothing is saved if one of
                 // them throws.
-                entity.Name = a.Name;
-                if (entity.ContainedObjectType != a.ContainedObjectType)
+                entity.Name = art.Name;
+                if (entity.ContainedObjectType != art.ContainedObjectType)
                     throw new InvalidEntityTypeException("Cannot change the contained object type of a container.");
 
                 // A parent id above zero means the existing container has a parent. The artifact
                 // must name that same parent by key; any other parent, or none, would be a move.
                 if (entity.ParentId > 0)
                 {
-                    var parent = _helper.GetContainer(a.Udi.EntityType, entity.ParentId);
+                    var parent = _helper.GetContainer(art.Udi.EntityType, entity.ParentId);
                     if (parent == null)
                         throw new EnvironmentException("Could not find parent container with id " + entity.ParentId + ".");
-                    if (a.Parent == null || parent.Key != a.Parent.Guid)
+                    if (art.Parent == null || parent.Key != art.Parent.Guid)
                         throw new NotSupportedException("Moving containers is not supported.");
                 }
-                else if (a.Parent != null)
+                else if (art.Parent != null)
                 {
                     throw new NotSupportedException("Moving containers is not supported.");
                 }
             }
 
             // Both a newly created container and a renamed one are saved here.
-            _helper.SaveContainer(a.Udi.EntityType, entity);
+            _helper.SaveContainer(art.Udi.EntityType, entity);
         }
 
         #endregion
@@ -240,19 +240,19 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             ExplodeContentTypeDescendants(entityType, id, udis);
 
             // deal with containers
-            var stack = new Queue<EntityContainer>();
+            var queue = new Queue<EntityContainer>();
             foreach (var child in _helper.GetChildrenContainers(entityType, id))
-                stack.Enqueue(child);
-            while (stack.Count > 0)
+                queue.Enqueue(child);
+            while (queue.Count > 0)
             {
-                var o = stack.Dequeue();
-                udis.Add(o.GetUdi());
+                var next = queue.Dequeue();
+                udis.Add(next.GetUdi());
 
                 // deal with content types
-                ExplodeContentTypeDescendants(entityType, o.Id, udis);
+                ExplodeContentTypeDescendants(entityType, next.Id, udis);
 
-                foreach (var child in _helper.GetChildrenContainers(entityType, o.Id))
-                    stack.Enqueue(child);
+                foreach (var child in _helper.GetChildrenContainers(entityType, next.Id))
+                    queue.Enqueue(child);
             }
         }
         
@@ -284,15 +284,15 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
         /// </summary>
         private void ExplodeDataTypeDescendants(int id, List<Udi> udis)
         {
-            var stack = new Queue<IDataType>();
+            var queue = new Queue<IDataType>();
             foreach (var child in _helper.GetChildrenDataTypes(id))
-                stack.Enqueue(child);
-            while (stack.Count > 0)
+                queue.Enqueue(child);
+            while (queue.Count > 0)
             {
-                var o = stack.Dequeue();
-                udis.Add(o.GetUdi());
-                foreach (var child in _helper.GetChildrenDataTypes(o.Id))
-                    stack.Enqueue(child);
+                var next = queue.Dequeue();
+                udis.Add(next.GetUdi());
+                foreach (var child in _helper.GetChildrenDataTypes(next.Id))
+                    queue.Enqueue(child);
             }
         }
 
@@ -302,15 +302,15 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
         /// </summary>
         private void ExplodeDocumentTypeDescendants(int id, List<Udi> udis)
         {
-            var stack = new Queue<IContentType>();
+            var queue = new Queue<IContentType>();
             foreach (var child in _helper.GetChildrenDocumentTypes(id))
-                stack.Enqueue(child);
-            while (stack.Count > 0)
+                queue.Enqueue(child);
+            while (queue.Count > 0)
             {
-                var o = stack.Dequeue();
-                udis.Add(o.GetUdi());
-                foreach (var child in _helper.GetChildrenDocumentTypes(o.Id))
-                    stack.Enqueue(child);
+                var next = queue.Dequeue();
+                udis.Add(next.GetUdi());
+                foreach (var child in _helper.GetChildrenDocumentTypes(next.Id))
+                    queue.Enqueue(child);
             }
         }
 
@@ -319,15 +319,15 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
         /// </summary>
         private void ExplodeMediaTypeDescendants(int id, List<Udi> udis)
         {
-            var stack = new Queue<IMediaType>();
+            var queue = new Queue<IMediaType>();
             foreach (var child in _helper.GetChildrenMediaTypes(id))
-                stack.Enqueue(child);
-            while (stack.Count > 0)
+                queue.Enqueue(child);
+            while (queue.Count > 0)
             {
-                var o = stack.Dequeue();
-                udis.Add(o.GetUdi());
-                foreach (var child in _helper.GetChildrenMediaTypes(o.Id))
-                    stack.Enqueue(child);
+                var next = queue.Dequeue();
+                udis.Add(next.GetUdi());
+                foreach (var child in _helper.GetChildrenMediaTypes(next.Id))
+                    queue.Enqueue(child);
             }
         }
         #endregion

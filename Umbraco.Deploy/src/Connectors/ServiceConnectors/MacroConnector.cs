@@ -92,9 +92,9 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             // a collision, and the deploy stops here instead of saving a duplicate.
             if (macro == null)
             {
-                var oType = contextCache.GetMacroByAlias(_macroService, art.Alias);
-                if (oType != null && oType.GetUdi() != art.Udi) // macro exists but has wrong guid
-                    throw new ArtifactCollisionException(art, art.Alias, "{Macro " + oType.GetUdi()?.ToString() + "}");
+                var conflict = contextCache.GetMacroByAlias(_macroService, art.Alias);
+                if (conflict != null && conflict.GetUdi() != art.Udi) // macro exists but has wrong guid
+                    throw new ArtifactCollisionException(art, art.Alias, "{Macro " + conflict.GetUdi()?.ToString() + "}");
             }
 
             return ArtifactDeployState.Create(art, macro, this, 0);

@@ -126,9 +126,9 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
 
             // Equal checksums mean equal artifacts; without a differences collection only the
             // boolean is returned.
-            var diff = art1.Checksum == art2.Checksum;
-            if (diff || differences == null)
-                return diff;
+            var checksumEqual = art1.Checksum == art2.Checksum;
+            if (checksumEqual || differences == null)
+                return checksumEqual;
 
             // This message is added even though no individual field comparison was made.
             differences.Add(new Difference("No differences found, but checksums differ."));
@@ -157,11 +157,10 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
 
             EnsureSelector(selector, "this");
 
-            // The variable name is inherited; this is a relation type looked up by its integer id.
-            var media = _relationService.GetRelationTypeById(id);
-            if (media == null)
+            var relationType = _relationService.GetRelationTypeById(id);
+            if (relationType == null)
                 throw new ArgumentException("Could not find an entity with the specified identifier.", nameof(sid));
-            return GetRange(media, selector);
+            return GetRange(relationType, selector);
         }
 
         private static NamedUdiRange GetRange(IRelationType e, string selector)

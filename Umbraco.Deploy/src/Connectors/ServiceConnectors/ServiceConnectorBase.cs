@@ -178,10 +178,10 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             }
 
             // Equality rests on the checksum alone; field-by-field comparison is never made.
-            var diff = art1.Checksum == art2.Checksum;
+            var checksumEqual = art1.Checksum == art2.Checksum;
 
-            if (diff || differences == null)
-                return diff;
+            if (checksumEqual || differences == null)
+                return checksumEqual;
 
             // if they are different, try to make it pretty
             differences.Add(new Difference("Checksums differ."));

@@ -40,13 +40,13 @@ namespace Umbraco.Deploy.Connectors.ValueConnectors
         /// </summary>
         public sealed override string ToArtifact(object value, PropertyType propertyType, ICollection<ArtifactDependency> dependencies, IContextCache contextCache)
         {
-            var svalues = new List<int>();
+            var intIds = new List<int>();
             // A value that is neither an int nor a string gives an empty string rather than null.
-            if (!TryGetValues(value, svalues))
+            if (!TryGetValues(value, intIds))
                 return string.Empty;
 
             var udis = new List<Udi>();
-            foreach (var id in svalues)
+            foreach (var id in intIds)
             {
                 // for now we support content and media.
                 // if the property editor is a label/textbox where the value is an id
@@ -54,18 +54,18 @@ namespace Umbraco.Deploy.Connectors.ValueConnectors
                 var attempt = contextCache.GetEntityKeyById(_entityService, id, UmbracoObjectTypes.Document);
                 if (attempt.Success)
                 {
-                    var udia = new GuidUdi("document", attempt.Result);
-                    dependencies.Add(new ArtifactDependency(udia, false, ArtifactDependencyMode.Match));
-                    udis.Add(udia);
+                    var udi = new GuidUdi("document", attempt.Result);
+                    dependencies.Add(new ArtifactDependency(udi, false, ArtifactDependencyMode.Match));
+                    udis.Add(udi);
                     continue;
                 }
 
                 attempt = contextCache.GetEntityKeyById(_entityService, id, UmbracoObjectTypes.Media);
                 if (attempt.Success)
                 {
-                    var udia = new GuidUdi("media", attempt.Result);
-                    dependencies.Add(new ArtifactDependency(udia, false, ArtifactDependencyMode.Match));
-                    udis.Add(udia);
+                    var udi = new GuidUdi("media", attempt.Result);
+                    dependencies.Add(new ArtifactDependency(udi, false, ArtifactDependencyMode.Match));
+                    udis.Add(udi);
                     continue;
                 }
 

@@ -57,14 +57,14 @@ namespace Umbraco.Deploy.Connectors.ValueConnectors
             var memberGroups = new List<IMemberGroup>();
             foreach (var memberGroupName in memberGroupNames)
             {
-                var memberGroupId = contextCache.GetMemberGroupByName(_memberGroupService, memberGroupName);
-                if (memberGroupId == null)
+                var memberGroup = contextCache.GetMemberGroupByName(_memberGroupService, memberGroupName);
+                if (memberGroup == null)
                 {
                     // A missing group aborts the whole conversion instead of dropping one entry,
                     // so a partly mapped value is never returned.
                     throw new System.NotSupportedException("Target does not contain a MemberGroup with the name: " + memberGroupName);
                 }
-                memberGroups.Add(memberGroupId);
+                memberGroups.Add(memberGroup);
             }
 
             return string.Join(",", memberGroups.Select(x => x.Id));

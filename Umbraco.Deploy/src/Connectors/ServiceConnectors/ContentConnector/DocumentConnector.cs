@@ -712,11 +712,11 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
                 // that we not destroy other people's stuffs - ie account rules are left alone
 
                 // find login and error nodes
-                var inode = ContentService.GetById(art.PublicAccessLoginContentId.Guid);
-                if (inode == null)
+                var loginNode = ContentService.GetById(art.PublicAccessLoginContentId.Guid);
+                if (loginNode == null)
                     throw new EnvironmentException($"PublicAccess login node {art.PublicAccessLoginContentId} could not be found.");
-                var enode = ContentService.GetById(art.PublicAccessNoAccessContentId.Guid);
-                if (enode == null)
+                var noAccessNode = ContentService.GetById(art.PublicAccessNoAccessContentId.Guid);
+                if (noAccessNode == null)
                     throw new EnvironmentException($"PublicAccess no-access node {art.PublicAccessNoAccessContentId} could not be found.");
 
                 var desiredRules = new List<string>();
@@ -729,13 +729,13 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
                 if (entry == null)
                 {
                     // create access
-                    entry = new PublicAccessEntry(state.Entity, inode, enode, Enumerable.Empty<PublicAccessRule>());
+                    entry = new PublicAccessEntry(state.Entity, loginNode, noAccessNode, Enumerable.Empty<PublicAccessRule>());
                     _paService.Save(entry);
                 }
                 else
                 {
-                    entry.LoginNodeId = inode.Id;
-                    entry.NoAccessNodeId = enode.Id;
+                    entry.LoginNodeId = loginNode.Id;
+                    entry.NoAccessNodeId = noAccessNode.Id;
                 }
 
                 // remove the role rules that are not desired anymore, then add the missing ones

@@ -732,8 +732,8 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentTypeConnector
         public string GetUniqueIdentifier(IArtifact artifact)
         {
             // Only content type artifacts are accepted; any other artifact throws.
-            if (!(artifact is ContentTypeArtifactBase dtart)) throw new InvalidEntityTypeException("Unexpected entity type \"" + artifact.GetType().FullName + "\".");
-            return dtart.Alias;
+            if (!(artifact is ContentTypeArtifactBase contentTypeArtifact)) throw new InvalidEntityTypeException("Unexpected entity type \"" + artifact.GetType().FullName + "\".");
+            return contentTypeArtifact.Alias;
         }
 
         public class DeployState : ArtifactDeployState<TArtifact, TContentType>

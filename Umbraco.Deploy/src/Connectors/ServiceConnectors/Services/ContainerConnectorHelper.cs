@@ -123,7 +123,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.Services
         {
             // One message is built up front and shared by the failed-result exception and the
             // wrapped InvalidOperationException.
-            var base1 = string.Format("Failed to save container with the name '{0}' for entity type {1}' with UDI '{2}'.", container.Name, entityType, container.GetUdi());
+            var message = string.Format("Failed to save container with the name '{0}' for entity type {1}' with UDI '{2}'.", container.Name, entityType, container.GetUdi());
             try
             {
                 Attempt<OperationResult> result;
@@ -146,12 +146,12 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.Services
                 // A failed save surfaces as an exception carrying the service's own exception as
                 // the inner cause.
                 if (!result.Success)
-                    throw new Exception(base1, result.Exception);
+                    throw new Exception(message, result.Exception);
 
             }
             catch (InvalidOperationException ex)
             {
-                throw new EnvironmentException(base1, ex);
+                throw new EnvironmentException(message, ex);
             }
         }
     }
