@@ -114,8 +114,7 @@ namespace Umbraco.Deploy.Connectors.GridCellValueConnectors
 
             // Dependencies are passed as null; ProcessValue only adds to them when going to an
             // artifact.
-            var result = ProcessValue(valueString, null, Direction.FromArtifact, contextCache);
-            control.Value = result;
+            control.Value = ProcessValue(valueString, null, Direction.FromArtifact, contextCache);
         }
 
         #endregion

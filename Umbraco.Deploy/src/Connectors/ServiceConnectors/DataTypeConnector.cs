@@ -300,8 +300,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
         {
             // Throws if no configuration connector is registered for this editor alias, in the
             // collection's own way.
-            var configuration = _configurationConnectors[dataType.EditorAlias].FromArtifact(dataType, art.Configuration, contextCache);
-            dataType.Configuration = configuration;
+            dataType.Configuration = _configurationConnectors[dataType.EditorAlias].FromArtifact(dataType, art.Configuration, contextCache);
         }
 
         // gets the data type configuration (entity -> artifact)

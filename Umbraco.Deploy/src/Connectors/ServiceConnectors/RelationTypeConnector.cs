@@ -79,7 +79,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
         {
             // The checksum is left to the artifact; these five values are all that gets compared
             // between environments.
-            var art = new RelationTypeArtifact(udi, null)
+            return new RelationTypeArtifact(udi, null)
             {
                 Name = relationType.Name,
                 Alias = relationType.Alias,
@@ -87,8 +87,6 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
                 ParentObjectType = UmbracoCmsCompatibility.GetParentObjectType(relationType),
                 ChildObjectType = UmbracoCmsCompatibility.GetChildObjectType(relationType)
             };
-
-            return art;
         }
 
         public override NamedUdiRange GetRange(GuidUdi udi, string selector)

@@ -134,18 +134,16 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             else
             {
                 var guidUdi = (GuidUdi)range.Udi;
-                ITemplate entity;
 
                 // Templates are a bit different here, technically they are not
                 // true tree entities, they inherit from TreeEntityBase so that
                 // we have a path and the ability to create a node tree when necessary,
                 // but templates are really more of a sibling tree list, and not a 
                 // true hierarchy.
-                var single = _fileService.GetTemplate(guidUdi.Guid);
+                var entity = _fileService.GetTemplate(guidUdi.Guid);
                 // A missing template yields no udis rather than an error.
-                if (single == null)
+                if (entity == null)
                     return;
-                entity = single;
 
                 switch (range.Selector)
                 {

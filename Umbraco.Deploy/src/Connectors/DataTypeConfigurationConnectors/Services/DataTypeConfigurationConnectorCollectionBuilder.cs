@@ -68,11 +68,9 @@ namespace Umbraco.Deploy.Connectors.DataTypeConfigurationConnectors.Services
             var bindings = new Dictionary<string, Type>();
 
             // get factory-registered bindings from factory-registered connectors
-            foreach (var (t, x) in items)
+            foreach (var (itemType, connector) in items)
             {
-                // The loop variable is copied before it is used as a dictionary value.
-                var itemType = t;
-                foreach (var alias in x.PropertyEditorAliases)
+                foreach (var alias in connector.PropertyEditorAliases)
                     bindings[alias] = itemType;
             }
 
