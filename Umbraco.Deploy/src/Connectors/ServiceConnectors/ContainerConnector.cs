@@ -65,7 +65,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             ICollection<ArtifactDependency> dependencies = new ArtifactDependencyCollection();
 
             // A parent id of -1 marks a root container, which gets no parent and no dependency.
-            if (entity.ParentId != -1)
+            if (entity.ParentId != Umbraco.Core.Constants.System.Root)
             {
                 var parent = _helper.GetContainer(udi.EntityType, entity.ParentId);
                 // If the parent id resolves to nothing, the artifact is exported as a root
@@ -105,7 +105,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             if (entity == null)
             {
                 // create a new container
-                var parentId = -1;
+                var parentId = Umbraco.Core.Constants.System.Root;
                 if (art.Parent != null)
                 {
                     // A container can only sit under a container of the same kind, so a data type
@@ -342,7 +342,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
                 throw new ArgumentException("Invalid identifier.", nameof(sid));
             // -1 is the root id. Ranges for the open root are not supported here; only Explode
             // handles the root.
-            if (id == -1)
+            if (id == Umbraco.Core.Constants.System.Root)
                 throw new NotSupportedException("Open Udi.");
 
             var entity = _helper.GetContainer(entityType, id);

@@ -146,7 +146,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             dataType.Name = art.Name;
 
             // resolve parent
-            var parentId = -1;
+            var parentId = Constants.System.Root;
             if (art.Parent != null)
             {
                 art.Parent.EnsureType(Constants.UdiEntityType.DataTypeContainer);
@@ -199,7 +199,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
                 throw new ArgumentException("Invalid identifier.", nameof(sid));
 
             // -1 is the root id and maps to the open range named "ALL DATA TYPES".
-            if (id == -1)
+            if (id == Constants.System.Root)
             {
                 EnsureSelector(selector, ValidOpenSelectors);
                 return new NamedUdiRange(Udi.Create(Constants.UdiEntityType.DataType), OpenUdiName, selector);

@@ -219,7 +219,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             if (!int.TryParse(sid, out int id)) throw new ArgumentException("Invalid identifier.", nameof(sid));
 
             // get the entity, throw if it does not exist
-            if (id == -1)
+            if (id == Constants.System.Root)
             {
                 EnsureSelector(selector, ValidOpenSelectors);
                 return new NamedUdiRange(Udi.Create(DeployConstants.EntityTypes.DictionaryItem), OpenUdiName, selector);

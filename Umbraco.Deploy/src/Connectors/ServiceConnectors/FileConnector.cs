@@ -136,7 +136,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             {
                 if (!int.TryParse(sid, out int id)) throw new ArgumentException("Invalid identifier.", nameof(sid));
                 // there is NO open udi for templates - can't do without an identifier
-                if (id == -1) throw new NotSupportedException("Open Udi.");
+                if (id == Constants.System.Root) throw new NotSupportedException("Open Udi.");
 
                 // get the entity, throw if it does not exist
                 var entity = _fileService.GetTemplate(id);

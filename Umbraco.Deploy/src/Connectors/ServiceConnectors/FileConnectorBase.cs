@@ -85,7 +85,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
 
             // One-by-one: every artifact gets its own pass 0, and Process fetches just that file.
             if (DeployConstants.FileConnectorGetMode == DeployConstants.FilesGetMode.StandardOneByOne)
-                return ArtifactDeployState.Create<FileArtifact, object>(art, null, this, 0);
+                return ArtifactDeployState.Create<FileArtifact, object>(art, null, this, Pass);
 
             if (DeployConstants.FileConnectorGetMode == DeployConstants.FilesGetMode.GroupedOneByOne
                 || DeployConstants.FileConnectorGetMode == DeployConstants.FilesGetMode.GroupedOptimized)
@@ -116,7 +116,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
                 files.Add(art);
 
                 // First gets 0 (runs Process), the rest get -1 (never processed themselves).
-                return ArtifactDeployState.Create<FileArtifact, object>(art, null, this, first ? 0 : -1);
+                return ArtifactDeployState.Create<FileArtifact, object>(art, null, this, first ? Pass : -1);
             }
 
             // Only checks that the file exists locally; nothing is copied from the source and no
@@ -150,7 +150,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
         public override void Process(ArtifactDeployState<FileArtifact, object> state, IDeployContext context, int pass)
         {
             // Only pass 0 is ever scheduled by ProcessInit, so any other pass is a caller error.
-            if (pass != 0) throw new ArgumentOutOfRangeException(nameof(pass));
+            if (pass != Pass) throw new ArgumentOutOfRangeException(nameof(pass));
             // Set first so the artifact finishes after this call even if fetching throws or is
             // cancelled.
             state.NextPass = -1;

@@ -146,7 +146,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
                 throw new System.ArgumentException("Invalid identifier.", nameof(sid));
 
             // An id of -1 means the root, giving the open range over all macros.
-            if (id == -1)
+            if (id == UmbConstants.System.Root)
             {
                 EnsureSelector(selector, ValidOpenSelectors);
                 return new NamedUdiRange(Udi.Create(UmbConstants.UdiEntityType.Macro), OpenUdiName, selector);

@@ -122,7 +122,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
                 throw new System.ArgumentException("Identifier not in expected integer format.", nameof(sid));
 
             // An id of -1 means the root, giving the open range over all member groups.
-            if (id == -1)
+            if (id == UmbConstants.System.Root)
             {
                 EnsureSelector(selector, ValidOpenSelectors);
                 return new NamedUdiRange(Udi.Create(UmbConstants.UdiEntityType.MemberGroup), OpenUdiName, selector);

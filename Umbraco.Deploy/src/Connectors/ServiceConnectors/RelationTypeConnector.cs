@@ -147,7 +147,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
             if (!int.TryParse(sid, out var id))
                 throw new ArgumentException("Invalid identifier.", nameof(sid));
 
-            if (id == -1)
+            if (id == Constants.System.Root)
             {
                 EnsureSelector(selector, ValidOpenSelectors);
                 return new NamedUdiRange(Udi.Create("relation-type"), OpenUdiName, selector);

@@ -267,7 +267,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
                     state.OriginalSegment = content.GetUrlSegment(_urlSegmentCollection);
 
                 //This can be null when we're deploying Content for the first time and parents still need to be created
-                var parentId = -1;
+                var parentId = Umbraco.Core.Constants.System.Root;
 
                 if (art.Parent != null)
                 {
@@ -865,7 +865,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
 
             // handle "all content" types
             // ReSharper disable once ConvertIfStatementToReturnStatement
-            if (id == -1)
+            if (id == Umbraco.Core.Constants.System.Root)
             {
                 EnsureSelector(selector, ValidOpenSelectors);
                 return new NamedUdiRange(Udi.Create("document"), OpenUdiName, selector);

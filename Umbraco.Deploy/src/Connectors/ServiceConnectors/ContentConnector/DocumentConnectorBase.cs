@@ -216,7 +216,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
 
             // Without a parent the new page is created under the root id -1.
             var content = parent == null
-                ? new Umbraco.Core.Models.Content(art.Name, -1, contentType)
+                ? new Umbraco.Core.Models.Content(art.Name, Constants.System.Root, contentType)
                 : new Umbraco.Core.Models.Content(art.Name, parent, contentType);
             // The key is copied so the rebuilt page keeps the same identity, and the same udi, as
             // the source.

@@ -134,7 +134,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
 
                 // A parent of -1 places the new item at the media root.
                 entity = parent == null
-                    ? new Umbraco.Core.Models.Media(art.Name, -1, mediaType)
+                    ? new Umbraco.Core.Models.Media(art.Name, Constants.System.Root, mediaType)
                     : new Umbraco.Core.Models.Media(art.Name, parent, mediaType);
 
                 // The entity is stored on the state before the first save. Later passes and
@@ -157,7 +157,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
             {
                 // -1 is the media root. An artifact without a parent ends up at, or is moved to,
                 // the root.
-                var parentId = -1;
+                var parentId = Constants.System.Root;
 
                 if (HasParent(art))
                 {
@@ -318,7 +318,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
 
             // An id of -1 stands for all media. Only the open selectors are allowed for it, and
             // the range is named "ALL MEDIA".
-            if (intId == -1)
+            if (intId == Constants.System.Root)
             {
                 EnsureSelector(selector, ValidOpenSelectors);
                 return new NamedUdiRange(Udi.Create(Constants.UdiEntityType.Media), OpenUdiName, selector);

@@ -178,7 +178,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentConnector
                 member.Key = art.Key;
                 var creator = contextCache.GetUserByUsername(UserService, art.Creator);
                 // When the creator username is not found on the target, the creator id becomes -1.
-                member.CreatorId = creator?.Id ?? -1;
+                member.CreatorId = creator?.Id ?? Constants.Security.SuperUserId;
                 _memberService.Save(member);
             }
             else

@@ -102,7 +102,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentTypeConnector
                         }
                         // Created at root first because the real parent may not exist yet; the
                         // parent is set below only when it can already be resolved.
-                        var contentType = CreateContentType(-1); // temp create at root
+                        var contentType = CreateContentType(Constants.System.Root); // temp create at root
                         // The placeholder gets a suffixed alias so it can be saved while another
                         // type may still hold the real alias; pass 2 restores the artifact alias.
                         // The sequence value is shown as at least four uppercase hex digits, so 26

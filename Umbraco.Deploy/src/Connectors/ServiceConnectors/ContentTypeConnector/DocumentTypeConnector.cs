@@ -340,7 +340,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentTypeConnector
 
             // The root has no entity to look up, so it is given the open name and only the open
             // selectors are allowed.
-            if (id == -1)
+            if (id == Constants.System.Root)
             {
                 EnsureSelector(selector, ValidOpenSelectors);
                 return new NamedUdiRange(Udi.Create(ContentTypeEntityType), OpenUdiName, selector);

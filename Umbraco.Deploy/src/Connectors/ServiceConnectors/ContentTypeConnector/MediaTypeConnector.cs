@@ -168,7 +168,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors.ContentTypeConnector
                 throw new ArgumentException("Invalid identifier.", "sid");
 
             // if -1, return an open (*) selector representing all media
-            if (id == -1)
+            if (id == Constants.System.Root)
             {
                 EnsureSelector(selector, ValidOpenSelectors);
                 return new NamedUdiRange(Udi.Create("media-type"), OpenUdiName, selector);
