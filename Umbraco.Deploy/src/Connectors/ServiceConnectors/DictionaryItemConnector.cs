@@ -89,7 +89,7 @@ namespace Umbraco.Deploy.Connectors.ServiceConnectors
                 renames.Add(entity.Key);
             }
 
-            // AB#8526: Handle clashes with dictionary item keys
+            // Handle clashes with dictionary item keys
             if (entity == null)
             {
                 // For a new item, another item already holding the same ItemKey under a different
