@@ -340,10 +340,10 @@ namespace Umbraco.Deploy
         private void HandleMoved<T>(MoveEventArgs<T> args)
             where T : ITreeEntity
         {
-            var moveInfo = args.MoveInfoCollection.Select(x => x.Entity).ToArray();
-            var entities = moveInfo.Where(x => x.Trashed).Cast<IEntity>().ToArray();
+            var movedEntities = args.MoveInfoCollection.Select(x => x.Entity).ToArray();
+            var entities = movedEntities.Where(x => x.Trashed).Cast<IEntity>().ToArray();
             ClearSignatures(entities);
-            SetSignatures(moveInfo.Cast<IEntity>().Except(entities));
+            SetSignatures(movedEntities.Cast<IEntity>().Except(entities));
         }
 
         /// <summary>
@@ -520,10 +520,10 @@ namespace Umbraco.Deploy
         private static void HandleMoved<T>(ISignatureService refresher, MoveEventArgs<T> args)
             where T : ITreeEntity
         {
-            var moveInfo = args.MoveInfoCollection.Select(x => x.Entity).ToArray();
-            var entities = moveInfo.Where(x => x.Trashed).Cast<IEntity>().ToArray();
+            var movedEntities = args.MoveInfoCollection.Select(x => x.Entity).ToArray();
+            var entities = movedEntities.Where(x => x.Trashed).Cast<IEntity>().ToArray();
             refresher.ClearSignatures(entities);
-            refresher.SetSignatures(moveInfo.Cast<IEntity>().Except(entities));
+            refresher.SetSignatures(movedEntities.Cast<IEntity>().Except(entities));
         }
 
         /// <inheritdoc />
@@ -545,17 +545,17 @@ namespace Umbraco.Deploy
                 if (_handlers.TryGetValue(e.Sender.GetType(), out senderHandlers) == false)
                     continue; // no handlers for this sender at all
 
-                Tuple<Type, Action<ISignatureService, object>> sendereventHandlersAndParameters;
-                if (senderHandlers.TryGetValue(e.EventName, out sendereventHandlersAndParameters) == false)
+                Tuple<Type, Action<ISignatureService, object>> eventHandler;
+                if (senderHandlers.TryGetValue(e.EventName, out eventHandler) == false)
                     throw new NotSupportedException(string.Format("Event {0}.{1} is not supported.", e.Sender.GetType(), e.EventName));
 
                 // The args are checked against the registered type before the cast inside the
                 // wrapped delegate, so a mismatch surfaces as a NotSupportedException that names
                 // both types rather than an InvalidCastException.
-                if (sendereventHandlersAndParameters.Item1.IsInstanceOfType(e.Args) == false)
-                    throw new NotSupportedException(string.Format("Event {0}.{1} expects args of type {2}, not {3}.", e.Sender.GetType(), e.EventName, sendereventHandlersAndParameters.Item1, e.Args.GetType()));
+                if (eventHandler.Item1.IsInstanceOfType(e.Args) == false)
+                    throw new NotSupportedException(string.Format("Event {0}.{1} expects args of type {2}, not {3}.", e.Sender.GetType(), e.EventName, eventHandler.Item1, e.Args.GetType()));
 
-                sendereventHandlersAndParameters.Item2(this, e.Args);
+                eventHandler.Item2(this, e.Args);
             }
         }
 
@@ -694,7 +694,7 @@ namespace Umbraco.Deploy
             // Checks if they in turn have mismatches
 
             // The list of udis are those source udis that have caused a problem
-            var content = _repository.GetSourceDependencies(targets.Select(x => x.Udi), sourceUdis);
+            var dependenciesByTarget = _repository.GetSourceDependencies(targets.Select(x => x.Udi), sourceUdis);
 
             // Dictionary for keeping track of the content names (key) as these will not
             // have a unique key constraint in the database, which means there could
@@ -706,9 +706,9 @@ namespace Umbraco.Deploy
             foreach (var detailsToTest in targets)
             {
                 // Targets without recorded dependencies add nothing.
-                if (content.ContainsKey(detailsToTest.Udi))
+                if (dependenciesByTarget.ContainsKey(detailsToTest.Udi))
                 {
-                    foreach (var udi in content[detailsToTest.Udi])
+                    foreach (var udi in dependenciesByTarget[detailsToTest.Udi])
                     {
                         // Only documents are considered
                         if (udi.EntityType.Equals("document", StringComparison.InvariantCultureIgnoreCase))

@@ -270,9 +270,9 @@ namespace Umbraco.Deploy
             }
             catch (ArgumentException)
             {
-                var l = new NamedUdiRange(guidUdi, name, "this");
-                l.SetPropertyValue(nameof(NamedUdiRange.Selector), selector, true);
-                return l;
+                var range = new NamedUdiRange(guidUdi, name, "this");
+                range.SetPropertyValue(nameof(NamedUdiRange.Selector), selector, true);
+                return range;
             }
             catch
             {
@@ -291,9 +291,9 @@ namespace Umbraco.Deploy
             }
             catch (ArgumentException)
             {
-                var l = new UdiRange(udi, "this");
-                l.SetPropertyValue(nameof(UdiRange.Selector), selector, true);
-                return l;
+                var range = new UdiRange(udi, "this");
+                range.SetPropertyValue(nameof(UdiRange.Selector), selector, true);
+                return range;
             }
             catch
             {

@@ -19,7 +19,7 @@ namespace Umbraco.Deploy.Authentication
 
         internal static string GetSignature(string requestUri, string timestamp, string nonce, string secret)
         {
-            using (var myhmacsha256 = new HMACSHA256(Encoding.UTF8.GetBytes(secret)))
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret)))
             {
                 // The parts are joined with no separator, so both sides must concatenate the same
                 // strings in this order.
@@ -27,7 +27,7 @@ namespace Umbraco.Deploy.Authentication
                 var encodedContentAsByteArray = Encoding.UTF8.GetBytes(encodableContent);
 
                 // A 32-byte HMAC-SHA256 digest encodes to 44 Base64 characters.
-                var digest = Convert.ToBase64String(myhmacsha256.ComputeHash(encodedContentAsByteArray));
+                var digest = Convert.ToBase64String(hmac.ComputeHash(encodedContentAsByteArray));
                 return digest;
             }
         }

@@ -34,8 +34,8 @@ namespace Umbraco.Deploy.Checksums
 
         private static byte[] Checksum(byte[] bytes)
         {
-            using (var cap = new SHA1CryptoServiceProvider())
-                return cap.ComputeHash(bytes);
+            using (var sha1 = new SHA1CryptoServiceProvider())
+                return sha1.ComputeHash(bytes);
         }
 
         /// <summary>
@@ -48,8 +48,8 @@ namespace Umbraco.Deploy.Checksums
         {
             // Hashes from the stream's current position to its end. The stream is neither rewound
             // nor disposed here.
-            using (var cap = new SHA1CryptoServiceProvider())
-                return FormatChecksum(cap.ComputeHash(stream));
+            using (var sha1 = new SHA1CryptoServiceProvider())
+                return FormatChecksum(sha1.ComputeHash(stream));
         }
     }
 }

@@ -250,16 +250,16 @@ namespace Umbraco.Deploy.Core
 
                 // Matches on parent id, child id and relation type id, the same key used when
                 // queuing deletions.
-                var localRelationExists =
+                var existingRelation =
                     _relationService.GetAllRelations().FirstOrDefault(x =>
                         x.ParentId == sourceIdAttempt.Result && x.ChildId == targetIdAttempt.Result &&
                         x.RelationTypeId == relationType.Id);
 
-                if (localRelationExists != null)
+                if (existingRelation != null)
                 {
                     // The existing instance, with its identity, is saved instead of a new one.
                     // This lets the delete pass recognise it in savedRelations.
-                    localrelation = (Umbraco.Core.Models.Relation)localRelationExists;
+                    localrelation = (Umbraco.Core.Models.Relation)existingRelation;
                     savedRelations.Add(localrelation);
 
                     // update comment if different
@@ -279,10 +279,10 @@ namespace Umbraco.Deploy.Core
 
             // Deletion runs only after every incoming relation is saved. Relations attached to an
             // artifact that were not re-sent are removed; re-sent ones are kept.
-            foreach (var delrel in updateRelationsToDelete)
+            foreach (var relationToDelete in updateRelationsToDelete)
             {
-                if (!savedRelations.Contains(delrel))
-                    _relationService.Delete(delrel);
+                if (!savedRelations.Contains(relationToDelete))
+                    _relationService.Delete(relationToDelete);
             }
         }
 
@@ -398,18 +398,18 @@ WHERE 1 = 1");
 
             // These are parent object types, plus child object types of bidirectional relations,
             // matching the lookup direction of GetRelationsWhereSourceOrBidiTarget.
-            var entitiesToAlwaysInclude = relationDtos.Select(x => x.ParentObjectType).Distinct().Union(relationDtos.Where(x => x.Bidirectional).Select(x => x.ChildObjectType).Distinct()).Distinct();
+            var objectTypesWithRelations = relationDtos.Select(x => x.ParentObjectType).Distinct().Union(relationDtos.Where(x => x.Bidirectional).Select(x => x.ChildObjectType).Distinct()).Distinct();
 
-            foreach (var entityType in entitiesToAlwaysInclude)
+            foreach (var objectType in objectTypesWithRelations)
             {
-                _entityTypeHasRelationsCache.Add(entityType, true);
+                _entityTypeHasRelationsCache.Add(objectType, true);
             }
 
             // Every other known object type is marked false. Object types outside the enum stay
             // absent, so MayHaveRelations answers true for them.
-            foreach (UmbracoObjectTypes eo in Enum.GetValues(typeof(UmbracoObjectTypes)))
+            foreach (UmbracoObjectTypes umbracoObjectType in Enum.GetValues(typeof(UmbracoObjectTypes)))
             {
-                var objectTypeGuid = ObjectTypes.GetGuid(eo);
+                var objectTypeGuid = ObjectTypes.GetGuid(umbracoObjectType);
                 if (!_entityTypeHasRelationsCache.ContainsKey(objectTypeGuid))
                 {
                     _entityTypeHasRelationsCache.Add(objectTypeGuid, false);

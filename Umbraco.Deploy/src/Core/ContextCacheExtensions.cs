@@ -465,13 +465,13 @@ namespace Umbraco.Deploy.Core
                 return value;
 
             // pre-cache the value with alternate keys
-            foreach (var akf in additionalKeyFactories)
+            foreach (var additionalKeyFactory in additionalKeyFactories)
             {
                 // Each alternate key is built from the loaded value, so a lookup by alias also
                 // fills the id and key entries. Later calls through those keys then reuse the same
                 // instance. For example, a content type with id 1050 found by alias is also stored
                 // under "ContentTypeById.1050".
-                var additionalKey = akf(value);
+                var additionalKey = additionalKeyFactory(value);
                 // Create overwrites any entry already held under the alternate key with this
                 // instance.
                 contextCache.Create(additionalKey, value);

@@ -20,10 +20,10 @@ namespace Umbraco.Deploy.Disk
             //now write the file
             using (var file = File.Create(filePath))
             {
-                var writer = new UTF8Encoding(true);
+                var encoding = new UTF8Encoding(true);
                 // GetBytes adds no byte order mark, so the marker stays empty.
-                var info = writer.GetBytes(string.Empty);
-                file.Write(info, 0, info.Length);
+                var bytes = encoding.GetBytes(string.Empty);
+                file.Write(bytes, 0, bytes.Length);
             }
         }
 

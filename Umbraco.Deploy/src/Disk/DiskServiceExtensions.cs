@@ -14,11 +14,11 @@ namespace Umbraco.Deploy.Disk
         public static void RegisterDiskEntityType(this IDiskEntityService diskService, string entityType, string name, bool isUmbracoEntity, Func<IEnumerable<DeployDiskRegisteredEntityTypeDetail.InstalledEntityDetail>> installedUdisGetter)
         {
             // add if it doesn't exist already
-            var ets = DeployConstants
+            var existing = DeployConstants
                 .DiskEntityTypes
                 .SingleOrDefault(x => x.EntityType == entityType);
 
-            if (ets is null)
+            if (existing is null)
                 DeployConstants.DiskEntityTypes.Add(DeployDiskRegisteredEntityTypeDetail.WithDetail(entityType, name, isUmbracoEntity, installedUdisGetter));
         }
     }

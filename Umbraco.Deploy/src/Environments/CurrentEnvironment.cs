@@ -109,9 +109,9 @@ namespace Umbraco.Deploy.Environments
             var work = Worker.CurrentWork;
             if (work == null) throw new InvalidOperationException("There is no current work.");
             if (work.Id != sessionId) throw new InvalidOperationException("Not the current work.");
-            var work2 = work as SessionWorkItem;
-            work2?.Touch();
-            return work2;
+            var sessionWorkItem = work as SessionWorkItem;
+            sessionWorkItem?.Touch();
+            return sessionWorkItem;
         }
 
         // private - already validated, will not validate again
@@ -450,20 +450,20 @@ namespace Umbraco.Deploy.Environments
             var cancellable = token != default(CancellationToken);
 
             // if nothing is asked - no need to do anything
-            var aa = udis.ToArray();
-            if (aa.Length == 0)
+            var udiArray = udis.ToArray();
+            if (udiArray.Length == 0)
                 return new List<IArtifactSignature>();
 
             // only for things that may have signatures
-            var ss = aa.Where(CacheSignature).ToArray();
+            var cacheableUdis = udiArray.Where(CacheSignature).ToArray();
 
             // get those we already have and those we don't
             // have is an IQueryable, not a list - do not reuse it!
-            var have = _repository.GetSignatures(ss).ToList();
+            var have = _repository.GetSignatures(cacheableUdis).ToList();
             _logger.Debug<CurrentEnvironment>(string.Format("GetSignatures, retrieved {0} from repo", have.Count));
 
             // if we have them all, return them
-            if (have.Count == aa.Length)
+            if (have.Count == udiArray.Length)
             {
                 _logger.Debug<CurrentEnvironment>("GetSignatures, returning before missing check as we have all from repo");
                 return have;
@@ -471,7 +471,7 @@ namespace Umbraco.Deploy.Environments
 
             // This is a deferred query over have. It is evaluated again when logged below, before
             // have is extended.
-            var missingUdis = ss.Except(have.Select(x => x.Udi));
+            var missingUdis = cacheableUdis.Except(have.Select(x => x.Udi));
 
             var missing = new List<IArtifactSignature>();
             foreach (var udi in missingUdis)
@@ -502,7 +502,7 @@ namespace Umbraco.Deploy.Environments
             _logger.Debug<CurrentEnvironment>(string.Format("GetSignatures, set {0} missing", (missing.Except(trashed)).Count()));
 
             have.AddRange(missing);
-            if (have.Count == aa.Length)
+            if (have.Count == udiArray.Length)
             {
                 _logger.Debug<CurrentEnvironment>("GetSignatures, returning after missing check as we have all from repo");
                 return have;
@@ -510,7 +510,7 @@ namespace Umbraco.Deploy.Environments
 
             // finally, deal with remaining udis which have no signatures, ie they are
             // actually Open, or some entity connectors might be ignoring these udis.
-            missingUdis = aa.Except(have.Select(x => x.Udi));
+            missingUdis = udiArray.Except(have.Select(x => x.Udi));
             var missingUdisString = string.Join(", ", missingUdis.Select(x => x.EntityType).Distinct());
             _logger.Debug<CurrentEnvironment>(string.Format("GetSignatures, creating {0} uncached for '{1}' entity types", missingUdis.Count(), missingUdisString));
             foreach (Udi udi in missingUdis)

@@ -30,7 +30,7 @@ namespace Umbraco.Deploy.Environments
             _id = id;
         }
 
-        private string GetFullPath(Guid path) => Path.Combine(_root, _id.ToString(), path.ToString());
+        private string GetFullPath(Guid fileId) => Path.Combine(_root, _id.ToString(), fileId.ToString());
 
         public Stream GetFileStream(StringUdi udi)
         {

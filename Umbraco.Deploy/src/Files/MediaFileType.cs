@@ -69,8 +69,8 @@ namespace Umbraco.Deploy.Files
 
             // The size comes from the full file, so two files sharing a head but differing in
             // length still produce different checksums.
-            var ms = _mediaService.GetMediaFileSize(udi.Id);
-            var headers = Encoding.UTF8.GetBytes(ms + ":::");
+            var fileSize = _mediaService.GetMediaFileSize(udi.Id);
+            var headers = Encoding.UTF8.GetBytes(fileSize + ":::");
             stream = new CombinedStream(new MemoryStream(headers), stream);
 
             return stream;

@@ -43,7 +43,7 @@ namespace Umbraco.Deploy.Files
             foreach (var udi in udis)
             {
                 // The MIME type is guessed from the Udi's Id as if it were a file name.
-                var contextType = new MediaTypeHeaderValue(MimeMapping.GetMimeMapping(udi.Id));
+                var contentType = new MediaTypeHeaderValue(MimeMapping.GetMimeMapping(udi.Id));
                 long fileLength;
                 try
                 {
@@ -66,7 +66,7 @@ namespace Umbraco.Deploy.Files
                 {
                     try
                     {
-                        WriteTo(outputStream, string.Format("Content-Type: {0}\r\n", contextType));
+                        WriteTo(outputStream, string.Format("Content-Type: {0}\r\n", contentType));
                         WriteTo(outputStream, string.Format("Content-Length: {0}\r\n", fileLength));
                         WriteTo(outputStream, "Content-Disposition: file; filename=\"" + udi.Id + "\"\r\n");
                         WriteTo(outputStream, string.Format("{0}: {1}\r\n", "X-Umbraco-Deploy-Udi", udi));

@@ -108,14 +108,14 @@ namespace Umbraco.Deploy.Persistence
                 .Where<SignatureDto>(x => x.Udi == udiString);
 
             var dto = Database.FetchOneToMany<SignatureDto>(x => x.DependencyDtos, sql).FirstOrDefault();
-            var signatureDto = dto == null
+            var artifactSignature = dto == null
                 ? null
                 : new ArtifactSignature(udi, dto.Checksum,
                     dto.DependencyDtos.Where(y => !string.IsNullOrWhiteSpace(y.SourceUdi)).Select(x => new ArtifactDependency(Udi.Parse(x.TargetUdi), x.Ordering, (ArtifactDependencyMode) x.Mode)).ToArray());
 
-            _logger.Debug<SignatureRepository>("GetSignature for {udi} = {signature}.", udi, signatureDto);
+            _logger.Debug<SignatureRepository>("GetSignature for {udi} = {signature}.", udi, artifactSignature);
 
-            return signatureDto;
+            return artifactSignature;
         }
 
         /// <summary>

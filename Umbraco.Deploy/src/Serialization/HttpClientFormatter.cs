@@ -11,12 +11,12 @@ namespace Umbraco.Deploy.Serialization
         /// </summary>
         public static MediaTypeFormatter GetMediaTypeFormatter()
         {
-            var jsonSerializerSettings = new JsonMediaTypeFormatter();
-            jsonSerializerSettings.SerializerSettings.Converters.Add(new ArtifactJsonConverter()); // ArtifactJsonConverter requires IContractResolver = DeployContractResolver
-            jsonSerializerSettings.SerializerSettings.Converters.Add(new UdiJsonConverter());
-            jsonSerializerSettings.SerializerSettings.Converters.Add(new SemVersionJsonConverter());
-            jsonSerializerSettings.SerializerSettings.ContractResolver = new DeployContractResolver();
-            return jsonSerializerSettings;
+            var formatter = new JsonMediaTypeFormatter();
+            formatter.SerializerSettings.Converters.Add(new ArtifactJsonConverter()); // ArtifactJsonConverter requires IContractResolver = DeployContractResolver
+            formatter.SerializerSettings.Converters.Add(new UdiJsonConverter());
+            formatter.SerializerSettings.Converters.Add(new SemVersionJsonConverter());
+            formatter.SerializerSettings.ContractResolver = new DeployContractResolver();
+            return formatter;
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Umbraco.Deploy.Serialization
     public class RoundingDecimalJsonConverter : JsonConverter
     {
 
-        (int precision, MidpointRounding rounding) _culture;
+        (int precision, MidpointRounding rounding) _roundingOptions;
 
         public RoundingDecimalJsonConverter() : this(2)
         {
@@ -22,7 +22,7 @@ namespace Umbraco.Deploy.Serialization
 
         public RoundingDecimalJsonConverter(int precision, MidpointRounding rounding)
         {
-            this._culture = (precision, rounding);
+            this._roundingOptions = (precision, rounding);
         }
 
         public override bool CanRead => false;
@@ -42,7 +42,7 @@ namespace Umbraco.Deploy.Serialization
         {
             // Going through decimal avoids binary rounding error, but a double outside decimal's
             // range, or NaN or infinity, throws.
-            writer.WriteValue(Math.Round(Convert.ToDecimal(value), this._culture.precision, this._culture.rounding));
+            writer.WriteValue(Math.Round(Convert.ToDecimal(value), this._roundingOptions.precision, this._roundingOptions.rounding));
         }
     }
 }

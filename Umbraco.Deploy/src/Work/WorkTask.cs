@@ -82,10 +82,10 @@ namespace Umbraco.Deploy.Work
 
                 // A linked source lets a timeout cancel the work without cancelling the caller's
                 // token.
-                var sourceToken = CancellationTokenSource.CreateLinkedTokenSource(token);
+                var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
 
                 _logger.Debug<WorkTask>("Executing {id} ({name}).", _work.Id, _work.GetType().Name);
-                var workTask = _work.ExecuteAsync(new WorkContext(this), sourceToken.Token);
+                var workTask = _work.ExecuteAsync(new WorkContext(this), linkedTokenSource.Token);
                 
                 var completed = await Task.WhenAny(workTask, timeout).ConfigureAwait(false);
 
@@ -108,7 +108,7 @@ namespace Umbraco.Deploy.Work
                         _work.Status = WorkStatus.TimedOut;
                         // The work is cancelled inside the lock but awaited outside it, since
                         // waiting under the lock would block the work's own Report calls.
-                        sourceToken.Cancel();
+                        linkedTokenSource.Cancel();
                         cancel = true;
                     }
                     else if (workTask.IsFaulted)

@@ -38,17 +38,17 @@ namespace Umbraco.Deploy.Forms.GridCellValueConnectors
 
             // The form key is read from macroParamsDictionary.FormGuid. If that token is missing,
             // the result is null.
-            var formGuid = control.Value.SelectToken("macroParamsDictionary.FormGuid");
-            if (formGuid == null) return null;
+            var formGuidToken = control.Value.SelectToken("macroParamsDictionary.FormGuid");
+            if (formGuidToken == null) return null;
 
-            Guid formGuidGuid = Guid.Empty;
+            Guid formGuid = Guid.Empty;
             // Text that does not parse leaves Guid.Empty, which the next check then rejects.
-            Guid.TryParse(formGuid.ToString(), out formGuidGuid);
+            Guid.TryParse(formGuidToken.ToString(), out formGuid);
 
-            if (formGuidGuid == Guid.Empty) return null;
+            if (formGuid == Guid.Empty) return null;
 
             // add the selected form as a dependency
-            var pickedFormUdi = Udi.Create("forms-form", formGuidGuid);
+            var pickedFormUdi = Udi.Create("forms-form", formGuid);
             // The form is added only when its Udi is not already listed, so several cells that
             // pick the same form add it once.
             if (dependencies.SingleOrDefault(x => x.Udi == pickedFormUdi) == null)

@@ -111,16 +111,16 @@ namespace Umbraco.Deploy.Work.WorkItems
             // Each entity type becomes a root UDI range covering the root and all its descendants,
             // so a type name such as "document" selects the whole tree of that type.
             var ranges = entityTypes.Select(x => new UdiRange(Udi.Create(x), "this-and-descendants"));
-            var manifestLegacy = await Source.CreateManifestAsync(Id, ranges, exclude, Token).ConfigureAwait(false);
+            var manifest = await Source.CreateManifestAsync(Id, ranges, exclude, Token).ConfigureAwait(false);
             ReportTimer();
 
-            LogCreatedManifest(manifestLegacy);
+            LogCreatedManifest(manifest);
 
             // WorkCount is always the size of the initial manifest, before negotiation adds or
             // removes entries.
-            WorkCount = manifestLegacy.Count;
+            WorkCount = manifest.Count;
 
-            return manifestLegacy;
+            return manifest;
         }
 
         /// <summary>

@@ -200,33 +200,32 @@ namespace Umbraco.Deploy.Work.WorkItems
 
         private void SetPagedSignatures(PagedEntitiesGetterDelegate pageEntitiesGetter, string entityType, IContextCache contextCache)
         {
-            long totalPages;
+            long totalRecords;
             int itemsSet = 0;
             int pageIndex = 0;
 
             while (true)
             {
-                var entities = pageEntitiesGetter(pageIndex, PageSizeForEntityRetrieval, out totalPages);
+                var entities = pageEntitiesGetter(pageIndex, PageSizeForEntityRetrieval, out totalRecords);
                 // Stops when the store reports no records, or when a page comes back empty. The
-                // second check ends the loop even if totalPages is still above the items already
+                // second check ends the loop even if totalRecords is still above the items already
                 // read.
-                if (totalPages == 0 || entities.Count == 0)
+                if (totalRecords == 0 || entities.Count == 0)
                 {
                     break;
                 }
 
-                // totalPages is the out parameter named totalRecords, so it counts records.
-                // Dividing by the page size gives the page count. Example: 1201 records / 500 =
+                // Dividing the record count by the page size gives the page count. Example: 1201 records / 500 =
                 // 2.402, which rounds up to 3 pages.
-                var numberOfPages = (int)Math.Ceiling(totalPages / (decimal)PageSizeForEntityRetrieval); // use decimal so Math.Ceiling works
-                SetSignatures(entities, entityType, contextCache, pageIndex + 1, numberOfPages, totalPages);
+                var numberOfPages = (int)Math.Ceiling(totalRecords / (decimal)PageSizeForEntityRetrieval); // use decimal so Math.Ceiling works
+                SetSignatures(entities, entityType, contextCache, pageIndex + 1, numberOfPages, totalRecords);
 
                 pageIndex++;
                 itemsSet += entities.Count;
 
                 // Stops once as many items have been read as the reported total, so no extra call
                 // is made for an empty page.
-                if (itemsSet >= totalPages)
+                if (itemsSet >= totalRecords)
                 {
                     break;
                 }
