@@ -639,8 +639,7 @@ namespace Umbraco.Deploy
                 // The cast to object selects the untyped GetArtifact overload, so the connector is
                 // chosen at run time from the udi's entity type rather than from the static type
                 // of the entity.
-                var artifact = connector.GetArtifact((object)entity, contextCache);
-                return artifact;
+                return connector.GetArtifact((object)entity, contextCache);
             }
             catch
             {

@@ -27,8 +27,7 @@ namespace Umbraco.Deploy.Authentication
                 var encodedContentAsByteArray = Encoding.UTF8.GetBytes(encodableContent);
 
                 // A 32-byte HMAC-SHA256 digest encodes to 44 Base64 characters.
-                var digest = Convert.ToBase64String(hmac.ComputeHash(encodedContentAsByteArray));
-                return digest;
+                return Convert.ToBase64String(hmac.ComputeHash(encodedContentAsByteArray));
             }
         }
 

@@ -99,8 +99,7 @@ namespace Umbraco.Deploy.Controllers
                 Status = GetStatus()
             };
 
-            HttpResponseMessage response = Request.CreateResponse(HttpStatusCode.OK, dashboard, Configuration.Formatters.JsonFormatter);
-            return response;
+            return Request.CreateResponse(HttpStatusCode.OK, dashboard, Configuration.Formatters.JsonFormatter);
         }
 
         [HttpGet]
@@ -131,8 +130,7 @@ namespace Umbraco.Deploy.Controllers
         private static List<FileInfo> GetDeployCommandFiles(string stateDirectory)
         {
             var di = new DirectoryInfo(stateDirectory);
-            var tf = di.EnumerateFiles("deploy*.*", SearchOption.TopDirectoryOnly).ToList();
-            return tf;
+            return di.EnumerateFiles("deploy*.*", SearchOption.TopDirectoryOnly).ToList();
         }
 
         private Status ParseStatus(List<FileInfo> deployCommandFiles)
@@ -258,8 +256,7 @@ namespace Umbraco.Deploy.Controllers
                 ContinueOnMediaFilePathTooLongException = _deploySettings.ContinueOnMediaFilePathTooLongException
             };
 
-            HttpResponseMessage response = Request.CreateResponse(HttpStatusCode.OK, configurationModel, Configuration.Formatters.JsonFormatter);
-            return response;
+            return Request.CreateResponse(HttpStatusCode.OK, configurationModel, Configuration.Formatters.JsonFormatter);
         }
 
         [DataContract]
@@ -380,8 +377,7 @@ namespace Umbraco.Deploy.Controllers
                     .OrderBy(x => x.Label).ToList();
             }
 
-            HttpResponseMessage response = Request.CreateResponse(HttpStatusCode.OK, schemaComparisonModel, Configuration.Formatters.JsonFormatter);
-            return response;
+            return Request.CreateResponse(HttpStatusCode.OK, schemaComparisonModel, Configuration.Formatters.JsonFormatter);
         }
 
         private static IList<IArtifact> GetArtifactsFromDisk(string artifactDirectory)
@@ -704,8 +700,7 @@ namespace Umbraco.Deploy.Controllers
                 ArtifactFromFile = artifactsFromFile.SingleOrDefault(x => x.Udi == udi)
             };
 
-            HttpResponseMessage response = Request.CreateResponse(HttpStatusCode.OK, model, Configuration.Formatters.JsonFormatter);
-            return response;
+            return Request.CreateResponse(HttpStatusCode.OK, model, Configuration.Formatters.JsonFormatter);
         }
 
         [HttpGet]
@@ -730,7 +725,7 @@ namespace Umbraco.Deploy.Controllers
                 // The stream is rewound before its bytes are copied into the response.
                 zipFileMemoryStream.Seek(0, SeekOrigin.Begin);
 
-                var zipFileResponse = new HttpResponseMessage(HttpStatusCode.OK)
+                return new HttpResponseMessage(HttpStatusCode.OK)
                 {
                     Content = new ByteArrayContent(zipFileMemoryStream.ToArray())
                     {
@@ -745,8 +740,6 @@ namespace Umbraco.Deploy.Controllers
                     },
                     Headers = { { "x-filename", "DeployArtifacts.zip" } }
                 };
-
-                return zipFileResponse;
             }
         }
 

@@ -64,8 +64,7 @@ namespace Umbraco.Deploy.Controllers
             // A rejected TryAdd does not fail the request. Its result is returned as TaskStarted,
             // so callers must check it.
             var added = _runner.TryAdd(new DiskReadTask(taskId, _diskService, stateDir, artifactDir, id));
-            var result = new TriggerResult(taskId, added);
-            return result;
+            return new TriggerResult(taskId, added);
         }
 
         /// <summary>

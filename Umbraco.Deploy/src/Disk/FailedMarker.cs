@@ -28,8 +28,7 @@ namespace Umbraco.Deploy.Disk
             if (!string.IsNullOrWhiteSpace(Message) || Ex != null)
             {
                 // only create marker if there's an error msg or an exception to display
-                var toJson = JsonConvert.SerializeObject(this);
-                return toJson;
+                return JsonConvert.SerializeObject(this);
             }
             return string.Empty;
         }

@@ -33,8 +33,7 @@ namespace Umbraco.Deploy.Environments
             }
 
             // The full requested url is kept, not the workspace's base url.
-            var environment = new EnvironmentInfo(restoreWorkspace.Type, restoreWorkspace.Name, restoreWorkspace.Id.ToString(), url);
-            return environment;
+            return new EnvironmentInfo(restoreWorkspace.Type, restoreWorkspace.Name, restoreWorkspace.Id.ToString(), url);
         }
     }
 }

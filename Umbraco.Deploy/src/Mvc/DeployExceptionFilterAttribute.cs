@@ -36,20 +36,18 @@ namespace Umbraco.Deploy.Mvc
             result[HttpErrorKeys.ExceptionTypeKey] = e.GetType().FullName;
             result[HttpErrorKeys.StackTraceKey] = e.StackTrace;
 
-            var httpError = result;
-
             if (e.InnerException != null)
             {
-                httpError[HttpErrorKeys.InnerExceptionKey] = CreateHttpError(e.InnerException);
+                result[HttpErrorKeys.InnerExceptionKey] = CreateHttpError(e.InnerException);
             }
 
             if (e is IExceptionHasCustomProperties hasCustomProperties)
             {
                 // Custom properties are added last, so they can overwrite keys set above.
-                hasCustomProperties.AddCustomProperties(httpError);
+                hasCustomProperties.AddCustomProperties(result);
             }
 
-            return httpError;
+            return result;
         }
     }
 }

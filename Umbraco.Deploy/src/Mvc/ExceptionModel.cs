@@ -87,7 +87,7 @@ namespace Umbraco.Deploy.Mvc
                 }
             }
 
-            var result = new ExceptionModel
+            return new ExceptionModel
             {
                 Message = exception.Message,
                 ExceptionMessage = exception.Message,
@@ -96,8 +96,6 @@ namespace Umbraco.Deploy.Mvc
                 InnerException = exception.InnerException == null ? null : Create(exception.InnerException),
                 Extra = serializedExtra
             };
-
-            return result;
         }
 
         /// <summary>

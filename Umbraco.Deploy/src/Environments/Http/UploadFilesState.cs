@@ -218,8 +218,7 @@ namespace Umbraco.Deploy.Environments.Http
         {
             // Example: a 1234-byte file gives CRLF, the udi, CRLF, "1234", CRLF.
             var s = $"\r\n{udi}\r\n{length}\r\n";
-            var bytes = Encoding.UTF8.GetBytes(s);
-            return bytes;
+            return Encoding.UTF8.GetBytes(s);
         }
 
         /// <summary>

@@ -178,16 +178,15 @@ namespace Umbraco.Deploy.Work.WorkItems
 
         private async Task<bool> Proceed(List<IArtifact> artifacts, Manifest manifest)
         {
-            var reviewedManifest = manifest;
             // The review can switch entries away from Deploy mode; only entries still in Deploy
             // mode are processed below.
-            await _environment.ReviewManifestAsync(Id, reviewedManifest, Token).ConfigureAwait(false);
+            await _environment.ReviewManifestAsync(Id, manifest, Token).ConfigureAwait(false);
 
             // 4. Get composed entities and pack them into a package.
             var index = artifacts.ToDictionary(x => x.Udi, x => x);
             // Keeps the manifest's topological order. Each Udi must be in the index, since the
             // manifest was built from these same artifacts.
-            artifacts = reviewedManifest.Where(x => x.Mode == Manifest.EntryMode.Deploy)
+            artifacts = manifest.Where(x => x.Mode == Manifest.EntryMode.Deploy)
                 .Select(x => index[x.Udi]).ToList();
             ReportTimer();
 
