@@ -1362,7 +1362,7 @@ namespace Umbraco.Deploy.Environments
 
             Umbraco.Core.Models.IContent parent = null;
             // ParentId -1 marks a root item, which is shown as "(Root)".
-            if (content.ParentId > -1)
+            if (content.ParentId > Constants.System.Root)
                 parent = _contentService.GetById(content.ParentId);
 
             // Fetches a single-item page only to get the total child count.

@@ -15,12 +15,12 @@ namespace Umbraco.Deploy.Persistence
         [Column("sourceUdi")]
         [PrimaryKeyColumn(Name = "PK_deployDependency", AutoIncrement = false, OnColumns = "sourceUdi, targetUdi", Clustered = true)]
         [NullSetting(NullSetting = NullSettings.NotNull)]
-        [Length(64)]
+        [Length(SignatureDto.SourceUdiFieldSize)]
         public string SourceUdi { get; set; }
 
         [Column("targetUdi")]
         [NullSetting(NullSetting = NullSettings.NotNull)]
-        [Length(512)]
+        [Length(SignatureDto.TargetUdiFieldSize)]
         public string TargetUdi { get; set; }
 
         [Column("ordering")]

@@ -63,7 +63,7 @@ namespace Umbraco.Deploy.Configuration.DeployConfiguration
         [ConfigurationProperty("mediaFileChecksumCalculationMethod", DefaultValue = MediaFileChecksumCalculationMethod.PartialFileContents)]
         public MediaFileChecksumCalculationMethod MediaFileChecksumCalculationMethod => (MediaFileChecksumCalculationMethod)this["mediaFileChecksumCalculationMethod"];
 
-        [ConfigurationProperty("numberOfSignaturesToUseAllRelationCache", DefaultValue = 100)]
+        [ConfigurationProperty("numberOfSignaturesToUseAllRelationCache", DefaultValue = DeploySettings.DefaultNumberOfSignaturesToUseAllRelationCache)]
         public int NumberOfSignaturesToUseAllRelationCache => (int)this["numberOfSignaturesToUseAllRelationCache"];
 
         [ConfigurationProperty("continueOnMediaFilePathTooLongException", DefaultValue = false)]
