@@ -32,12 +32,12 @@ namespace Umbraco.Deploy.Cloud
             // The relative site path is built by text replacement. For example, a git parent of
             // C:\repo\ and a base directory of C:\repo\wwwroot\ give wwwroot\, which becomes
             // wwwroot/data/deploy below.
-            var webSiteCircumstentialName = baseDirectory.Replace(gitDirectoryParent, string.Empty);
+            var siteRelativePath = baseDirectory.Replace(gitDirectoryParent, string.Empty);
 
             if (!File.Exists(postMergeFile))
             {
                 // After a merge, the hook writes the data/deploy file under the site folder.
-                var deployFile = webSiteCircumstentialName.Replace("\\", "/").ToLowerInvariant() + "data/deploy";
+                var deployFile = siteRelativePath.Replace("\\", "/").ToLowerInvariant() + "data/deploy";
 
                 File.WriteAllLines(postMergeFile, new[]
                 {
@@ -50,8 +50,8 @@ namespace Umbraco.Deploy.Cloud
             if (!File.Exists(postCheckoutFile))
             {
                 // These remove umbraco.config and reset the branch marker folder
-                var coordinateWithLocalFilesystem = webSiteCircumstentialName.Replace("\\", "/") + "App_Data/courier/branch";
-                var umbracoConfigFile = webSiteCircumstentialName.Replace("\\", "/") + "App_Data/umbraco.config";
+                var branchMarkerFolder = siteRelativePath.Replace("\\", "/") + "App_Data/courier/branch";
+                var umbracoConfigFile = siteRelativePath.Replace("\\", "/") + "App_Data/umbraco.config";
 
                 File.WriteAllLines(postCheckoutFile, new[]
                 {
@@ -64,10 +64,10 @@ namespace Umbraco.Deploy.Cloud
                     "then",
                     "\tBRANCH=$(git rev-parse --abbrev-ref HEAD)",
                     "\tBRANCH=$(echo \"$BRANCH\" | sed 's#/#-#')",
-                    "\tmkdir -p " + ShellQuote(coordinateWithLocalFilesystem),
+                    "\tmkdir -p " + ShellQuote(branchMarkerFolder),
                     "\trm -f " + ShellQuote(umbracoConfigFile),
-                    "\trm -rf " + ShellQuote(coordinateWithLocalFilesystem) + "/*",
-                    "\techo '' > " + ShellQuote(coordinateWithLocalFilesystem) + "/\"$BRANCH\"",
+                    "\trm -rf " + ShellQuote(branchMarkerFolder) + "/*",
+                    "\techo '' > " + ShellQuote(branchMarkerFolder) + "/\"$BRANCH\"",
                     "fi",
                     string.Empty,
                 });

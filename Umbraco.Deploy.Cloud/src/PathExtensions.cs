@@ -27,10 +27,10 @@ namespace Umbraco.Deploy.Cloud
             {
                 // IndexOf finds the first "bin", so everything from the first bin segment onward
                 // is removed.
-                var indexOfLastBin = split.IndexOf("bin");
-                var numberToCut = split.Count - indexOfLastBin;
+                var indexOfFirstBin = split.IndexOf("bin");
+                var numberToCut = split.Count - indexOfFirstBin;
 
-                split.RemoveRange(indexOfLastBin, numberToCut);
+                split.RemoveRange(indexOfFirstBin, numberToCut);
 
                 return string.Join("\\", split);
             }

@@ -36,15 +36,15 @@ namespace Umbraco.Deploy.Cloud.Configuration
                 return _resolved;
             }
 
-            var backoffcConfigs = new List<BackOfficeUserConfigElement>();
+            var backOfficeConfigs = new List<BackOfficeUserConfigElement>();
             var backofficeXmlpath = Path.Combine(_siteroot, "config/cloudUsers.config");
             if (!File.Exists(backofficeXmlpath))
             {                
                 _logger.Debug<BackOfficeUserConfigManager>("CloudUsers.config file doesn't exist, using default options. Looked at {xmlFile}", backofficeXmlpath);
                 // When the file is missing, the result is the single default config, which matches
                 // "*" with admin, en and empty start nodes.
-                backoffcConfigs.Add(GetDefaultConfig());
-                _resolved = new ReadOnlyCollection<BackOfficeUserConfigElement>(backoffcConfigs);
+                backOfficeConfigs.Add(GetDefaultConfig());
+                _resolved = new ReadOnlyCollection<BackOfficeUserConfigElement>(backOfficeConfigs);
                 return _resolved;
             }
 
@@ -91,7 +91,7 @@ namespace Umbraco.Deploy.Cloud.Configuration
                             startNodeMedia: GetNodeValue<Guid>("StartNodeMedia", groupNode, Guid.Empty)
                         );
 
-                        backoffcConfigs.Add(config);
+                        backOfficeConfigs.Add(config);
                     }
             }
             catch (XmlException ex)
@@ -99,10 +99,10 @@ namespace Umbraco.Deploy.Cloud.Configuration
                 // Only XmlException falls back to the default. If parsing fails partway, groups
                 // read before the error are kept alongside it.
                 _logger.Error<BackOfficeUserConfigManager>(ex, "CloudUsers.config is corrupt, using default options");
-                backoffcConfigs.Add(GetDefaultConfig());
+                backOfficeConfigs.Add(GetDefaultConfig());
             }
 
-            _resolved = new ReadOnlyCollection<BackOfficeUserConfigElement>(backoffcConfigs);
+            _resolved = new ReadOnlyCollection<BackOfficeUserConfigElement>(backOfficeConfigs);
             return _resolved;
         }
 

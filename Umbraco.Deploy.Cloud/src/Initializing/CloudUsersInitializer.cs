@@ -88,18 +88,18 @@ namespace Umbraco.Deploy.Cloud.Initializing
             var storageFolder = new DirectoryInfo(Path.Combine(_siteRoot, "data", "backoffice", "users"));
             if (storageFolder.Exists)
             {
-                var previousRunFiles = storageFolder.GetFiles("*.courier").ToList();
+                var userFiles = storageFolder.GetFiles("*.courier").ToList();
                 if (!processAll)
                 {
                     // A leading underscore marks a file handled on an earlier run.
-                    previousRunFiles = previousRunFiles.Where(x => !x.Name.StartsWith("_")).ToList();
+                    userFiles = userFiles.Where(x => !x.Name.StartsWith("_")).ToList();
                 }
-                if (previousRunFiles.Any())
+                if (userFiles.Any())
                 {
                     var handledFiles = new List<FileInfo>();
-                    foreach (var previousRunFile in previousRunFiles)
+                    foreach (var userFile in userFiles)
                     {
-                        using (var r = previousRunFile.OpenText())
+                        using (var r = userFile.OpenText())
                         {
                             var user = JsonConvert.DeserializeObject<BackOfficeUser>(r.ReadToEnd());
                             // A file whose JSON is "null" or empty deserializes to null; it is
@@ -113,14 +113,14 @@ namespace Umbraco.Deploy.Cloud.Initializing
 
                         // Renaming happens after the reader is disposed, because the open handle
                         // would block the move.
-                        if (!previousRunFile.Name.StartsWith("_"))
+                        if (!userFile.Name.StartsWith("_"))
                         {
-                            handledFiles.Add(previousRunFile);
+                            handledFiles.Add(userFile);
                         }
                     }
 
                     // Lists every file read, including skipped null files, not just those handled.
-                    var summary = string.Join(", ", previousRunFiles.Select(x => x.Name.Replace(".courier", "")));
+                    var summary = string.Join(", ", userFiles.Select(x => x.Name.Replace(".courier", "")));
                     _logger.Debug<CloudUsersInitializer>("Users updated: {summary}", summary);
 
                     if (_deferFileHandling)
