@@ -43,7 +43,7 @@ namespace Umbraco.Deploy.Cloud.LiveEditing
                 FileService.SavedScript += FileService_SavedScript;
                 FileService.SavedStylesheet += FileService_SavedStylesheet;
 
-                FileService.DeletedPartialView += FileService_DeletedPartialView1;
+                FileService.DeletedPartialView += FileService_DeletedPartialView;
                 FileService.DeletedScript += FileService_DeletedScript;
                 FileService.DeletedTemplate += FileService_DeletedTemplate;
                 FileService.DeletedStylesheet += FileService_DeletedStylesheet;
@@ -90,7 +90,7 @@ namespace Umbraco.Deploy.Cloud.LiveEditing
             }
         }
 
-        private void FileService_DeletedPartialView1(IFileService sender, DeleteEventArgs<IPartialView> e)
+        private void FileService_DeletedPartialView(IFileService sender, DeleteEventArgs<IPartialView> e)
         {
             if (!TryGetHubAndHelper(out var hub, out _)) return;
 

@@ -27,13 +27,13 @@ namespace Umbraco.Deploy.Cloud.Messaging
         /// Each call subscribes again to static events. Calling it twice doubles every log line,
         /// and the handlers keep this instance alive.
         /// </summary>
-        public void Initialize(ICurrentEnvironmentInfo currentEnvironmentInfo, IDeployCloudConfig _deployCloudConfig)
+        public void Initialize(ICurrentEnvironmentInfo currentEnvironmentInfo, IDeployCloudConfig deployCloudConfig)
         {
             _environmentId = currentEnvironmentInfo.Id;
             _environmentId = currentEnvironmentInfo.Id;
             _environmentName = currentEnvironmentInfo.Name;
-            _projectName = _deployCloudConfig.Name;
-            _projectId = _deployCloudConfig.Id;
+            _projectName = deployCloudConfig.Name;
+            _projectId = deployCloudConfig.Id;
 
             DiskService.FilesDeleted += OnDelete;
             DiskService.FilesWritten += OnWrite;
