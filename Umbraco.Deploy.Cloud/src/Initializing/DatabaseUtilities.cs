@@ -278,8 +278,7 @@ namespace Umbraco.Deploy.Cloud.Initializing
             // The database is first created under a random 32-character hex name. It is then
             // detached and its files are copied to the target name. This avoids a clash with any
             // database already registered in the instance under the target name.
-            var guid = Guid.NewGuid();
-            var name = guid.ToString("N");
+            var name = Guid.NewGuid().ToString("N");
             instance.CreateDatabase(name, databasePath);
             instance.DetachDatabase(name);
             _csu.LocalDb.CopyDatabaseFiles(name, databasePath, databaseName);

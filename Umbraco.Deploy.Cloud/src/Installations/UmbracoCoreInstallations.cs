@@ -207,8 +207,7 @@ namespace Umbraco.Deploy.Cloud.Installations
 
             try
             {
-                var task = (bool)requires.Invoke(step, new[] { model }); // boxed, but okay here
-                return task;
+                return (bool)requires.Invoke(step, new[] { model }); // boxed, but okay here
             }
             catch (Exception ex)
             {
@@ -235,8 +234,7 @@ namespace Umbraco.Deploy.Cloud.Installations
             {
                 // Invoke returns the step's task as object; cast it back before awaiting.
                 var task = (Task<InstallSetupResult>)execute.Invoke(step, new[] { model }); // boxed, but okay here
-                var result = await task;
-                return result;
+                return await task;
             }
             catch (Exception ex)
             {
