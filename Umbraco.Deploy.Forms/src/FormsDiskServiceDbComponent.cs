@@ -155,12 +155,12 @@ namespace Umbraco.Deploy.Forms
             // The UDI is built from the workflow's form id, so the artifact produced is the owning
             // form and not the workflow. The connector resolves it from the UDI because the event
             // carries no form object.
-            var workflowUdi = new GuidUdi("forms-form", e.Workflow.Form);
+            var formUdi = new GuidUdi("forms-form", e.Workflow.Form);
 
             var formArtifact =
                 _serviceConnectorFactory
-                    .GetConnector(workflowUdi.EntityType)
-                    .GetArtifact(workflowUdi, cache);
+                    .GetConnector(formUdi.EntityType)
+                    .GetArtifact(formUdi, cache);
 
             return new List<IArtifact> { formArtifact };
         }
@@ -203,14 +203,14 @@ namespace Umbraco.Deploy.Forms
         {
             var cache = new DictionaryCache();
 
-            UmbracoFormsCompatibility.GetFolderFromEvent(e, out var dataSourceFolder, out var dataSourceFolderUdi);
+            UmbracoFormsCompatibility.GetFolderFromEvent(e, out var folder, out var folderUdi);
 
-            var dataSourceFolderArtifact =
+            var folderArtifact =
                 _serviceConnectorFactory
-                    .GetConnector(dataSourceFolderUdi.EntityType)
-                    .GetArtifact(dataSourceFolder, cache);
+                    .GetConnector(folderUdi.EntityType)
+                    .GetArtifact(folder, cache);
 
-            return new List<IArtifact> { dataSourceFolderArtifact };
+            return new List<IArtifact> { folderArtifact };
         }
 
         private void FormService_OnCreatedAndSaved(object sender, FormEventArgs e)

@@ -143,9 +143,9 @@ namespace Umbraco.Deploy.Forms
         /// </summary>
         private IArtifact GetArtifact(Umbraco.Forms.Core.Models.Form entity)
         {
-            var working = new DictionaryCache();
+            var cache = new DictionaryCache();
             var udi = entity.GetUdi();
-            return _serviceConnectorFactory.GetConnector(udi.EntityType).GetArtifact(entity, working);
+            return _serviceConnectorFactory.GetConnector(udi.EntityType).GetArtifact(entity, cache);
         }
 
         /// <summary>
@@ -154,23 +154,23 @@ namespace Umbraco.Deploy.Forms
         /// </summary>
         private IArtifact GetArtifact(Umbraco.Forms.Core.Interfaces.IWorkflow entity)
         {
-            var working = new DictionaryCache();
+            var cache = new DictionaryCache();
             var udi = new GuidUdi("forms-form", entity.Form);
-            return _serviceConnectorFactory.GetConnector(udi.EntityType).GetArtifact(udi, working);
+            return _serviceConnectorFactory.GetConnector(udi.EntityType).GetArtifact(udi, cache);
         }
 
         private IArtifact GetArtifact(IFieldPreValueSource entity)
         {
-            var working = new DictionaryCache();
+            var cache = new DictionaryCache();
             var udi = entity.GetUdi();
-            return _serviceConnectorFactory.GetConnector(udi.EntityType).GetArtifact(entity, working);
+            return _serviceConnectorFactory.GetConnector(udi.EntityType).GetArtifact(entity, cache);
         }
 
         private IArtifact GetArtifact(FormDataSource entity)
         {
-            var working = new DictionaryCache();
+            var cache = new DictionaryCache();
             var udi = entity.GetUdi();
-            return _serviceConnectorFactory.GetConnector(udi.EntityType).GetArtifact(entity, working);
+            return _serviceConnectorFactory.GetConnector(udi.EntityType).GetArtifact(entity, cache);
         }
     }
 }

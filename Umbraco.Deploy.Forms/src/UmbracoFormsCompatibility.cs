@@ -130,13 +130,13 @@ namespace Umbraco.Deploy.Forms
 
         #region DataSource
 
-        internal static Guid GetId(this IFormDataSource FormDataSource) => FormDataSourceIdGetter.Value(FormDataSource);
+        internal static Guid GetId(this IFormDataSource formDataSource) => FormDataSourceIdGetter.Value(formDataSource);
 
-        internal static void SetId(this IFormDataSource FormDataSource, Guid id) => FormDataSourceIdSetter.Value(FormDataSource, id);
+        internal static void SetId(this IFormDataSource formDataSource, Guid id) => FormDataSourceIdSetter.Value(formDataSource, id);
 
-        internal static string GetName(this IFormDataSource FormDataSource) => FormDataSourceNameGetter.Value(FormDataSource);
+        internal static string GetName(this IFormDataSource formDataSource) => FormDataSourceNameGetter.Value(formDataSource);
 
-        internal static void SetName(this IFormDataSource FormDataSource, string name) => FormDataSourceNameSetter.Value(FormDataSource, name);
+        internal static void SetName(this IFormDataSource formDataSource, string name) => FormDataSourceNameSetter.Value(formDataSource, name);
 
         #endregion
 

@@ -370,13 +370,13 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
 
         public override bool Compare(DataSourceArtifact art1, DataSourceArtifact art2, ICollection<Difference> differences = null)
         {
-            var diffs = base.Compare(art1, art2, differences);
+            var equal = base.Compare(art1, art2, differences);
 
             // If differences is not set, then we only need a bool indicating if there are differences. Either
             // this is false and base.Compare returns false, or it is true but we don't have to inspect each and
             // every property.
-            if (diffs || differences == null)
-                return diffs;
+            if (equal || differences == null)
+                return equal;
 
             // UdiName
             if (art1.Name != art2.Name)

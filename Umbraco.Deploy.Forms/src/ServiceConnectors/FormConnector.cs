@@ -221,16 +221,16 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
             // Does the ones with prevalues.
             foreach (Guid val in form.AllFields.Where(x => x.PreValueSourceId != Guid.Empty).Select(x => x.PreValueSourceId))
             {
-                var connectorCandidate = Udi.Create("forms-prevalue", val);
-                dependencies.Add(new ArtifactDependency(connectorCandidate, false, ArtifactDependencyMode.Exist));
-                _logger.Debug<FormConnector>("File: Added prevalue dependency {prevalueUdi} for form {formName}. ", connectorCandidate, form.Name);
+                var preValueSourceUdi = Udi.Create("forms-prevalue", val);
+                dependencies.Add(new ArtifactDependency(preValueSourceUdi, false, ArtifactDependencyMode.Exist));
+                _logger.Debug<FormConnector>("File: Added prevalue dependency {prevalueUdi} for form {formName}. ", preValueSourceUdi, form.Name);
             }
 
             if (form.HasDataSource())
             {
-                var connectorCandidate = Udi.Create("forms-datasource", form.DataSource.Id);
-                dependencies.Add(new ArtifactDependency(connectorCandidate, false, ArtifactDependencyMode.Exist));
-                _logger.Debug<FormConnector>("File: Added datasource dependency {prevalueUdi} for form {formName}. ", connectorCandidate, form.Name);
+                var dataSourceUdi = Udi.Create("forms-datasource", form.DataSource.Id);
+                dependencies.Add(new ArtifactDependency(dataSourceUdi, false, ArtifactDependencyMode.Exist));
+                _logger.Debug<FormConnector>("File: Added datasource dependency {prevalueUdi} for form {formName}. ", dataSourceUdi, form.Name);
             }
 
             // The folder becomes an Exist dependency so the folder is deployed before the form. A

@@ -400,7 +400,7 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
                 _preValueTextFileStorage.SaveValuesIntoFile(texts, state.Entity.Settings["TextFile"]);
             }
 
-            var id1 = UmbracoFormsCompatibility.GetId(state.Entity);
+            var preValueSourceId = UmbracoFormsCompatibility.GetId(state.Entity);
 
             // The get is used only as an existence check: any exception, not only a missing
             // entity, is treated as "not there" and leads to an insert.
@@ -408,14 +408,14 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
             {
                 try
                 {
-                    _logger.Debug<PreValueSourceConnector>("Umbraco Forms Prevaluesource DB get state.Entity.Id {id}", id1);
-                    UmbracoFormsCompatibility.GetViaVersionCompatiblity(_prevalueSourceService, id1);
-                    _logger.Debug<PreValueSourceConnector>("Umbraco Forms Prevaluesource DB update state.Entity.Id {id}", id1);
+                    _logger.Debug<PreValueSourceConnector>("Umbraco Forms Prevaluesource DB get state.Entity.Id {id}", preValueSourceId);
+                    UmbracoFormsCompatibility.GetViaVersionCompatiblity(_prevalueSourceService, preValueSourceId);
+                    _logger.Debug<PreValueSourceConnector>("Umbraco Forms Prevaluesource DB update state.Entity.Id {id}", preValueSourceId);
                     UmbracoFormsCompatibility.UpdateViaVersionCompatiblity(_prevalueSourceService, state.Entity);
                 }
                 catch (Exception)
                 {
-                    _logger.Debug<PreValueSourceConnector>("Umbraco Forms Prevaluesource DB insert state.Entity.Id {id}", id1);
+                    _logger.Debug<PreValueSourceConnector>("Umbraco Forms Prevaluesource DB insert state.Entity.Id {id}", preValueSourceId);
                     UmbracoFormsCompatibility.InsertViaVersionCompatiblity(_prevalueSourceService, state.Entity);
                 }
             }

@@ -88,8 +88,8 @@ namespace Umbraco.Deploy.Forms.Tree
             var menuItems = new List<RemoteTreeNode>();
             if (parentId == "-1")
             {
-                var dataSources = UmbracoFormsCompatibility.GetViaVersionCompatiblity(Current.Factory.GetInstance<IPrevalueSourceService>());
-                menuItems.AddRange(dataSources.Cast<FieldPreValueSource>().OrderBy(x => x.Name).Select(x => new RemoteTreeNode
+                var preValueSources = UmbracoFormsCompatibility.GetViaVersionCompatiblity(Current.Factory.GetInstance<IPrevalueSourceService>());
+                menuItems.AddRange(preValueSources.Cast<FieldPreValueSource>().OrderBy(x => x.Name).Select(x => new RemoteTreeNode
                 {
                     Id = UmbracoFormsCompatibility.GetId(x).ToString(),
                     Title = UmbracoFormsCompatibility.GetName(x),
