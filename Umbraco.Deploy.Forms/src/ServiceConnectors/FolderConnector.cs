@@ -79,7 +79,7 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
 
             try
             {
-                var folder = (object)UmbracoFormsCompatibility.GetFolder(udi.Guid);
+                var folder = UmbracoFormsCompatibility.GetFolder(udi.Guid);
 
                 _logger.Debug<FolderConnector>("Got Form artifact with Guid {guid} from DB", udi.Guid);
 
@@ -214,7 +214,7 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
                 throw new ArgumentException("Invalid identifier.", nameof(sid));
             }
 
-            var folder = (object)UmbracoFormsCompatibility.GetFolder(guid);
+            var folder = UmbracoFormsCompatibility.GetFolder(guid);
 
             if (folder == null)
             {
@@ -243,7 +243,7 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
                 return new NamedUdiRange(udi, OpenUdiName, selector);
             }
 
-            var folder = (object)UmbracoFormsCompatibility.GetFolder(udi.Guid);
+            var folder = UmbracoFormsCompatibility.GetFolder(udi.Guid);
 
             if (folder == null)
             {

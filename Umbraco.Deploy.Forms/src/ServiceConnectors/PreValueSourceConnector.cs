@@ -121,12 +121,10 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
             {
                 try
                 {
-                    var datasource = _preValueTextFileStorage.GetTextFilePreValues(preValue.Settings["TextFile"]);
-                    if (datasource != null)
+                    var textFilePreValues = _preValueTextFileStorage.GetTextFilePreValues(preValue.Settings["TextFile"]);
+                    if (textFilePreValues != null)
                     {
-                        var preValues = datasource.Select(x => UmbracoFormsCompatibility.GetPrevalueWithCaption(x)).ToList();
-
-                        artifact.Values = preValues;
+                        artifact.Values = textFilePreValues.Select(x => UmbracoFormsCompatibility.GetPrevalueWithCaption(x)).ToList();
                     }
                 }
                 catch (DirectoryNotFoundException)
@@ -324,10 +322,8 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
         public override ArtifactDeployState<PreValueSourceArtifact, FieldPreValueSource> ProcessInit(PreValueSourceArtifact art, IDeployContext context)
         {
             EnsureType(art.Udi);
-            var pass1 = MapArtifactToPreValue(art);
-            var state = ArtifactDeployState.Create<PreValueSourceArtifact, FieldPreValueSource>(art, pass1, this, 9);
-
-            return state;
+            var preValueSource = MapArtifactToPreValue(art);
+            return ArtifactDeployState.Create<PreValueSourceArtifact, FieldPreValueSource>(art, preValueSource, this, 9);
         }
         /// <summary>
         /// Any pass other than 9 only marks the state as finished.
@@ -396,8 +392,7 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
             // passed through as it is.
             if (state.Entity.Settings.ContainsKey("TextFile") && string.IsNullOrWhiteSpace(state.Entity.Settings["TextFile"]) == false)
             {
-                var texts = state.Artifact.Values;
-                _preValueTextFileStorage.SaveValuesIntoFile(texts, state.Entity.Settings["TextFile"]);
+                _preValueTextFileStorage.SaveValuesIntoFile(state.Artifact.Values, state.Entity.Settings["TextFile"]);
             }
 
             var preValueSourceId = UmbracoFormsCompatibility.GetId(state.Entity);
