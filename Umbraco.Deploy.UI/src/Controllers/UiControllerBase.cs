@@ -135,10 +135,10 @@ namespace Umbraco.Deploy.UI.Controllers
             var idx = _runtimeState.ApplicationUrl.AbsoluteUri.LastIndexOf(_runtimeState.ApplicationUrl.AbsolutePath, StringComparison.Ordinal);
             var sourceUri = new Uri(_runtimeState.ApplicationUrl.AbsoluteUri.Substring(0, idx) + serviceUrl);
 
-            var targetUri = _environmentInfoExtractor.ResolveEnvironmentInfo(model.TargetUrl);
+            var targetEnvironment = _environmentInfoExtractor.ResolveEnvironmentInfo(model.TargetUrl);
             var ignoreEntityTypes = DeploySettings.ExcludedEntityTypes;
 
-            LogStart($"starting deployment from {sourceUri} to {targetUri.Uri}");
+            LogStart($"starting deployment from {sourceUri} to {targetEnvironment.Uri}");
 
             // perform the deployment using a work item
             SourceDeployWorkItem work;
@@ -147,13 +147,13 @@ namespace Umbraco.Deploy.UI.Controllers
             if (_workItemFactory is WorkItemFactory wif)
             {
                 work = wif.CreateSourceDeploy(
-                        _currentEnvironment, sourceUri, targetUri, itemsToDeploy, DeployConstants.DeployValidEntityTypes.EntityTypes(),
+                        _currentEnvironment, sourceUri, targetEnvironment, itemsToDeploy, DeployConstants.DeployValidEntityTypes.EntityTypes(),
                         DeployConstants.DeployIgnoreEntityTypes, ignoreEntityTypes);
             }
             else
             {
                 work = _workItemFactory.CreateSourceDeploy(
-                        _currentEnvironment, sourceUri, targetUri, itemsToDeploy.Select(x => x.Udi), DeployConstants.DeployValidEntityTypes.EntityTypes(),
+                        _currentEnvironment, sourceUri, targetEnvironment, itemsToDeploy.Select(x => x.Udi), DeployConstants.DeployValidEntityTypes.EntityTypes(),
                         DeployConstants.DeployIgnoreEntityTypes, ignoreEntityTypes);
             }
 
@@ -164,7 +164,7 @@ namespace Umbraco.Deploy.UI.Controllers
             // Schema files go only when the caller asks for them, the target is not local, and the
             // user is a developer. Any one of these being false turns it off.
             work.ShouldDeploySchemaFiles = model.DeploySchemaFiles && !model.IsLocal && model.IsDeveloper;
-            var stask = _currentEnvironment.Worker.Begin(work, DeploySettings.SourceDeployTimeout);
+            var workTask = _currentEnvironment.Worker.Begin(work, DeploySettings.SourceDeployTimeout);
 
             // Captured here because CurrentUserId reads Security on each access, and the
             // continuation may run after the request has ended.
@@ -173,7 +173,7 @@ namespace Umbraco.Deploy.UI.Controllers
             // failed, cancelled or timed-out deployment leaves the queue intact for a retry. The
             // user id is read before the callback because the continuation runs outside this
             // request.
-            stask.TerminatedAwaitable.ContinueWith(t =>
+            workTask.TerminatedAwaitable.ContinueWith(t =>
             {
                 if (work.Status == WorkStatus.Completed)
                 {
@@ -203,23 +203,23 @@ namespace Umbraco.Deploy.UI.Controllers
             var serviceUrl = Url.GetUmbracoApiServiceBaseUrl<EnvironmentController>(controller => controller.BeginSession(null));
             // The service path is resolved against the application URL.
             var sourceUri = new Uri(_runtimeState.ApplicationUrl, serviceUrl);
-            var targetUri = _environmentInfoExtractor.ResolveEnvironmentInfo(model.TargetUrl);
+            var targetEnvironment = _environmentInfoExtractor.ResolveEnvironmentInfo(model.TargetUrl);
             var ignoreEntityTypes = DeploySettings.ExcludedEntityTypes;
 
-            LogStart($"starting deployment from {sourceUri} to {targetUri.Uri}");
+            LogStart($"starting deployment from {sourceUri} to {targetEnvironment.Uri}");
 
             // perform the deployment using a work item
             SourceDeployWorkItem work;
             if (_workItemFactory is WorkItemFactory wif)
             {
                 work = wif.CreateSourceDeploy(
-                        _currentEnvironment, sourceUri, targetUri, itemsToDeploy, DeployConstants.DeployValidEntityTypes.EntityTypes(),
+                        _currentEnvironment, sourceUri, targetEnvironment, itemsToDeploy, DeployConstants.DeployValidEntityTypes.EntityTypes(),
                         DeployConstants.DeployIgnoreEntityTypes, ignoreEntityTypes);
             }
             else
             {
                 work = _workItemFactory.CreateSourceDeploy(
-                        _currentEnvironment, sourceUri, targetUri, itemsToDeploy.Select(x => x.Udi), DeployConstants.DeployValidEntityTypes.EntityTypes(),
+                        _currentEnvironment, sourceUri, targetEnvironment, itemsToDeploy.Select(x => x.Udi), DeployConstants.DeployValidEntityTypes.EntityTypes(),
                         DeployConstants.DeployIgnoreEntityTypes, ignoreEntityTypes);
             }
 
@@ -256,16 +256,16 @@ namespace Umbraco.Deploy.UI.Controllers
         private static List<UdiWithOptions> GetItemsToDeploy(IEnumerable<DeployItem> deployItems, IServiceConnectorFactory serviceConnectorFactory)
         {
             var itemsToDeploy = new List<UdiWithOptions>();
-            foreach (var queueItem in deployItems)
+            foreach (var deployItem in deployItems)
             {
-                var connector = serviceConnectorFactory.GetConnector(queueItem.Udi.EntityType);
+                var connector = serviceConnectorFactory.GetConnector(deployItem.Udi.EntityType);
                 // The range selector is "this-and-descendants" when descendants are included and
                 // "this" otherwise. The same two strings are compared against when a range is
                 // turned back into a DeployItem.
-                var range = connector.GetRange(queueItem.Udi, queueItem.IncludeDescendants ? "this-and-descendants" : "this");
+                var range = connector.GetRange(deployItem.Udi, deployItem.IncludeDescendants ? "this-and-descendants" : "this");
                 var udis = new List<Udi>();
                 connector.Explode(range, udis);
-                MergeUdisWithOptions(itemsToDeploy, udis, queueItem.Culture, queueItem.ReleaseDate);
+                MergeUdisWithOptions(itemsToDeploy, udis, deployItem.Culture, deployItem.ReleaseDate);
             }
 
             return itemsToDeploy;
@@ -731,13 +731,13 @@ namespace Umbraco.Deploy.UI.Controllers
             // so we can call back to it and request content for the same UDI
             var serviceUrl = Url.GetUmbracoApiServiceBaseUrl<EnvironmentController>(controller => controller.BeginSession(null));
 
-            var remoteTargetUri = _environmentInfoExtractor.ResolveEnvironmentInfo(model.WorkspaceUrl);
+            var remoteEnvironmentInfo = _environmentInfoExtractor.ResolveEnvironmentInfo(model.WorkspaceUrl);
             var remoteUrl = new Uri(model.WorkspaceUrl + serviceUrl, UriKind.Absolute);
             // The environment is pointed at the service endpoint under the supplied workspace URL
             // before the remote call is made.
-            remoteTargetUri.SetUri(remoteUrl);
+            remoteEnvironmentInfo.SetUri(remoteUrl);
 
-            var remoteEnvironment = new RemoteUmbracoEnvironment(remoteTargetUri);
+            var remoteEnvironment = new RemoteUmbracoEnvironment(remoteEnvironmentInfo);
 
             var remoteContentSummary = await remoteEnvironment.GetContentSummaryModel(contentItemUdi.Guid, model.Culture, CancellationToken.None);
 

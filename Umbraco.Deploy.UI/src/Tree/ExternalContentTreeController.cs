@@ -54,11 +54,11 @@ namespace Umbraco.Deploy.UI.Tree
 
             var entityType = UmbracoObjectTypes.Document;
             // Nodes are typed as documents so the dialog treats them as content entities.
-            var igudEntityType = ObjectTypes.GetGuid(entityType);
+            var nodeObjectType = ObjectTypes.GetGuid(entityType);
 
             var nodes = new TreeNodeCollection();
             nodes.AddRange(contentTree.Select(x =>
-                CreateTreeNode(x, igudEntityType, id, queryStrings, x.HasChildren)));
+                CreateTreeNode(x, nodeObjectType, id, queryStrings, x.HasChildren)));
 
             return nodes;
         }

@@ -56,11 +56,11 @@ namespace Umbraco.Deploy.UI.Tree
 
             var entityType = UmbracoObjectTypes.Media;
             // Nodes are typed as media so the dialog treats them as media entities.
-            var igudEntityType = ObjectTypes.GetGuid(entityType);
+            var nodeObjectType = ObjectTypes.GetGuid(entityType);
 
             var nodes = new TreeNodeCollection();
             nodes.AddRange(mediaTree.Select(x =>
-                CreateTreeNode(x, igudEntityType, id, queryStrings, x.HasChildren)));
+                CreateTreeNode(x, nodeObjectType, id, queryStrings, x.HasChildren)));
 
             return nodes;
         }
