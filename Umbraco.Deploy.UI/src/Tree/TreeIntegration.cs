@@ -255,7 +255,7 @@ namespace Umbraco.Deploy.UI.Tree
             }
             else
             {
-                pathIds.Add(-1);
+                pathIds.Add(Constants.System.Root);
             }
 
             return sender.Services.UserService.GetPermissions(sender.Security.CurrentUser, pathIds.ToArray());
