@@ -121,7 +121,7 @@ namespace Umbraco.Core.Models
     public class Member : ContentBase, IMember
     {
         public Member(string name, string email, string username, IMemberType contentType, bool isApproved = true)
-            : base(name, -1, contentType)
+            : base(name, Constants.System.Root, contentType)
         {
             Email = email;
             Username = username;

@@ -23,7 +23,7 @@ namespace Umbraco.Core.Models
         }
 
         protected ContentBase(string name, IContentBase parent, IContentTypeComposition contentType, string culture = null)
-            : this(name, parent?.Id ?? -1, contentType, culture)
+            : this(name, parent?.Id ?? Constants.System.Root, contentType, culture)
         {
             if (parent != null)
                 SetParent(parent);

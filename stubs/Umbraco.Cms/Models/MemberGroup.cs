@@ -68,7 +68,7 @@ namespace Umbraco.Core.Models
         public EntityContainer(Guid containedObjectType)
         {
             ContainedObjectType = containedObjectType;
-            ParentId = -1;
+            ParentId = Constants.System.Root;
             Level = 1;
         }
 

@@ -57,7 +57,7 @@ namespace Umbraco.Core.Models.Entities
         public void SetParent(ITreeEntity parent)
         {
             _parent = parent;
-            _parentId = parent?.Id ?? -1;
+            _parentId = parent?.Id ?? Constants.System.Root;
             if (parent != null)
                 Level = parent.Level + 1;
         }

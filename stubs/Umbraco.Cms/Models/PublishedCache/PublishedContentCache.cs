@@ -52,7 +52,7 @@ namespace Umbraco.Core.PublishedCache
         public IPublishedContent GetById(Guid contentKey) => Wrap(_getByKey(contentKey));
 
         public IEnumerable<IPublishedContent> GetAtRoot()
-            => (_getChildren(-1) ?? Enumerable.Empty<IContent>()).OrderBy(x => x.SortOrder).Select(Wrap).Where(x => x != null).ToList();
+            => (_getChildren(Constants.System.Root) ?? Enumerable.Empty<IContent>()).OrderBy(x => x.SortOrder).Select(Wrap).Where(x => x != null).ToList();
 
         public bool HasContent() => GetAtRoot().Any();
 

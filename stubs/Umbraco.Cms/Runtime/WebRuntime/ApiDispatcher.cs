@@ -70,8 +70,7 @@ namespace Umbraco.Web.Runtime
                     request.Content.Headers.TryAddWithoutValidation(name, values);
             }
 
-            var wrapper = new HttpContextWrapper(httpContext);
-            request.Properties["MS_HttpContext"] = wrapper;
+            request.Properties["MS_HttpContext"] = new HttpContextWrapper(httpContext);
             request.SetRequestContext(new HttpRequestContext
             {
                 Configuration = _configuration,

@@ -153,8 +153,7 @@ namespace Umbraco.Web.Runtime
             // every configuration, the add-on's included
             configs.RegisterWith(composition);
 
-            var container = new LightInjectContainer();
-            Factory = composition.CreateFactory(container);
+            Factory = composition.CreateFactory(new LightInjectContainer());
             Current.Factory = Factory;
             System.Web.Mvc.DependencyResolver.SetResolver(t => Factory.TryGetInstance(t), t => Factory.GetAllInstances(t));
 
@@ -299,7 +298,7 @@ namespace Umbraco.Web.Runtime
             composition.RegisterUnique<IPublishedContentCache>(f => new PublishedContentCache(
                 id => f.GetInstance<IContentService>().GetById(id),
                 key => f.GetInstance<IContentService>().GetById(key),
-                id => id == -1
+                id => id == Constants.System.Root
                     ? f.GetInstance<IContentService>().GetRootContent()
                     : f.GetInstance<IContentService>().GetPagedChildren(id, 0, int.MaxValue, out _)));
 

@@ -6,6 +6,7 @@ using Umbraco.Core.Logging;
 using Umbraco.Core.Models;
 using Umbraco.Core.Persistence;
 using Umbraco.Core.Persistence.Dtos;
+using Umbraco.Core.Services.Implement;
 
 namespace Umbraco.Core.Migrations.Install
 {
@@ -76,9 +77,9 @@ namespace Umbraco.Core.Migrations.Install
             if (dtoType == typeof(NodeDto))
             {
                 // the root of every tree, and the recycle bins of content and media
-                InsertNode(-1, "-1", 0, "SYSTEM DATA: master root", null);
-                InsertNode(-20, "-1,-20", 0, "Recycle Bin", ObjectTypes.GetGuid(UmbracoObjectTypes.RecycleBin));
-                InsertNode(-21, "-1,-21", 0, "Recycle Bin", ObjectTypes.GetGuid(UmbracoObjectTypes.RecycleBin));
+                InsertNode(Constants.System.Root, "-1", 0, "SYSTEM DATA: master root", null);
+                InsertNode(NodeStore.RecycleBinContent, "-1,-20", 0, "Recycle Bin", ObjectTypes.GetGuid(UmbracoObjectTypes.RecycleBin));
+                InsertNode(NodeStore.RecycleBinMedia, "-1,-21", 0, "Recycle Bin", ObjectTypes.GetGuid(UmbracoObjectTypes.RecycleBin));
             }
             else if (dtoType == typeof(LanguageDto))
             {
@@ -123,7 +124,7 @@ namespace Umbraco.Core.Migrations.Install
         private void InsertNode(int id, string path, int level, string text, Guid? objectType)
         {
             _database.Execute("INSERT INTO umbracoNode (id, uniqueId, parentId, level, path, sortOrder, trashed, nodeUser, text, nodeObjectType, createDate) VALUES (@0, @1, @2, @3, @4, @5, @6, @7, @8, @9, @10)",
-                id, Guid.NewGuid(), -1, level, path, 0, false, -1, text, objectType, DateTime.Now);
+                id, Guid.NewGuid(), Constants.System.Root, level, path, 0, false, -1, text, objectType, DateTime.Now);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Umbraco.Core.Services.Implement
         public static NodeDto Save(IUmbracoDatabase db, ITreeEntity entity, Guid objectType, int userId)
         {
             if (entity.Key == Guid.Empty) entity.Key = Guid.NewGuid();
-            var parentId = entity.ParentId == 0 ? -1 : entity.ParentId;
+            var parentId = entity.ParentId == 0 ? Constants.System.Root : entity.ParentId;
             var parent = db.SingleOrDefault<NodeDto>("SELECT * FROM umbracoNode WHERE id = @0", parentId)
                 ?? throw new InvalidOperationException($"No parent node with id {parentId}.");
 
@@ -146,8 +146,8 @@ namespace Umbraco.Core.Services.Implement
             if (string.IsNullOrWhiteSpace(container.Name))
                 return OperationResultType.FailedCannot;
             var containerObjectType = EntityContainer.GetContainerObjectType(containedObjectType);
-            var parentId = container.ParentId == 0 ? -1 : container.ParentId;
-            if (parentId != -1 && NodeStore.Get(db, parentId, containerObjectType) == null)
+            var parentId = container.ParentId == 0 ? Constants.System.Root : container.ParentId;
+            if (parentId != Constants.System.Root && NodeStore.Get(db, parentId, containerObjectType) == null)
                 return OperationResultType.FailedCannot;
             if (NodeStore.GetChildren(db, parentId, containerObjectType).Any(x => x.NodeId != container.Id && string.Equals(x.Text, container.Name, StringComparison.OrdinalIgnoreCase)))
                 return OperationResultType.FailedDuplicateKey;
