@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Umbraco.Deploy.Work;
 using Xunit;
 
 namespace Umbraco.Deploy.Tests
@@ -169,7 +170,7 @@ namespace Umbraco.Deploy.Tests
         }
 
         /// <summary>
-        /// Waits until the session's work has ended, and asserts that it completed (GetStatus status 3).
+        /// Waits until the session's work has ended, and asserts that it completed (GetStatus status Completed).
         /// </summary>
         private static async Task Completed(Site site, string session)
         {
@@ -180,9 +181,9 @@ namespace Umbraco.Deploy.Tests
                 request.Content = new StringContent($"{{\"sessionId\":\"{session}\"}}", Encoding.UTF8, "application/json");
                 var status = await (await site.Client.SendAsync(request)).Content.ReadAsStringAsync();
                 var value = int.Parse(Regex.Match(status, "\"status\":(\\d+)").Groups[1].Value);
-                if (value >= 3)
+                if (value >= (int) WorkStatus.Completed)
                 {
-                    Assert.True(value == 3, status + site.Output);
+                    Assert.True(value == (int) WorkStatus.Completed, status + site.Output);
                     return;
                 }
                 Assert.True(DateTime.UtcNow < until, status + site.Output);

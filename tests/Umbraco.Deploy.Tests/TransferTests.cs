@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Umbraco.Deploy.Work;
 using Xunit;
 
 namespace Umbraco.Deploy.Tests
@@ -115,9 +116,9 @@ namespace Umbraco.Deploy.Tests
             Assert.Equal(HttpStatusCode.ExpectationFailed, busy.StatusCode);
             var until = DateTime.UtcNow.AddSeconds(90);
             JObject status;
-            while ((int) (status = await Post(development, "GetStatus", $"{{\"sessionId\":\"{sessionId}\"}}"))["status"] < 3)
+            while ((int) (status = await Post(development, "GetStatus", $"{{\"sessionId\":\"{sessionId}\"}}"))["status"] < (int) WorkStatus.Completed)
                 Assert.True(DateTime.UtcNow < until, status + development.Output + live.Output);
-            Assert.True((int) status["status"] == 3, status + development.Output + live.Output);
+            Assert.True((int) status["status"] == (int) WorkStatus.Completed, status + development.Output + live.Output);
             Assert.Equal(100, (int) status["percent"]);
             return status;
         }
