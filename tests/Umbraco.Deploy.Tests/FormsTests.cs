@@ -115,6 +115,11 @@ namespace Umbraco.Deploy.Tests
                 // the form imported again without its workflow loses it
                 await site.Import(Regex.Replace(Signup, "\"Workflows\":\\[.*?\\]", "\"Workflows\":[]"));
                 Assert.Equal(0L, site.Scalar("SELECT COUNT(*) FROM UFDefinitions WHERE kind = 'workflow' AND id = @0", "5b2c3d4e-5f60-7182-93a4-b5c6d7e8f905"));
+
+                // a prevalue source rooted at a media item: its artifact names the media item
+                await site.Import(Artifacts.FolderType, Artifacts.Folder("Pictures"),
+                    Colours.Replace("\"Settings\":{", "\"Settings\":{\"RootNode\":\"umb://media/7f6e5d4c3b2a49f8a7b6c5d4e3f2a1b0\","));
+                Assert.Contains("\"RootNode\": \"umb://media/7f6e5d4c3b2a49f8a7b6c5d4e3f2a1b0\"", File.ReadAllText(sourceUda));
             }
         }
 

@@ -156,14 +156,18 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
             if (preValue.Settings.ContainsKey("RootNode") && string.IsNullOrWhiteSpace(preValue.Settings["RootNode"]) == false
                 && int.TryParse(preValue.Settings["RootNode"], out var id))
             {
-                var attempt = contextCache.GetEntityKeyById(_entityService, id, UmbracoObjectTypes.Document);
-                // Falls back to media when no document has this id; either way the udi is built
-                // with the document entity type.
+                var objectType = UmbracoObjectTypes.Document;
+                var attempt = contextCache.GetEntityKeyById(_entityService, id, objectType);
+                // Falls back to media when no document has this id; the udi is built with the
+                // entity type that was found.
                 if (!attempt.Success) //Fallback: You can also search Media-picker
-                    attempt = contextCache.GetEntityKeyById(_entityService, id, UmbracoObjectTypes.Media);
+                {
+                    objectType = UmbracoObjectTypes.Media;
+                    attempt = contextCache.GetEntityKeyById(_entityService, id, objectType);
+                }
                 if (attempt)
                 {
-                    var root = new GuidUdi(Constants.UdiEntityType.Document, attempt.Result);
+                    var root = new GuidUdi(Constants.UdiEntityType.FromUmbracoObjectType(objectType), attempt.Result);
                     artifact.Settings["RootNode"] = root.ToString();
                     dependencies.Add(new ArtifactDependency(root, false, ArtifactDependencyMode.Exist));
                 }
@@ -381,7 +385,7 @@ namespace Umbraco.Deploy.Forms.ServiceConnectors
             //This is the Content Id used when searching datasource
             if (state.Entity.Settings.ContainsKey("RootNode") && string.IsNullOrWhiteSpace(state.Entity.Settings["RootNode"]) == false && GuidUdi.TryParse(state.Entity.Settings["RootNode"], out var udiContent))
             {
-                var id = cache.GetEntityIdByKey(_entityService, udiContent.Guid, UmbracoObjectTypes.Document);
+                var id = cache.GetEntityIdByKey(_entityService, udiContent.Guid, Constants.UdiEntityType.ToUmbracoObjectType(udiContent.EntityType));
                 // A content item that does not exist yet gets an id reserved for its key, so the
                 // setting is valid once the item arrives.
                 var result = id ? id.Result : _entityService.ReserveId(udiContent.Guid);

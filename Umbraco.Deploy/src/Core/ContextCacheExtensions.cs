@@ -34,7 +34,7 @@ namespace Umbraco.Deploy.Core
         /// <param name="key">The entity key.</param>
         /// <param name="objectType">The entity object type.</param>
         public static Attempt<int> GetEntityIdByKey(this IContextCache contextCache, IEntityService entityService, Guid key, UmbracoObjectTypes objectType)
-            => contextCache.GetOrCreate("EntityIdByKey." + key, () => entityService.GetId(key, objectType));
+            => contextCache.GetOrCreate("EntityIdByKey." + objectType + "." + key, () => entityService.GetId(key, objectType));
 
         /// <summary>
         /// Gets or creates the key of an entity with an identifier.
@@ -44,7 +44,7 @@ namespace Umbraco.Deploy.Core
         /// <param name="id">The entity identifier.</param>
         /// <param name="objectType">The entity object type.</param>
         public static Attempt<Guid> GetEntityKeyById(this IContextCache contextCache, IEntityService entityService, int id, UmbracoObjectTypes objectType)
-            => contextCache.GetOrCreate("EntityKeyById." + id, () => entityService.GetKey(id, objectType));
+            => contextCache.GetOrCreate("EntityKeyById." + objectType + "." + id, () => entityService.GetKey(id, objectType));
 
         #endregion
 
