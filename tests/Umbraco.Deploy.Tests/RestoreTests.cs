@@ -33,6 +33,8 @@ namespace Umbraco.Deploy.Tests
                 await live.Import(Artifacts.TagsType, Artifacts.PageType, Artifacts.Home("Home"), Artifacts.Greeting);
 
                 var session = await Post(local, Ui + "Restore", $"{{\"sourceUrl\":\"{Url(live)}\",\"enableLogging\":true}}");
+                // the feedback level, asked for meanwhile, leaves the status a number
+                await local.Json(local.SignedIn(HttpMethod.Get, Ui + "GetCurrentUserFeedbackLevel"));
                 await Completed(local, session);
 
                 Assert.Equal("Home", local.Scalar("SELECT text FROM umbracoNode WHERE uniqueId = @0", HomeId));

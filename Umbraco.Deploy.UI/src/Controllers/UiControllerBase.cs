@@ -642,9 +642,8 @@ namespace Umbraco.Deploy.UI.Controllers
             var username = GetUsername();
             var cacheKey = DeployUserMessageLevelPrefix + username;
 
-            var jsonFormatter = Configuration.Formatters.JsonFormatter;
-            // This adds a converter to the shared formatter's settings on every call, so the
-            // converter list grows with each request.
+            // A formatter of its own: the controller's shared one keeps writing enums as numbers.
+            var jsonFormatter = new JsonMediaTypeFormatter();
             jsonFormatter.SerializerSettings.Converters.Add(new StringEnumConverter());
             // Undefined doubles as "not cached", so a cached Undefined is resolved again on every call.
             var feedbackLevel = AppCaches.RuntimeCache.GetCacheItem(cacheKey, () => FeedbackMessageLevel.Undefined);
