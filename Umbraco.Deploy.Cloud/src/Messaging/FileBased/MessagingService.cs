@@ -73,7 +73,7 @@ namespace Umbraco.Deploy.Cloud.Messaging.FileBased
             // empty identifier does not block a later one.
             if (!string.IsNullOrEmpty(_siteIdentifier))
             {
-                _logger.Warn<MessagingService>("FileBased MessagingService could NOT be initialized, because website could not be identified.");
+                _logger.Warn<MessagingService>("FileBased MessagingService could NOT be initialized again, because it is already initialized.");
                 return;
             }
 

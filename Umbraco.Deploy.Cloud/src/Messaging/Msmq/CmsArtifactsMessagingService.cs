@@ -64,7 +64,7 @@ namespace Umbraco.Deploy.Cloud.Messaging.Msmq
             // static event handlers below from being subscribed twice.
             if (!string.IsNullOrEmpty(_environmentId))
             {
-                _logger.Warn<CmsArtifactsMessagingService>("CmsArtifactsMessagingService could NOT be initialized, because website could not be identified.");
+                _logger.Warn<CmsArtifactsMessagingService>("CmsArtifactsMessagingService could NOT be initialized again, because it is already initialized.");
                 return;
             }
 

@@ -71,7 +71,7 @@ namespace Umbraco.Deploy.Cloud.Messaging.Msmq
             // otherwise be attached twice and every message sent twice.
             if (!string.IsNullOrEmpty(_siteIdentifier))
             {
-                _logger.Warn<MessagingService>("MSMQ MessagingService could NOT be initialized, because website could not be identified.");
+                _logger.Warn<MessagingService>("MSMQ MessagingService could NOT be initialized again, because it is already initialized.");
                 return;
             }
 
